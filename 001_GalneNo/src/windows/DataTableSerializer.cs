@@ -1,0 +1,91 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Text;
+
+namespace GalneNo.windows
+{
+    /// <summary>
+    /// Each value is stored as its ToString text and parsed back by column type, so the round trip
+    /// depends on the text form of the current culture.
+    /// </summary>
+    public static class DataTableSerializer
+    {
+        public static byte[] Serialize(DataTable table)
+        {
+            using var ms = new MemoryStream();
+            // Strings are written with a length prefix in UTF-8; the reader must use the same
+            // encoding.
+            using var writer = new BinaryWriter(ms, Encoding.UTF8);
+
+            writer.Write(table.Columns.Count);
+            foreach (DataColumn col in table.Columns)
+            {
+                writer.Write(col.ColumnName);
+                // The type is stored by full name; Deserialize falls back to string when the name
+                // cannot be resolved.
+                writer.Write(col.DataType.FullName);
+            }
+
+            writer.Write(table.Rows.Count);
+            foreach (DataRow row in table.Rows)
+            {
+                for (int i = 0; i < table.Columns.Count; i++)
+                {
+                    var val = row[i];
+                    // Each cell starts with a null flag: true means no value follows, false means
+                    // a string follows.
+                    if (val == null || val == DBNull.Value)
+                    {
+                        writer.Write(true);
+                        continue;
+                    }
+                    writer.Write(false);
+                    writer.Write(val.ToString());
+                }
+            }
+
+            return ms.ToArray();
+        }
+
+        public static DataTable Deserialize(byte[] data)
+        {
+            var table = new DataTable();
+
+            using var ms = new MemoryStream(data);
+            using var reader = new BinaryReader(ms, Encoding.UTF8);
+
+            // The layout must be read in exactly the order Serialize wrote it, or later fields are
+            // misread.
+            int colCount = reader.ReadInt32();
+            for (int i = 0; i < colCount; i++)
+            {
+                string name = reader.ReadString();
+                string typeName = reader.ReadString();
+                // Type.GetType resolves core types such as System.Int32 from their full name
+                // alone; other types become string columns.
+                Type type = Type.GetType(typeName) ?? typeof(string);
+                table.Columns.Add(name, type);
+            }
+
+            int rowCount = reader.ReadInt32();
+            for (int r = 0; r < rowCount; r++)
+            {
+                DataRow row = table.NewRow();
+                for (int c = 0; c < colCount; c++)
+                {
+                    bool isNull = reader.ReadBoolean();
+                    // A cell flagged null is left unset and stays DBNull in the new row.
+                    if (!isNull)
+                    {
+                        string val = reader.ReadString();
+                        row[c] = Convert.ChangeType(val, table.Columns[c].DataType);
+                    }
+                }
+                table.Rows.Add(row);
+            }
+
+            return table;
+        }
+    }
+}
