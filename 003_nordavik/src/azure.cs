@@ -15,7 +15,12 @@ namespace nordavik
     {
         private static SecretClient client()
         {
-            return new SecretClient(new Uri(Properties.Settings.Default.azure_vault_url), new EnvironmentCredential());
+            // The setting may name a vault outside the cloud's vault domain, so the sign-in
+            // challenge's resource is not held against the vault's host name; the sign-in goes to
+            // the authority the environment names and no other (no instance discovery).
+            return new SecretClient(new Uri(Properties.Settings.Default.azure_vault_url),
+                new EnvironmentCredential(new EnvironmentCredentialOptions { DisableInstanceDiscovery = true }),
+                new SecretClientOptions { DisableChallengeResourceVerification = true });
         }
 
         /// <summary>

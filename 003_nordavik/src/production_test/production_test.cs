@@ -205,7 +205,7 @@ namespace nordavik.production_test
                 {
                     case state_machine.check_azure:
                         bool azure_result = false;
-                        Task.Run(async () => { azure_result = await azure.test_connection("test", "test"); });
+                        Task.Run(async () => { azure_result = await azure.test_connection("test", "test"); }).Wait();
 
                         if (!azure_result)
                         {
