@@ -1,11 +1,7 @@
 using Microsoft.Win32;
 using nordavik.ANT_Protocol;
-using nordavik.BY_Protocol;
 using nordavik.bluetooth;
 using nordavik.general;
-using nordavik.HID_Protocol;
-using nordavik.SRLA_Protocol;
-using nordavik.WII_Protocol;
 using ServiceTool.GUI_interactions;
 using System;
 using System.Collections.Generic;

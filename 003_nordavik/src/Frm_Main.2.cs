@@ -1,4 +1,3 @@
-using nordavik.www;
 using Azure.Security.KeyVault.Secrets;
 using nordavik.print;
 using ServiceTool.GUI_interactions;
@@ -11,7 +10,6 @@ using System.Windows.Forms;
 using nordavik.general;
 using nordavik.production_test;
 using nordavik.modem;
-using nordavik.uploader;
 
 namespace nordavik
 {

@@ -9,17 +9,12 @@ using System.Linq;
 using nordavik.modem;
 using static nordavik.modem.at_interface;
 using nordavik.ANT_Protocol;
-using static nordavik.ANT_Protocol.commands;
 using System.Diagnostics;
 using System.Reflection;
 using nordavik.production_test;
 using nordavik.gui;
+using ServiceTool.GUI_interactions;
 using static nordavik.bluetooth.ble_uart;
-using static nordavik.ANT_Protocol.Mosaic;
-using static nordavik.bluetooth.ble_signal;
-using static nordavik.firmware.update;
-using nordavik.ANT_Protocol.Mosaic_stream_level1;
-using static nordavik.ANT_Protocol.Mosaic_stream_level1.Constants;
 
 namespace nordavik
 {
@@ -496,5 +491,215 @@ namespace nordavik
                 }
             }            
         }       
-    }
+    
+        //------------------------------------------------------------------------------
+        // Status label: the connected device's name, or "Not Connected"
+        //------------------------------------------------------------------------------
+        public void set_status_label(bool status, string name)
+        {
+            GUI gui = new GUI(this);
+            if (status)
+            {
+                gui.setText(status_label, name);
+                gui.setColor(status_label, Color.Green);
+            }
+            else
+            {
+                gui.setText(status_label, "Not Connected");
+                gui.setColor(status_label, Color.Red);
+            }
+        }
+
+        /// <summary>
+        /// A test button shows its caption and, while its job runs, a warning colour instead of the
+        /// blue it has at rest. Safe to call from any thread.
+        /// </summary>
+        public static void set_start_test_button(Button button, bool running, string text)
+        {
+            if (button.InvokeRequired)
+            {
+                button.BeginInvoke((MethodInvoker)delegate { set_start_test_button(button, running, text); });
+                return;
+            }
+            button.Text = text;
+            button.BackColor = running ? Color.DarkOrange : Color.FromArgb(0, 81, 147);
+        }
+
+        /// <summary>
+        /// The production test hands the serial number it chose to the form that is shown, It, so
+        /// this also works on an instance built with init false.
+        /// </summary>
+        public void set_serial_productiontest(string serialnumber)
+        {
+            new GUI(It).setText(It.tb_serialnumber_productiontest, serialnumber);
+        }
+
+        //------------------------------------------------------------------------------
+        // Owner drawing: the tab strip, and the COM port boxes filled with the saved port
+        //------------------------------------------------------------------------------
+        private void draw_item_event(object sender, DrawItemEventArgs e)
+        {
+            try
+            {
+                if (sender is TabControl && e != null)
+                {
+                    TabControl tabs = (TabControl)sender;
+                    Rectangle bounds = tabs.GetTabRect(e.Index);
+                    bool selected = e.Index == tabs.SelectedIndex;
+                    using (SolidBrush back = new SolidBrush(selected ? Color.FromArgb(0, 81, 147) : Color.White))
+                    {
+                        e.Graphics.FillRectangle(back, bounds);
+                    }
+                    TextRenderer.DrawText(e.Graphics, tabs.TabPages[e.Index].Text, tabs.Font, bounds, selected ? Color.White : Color.Black,
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                }
+                else if (sender is ComboBox)
+                {
+                    // The box is saved under its control name (selected_index_changed), so the
+                    // same name finds the saved port.
+                    ComboBox combo = (ComboBox)sender;
+                    combo.Items.Clear();
+                    combo.Items.Add("none");
+                    combo.Items.AddRange(System.IO.Ports.SerialPort.GetPortNames());
+                    combo.Text = (string)Properties.Settings.Default[combo.Name];
+                }
+                else throw new Exception();
+            }
+            catch (Exception ex)
+            {
+                new app_logger("application", true).exception("Frm_Main.cs", ex);
+            }
+        }
+
+        //------------------------------------------------------------------------------
+        // Click handler of the buttons and labels
+        //------------------------------------------------------------------------------
+        private ContextMenuStrip device_menu = null;
+
+        private void on_click_event(object sender, EventArgs e)
+        {
+            try
+            {
+                if (sender == status_label)
+                {
+                    /* scan for devices; each one found is listed under the status label */
+                    device_menu = new ContextMenuStrip();
+                    device_menu.Items.Add(new ToolStripMenuItem("Scanning...") { Enabled = false });
+                    new bluetooth.ble_uart(new_device_callback).StartScanning();
+                    device_menu.Show(statusStrip, new Point(status_label.Bounds.Left, 0), ToolStripDropDownDirection.AboveRight);
+                }
+                else throw new Exception("no action for " + ((sender as Control)?.Name ?? (sender as ToolStripItem)?.Name));
+            }
+            catch (Exception ex)
+            {
+                new app_logger("application", true).exception("Frm_Main.cs", ex);
+            }
+        }
+
+        /// <summary>
+        /// Runs on the scanning thread for each device found.
+        /// </summary>
+        private static void new_device_callback(string name, short signalstrength, ulong address, string mac_address)
+        {
+            It.BeginInvoke((MethodInvoker)delegate
+            {
+                ToolStripMenuItem item = new ToolStripMenuItem(name + "  (" + mac_address + ", " + signalstrength + " dBm)") { Tag = address };
+                item.Click += It.device_menu_click;
+                It.device_menu?.Items.Add(item);
+            });
+        }
+
+        /// <summary>
+        /// Connects the chosen device, saves it for the next start and reads its modem info.
+        /// </summary>
+        private async void device_menu_click(object sender, EventArgs e)
+        {
+            try
+            {
+                ulong address = (ulong)((ToolStripMenuItem)sender).Tag;
+                int index = get_list().FindIndex(device => device.address == address);
+                string name = get_list()[index].local_name;
+
+                if (await new bluetooth.ble_uart().connect_device(index) == true)
+                {
+                    helper help = new helper();
+                    help.set_app_setting("ble_device_name", name);
+                    help.set_app_setting("ble_device_address", address);
+
+                    set_status_label(true, name);
+                    rx_thread.add_commands(new T400().get_modem_info_commandset());
+                }
+                else
+                {
+                    set_status_label(false, "");
+                }
+            }
+            catch (Exception ex)
+            {
+                new app_logger("application", true).exception("Frm_Main.cs", ex);
+            }
+        }
+
+        //------------------------------------------------------------------------------
+        // Every reply from the device (through set_message_label, on the UI thread)
+        //------------------------------------------------------------------------------
+        private static void process_rx(byte[] message)
+        {
+            try
+            {
+                T400.command command = new T400().parse_command(new List<byte>(message));
+                // parse_command gives a command without data for a frame it refuses.
+                if (command.data == null)
+                    return;
+
+                /* the waits of the running jobs read the latest reply */
+                new production_test.production_test().add_modem_message(command);
+                new AT_Interface.modem_module().add_modem_message(command);
+
+                string payload = Encoding.Default.GetString(command.data.ToArray());
+                string[] fields = payload.Split(',');
+                helper help = new helper();
+                T400 t400 = new T400();
+
+                if (command.type == T400.message_type.execute && command.parameter == (int)T400.actions.EXTRACT_DATA_LOG)
+                {
+                    new logmemory().data_input(payload);
+                }
+                else if (command.type == T400.message_type.receive)
+                {
+                    switch ((T400.parameters)command.parameter)
+                    {
+                        case T400.parameters.HW_FW_INFORMATION:
+                            // Hex fields: 0 the hardware version, 3 and 4 the firmware major and
+                            // minor version (as the production test reads them).
+                            It.lbl_modem_status_1.Text = "Firmware Version: " + Convert.ToInt32(fields[3], 16) + "." + Convert.ToInt32(fields[4], 16);
+                            It.lbl_modem_status_2.Text = "Hardware Version: " + t400.parse_hardware_version(fields[0]);
+                            break;
+                        case T400.parameters.STATUS:
+                            It.lbl_modem_status.Text = t400.parse_status_tostring(fields[0]);
+                            It.pb_modem_status.Image = (Convert.ToInt32(fields[0], 16) & 0x02) > 0 ? Properties.Resources.icon_pass : Properties.Resources.icon_fail;
+                            break;
+                        case T400.parameters.DATE_TIME:
+                            // Hex fields: year since 2000, month, day, hour, minute, second.
+                            It.lbl_modem_time.Text = new DateTime(2000 + Convert.ToInt32(fields[0], 16), Convert.ToInt32(fields[1], 16), Convert.ToInt32(fields[2], 16),
+                                Convert.ToInt32(fields[3], 16), Convert.ToInt32(fields[4], 16), Convert.ToInt32(fields[5], 16)).ToString("yyyy-MM-dd HH:mm:ss");
+                            break;
+                        case T400.parameters.TEMPERATURE:
+                            // Four hex fields of one float, as VSUPPLY's.
+                            It.lbl_temperature.Text = help.hexstring_to_float(fields[0] + fields[1] + fields[2] + fields[3]).ToString("0.0") + " °C";
+                            break;
+                        case T400.parameters.VSUPPLY:
+                            // Fields 0-3 the battery voltage, 4-7 the external voltage.
+                            It.lbl_VSupply.Text = help.hexstring_to_float(fields[0] + fields[1] + fields[2] + fields[3]).ToString("0.00 V");
+                            It.lbl_external_voltage.Text = help.hexstring_to_float(fields[4] + fields[5] + fields[6] + fields[7]).ToString("0.00 V");
+                            break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                new app_logger("application", true).exception("Frm_Main.cs", ex);
+            }
+        }
+}
 }

@@ -7,9 +7,7 @@ using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
-using Windows.UI.Popups;
 
 namespace nordavik.bluetooth
 {

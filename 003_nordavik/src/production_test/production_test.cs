@@ -1,5 +1,4 @@
 using nordavik.ANT_Protocol;
-using nordavik.IoTC_Tool;
 using nordavik.print;
 using System;
 using System.Collections.Generic;
@@ -1252,7 +1251,7 @@ namespace nordavik.production_test
                         List<Bitmap> labels = print.get_DorviVia300_bitmaps(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
                             modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), qr_xdimension);
 
-                        print.print(Properties.Settings.Default.SelectedPrinterName, labels);
+                        print.print(Properties.Settings.Default.SelectedPrinterName, labels, true);
 
                         frm_check_stickers = new Frm_CheckStickers(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
                         modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), sticker_callback, qr_xdimension);
