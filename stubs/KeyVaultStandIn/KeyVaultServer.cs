@@ -107,8 +107,10 @@ namespace KeyVaultStandIn
                     await Write(tls, Encoding.ASCII.GetBytes(response));
                     await Write(tls, content);
                 }
-                catch (Exception) when (!_listener.Server.IsBound) { }
-                catch (IOException) { }
+                catch (Exception)
+                {
+                    // A connection that breaks (or is refused by the client's TLS) ends here.
+                }
             }
         }
 
