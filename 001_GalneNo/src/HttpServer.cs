@@ -159,7 +159,7 @@ namespace GalneNo
                         try
                         {
                             byte[] data_resp = null;
-                            if (GalneNo.c_reader.PreviewElement.print_pelem.print_go)
+                            if (c_reader.PreviewElement.print_pelem.print_go)
                             {
                                 Console.WriteLine("Печать занята");
                                 data_resp = myencoding.GetBytes("FALSE");

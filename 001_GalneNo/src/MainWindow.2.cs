@@ -11,10 +11,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media.Imaging;
 using GalneNo.Utilites;
-using WTemplateBind;
-using static c_cashblock;
-using static c_changecontingent;
-using static c_reader;
+using static GalneNo.WTemplateBind;
+using c_reader;
 using static c_reader.PreviewElement;
 
 namespace GalneNo

@@ -22,8 +22,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using UnionLabel;
-using UnionLabel.Properties;
 using GalneNo.Properties;
 using static c_reader.PrintElement;
 using MessageBox = System.Windows.MessageBox;

@@ -242,6 +242,11 @@ namespace GalneNo
             return WpfUtils.GetLicFromServer(c_id, sec, auth, te, name, id, ver,  os, salt, ref status);
         }
 
+        private void Purchase_Click(object sender, RoutedEventArgs e)
+        {
+            LicenseUi.OpenUrl(this, LicenseUi.ShopUrl);
+        }
+
         private void cancel_Click(object sender, RoutedEventArgs e)
         {
             Close();
