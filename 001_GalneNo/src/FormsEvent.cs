@@ -3,7 +3,6 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Management;
-using static GalneNo.Unit;
 
 namespace GalneNo
 {

@@ -24,7 +24,7 @@ namespace GalneNo
         /// is replaced by 0..msg.tickets.Count, so c1 and c2 are ignored. Errors are logged and
         /// shown with the last stage, row and printer instead of being rethrown.
         /// </summary>
-        public void threadPrint(int c1, int c2, int? copy, string barcode = null, PrintQueue pq = null, PrintTicket pt = null, EX_Message msg = null)
+        public void threadPrint(int c1, int c2, int? copy, string barcode = null, PrintQueue pq = null, PrintTicket pt = null, WpfUtils.JsonServerMsg msg = null)
         {
             var currentPrintStage = "старт";
             var currentPrintTick = -1;
@@ -36,7 +36,7 @@ namespace GalneNo
             // A single batch exists only for the Windows driver without a PDF document. Pages are
             // collected through all rows and submitted once after the loop, so codes are marked
             // only after that submission succeeds.
-            using var windowsBatch = PreviewElement.print_pelem.PrintMode == PrintModeHelper.WindowsDriver && PreviewElement.print_pelem.document == null
+            using var windowsBatch = PreviewElement.print_pelem.PrintMode == PrinterMode.WINDOWS && PreviewElement.print_pelem.document == null
                 ? new Utilites.WindowsDriverPrintHelper.PrintBatch()
                 : null;
             try
@@ -176,7 +176,7 @@ namespace GalneNo
                         bPreviewHid.UpdateLayout();
                         try
                         {
-                            if (print_pelem.PrintMode == PrintModeHelper.WindowsDriver)
+                            if (print_pelem.PrintMode == PrinterMode.WINDOWS)
                                 dpi = Utilites.WindowsDriverPrintHelper.GetPrinterDpi(PreviewElement.printer);
                             else
                                 dpi = (pq.UserPrintTicket.PageResolution.X == null) ? 203 : pq.UserPrintTicket.PageResolution.X.Value;

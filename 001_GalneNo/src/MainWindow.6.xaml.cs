@@ -33,12 +33,9 @@ using Double = System.Double;
 using Key = System.Windows.Input.Key;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using PrintOptions = GalneNo.Utilites.PrintOptions;
-using PrintOptionsStore = GalneNo.Utilites.PrintOptionsStore;
 using UiText = GalneNo.Utilites.UiText;
 using Window = System.Windows.Window;
 using static c_reader.PreviewElement;
-using static c_reader.PreviewElement.PrintBatchElement;
 
 namespace GalneNo
 {
