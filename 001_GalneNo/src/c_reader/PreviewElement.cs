@@ -83,19 +83,27 @@ namespace c_reader
         private string name = "";
         private bool _changed;
         public string fullName = "";
-        public double PreviewWidth = default_width_height, PreviewHeight = default_width_height;
-        public double BarWidth = default_barwidth;
-        public int Burn = default_burn, Speed = default_Speed, R = default_R;
-        public bool? thermo = default_thermo;
-        public bool fnc1 = default_fnc1;
-        public bool AutoFitText;
-        public int Ncolumns = default_Ncolumns, Nrows = default_Nrows;
-        public double marginLeft = default_marginLeft, marginTop = default_marginTop, marginLeft2 = default_marginLeft2;
-        public bool circle = default_circle;
-        public double CornerRadius = default_cornerRadius;
-        public double Scale = 100;
-        public int dpi = 203;
-        public int PrintMode = PrinterMode.IMAGE;
+        public double PreviewWidth { get; set; } = default_width_height;
+        public double PreviewHeight { get; set; } = default_width_height;
+        public double BarWidth { get; set; } = default_barwidth;
+        public int Burn { get; set; } = default_burn;
+        public int Speed { get; set; } = default_Speed;
+        public int R { get; set; } = default_R;
+        public bool? thermo { get; set; } = default_thermo;
+        public bool fnc1 { get; set; } = default_fnc1;
+        public bool AutoFitText { get; set; }
+        public int Ncolumns { get; set; } = default_Ncolumns;
+        public int Nrows { get; set; } = default_Nrows;
+        public double marginLeft { get; set; } = default_marginLeft;
+        public double marginTop { get; set; } = default_marginTop;
+        public double marginLeft2 { get; set; } = default_marginLeft2;
+        public bool circle { get; set; } = default_circle;
+        public double CornerRadius { get; set; } = default_cornerRadius;
+        /// <summary>Zoom of the canvas in percent (the zoom slider).</summary>
+        public double Scale { get; set; } = 100;
+        public int dpi { get; set; } = 203;
+        /// <summary>How the label goes to the printer (PrinterMode).</summary>
+        public int PrintMode { get; set; } = PrinterMode.IMAGE;
         public string command1 = "", command2 = "";
         public string socket = "http://127.0.0.1:8080/";
         public uint numerator = 1;
@@ -556,12 +564,12 @@ namespace c_reader
                 copy.msg_server = old.msg_server;
                 copy.pdf_manualResetEvent = old.pdf_manualResetEvent;
                 copy.pdf_manualResetEventThrd = old.pdf_manualResetEventThrd;
-                copy.PrintMode = old.PrintMode == PrinterMode.IMAGE ? copy.PrintMode : old.PrintMode;
             }
             copy.copy_print_row = copy.exceldata?.GetCopies() ?? Enumerable.Repeat(1, Math.Max(1, copy.GetCountExcelPrint())).ToList();
             foreach (var e in copy.elements) e.type_of_layer = PrintElement.LAYER_HID;
             print_pelem = copy;
             if (layer != null) layer.DataContext = copy;
+            if (MainWindow.mw != null) MainWindow.mw.bPreviewMany.DataContext = copy;
         }
 
         /// <summary>

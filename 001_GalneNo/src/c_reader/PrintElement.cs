@@ -108,13 +108,16 @@ namespace c_reader
 
         public string GUID;
         public int id;
-        public string name;
-        public string alias;
+        public string name { get; set; }
+        public string alias { get; set; }
         public bool print = true;
         public string oldvalue;
         public List<string> values;
         public string dsource;
-        public bool dexcel, dchz, dserver, dscaner, dnumerator;
+        public bool dexcel, dchz;
+        /// <summary>The element takes its value from the local print server's tickets (by alias) or from the scanner.</summary>
+        public bool dserver { get; set; }
+        public bool dscaner { get; set; }
         public bool marked;
         public int layer_order;
         public bool _bring_to_front;
