@@ -1,5 +1,5 @@
 // Stand-in for the licence server of 001_GalneNo, which can't be reached from here. A loopback HTTP
-// server on 127.0.0.1 (a free port) that takes the requests the program sends and refuses every one:
+// server on 127.0.0.1 (the port given, or a free one) that takes the requests the program sends and refuses every one:
 // activation (POST license/getlicense), deactivation (license/droplicense), trial (license/trial),
 // all with WpfUtils.JsonMsg bodies, and the local licence service of UL_LicenseManager (POST / with
 // {guid_pc,name_pc}). A refusal is {"error":"1","error_descr":…,"err":…,"license":null}, which both
@@ -24,12 +24,15 @@ public sealed class LicenseServer : IDisposable
     public string DropLicense => BaseAddress + "license/droplicense";
     public string Trial => BaseAddress + "license/trial";
 
-    public LicenseServer()
+    public LicenseServer(int port = 0)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         BaseAddress = $"http://127.0.0.1:{port}/";
         _listener.Prefixes.Add(BaseAddress);
         _listener.Start();

@@ -1,5 +1,5 @@
 // Stand-in for the update server of 001_GalneNo, which can't be reached from here. A loopback HTTPS
-// server (Kestrel) on 127.0.0.1 (a free port) with a self-signed certificate for 127.0.0.1 made at
+// server (Kestrel) on 127.0.0.1 (the port given, or a free one) with a self-signed certificate for 127.0.0.1 made at
 // start. It serves what it was given, a version, a release note and an installer file:
 // POST update/version with {"id":…} answers UpdateService.CheckForUpdateAsync
 // ({"error":"0","upd_ready":"1","ver":…,"release_note":…}; upd_ready "0" when it has no installer),
@@ -31,16 +31,19 @@ public sealed class UpdateServer : IAsyncDisposable
     /// <summary>The server's certificate; the client machine has to trust it (DER, for a .cer file).</summary>
     public byte[] Certificate { get; }
 
-    public UpdateServer(string version, string releaseNote, byte[]? installer)
+    public UpdateServer(string version, string releaseNote, byte[]? installer, int port = 0)
     {
         _version = version;
         _releaseNote = releaseNote;
         _installer = installer;
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         BaseAddress = $"https://127.0.0.1:{port}/";
 
         X509Certificate2 certificate = MakeCertificate();
