@@ -29,6 +29,8 @@ namespace GalneNo
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            // File arguments are made full before the working folder changes.
+            string[] files = e.Args.Where(a => !string.IsNullOrWhiteSpace(a)).Select(Path.GetFullPath).ToArray();
             // Log, setup_url.ini and ImgCache use paths relative to the working folder.
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -39,17 +41,18 @@ namespace GalneNo
             {
                 try
                 {
-                    InstanceOpenChannel.Send(e.Args);
+                    InstanceOpenChannel.Send(files);
                 }
                 catch (Exception ex)
                 {
                     Log.Write(ex);
                 }
+                StartupUri = null;
                 Shutdown();
                 return;
             }
 
-            pendingFiles.AddRange(e.Args);
+            pendingFiles.AddRange(files);
             openChannel = new InstanceOpenChannel(paths => Dispatcher.BeginInvoke(new Action(() => OpenFiles(paths))));
             EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent,
                 new RoutedEventHandler((s, a) => OpenFiles(Array.Empty<string>())));

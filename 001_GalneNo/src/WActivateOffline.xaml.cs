@@ -45,7 +45,6 @@ namespace GalneNo
             try
             {
                 license.ImportPaidLicense(open.FileName);
-                license.DeleteMaskedActiveLicenseKey();
             }
             catch (InvalidDataException ex)
             {
