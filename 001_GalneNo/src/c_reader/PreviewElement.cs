@@ -31,9 +31,6 @@ namespace c_reader
         /// <summary>Canvas units per millimetre.</summary>
         public const double K = 96.0 / 25.4;
 
-        public static PreviewElement pelem = new PreviewElement();
-        public static PreviewElement print_pelem = new PreviewElement();
-        public static PreviewElement last_save_pelem;
 
         /// <summary>Name of the printer last chosen and the script last built for it.</summary>
         public static string printer = "";
@@ -49,6 +46,11 @@ namespace c_reader
         public static double default_marginLeft = 0, default_marginTop = 0, default_marginLeft2 = 0;
         public static bool default_fnc1 = false, default_circle = false;
         public static double default_cornerRadius = 0;
+
+        // After the defaults: static fields are set in the order written, and a new document reads them.
+        public static PreviewElement pelem = new PreviewElement();
+        public static PreviewElement print_pelem = new PreviewElement();
+        public static PreviewElement last_save_pelem;
 
         private const int HistoryLimit = 100;
 
@@ -187,18 +189,12 @@ namespace c_reader
             get => _curElement;
             set
             {
-                if (ReferenceEquals(_curElement, value)) return;
-                RemoveAdorners(_curElement);
+                bool same = ReferenceEquals(_curElement, value);
+                if (!same) RemoveAdorners(_curElement);
                 _curElement = value;
-                if (value != null)
-                {
-                    lastElement = value;
-                    if (value.id == PrintElement.ID_GROUP)
-                        foreach (var member in value.cGroupElements) AddAdorner(member);
-                    else
-                        AddAdorner(value);
-                }
-                OnPropertyChanged(nameof(curElement));
+                if (value != null) lastElement = value;
+                RefreshAdorners();
+                if (!same) OnPropertyChanged(nameof(curElement));
             }
         }
 
@@ -206,12 +202,26 @@ namespace c_reader
         public Grid curLabel
         {
             get => _curLabel;
-            set { _curLabel = value; if (_curElement != null && _curElement.id != PrintElement.ID_GROUP && _curElement.ra == null) AddAdorner(_curElement); }
+            set { _curLabel = value; RefreshAdorners(); }
+        }
+
+        /// <summary>Puts the adorner on the current visual of the selected element (of each member of a group).</summary>
+        public void RefreshAdorners()
+        {
+            if (_curElement == null) return;
+            if (_curElement.id == PrintElement.ID_GROUP)
+                foreach (var member in _curElement.cGroupElements) AddAdorner(member);
+            else
+                AddAdorner(_curElement);
         }
 
         private static void AddAdorner(PrintElement element)
         {
-            if (element?.label == null || element.ra != null || element.type_of_layer != PrintElement.LAYER_EDIT) return;
+            if (element?.label == null || element.type_of_layer != PrintElement.LAYER_EDIT) return;
+            // A list refresh makes new visuals; an adorner on the old one is taken off.
+            if (element.ra != null && ReferenceEquals(element.ra.AdornedElement, element.label)) return;
+            element.ra?.RemoveAdornedLayer();
+            element.ra = null;
             if (System.Windows.Documents.AdornerLayer.GetAdornerLayer(element.label) == null) return;
             element.ra = new ResizingAdorner(element.label);
         }

@@ -131,7 +131,18 @@ namespace c_reader
         [NonSerialized] public bool MouseSizeChange;
         [NonSerialized] public int lines = 1;
 
-        [JsonIgnore] public Grid label { get => _label; set => _label = value; }
+        [JsonIgnore]
+        public Grid label
+        {
+            get => _label;
+            set
+            {
+                _label = value;
+                // A new visual of a selected element gets the selection adorner.
+                if (PreviewElement.pelem?.curElement is PrintElement cur && (ReferenceEquals(cur, this) || cur.cGroupElements.Contains(this)))
+                    PreviewElement.pelem.RefreshAdorners();
+            }
+        }
         [JsonIgnore] public ResizingAdorner ra { get => _ra; set => _ra = value; }
         [JsonIgnore] public int type_of_layer { get => _type_of_layer; set => _type_of_layer = value; }
 
