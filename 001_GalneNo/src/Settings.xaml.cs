@@ -36,6 +36,7 @@ namespace GalneNo
             MarginLeft2.Text = Mm(marginLeft2);
             Fnc1.IsChecked = fnc1;
             Circle.IsChecked = circle;
+            AutoFit.IsChecked = PreviewElement.pelem.AutoFitText;
             Corner.Text = Mm(cornerRadius);
         }
 
@@ -71,6 +72,8 @@ namespace GalneNo
             doc.marginLeft2 = ml2 * PreviewElement.K;
             doc.fnc1 = Fnc1.IsChecked == true;
             doc.circle = Circle.IsChecked == true;
+            doc.AutoFitText = AutoFit.IsChecked == true;
+            doc.RefreshAutoFitText();
             doc.CornerRadius = doc.circle ? Math.Min(doc.PreviewWidth, doc.PreviewHeight) / 2 : corner * PreviewElement.K;
             if (editing) doc.changed = true;
             DialogResult = true;

@@ -108,7 +108,19 @@ namespace c_reader
         public int PrintMode { get; set; } = PrinterMode.IMAGE;
         public string command1 = "", command2 = "";
         public string socket = "http://127.0.0.1:8080/";
-        public uint numerator = 1;
+        private uint _numerator = 1;
+
+        /// <summary>Counter of the label; counter elements show it.</summary>
+        public uint numerator
+        {
+            get => _numerator;
+            set
+            {
+                _numerator = value;
+                foreach (var e in elements.Where(e => e.id == PrintElement.ID_NUM))
+                    e.value = value.ToString();
+            }
+        }
         public bool server_mode, scaner_mode;
         public bool IsCard;
         public int CardSide;
@@ -243,7 +255,8 @@ namespace c_reader
 
         #region Bound elements
 
-        [JsonIgnore] public PrintElement element_rfid { get => elements.FirstOrDefault(e => e.id == PrintElement.ID_RFID); set { if (value != null && !elements.Contains(value)) { } } }
+        /// <summary>The label's RFID element (one at most); callers add the element they assign here to Elements.</summary>
+        [JsonIgnore] public PrintElement element_rfid { get => elements.FirstOrDefault(e => e.id == PrintElement.ID_RFID); set { } }
         /// <summary>A photo placeholder still without a photo: it is left out of the printed image.</summary>
         [JsonIgnore] public PrintElement element_image_reference => elements.FirstOrDefault(e => e.is_photo_placeholder && !e.photo_has_image);
         [JsonIgnore] public List<PrintElement> elements_ref_server => elements.Where(e => e.dserver && !string.IsNullOrEmpty(e.alias)).ToList();
@@ -251,7 +264,7 @@ namespace c_reader
         [JsonIgnore] public List<PrintElement> elements_ref_excel => elements.Where(e => e.dexcel || e.dchz).ToList();
         [JsonIgnore] public List<PrintElement> elements_ref_numerator => elements.Where(e => e.id == PrintElement.ID_NUM).ToList();
 
-        /// <summary>Printing from a table: table data is loaded and at least one element takes a column.</summary>
+        /// <summary>Printing from a table: at least one element takes its values from a table column.</summary>
         public bool IsExcelPrint() => elements_ref_excel.Count > 0;
 
         /// <summary>Every table-bound element has a value for every row.</summary>
