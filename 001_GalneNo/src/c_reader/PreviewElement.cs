@@ -77,14 +77,16 @@ namespace c_reader
             pdf_manualResetEventThrd ??= new ManualResetEvent(true);
             elements ??= new List<PrintElement>();
             card_other_side ??= new List<PrintElement>();
+            fullName ??= "";
         }
 
         #region Document (saved)
 
         public List<PrintElement> elements = new List<PrintElement>();
         private string name = "";
-        private bool _changed;
-        public string fullName = "";
+        // Unsaved changes and the file are editor state: not written into the file, not part of undo steps.
+        [NonSerialized] private bool _changed;
+        [NonSerialized] public string fullName = "";
         public double PreviewWidth { get; set; } = default_width_height;
         public double PreviewHeight { get; set; } = default_width_height;
         public double BarWidth { get; set; } = default_barwidth;
@@ -136,6 +138,7 @@ namespace c_reader
             set { if (name != value) { name = value; OnPropertyChanged(nameof(Name)); } }
         }
 
+        [JsonIgnore]
         public bool changed
         {
             get => _changed;
@@ -446,6 +449,8 @@ namespace c_reader
             var copy = Deserialize(Serialize());
             copy.exceldata = exceldata;
             copy.first_start = first_start;
+            copy._changed = _changed;
+            copy.fullName = fullName;
             if (withHistory)
             {
                 copy.qBackward = qBackward;
@@ -509,7 +514,7 @@ namespace c_reader
             curLabel = null;
             lastElement = null;
             foreach (var f in typeof(PreviewElement).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!f.IsNotSerialized && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name) && f.Name != nameof(_changed))
+                if (!f.IsNotSerialized && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name))
                     f.SetValue(this, f.GetValue(copy));
             OnPropertyChanged(nameof(Elements));
             OnPropertyChanged(nameof(CanvasBackground));
