@@ -421,7 +421,9 @@ namespace c_reader
 
         #region Copies and undo history
 
+#pragma warning disable SYSLIB0011 // .upt files, undo steps and copies are BinaryFormatter data
         private static BinaryFormatter Formatter() => new BinaryFormatter();
+#pragma warning restore SYSLIB0011
 
         private byte[] Serialize()
         {
@@ -514,7 +516,7 @@ namespace c_reader
             curLabel = null;
             lastElement = null;
             foreach (var f in typeof(PreviewElement).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!f.IsNotSerialized && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name))
+                if (!f.IsDefined(typeof(NonSerializedAttribute), false) && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name))
                     f.SetValue(this, f.GetValue(copy));
             OnPropertyChanged(nameof(Elements));
             OnPropertyChanged(nameof(CanvasBackground));
@@ -547,7 +549,7 @@ namespace c_reader
             catch (Exception ex)
             {
                 Log.Write(ex);
-                MessageBox.Show(Application.Current?.Resources["msgb_errsave"] as string + ex.Message);
+                MessageBox.Show((Application.Current?.Resources["msgb_errsave"] as string) + ex.Message);
             }
         }
 

@@ -401,9 +401,9 @@ namespace c_reader
         /// <summary>A detached copy (no visual, no adorner), also of the group's members.</summary>
         public PrintElement DeepCopy()
         {
+#pragma warning disable SYSLIB0011
             var bf = new BinaryFormatter();
             using var ms = new MemoryStream();
-#pragma warning disable SYSLIB0011
             bf.Serialize(ms, this);
             ms.Position = 0;
             return (PrintElement)bf.Deserialize(ms);
