@@ -6,7 +6,7 @@ namespace GalneNo.Utilites;
 
 /// <summary>
 /// Printer jobs in the label printers' own languages: a rendered label sheet as one raster image
-/// (TSPL, ZPL, EPL), and label elements as the languages' text, barcode and drawing commands.
+/// (TSPL, ZPL, EPL, SLCS), and label elements as the languages' text, barcode and drawing commands.
 /// Images come as straight BGRA rows; sizes of the commands are in printer dots.
 /// </summary>
 internal static class PrinterLanguages
@@ -97,6 +97,27 @@ internal static class PrinterLanguages
         Text(Inv($"GW0,0,{rowBytes},{height},"));
         ms.Write(plane, 0, plane.Length);
         Text(Inv($"\r\nP{Math.Max(1, copies)}\r\n"));
+        return ms.ToArray();
+    }
+
+    /// <summary>
+    /// SLCS job: label width and length, no margins, the image as an LD block (x, y, bytes per
+    /// row and rows as 16-bit little-endian numbers, then the rows top-down with 1 = dot).
+    /// </summary>
+    internal static byte[] Slcs(byte[] bgra, int width, int height, int stride, int density, int speed, int copies)
+    {
+        byte[] plane = DotPlane(bgra, width, height, stride);
+        int rowBytes = (width + 7) / 8;
+        using var ms = new MemoryStream();
+        void Text(string s) { var b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
+        void Word(int v) { ms.WriteByte((byte)(v & 0xFF)); ms.WriteByte((byte)((v >> 8) & 0xFF)); }
+        Text(Inv($"CB\nSS{Math.Max(1, speed)}\nSD{Math.Clamp(density, 0, 20)}\nSW{width}\nSL{height}\nSM0,0\nLD"));
+        Word(0);
+        Word(0);
+        Word(rowBytes);
+        Word(height);
+        ms.Write(plane, 0, plane.Length);
+        Text(Inv($"\nP{Math.Max(1, copies)}\n"));
         return ms.ToArray();
     }
 

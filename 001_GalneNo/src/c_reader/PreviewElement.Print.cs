@@ -38,7 +38,7 @@ namespace c_reader
         /// <summary>
         /// Renders the sheet of labels (the print layer's sheet) at the printer's resolution and
         /// wraps the picture in the printer's language: PGL through PglGenerator, TSPL (RLE packed),
-        /// ZPL or EPL. The result is text in code page 1251, one byte per character.
+        /// ZPL, EPL or SLCS. The result is text in code page 1251, one byte per character.
         /// </summary>
         public string MakeTemplateForFileManyImage(FrameworkElement sheet, int? copy, PrintElement rfid, int dpi)
         {
@@ -71,7 +71,7 @@ namespace c_reader
             if (epl)
                 return cp1251.GetString(PrinterLanguages.Epl(pixels, w, h, stride, dpi, Burn, Speed, copy ?? 1));
             if (slcs)
-                throw new NotSupportedException("Raster printing in SLCS is not available; choose the Windows driver for this printer.");
+                return cp1251.GetString(PrinterLanguages.Slcs(pixels, w, h, stride, Burn, Speed, copy ?? 1));
             return PrinterLanguages.Zpl(pixels, w, h, stride, Speed, copy ?? 1, rfidData);
         }
     }
