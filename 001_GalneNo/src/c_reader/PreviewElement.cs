@@ -73,8 +73,6 @@ namespace c_reader
             qForward ??= new LinkedList<PreviewElement>();
             templates ??= new List<WTemplateBind.MovieData>();
             msg_server ??= new WpfUtils.JsonServerMsg();
-            pdf_manualResetEvent ??= new ManualResetEvent(true);
-            pdf_manualResetEventThrd ??= new ManualResetEvent(true);
             elements ??= new List<PrintElement>();
             card_other_side ??= new List<PrintElement>();
             fullName ??= "";
@@ -191,8 +189,12 @@ namespace c_reader
         [NonSerialized] public float width_fileds;
         [NonSerialized] public bool border_print;
         [NonSerialized] public int dpiPDF = 300;
-        [NonSerialized] public ManualResetEvent pdf_manualResetEvent;
-        [NonSerialized] public ManualResetEvent pdf_manualResetEventThrd;
+        [NonSerialized] private ManualResetEvent pdfDone, pdfRowDone;
+
+        /// <summary>Set when the PDF of a job is written; made when first used, so copies and undo steps hold none.</summary>
+        [JsonIgnore] public ManualResetEvent pdf_manualResetEvent => pdfDone ??= new ManualResetEvent(true);
+        /// <summary>Set when the PDF page of the last row is written.</summary>
+        [JsonIgnore] public ManualResetEvent pdf_manualResetEventThrd => pdfRowDone ??= new ManualResetEvent(true);
 
         /// <summary>
         /// The selected element. Selecting puts the resize/rotate adorner on its visual (on every
@@ -592,8 +594,8 @@ namespace c_reader
             {
                 copy.print_go = old.print_go;
                 copy.msg_server = old.msg_server;
-                copy.pdf_manualResetEvent = old.pdf_manualResetEvent;
-                copy.pdf_manualResetEventThrd = old.pdf_manualResetEventThrd;
+                copy.pdfDone = old.pdfDone;
+                copy.pdfRowDone = old.pdfRowDone;
             }
             copy.copy_print_row = copy.exceldata?.GetCopies() ?? Enumerable.Repeat(1, Math.Max(1, copy.GetCountExcelPrint())).ToList();
             foreach (var e in copy.elements) e.type_of_layer = PrintElement.LAYER_HID;
