@@ -627,6 +627,8 @@ namespace nordavik
                     help.set_app_setting("ble_device_address", address);
 
                     set_status_label(true, name);
+                    // What is still queued was meant for the device connected before.
+                    rx_thread.restart();
                     rx_thread.add_commands(new T400().get_modem_info_commandset());
                 }
                 else

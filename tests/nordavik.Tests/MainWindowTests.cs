@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace nordavik.Tests
+{
+    /// <summary>
+    /// One main window for the tests, started as Program.Main starts it, on its own UI thread, with
+    /// its data folder under a temporary folder. A device is played on loopback and was saved as
+    /// the connected device, so the start reconnects it.
+    /// </summary>
+    public sealed class MainWindow : IDisposable
+    {
+        public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "nordavik-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly PlayedDevice Device = new PlayedDevice("T400-0042");
+        public readonly List<Exception> Errors = new List<Exception>();
+        public Frm_Main Form;
+        readonly Thread ui;
+
+        public MainWindow()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataFolder);
+            Device.Answers["R03"] = "00,00,00,01,0A";
+            Device.Answers["R07"] = "02";
+            Device.Answers["R01"] = "19,0C,0D,0E,33,00";
+            Device.Answers["R04"] = "41,AC,00,00";
+            Device.Answers["R09"] = "40,66,66,66,41,40,00,00";
+            Environment.SetEnvironmentVariable("NORDAVIK_BLE_DEVICES", Device.Setting);
+
+            Setting("ble_device_name", Device.Name);
+            Setting("ble_device_address", Address(Device.Name));
+
+            ManualResetEventSlim shown = new ManualResetEventSlim();
+            ui = new Thread(() =>
+            {
+                Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                Application.ThreadException += (s, e) => Errors.Add(e.Exception);
+                try
+                {
+                    Form = new Frm_Main(true);
+                    Form.Shown += (s, e) => shown.Set();
+                    Application.Run(Form);
+                }
+                catch (Exception ex)
+                {
+                    Errors.Add(ex);
+                    shown.Set();
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(shown.Wait(30000) && Errors.Count == 0, "the window was not shown: " + string.Join("\n", Errors));
+        }
+
+        public static void Setting(string name, object value)
+        {
+            ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(Frm_Main).Assembly.GetType("nordavik.Properties.Settings")
+                .GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+            settings[name] = value;
+            settings.Save();
+        }
+
+        public static object Setting(string name)
+        {
+            ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(Frm_Main).Assembly.GetType("nordavik.Properties.Settings")
+                .GetProperty("Default", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+            return settings[name];
+        }
+
+        /// <summary>The address under which the BLE stand-in lists a device of this name.</summary>
+        public static ulong Address(string name)
+        {
+            return (ulong)typeof(Frm_Main).Assembly.GetType("Windows.Devices.Bluetooth.LoopbackDevices")
+                .GetMethod("AddressOf", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name });
+        }
+
+        public T Control<T>(string name)
+        {
+            return (T)typeof(Frm_Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public T OnUi<T>(Func<T> read)
+        {
+            return (T)Form.Invoke(read);
+        }
+
+        /// <summary>Waits up to timeout_msec for the condition, read on the UI thread.</summary>
+        public bool Until(Func<bool> condition, int timeout_msec = 20000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < timeout_msec)
+            {
+                if (OnUi(condition))
+                    return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        public string Log()
+        {
+            string file = Path.Combine(DataFolder, "Royal_Quametec", "DorviVia", "app_log", "application.log");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Form.Invoke((MethodInvoker)delegate { Form.Close(); });
+            }
+            catch (Exception)
+            {
+            }
+            Device.Dispose();
+        }
+    }
+
+    [CollectionDefinition("main window")]
+    public class MainWindowCollection : ICollectionFixture<MainWindow>
+    {
+    }
+
+    [Collection("main window")]
+    public class MainWindowTests
+    {
+        readonly MainWindow window;
+
+        public MainWindowTests(MainWindow window_)
+        {
+            window = window_;
+        }
+
+        void assert_dashboard()
+        {
+            Assert.True(window.Until(() => window.Control<Label>("lbl_external_voltage").Text == "12.00 V"), "the dashboard was not filled");
+            Assert.Equal("Firmware Version: 1.10", window.OnUi(() => window.Control<Label>("lbl_modem_status_1").Text));
+            Assert.Equal("Hardware Version: 00 (T400)", window.OnUi(() => window.Control<Label>("lbl_modem_status_2").Text));
+            Assert.Equal("Device “STARTED” (wakeup enabled).", window.OnUi(() => window.Control<Label>("lbl_modem_status").Text));
+            Assert.Equal("2025-12-13 14:51:00", window.OnUi(() => window.Control<Label>("lbl_modem_time").Text));
+            Assert.Equal("21.5 °C", window.OnUi(() => window.Control<Label>("lbl_temperature").Text));
+            Assert.Equal("3.60 V", window.OnUi(() => window.Control<Label>("lbl_VSupply").Text));
+        }
+
+        [Fact]
+        public void The_start_loads_the_window_and_reconnects_the_saved_device()
+        {
+            Assert.True(window.Until(() => window.Control<ToolStripStatusLabel>("status_label").Text == "T400-0042"), "the saved device was not reconnected");
+            assert_dashboard();
+            Assert.Null(window.OnUi(() => window.Control<TabControl>("tbDataLog").TabPages["tpProduction"]));
+            Assert.True(Directory.Exists(Path.Combine(window.DataFolder, "Royal_Quametec", "DorviVia", "settings")));
+            Assert.Empty(window.Errors);
+            Assert.DoesNotContain("EXCEPT", window.Log());
+        }
+
+        [Fact]
+        public void Clicking_the_status_label_scans_and_the_chosen_device_fills_the_dashboard()
+        {
+            using (PlayedDevice other = new PlayedDevice("T400-0077"))
+            {
+                other.Answers["R03"] = "00,00,00,01,0A";
+                other.Answers["R07"] = "02";
+                other.Answers["R01"] = "19,0C,0D,0E,33,00";
+                other.Answers["R04"] = "41,AC,00,00";
+                other.Answers["R09"] = "40,66,66,66,41,40,00,00";
+                Environment.SetEnvironmentVariable("NORDAVIK_BLE_DEVICES", window.Device.Setting + ";" + other.Setting);
+                Assert.True(window.Until(() => window.Control<ToolStripStatusLabel>("status_label").Text == "T400-0042"));
+                window.OnUi(() => { window.Control<Label>("lbl_external_voltage").Text = "..."; return true; });
+
+                ToolStripStatusLabel status = window.Control<ToolStripStatusLabel>("status_label");
+                typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(window.Form, new object[] { status, EventArgs.Empty });
+                ContextMenuStrip menu = null;
+                Assert.True(window.Until(() =>
+                {
+                    menu = window.Control<ContextMenuStrip>("device_menu");
+                    return menu.Items.Cast<ToolStripItem>().Any(i => i.Text.StartsWith("T400-0077"));
+                }), "the scan did not list the device");
+                window.OnUi(() =>
+                {
+                    menu.Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith("T400-0077")).PerformClick();
+                    return true;
+                });
+
+                Assert.True(window.Until(() => window.Control<ToolStripStatusLabel>("status_label").Text == "T400-0077"), "the chosen device was not connected");
+                assert_dashboard();
+                Assert.Equal("T400-0077", MainWindow.Setting("ble_device_name"));
+                Assert.Equal(MainWindow.Address("T400-0077"), MainWindow.Setting("ble_device_address"));
+                lock (other.Received)
+                {
+                    Assert.Equal("@>E02,54,T0x190<", other.Received.First());
+                }
+            }
+        }
+    }
+}
