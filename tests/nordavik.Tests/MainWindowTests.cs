@@ -122,6 +122,13 @@ namespace nordavik.Tests
             {
             }
             Device.Dispose();
+            try
+            {
+                Directory.Delete(DataFolder, true);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 
