@@ -2,10 +2,7 @@ using c_reader;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Spire.Barcode;
 using SuzIntegration;
-using SuzIntegration.Structures;
-using SuzIntegration.Structures.Aggregation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -26,35 +23,19 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using ToastedLogger;
-using UnionPrint.LabelPrint.LabelHelper;
 using GalneNo.Utilites;
 using GalneNo.windows;
-using GalneNo.windows.pays;
-using static Spire.Barcode.BarCodeSettings;
-using static UnionPrintCore.UnionInterop;
-using static UnionPrintCore.wrk_common;
-using static UnionPrintCore.wrk_print;
-using static UnionPrintCore.wrk_snippets;
-using static UnionPrintCore.wrk_xml;
-using static UnionPrintCore.wrk_zint;
-using static WpfUtils;
-using static start_page;
-using static utils;
-using Camera = WpfUtils.CameraTester.Camera;
+using static GalneNo.WpfUtils;
+using static GalneNo.start_page;
 using Color = System.Windows.Media.Color;
 using DataFormats = System.Windows.DataFormats;
 using Double = System.Double;
 using Key = System.Windows.Input.Key;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using PrintOptions = GalneNo.Utilites.PrintOptions;
-using PrintOptionsStore = GalneNo.Utilites.PrintOptionsStore;
-using ServiceProcess = UnionPrint.ServiceProcess;
 using UiText = GalneNo.Utilites.UiText;
 using Window = System.Windows.Window;
 using static c_reader.PreviewElement;
-using static c_reader.PreviewElement.PrintBatchElement;
 
 namespace GalneNo
 {
@@ -357,7 +338,7 @@ namespace GalneNo
                 {
                     // A test license never contacts the server. It is replaced with a fresh demo
                     // license locally.
-                    license.create_demo(true);
+                    license.create_demo(true, null);
                     license.DeleteMaskedActiveLicenseKey();
                     MessageBox.Show((string)Application.Current.Resources["deactivate_licenseok"]);
                     Close();
