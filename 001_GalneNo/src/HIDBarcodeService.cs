@@ -337,4 +337,11 @@ namespace GalneNo
             _currentStream?.Dispose();
         }
     }
+
+    /// <summary>One code read by the barcode scanner and the device that read it.</summary>
+    public class BarcodeData : EventArgs
+    {
+        public string Barcode { get; set; }
+        public string DeviceInfo { get; set; }
+    }
 }

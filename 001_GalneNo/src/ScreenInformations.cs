@@ -40,11 +40,4 @@ namespace GalneNo
         MoveBackward,
         SendToBack,
     }
-
-    /// <summary>One code read by the barcode scanner and the device that read it.</summary>
-    public class BarcodeData : EventArgs
-    {
-        public string Barcode { get; set; }
-        public string DeviceInfo { get; set; }
-    }
 }

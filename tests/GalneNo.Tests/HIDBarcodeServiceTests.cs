@@ -1,0 +1,50 @@
+using System.Reflection;
+using Xunit;
+
+namespace GalneNo.Tests;
+
+/// <summary>
+/// The scanner's keyboard reports reach ProcessHIDData from the device's read loop; with no device
+/// here they are handed to it directly.
+/// </summary>
+public class HIDBarcodeServiceTests
+{
+    private static readonly MethodInfo Process =
+        typeof(HIDBarcodeService).GetMethod("ProcessHIDData", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    private static byte[] Report(params byte[] keys) => new byte[] { 0, 0 }.Concat(keys).ToArray();
+
+    [Fact]
+    public void KeyReportsUpToEnterGiveOneCode()
+    {
+        using var service = new HIDBarcodeService();
+        var scanned = new List<string>();
+        service.BarcodeScanned += (_, data) => scanned.Add(data.Barcode);
+
+        foreach (var report in new[]
+                 {
+                     Report(0x1E, 0x27, 0, 0, 0, 0),    // "10"
+                     Report(0x04, 0x2D, 0x62, 0x37),    // "a-0."
+                     Report(0x5B, 0x3A),                // "3" and F1, which has no character
+                     Report(0x28),                      // Enter ends the code
+                     Report(0x28),                      // Enter with nothing read is no code
+                     Report(0x1F, 0x28, 0x20, 0x28),    // two codes in one report
+                 })
+            Process.Invoke(service, new object[] { report, report.Length });
+
+        Assert.Equal(new[] { "10a-0.3", "2", "3" }, scanned);
+    }
+
+    [Fact]
+    public void ReportShorterThanTheKeyBytesIsIgnored()
+    {
+        using var service = new HIDBarcodeService();
+        var scanned = new List<string>();
+        service.BarcodeScanned += (_, data) => scanned.Add(data.Barcode);
+
+        foreach (var report in new[] { new byte[] { 0, 0x1E }, Report(0x1F), Report(0x28) })
+            Process.Invoke(service, new object[] { report, report.Length });
+
+        Assert.Equal(new[] { "2" }, scanned);
+    }
+}
