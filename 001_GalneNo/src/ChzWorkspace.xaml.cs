@@ -249,6 +249,17 @@ namespace GalneNo
             finally { SetBusy(false); }
         }
 
+        /// <summary>
+        /// The orders window fetches the codes of several orders at once over this screen's
+        /// connection; the codes it stored show here when it closes.
+        /// </summary>
+        private void OpenOrders_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsBusy || !RequireConnection()) return;
+            new Wchz_orders { Owner = Window.GetWindow(this) }.ShowDialog();
+            RefreshLocal();
+        }
+
         private void ShowOrderCodes_Click(object sender, RoutedEventArgs e)
         {
             var row = OrdersGrid.SelectedItem as OrderRow;

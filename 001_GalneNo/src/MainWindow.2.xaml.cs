@@ -784,9 +784,9 @@ namespace GalneNo {
                 }
                 string serial_data = JsonConvert.SerializeObject(PreviewElement.print_pelem.msg_server);
                 Wserver Wserverw = new Wserver(serial_data);
-                // Printing starts only when the server window reports a start, using the printer
-                // and range chosen above.
-                Wserverw.onStart += new Wserver.ChooseEmplEvent(comp => Print(pq, c1, c2, copy, null, null, null));
+                // Start runs the local print server at the document's address; each request it
+                // takes prints its tickets with the printer, copies and PDF path chosen above.
+                Wserverw.onStart += new Wserver.ChooseEmplEvent(comp => HttpServer.start_postec(comp, pq, copy, PreviewElement.print_pelem.pdfname));
                 Wserverw.onStop += (comp) =>
                 {
                     HttpServer.stop_postec();

@@ -65,7 +65,6 @@ namespace GalneNo
                     PreviewElement.print_pelem.pdf_manualResetEvent.Reset();
                     PreviewElement.print_pelem.pdf_manualResetEventThrd.Set();
                 }
-                string fname = "";
                 if (!Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
@@ -74,10 +73,6 @@ namespace GalneNo
                 {
                     Directory.CreateDirectory(dir + "\\" + "tempimg");
                 }
-                int counter = 0;
-                int currentPrintTick = -1;
-                int currentPrintRowCopies = 0;
-                string currentPrintStage = "Подготовка печати";
                 // If the queue gives no full name, the printer name falls back to the queue name
                 // and then to the stored printer.
                 string selectedPrinterName = pq?.FullName ?? (pq as PrintSystemObject)?.Name ?? PreviewElement.printer;
@@ -98,22 +93,6 @@ namespace GalneNo
                 {
                     try
                     {
-                        string file = dir + "\\" + "tempimg\\mytemp.lbl";
-                        if (File.Exists(file))
-                            File.Delete(file);
-                        // A fresh empty temp file is created. Failures here are ignored, because
-                        // each RAW row rewrites the file anyway.
-                        try
-                        {
-                            if (File.Exists(file))
-                            {
-                                File.Delete(file);
-                            }
-                            File.WriteAllBytes(file, new byte[0]);
-                        }
-                        catch
-                        {
-                        }
                         // The first configured command is sent once before any rows. The 2 s pause
                         // happens only when a second command is configured.
                         if (!string.IsNullOrEmpty(PreviewElement.pelem.command1) && g < (c2 - c1 + 1))
@@ -125,55 +104,9 @@ namespace GalneNo
                                 Thread.Sleep(2000);
                             }
                         }
-                        for (int i = c1; i <= c2; i++)
-                        {
-                            // The range c1..c2 is 1-based, so i - 1 indexes Ncopies. Rows with an
-                            // explicit count of zero are skipped.
-                            if (Ncopies != null && Ncopies[i - 1] != null && Ncopies[i - 1] == 0)
-                                continue;
-                            if (PreviewElement.print_pelem.IsCard)
-                            {
-                                // A card row is sent in four passes. The first two use either 1 or
-                                // 2 as the copy value depending on whether copy is set, and run at
-                                // the label dpi with mode 1 and then at 150 dpi with mode 2. Two
-                                // more passes follow with the requested copy in mode 2.
-                                if(copy != null)
-                                {
-                                    PrintRow(file, pq, 1, ref counter, PreviewElement.print_pelem.dpi, i - 1, true, 1);
-                                    PrintRow(file, pq, 1, ref counter, 150, i - 1, true, 2);
-
-                                    PrintRow(file, pq, copy, ref counter, PreviewElement.print_pelem.dpi, i - 1, true, 2);
-                                    PrintRow(file, pq, copy, ref counter, 150, i - 1, true, 2);
-                                }
-                                else
-                                {
-                                    PrintRow(file, pq, 2, ref counter, PreviewElement.print_pelem.dpi, i - 1, true, 1);
-                                    PrintRow(file, pq, 2, ref counter, 150, i - 1, true, 2);
-                                    PrintRow(file, pq, copy, ref counter, PreviewElement.print_pelem.dpi, i - 1, true, 2);
-                                    PrintRow(file, pq, copy, ref counter, 150, i - 1, true, 2);
-                                }
-                            }
-                            else
-                            {
-                                // Without a per-row count, the row is sent once with the requested
-                                // copy value, and last_tick is always true.
-                                if (Ncopies == null || Ncopies[i - 1] == null)
-                                {
-                                    PrintRow(file, pq, copy, ref counter, PreviewElement.print_pelem.dpi, i - 1, true, 1);
-                                    if (copy != null)
-                                        g += copy.Value;
-                                    else g++;
-                                    continue;
-                                }
-                                // With a per-row count, the row is sent that many times, one copy
-                                // per call. last_tick is true only on the final call.
-                                for (int j = 1; j < Ncopies[i - 1] + 1; j++)
-                                {
-                                    PrintRow(file, pq, copy, ref counter, PreviewElement.print_pelem.dpi, i - 1, j == Ncopies[i - 1], 1);
-                                    g++;
-                                }
-                            }
-                        }
+                        // threadPrint renders each row of c1..c2-1 (each ticket of msg, the scanned
+                        // code), lays out the sheets with their copies and marks ChZ codes printed.
+                        threadPrint(c1, c2, copy, barcode, pq, null, msg);
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             CopyNum = "1";

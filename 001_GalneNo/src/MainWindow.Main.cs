@@ -89,8 +89,6 @@ namespace GalneNo
         private bool ctrlp;
         private bool end_print;
         private Wchoise_range range;
-        /// <summary>Copies per table row (1-based rows); null prints each row with the chosen copy count.</summary>
-        public List<int?> Ncopies;
         private readonly Queue<string> print_q = new Queue<string>();
         private PrintQueue selectedPrinter;
         private string copyNum = "1";

@@ -12,7 +12,7 @@ namespace DirectShowLib
     public static class FormatType { public static readonly Guid VideoInfo = new Guid("05589F80-C356-11CE-BF01-00AA0055595A"); }
     public static class PinCategory { public static readonly Guid Capture = new Guid("FB6C4281-0353-11D1-905F-0000C0CC16BA"); }
 
-    public class DsDevice
+    public class DsDevice : IDisposable
     {
         public string Name { get; }
         public object Mon { get; }
@@ -20,6 +20,8 @@ namespace DirectShowLib
 
         public static DsDevice[] GetDevicesOfCat(Guid category) =>
             category == FilterCategory.VideoInputDevice ? new[] { new DsDevice("Test camera") } : Array.Empty<DsDevice>();
+
+        public void Dispose() { }
     }
 
     public static class DsError
