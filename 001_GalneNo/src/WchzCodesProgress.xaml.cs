@@ -4,14 +4,10 @@ using GalneNo.Utilites;
 
 namespace GalneNo
 {
-    /// <summary>
-    /// Progress of a code download over several orders (Wchz_orders): the summary, the order being
-    /// fetched and the share of orders done. It closes by itself only on failure; after Complete it
-    /// shows how many codes were stored and waits for OK.
-    /// </summary>
+    /// <summary>Progress of loading marking codes of the chosen orders; Complete shows the count and lets the window close.</summary>
     public partial class WchzCodesProgress : Window, INotifyPropertyChanged
     {
-        private string summaryText = "", statusText = "";
+        private string summaryText, statusText;
         private double progressValue;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -19,12 +15,12 @@ namespace GalneNo
         public WchzCodesProgress()
         {
             InitializeComponent();
+            DataContext = this;
         }
 
-        public string SummaryText { get => summaryText; set { summaryText = value ?? ""; OnPropertyChanged(nameof(SummaryText)); } }
-        public string StatusText { get => statusText; set { statusText = value ?? ""; OnPropertyChanged(nameof(StatusText)); } }
-        /// <summary>Percent of the orders done, 0 to 100.</summary>
-        public double ProgressValue { get => progressValue; set { progressValue = value; OnPropertyChanged(nameof(ProgressValue)); } }
+        public string SummaryText { get => summaryText; set { summaryText = value; Changed(nameof(SummaryText)); } }
+        public string StatusText { get => statusText; set { statusText = value; Changed(nameof(StatusText)); } }
+        public double ProgressValue { get => progressValue; set { progressValue = value; Changed(nameof(ProgressValue)); } }
 
         public void Complete(int loadedCount)
         {
@@ -33,8 +29,8 @@ namespace GalneNo
             CloseButton.IsEnabled = true;
         }
 
-        private void Close_Click(object sender, RoutedEventArgs e) => Close();
+        private void Changed(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-        private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
     }
 }

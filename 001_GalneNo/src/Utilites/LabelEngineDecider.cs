@@ -2,17 +2,17 @@ using c_reader;
 
 namespace GalneNo.Utilites
 {
-    /// <summary>
-    /// Decides which printer language (zpl, tspl, epl, slcs, pgl) builds the labels for a printer,
-    /// from its name without the server part: the model list first, then the maker list, else the
-    /// default language.
-    /// </summary>
+    /// <summary>Decides the printer language of a printer from its name.</summary>
     public static class LabelEngineDecider
     {
+        /// <summary>
+        /// Looks the name up by model (WpfUtils.Plangs), then by maker (WpfUtils.Pprod), and takes
+        /// the default language (WpfUtils.Pdef) when neither matches.
+        /// </summary>
         public static void RefreshPrinter(string printerName)
         {
-            string name = (printerName ?? "").Split('\\')[^1];
-            if (!PreviewElement.PrinterLang(name, WpfUtils.Plangs, 1) && !PreviewElement.PrinterLang(name, WpfUtils.Pprod, 0))
+            if (!PreviewElement.PrinterLang(printerName, WpfUtils.Plangs, 1)
+                && !PreviewElement.PrinterLang(printerName, WpfUtils.Pprod, 0))
                 WpfUtils.SetBoolLang(WpfUtils.Pdef);
         }
     }

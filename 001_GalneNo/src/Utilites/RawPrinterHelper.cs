@@ -3,10 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace GalneNo.Utilites
 {
-    /// <summary>
-    /// The print spooler calls (winspool.drv) that PrinterHelper uses to hand bytes to a printer
-    /// queue unchanged, as a RAW document. Each call sets the last Win32 error on failure.
-    /// </summary>
+    /// <summary>Windows spooler calls that send bytes to a printer queue unchanged (RAW).</summary>
     public static class RawPrinterHelper
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
@@ -17,19 +14,19 @@ namespace GalneNo.Utilites
             [MarshalAs(UnmanagedType.LPStr)] public string pDataType;
         }
 
-        [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool OpenPrinter(string szPrinter, out IntPtr hPrinter, IntPtr pd);
+        [DllImport("winspool.Drv", EntryPoint = "OpenPrinterA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
+        public static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, IntPtr pd);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.Drv", EntryPoint = "ClosePrinter", SetLastError = true, ExactSpelling = true)]
         public static extern bool ClosePrinter(IntPtr hPrinter);
 
-        [DllImport("winspool.drv", EntryPoint = "StartDocPrinterA", SetLastError = true, CharSet = CharSet.Ansi)]
+        [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true)]
         public static extern bool StartDocPrinter(IntPtr hPrinter, int level, [In, MarshalAs(UnmanagedType.LPStruct)] DOCINFOA di);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.Drv", EntryPoint = "EndDocPrinter", SetLastError = true, ExactSpelling = true)]
         public static extern bool EndDocPrinter(IntPtr hPrinter);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.Drv", EntryPoint = "WritePrinter", SetLastError = true, ExactSpelling = true)]
         public static extern bool WritePrinter(IntPtr hPrinter, IntPtr pBytes, int dwCount, out int dwWritten);
     }
 }

@@ -31,9 +31,6 @@ namespace c_reader
         /// <summary>Canvas units per millimetre.</summary>
         public const double K = 96.0 / 25.4;
 
-        public static PreviewElement pelem = new PreviewElement();
-        public static PreviewElement print_pelem = new PreviewElement();
-        public static PreviewElement last_save_pelem;
 
         /// <summary>Name of the printer last chosen and the script last built for it.</summary>
         public static string printer = "";
@@ -49,6 +46,11 @@ namespace c_reader
         public static double default_marginLeft = 0, default_marginTop = 0, default_marginLeft2 = 0;
         public static bool default_fnc1 = false, default_circle = false;
         public static double default_cornerRadius = 0;
+
+        // After the defaults: static fields are set in the order written, and a new document reads them.
+        public static PreviewElement pelem = new PreviewElement();
+        public static PreviewElement print_pelem = new PreviewElement();
+        public static PreviewElement last_save_pelem;
 
         private const int HistoryLimit = 100;
 
@@ -75,14 +77,16 @@ namespace c_reader
             pdf_manualResetEventThrd ??= new ManualResetEvent(true);
             elements ??= new List<PrintElement>();
             card_other_side ??= new List<PrintElement>();
+            fullName ??= "";
         }
 
         #region Document (saved)
 
         public List<PrintElement> elements = new List<PrintElement>();
         private string name = "";
-        private bool _changed;
-        public string fullName = "";
+        // Unsaved changes and the file are editor state: not written into the file, not part of undo steps.
+        [NonSerialized] private bool _changed;
+        [NonSerialized] public string fullName = "";
         public double PreviewWidth { get; set; } = default_width_height;
         public double PreviewHeight { get; set; } = default_width_height;
         public double BarWidth { get; set; } = default_barwidth;
@@ -106,7 +110,19 @@ namespace c_reader
         public int PrintMode { get; set; } = PrinterMode.IMAGE;
         public string command1 = "", command2 = "";
         public string socket = "http://127.0.0.1:8080/";
-        public uint numerator = 1;
+        private uint _numerator = 1;
+
+        /// <summary>Counter of the label; counter elements show it.</summary>
+        public uint numerator
+        {
+            get => _numerator;
+            set
+            {
+                _numerator = value;
+                foreach (var e in elements.Where(e => e.id == PrintElement.ID_NUM))
+                    e.value = value.ToString();
+            }
+        }
         public bool server_mode, scaner_mode;
         public bool IsCard;
         public int CardSide;
@@ -122,6 +138,7 @@ namespace c_reader
             set { if (name != value) { name = value; OnPropertyChanged(nameof(Name)); } }
         }
 
+        [JsonIgnore]
         public bool changed
         {
             get => _changed;
@@ -187,18 +204,12 @@ namespace c_reader
             get => _curElement;
             set
             {
-                if (ReferenceEquals(_curElement, value)) return;
-                RemoveAdorners(_curElement);
+                bool same = ReferenceEquals(_curElement, value);
+                if (!same) RemoveAdorners(_curElement);
                 _curElement = value;
-                if (value != null)
-                {
-                    lastElement = value;
-                    if (value.id == PrintElement.ID_GROUP)
-                        foreach (var member in value.cGroupElements) AddAdorner(member);
-                    else
-                        AddAdorner(value);
-                }
-                OnPropertyChanged(nameof(curElement));
+                if (value != null) lastElement = value;
+                RefreshAdorners();
+                if (!same) OnPropertyChanged(nameof(curElement));
             }
         }
 
@@ -206,12 +217,26 @@ namespace c_reader
         public Grid curLabel
         {
             get => _curLabel;
-            set { _curLabel = value; if (_curElement != null && _curElement.id != PrintElement.ID_GROUP && _curElement.ra == null) AddAdorner(_curElement); }
+            set { _curLabel = value; RefreshAdorners(); }
+        }
+
+        /// <summary>Puts the adorner on the current visual of the selected element (of each member of a group).</summary>
+        public void RefreshAdorners()
+        {
+            if (_curElement == null) return;
+            if (_curElement.id == PrintElement.ID_GROUP)
+                foreach (var member in _curElement.cGroupElements) AddAdorner(member);
+            else
+                AddAdorner(_curElement);
         }
 
         private static void AddAdorner(PrintElement element)
         {
-            if (element?.label == null || element.ra != null || element.type_of_layer != PrintElement.LAYER_EDIT) return;
+            if (element?.label == null || element.type_of_layer != PrintElement.LAYER_EDIT) return;
+            // A list refresh makes new visuals; an adorner on the old one is taken off.
+            if (element.ra != null && ReferenceEquals(element.ra.AdornedElement, element.label)) return;
+            element.ra?.RemoveAdornedLayer();
+            element.ra = null;
             if (System.Windows.Documents.AdornerLayer.GetAdornerLayer(element.label) == null) return;
             element.ra = new ResizingAdorner(element.label);
         }
@@ -233,7 +258,8 @@ namespace c_reader
 
         #region Bound elements
 
-        [JsonIgnore] public PrintElement element_rfid { get => elements.FirstOrDefault(e => e.id == PrintElement.ID_RFID); set { if (value != null && !elements.Contains(value)) { } } }
+        /// <summary>The label's RFID element (one at most); callers add the element they assign here to Elements.</summary>
+        [JsonIgnore] public PrintElement element_rfid { get => elements.FirstOrDefault(e => e.id == PrintElement.ID_RFID); set { } }
         /// <summary>A photo placeholder still without a photo: it is left out of the printed image.</summary>
         [JsonIgnore] public PrintElement element_image_reference => elements.FirstOrDefault(e => e.is_photo_placeholder && !e.photo_has_image);
         [JsonIgnore] public List<PrintElement> elements_ref_server => elements.Where(e => e.dserver && !string.IsNullOrEmpty(e.alias)).ToList();
@@ -241,7 +267,7 @@ namespace c_reader
         [JsonIgnore] public List<PrintElement> elements_ref_excel => elements.Where(e => e.dexcel || e.dchz).ToList();
         [JsonIgnore] public List<PrintElement> elements_ref_numerator => elements.Where(e => e.id == PrintElement.ID_NUM).ToList();
 
-        /// <summary>Printing from a table: table data is loaded and at least one element takes a column.</summary>
+        /// <summary>Printing from a table: at least one element takes its values from a table column.</summary>
         public bool IsExcelPrint() => elements_ref_excel.Count > 0;
 
         /// <summary>Every table-bound element has a value for every row.</summary>
@@ -395,7 +421,9 @@ namespace c_reader
 
         #region Copies and undo history
 
+#pragma warning disable SYSLIB0011 // .upt files, undo steps and copies are BinaryFormatter data
         private static BinaryFormatter Formatter() => new BinaryFormatter();
+#pragma warning restore SYSLIB0011
 
         private byte[] Serialize()
         {
@@ -423,6 +451,8 @@ namespace c_reader
             var copy = Deserialize(Serialize());
             copy.exceldata = exceldata;
             copy.first_start = first_start;
+            copy._changed = _changed;
+            copy.fullName = fullName;
             if (withHistory)
             {
                 copy.qBackward = qBackward;
@@ -486,7 +516,7 @@ namespace c_reader
             curLabel = null;
             lastElement = null;
             foreach (var f in typeof(PreviewElement).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!f.IsNotSerialized && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name) && f.Name != nameof(_changed))
+                if (!f.IsDefined(typeof(NonSerializedAttribute), false) && f.FieldType != typeof(PropertyChangedEventHandler) && f.Name != nameof(name))
                     f.SetValue(this, f.GetValue(copy));
             OnPropertyChanged(nameof(Elements));
             OnPropertyChanged(nameof(CanvasBackground));
@@ -519,7 +549,7 @@ namespace c_reader
             catch (Exception ex)
             {
                 Log.Write(ex);
-                MessageBox.Show(Application.Current?.Resources["msgb_errsave"] as string + ex.Message);
+                MessageBox.Show((Application.Current?.Resources["msgb_errsave"] as string) + ex.Message);
             }
         }
 
