@@ -101,11 +101,9 @@ namespace GalneNo
             try
             {
                 runServer = false;
+                // Closing the listener ends the wait for a request, and with it the server thread.
                 if (listener != null)
                     listener.Close();
-
-                if (postec_commands != null)
-                    postec_commands.Abort();
 
                 Console.WriteLine("Close for connections on {0}", url);
             }

@@ -144,9 +144,14 @@ namespace GalneNo
                 PreviewElement.PreparePrintLayer(bPreviewHid);
                 Print(pq, 0, 1, copy, null, pdfName, data.Barcode);
             });
-            barcodeService.StatusChanged += (_, status) => Log.Write(status);
-            if (!barcodeService.StartListening())
-                MessageBox.Show(this, Application.Current.Resources["msgb_err_scanerfiled"] as string, title);
+            string lastStatus = null;
+            barcodeService.StatusChanged += (_, status) => { lastStatus = status; Log.Write(status); };
+            if (barcodeService.StartListening())
+                return;
+            // No scanner could be opened: the service's reason is shown and scanner mode ends, so
+            // the canvas does not show that it waits for codes.
+            MessageBox.Show(this, lastStatus, title);
+            DeInitBarcodeScaner();
         }
 
         private void DeInitBarcodeScaner()
