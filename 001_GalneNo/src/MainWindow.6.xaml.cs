@@ -449,7 +449,7 @@ namespace GalneNo
             // untouched.
             if (batches == null || batches.Count == 0) return;
 
-            string dataSource = GalneNo.Utilites.ChzCodeStore.SelectedPath;
+            string dataSource = wchz.SelectedCsvPath;
             DataTable chzTable = GalneNo.Utilites.ChzCodeStore.BuildDataTableForBatches(batches);
 
             var excelData = new ExcelData(null);

@@ -58,6 +58,19 @@ namespace GalneNo
                 return;
             }
 
+            // The chosen codes also go to the selection file, the data source that a label saved
+            // with them reads when it is opened again.
+            try
+            {
+                ChzCodeStore.ExportSelectedForDataSource(selected);
+            }
+            catch (System.IO.IOException ex)
+            {
+                Log.Write("CHZ selection file: " + ex);
+                MessageBox.Show(this, UiText.Get("error_prefix") + ex.Message, UiText.Get("ui_eb29e8638a24"), MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            SelectedCsvPath = ChzCodeStore.SelectedPath;
             // SelectedBatches is set only on a successful selection; after Cancel it keeps its
             // empty default.
             SelectedBatches = selected;
