@@ -87,6 +87,12 @@ namespace GalneNo
                     $"marginTop={Math.Round(PreviewElement.print_pelem.marginTop / PreviewElement.K, 3)}mm, " +
                     $"lang=zpl:{PreviewElement.zpl}, tspl:{PreviewElement.tspl}, epl:{PreviewElement.epl}, slcs:{PreviewElement.slcs}, pgl:{PreviewElement.pgl}");
                 ResetProgress();
+                // While the job runs the busy button and the progress bar stand in for the print
+                // button; the thread puts them back when it ends.
+                enablePrinter.IsEnabled = false;
+                enablePrinter.Visibility = Visibility.Hidden;
+                disablePrinter.Visibility = Visibility.Visible;
+                Progresss.Visibility = Visibility.Visible;
                 // Printing runs on its own thread so the window stays responsive. All UI changes
                 // from it go through the Dispatcher.
                 printing = new Thread(delegate ()
