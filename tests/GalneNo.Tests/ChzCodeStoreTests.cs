@@ -4,10 +4,10 @@ using Xunit;
 namespace GalneNo.Tests;
 
 /// <summary>
-/// The store's folder is read once from PUBLIC, so every test of this class shares one temporary
-/// folder and starts from an empty store.
+/// The store's folder is read once from PUBLIC, so every test of this class uses one temporary
+/// folder, removed after each test.
 /// </summary>
-public class ChzCodeStoreTests
+public class ChzCodeStoreTests : IDisposable
 {
     private static readonly string PublicDir = SetPublicDir();
 
@@ -23,12 +23,12 @@ public class ChzCodeStoreTests
         return dir;
     }
 
-    public ChzCodeStoreTests()
+    public ChzCodeStoreTests() => Assert.StartsWith(PublicDir, ChzCodeStore.StorePath);
+
+    public void Dispose()
     {
-        Assert.StartsWith(PublicDir, ChzCodeStore.StorePath);
-        var storeDir = Path.GetDirectoryName(ChzCodeStore.StorePath)!;
-        if (Directory.Exists(storeDir))
-            Directory.Delete(storeDir, true);
+        if (Directory.Exists(PublicDir))
+            Directory.Delete(PublicDir, true);
     }
 
     [Fact]
