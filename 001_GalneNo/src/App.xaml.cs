@@ -36,7 +36,18 @@ namespace GalneNo
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Language = new CultureInfo(LanguagePreferences.Read(LanguagePreferences.FilePath, InstallerConfigPath));
 
-            instanceMutex = new Mutex(true, "GalneNo.Instance." + System.Diagnostics.Process.GetCurrentProcess().SessionId, out bool first);
+            // A restart (start_page.RestartApp) starts this copy while the old one is still ending:
+            // it gets a few seconds to release the mutex before this copy counts as a second one.
+            instanceMutex = new Mutex(false, "GalneNo.Instance." + System.Diagnostics.Process.GetCurrentProcess().SessionId);
+            bool first;
+            try
+            {
+                first = instanceMutex.WaitOne(TimeSpan.FromSeconds(3));
+            }
+            catch (AbandonedMutexException)
+            {
+                first = true;
+            }
             if (!first)
             {
                 try

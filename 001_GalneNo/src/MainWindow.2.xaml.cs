@@ -39,12 +39,12 @@ namespace GalneNo {
                         {
                             try
                             {
-                                // ex_print is cleared before Abort, and the pauses give the print
-                                // loop time to see the flag before it is aborted.
+                                // ex_print is cleared first, and the pauses give the print loop time
+                                // to see the flag and end (.NET has no Thread.Abort).
                                 ex_print = false;
 
                                 Thread.Sleep(1500);
-                                printing?.Abort();
+                                printing?.Join(3000);
                                 Thread.Sleep(500);
                                 printing = null;
                             }
@@ -85,7 +85,7 @@ namespace GalneNo {
                                 {
                                     ex_print = false;
                                     Thread.Sleep(1500);
-                                    printing?.Abort();
+                                    printing?.Join(3000);
                                     Thread.Sleep(500);
                                     printing = null;
                                 }
@@ -135,7 +135,7 @@ namespace GalneNo {
                             {
                                 ex_print = false;
                                 Thread.Sleep(500);
-                                printing.Abort();
+                                printing.Join(3000);
                                 Thread.Sleep(500);
                                 printing = null;
                             }

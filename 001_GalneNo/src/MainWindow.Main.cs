@@ -45,9 +45,6 @@ namespace GalneNo
         /// <summary>The edited document; the canvas, rulers and property panel bind to it.</summary>
         public PreviewElement Pelem => PreviewElement.pelem;
 
-        /// <summary>Elements of the edited document, drawn by ICpreview.</summary>
-        public List<PrintElement> Elements => PreviewElement.pelem.Elements;
-
         public string title => Title;
 
         // Label tabs.

@@ -17,10 +17,13 @@ namespace c_reader
 
         /// <summary>
         /// The label as the printer's own commands (text, barcodes, lines, boxes, an RFID write),
-        /// for printing without rendering; images and photos need the raster path.
+        /// for printing without rendering; images and photos need the raster path. PGL and SLCS
+        /// printers have no command set here and get the rendered sheet.
         /// </summary>
         public string MakeRawPrintTemplate(int? copy)
         {
+            if (pgl || slcs)
+                return MakeTemplateForFileManyImage(MainWindow.mw.bPreviewMany, copy, element_rfid, dpi);
             int d = dpi > 0 ? dpi : 203;
             int Dots(double canvasUnits) => PrinterLanguages.Dots(canvasUnits / K, d);
             var items = elements.Where(e => e.print && e.id is PrintElement.ID_TEXT or PrintElement.ID_DATE or PrintElement.ID_NUM

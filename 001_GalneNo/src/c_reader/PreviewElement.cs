@@ -329,7 +329,7 @@ namespace c_reader
                 ordered[i]._bring_to_front = false;
             }
             if (reorder)
-                elements = elements.Where(e => e != null && e.id == PrintElement.ID_GROUP).Concat(ordered).ToList();
+                Elements = elements.Where(e => e != null && e.id == PrintElement.ID_GROUP).Concat(ordered).ToList();
         }
 
         public void RefreshAutoFitText()
