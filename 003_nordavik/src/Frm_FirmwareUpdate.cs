@@ -336,7 +336,7 @@ namespace nordavik
                                     hexBytes[i / 2] = Convert.ToByte(line.Substring(i, 2), 16);
                                 }
                                 bytes.AddRange(hexBytes);
-                                if (line.Contains(":00000001FF")) {
+                                if (line.StartsWith("00000001FF")) {
                                     Console.WriteLine("LAST!!");
                                     return bytes.ToArray(); // End of file
                                 }

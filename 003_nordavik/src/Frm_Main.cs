@@ -588,6 +588,9 @@ namespace nordavik
                     new bluetooth.ble_uart(new_device_callback).StartScanning();
                     device_menu.Show(statusStrip, new Point(status_label.Bounds.Left, 0), ToolStripDropDownDirection.AboveRight);
                 }
+                else if (on_click_device_job(sender))
+                {
+                }
                 else throw new Exception("no action for " + ((sender as Control)?.Name ?? (sender as ToolStripItem)?.Name));
             }
             catch (Exception ex)
@@ -662,6 +665,8 @@ namespace nordavik
                 string[] fields = payload.Split(',');
                 helper help = new helper();
                 T400 t400 = new T400();
+
+                process_rx_jobs(command, payload);
 
                 if (command.type == T400.message_type.execute && command.parameter == (int)T400.actions.EXTRACT_DATA_LOG)
                 {

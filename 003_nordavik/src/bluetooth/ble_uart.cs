@@ -373,6 +373,8 @@ namespace nordavik.bluetooth
                                 // writes in send go to the one named Rx. The naming follows the
                                 // modem's side of the link. Handler registration comes before
                                 // enabling notify so that early notifications are not lost.
+                                // Picking a device again must not hear each reply twice.
+                                uartTxCharacteristic.ValueChanged -= rxCharacteristicValueChanged;
                                 uartTxCharacteristic.ValueChanged += rxCharacteristicValueChanged;
                                 await uartTxCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 

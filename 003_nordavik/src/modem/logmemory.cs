@@ -124,7 +124,6 @@ namespace nordavik.modem
                             }
                             if (repeats++ > 1 || last_data.Length == 1)
                             {
-                                callback(last_data.Replace("\r  \r\n", ""), logwindow, sender, false);
                                 index = (uint)unchecked((long)index + increment);
                                 // Option 01 wants the header only once, so later blocks are
                                 // requested with 00.
