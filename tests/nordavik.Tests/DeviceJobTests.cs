@@ -374,17 +374,17 @@ namespace nordavik.Tests
         }
 
         [Fact]
-        public void Weltalor_update_runs_the_platform_test_and_the_QR_page_opens_for_the_serial()
+        public void Weltalor_update_runs_the_platform_test_and_the_QR_page_is_built_from_the_serial()
         {
             click("bt_update_weltalor");
             received("@>E95<");
             Assert.True(window.Until(() => rows("lv_network_test_result").Contains("WELTALOR: done")));
 
-            MainWindow.Setting("qr_page_productiontest", "https://qr.test/?k=");
+            MainWindow.Setting("qr_page_productiontest", "http://127.0.0.1/qr/?k=");
             set(() => control<Label>("lbl_serialnumber_1").Text = "SN0042");
             click("bt_open_qrpage");
             // Mono opens it with xdg-open where there is one; either way the page is listed.
-            Assert.Contains("https://qr.test/?k=" + WELTALOR_platform.weltalor_functions.Encrypt("SN0042"), rows("lv_network_test_result"));
+            Assert.Contains("http://127.0.0.1/qr/?k=" + WELTALOR_platform.weltalor_functions.Encrypt("SN0042"), rows("lv_network_test_result"));
         }
 
         [Fact]
