@@ -9,9 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The tool keeps one settings store and one log per process: tests that touch them run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace nordavik.Tests
 {
     /// <summary>
