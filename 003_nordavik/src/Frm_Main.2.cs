@@ -122,8 +122,8 @@ namespace nordavik
 
                             helper h = new helper();
                             // Preset files are the *.xml files in the settings folder under the
-                            // local application data folder.
-                            string[] files = h.get_files(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Royal_Quametec\\DorviVia\\settings", "*.xml");
+                            // local application data folder, read by their whole path.
+                            string[] files = h.get_files(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Royal_Quametec\\DorviVia\\settings", "*.xml", false);
                             // Index 0 never loads a file, so entry n maps to files[n - 1]; for
                             // example, index 1 reads files[0]. The entries after index 0 must list
                             // the same files in the same order that get_files returns them.

@@ -588,6 +588,10 @@ namespace nordavik
                     new bluetooth.ble_uart(new_device_callback).StartScanning();
                     device_menu.Show(statusStrip, new Point(status_label.Bounds.Left, 0), ToolStripDropDownDirection.AboveRight);
                 }
+                /* production test, sensor selection and labels (Frm_Main.5.cs) */
+                else if (on_click_production_job(sender))
+                {
+                }
                 else throw new Exception("no action for " + ((sender as Control)?.Name ?? (sender as ToolStripItem)?.Name));
             }
             catch (Exception ex)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,13 +10,18 @@ namespace nordavik.Tests
 {
     /// <summary>
     /// Plays a logger on loopback for the BLE stand-in: each frame "@>…<" it receives is answered
-    /// with "@>" + its header (R07, E02, …) + the payload given for that header, if any, + "<".
+    /// with "@>" + its header (R07, E02, …) + the payload given for that header, if any, + "<"; a
+    /// header given null gets no answer. Reply, when set, may answer a frame or an AT line (what
+    /// the modem pass-through sends, ending in CR) with a whole text of its own; Raw, when set,
+    /// is handed every chunk received and the link to answer on (the bootloader).
     /// </summary>
     public sealed class PlayedDevice : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();
         public readonly List<string> Received = new List<string>();
+        public Func<string, string> Reply;
+        public Action<byte[], Stream> Raw;
         public readonly string Name;
 
         public PlayedDevice(string name)
@@ -55,18 +61,38 @@ namespace nordavik.Tests
                 {
                     while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
+                        Action<byte[], Stream> raw = Raw;
+                        if (raw != null)
+                        {
+                            byte[] chunk = new byte[n];
+                            Array.Copy(buffer, chunk, n);
+                            lock (Received)
+                            {
+                                Received.Add(Encoding.ASCII.GetString(chunk));
+                            }
+                            raw(chunk, stream);
+                            continue;
+                        }
                         frame.Append(Encoding.ASCII.GetString(buffer, 0, n));
                         int end;
-                        while ((end = frame.ToString().IndexOf('<')) >= 0)
+                        while (frame.Length > 0 && (end = frame.ToString().IndexOf(char.ToUpper(frame.ToString()[0]) == 'A' ? '\r' : '<')) >= 0)
                         {
                             string text = frame.ToString(0, end + 1);
                             frame.Remove(0, end + 1);
-                            string header = text.Substring(text.IndexOf('@') + 2, 3);
                             lock (Received)
                             {
                                 Received.Add(text);
                             }
-                            string reply = "@>" + header + (Answers.TryGetValue(header, out string payload) ? "," + payload : "") + "<";
+                            string reply = Reply?.Invoke(text);
+                            if (reply == null && text.Contains("@>"))
+                            {
+                                string header = text.Substring(text.IndexOf('@') + 2, 3);
+                                bool known = Answers.TryGetValue(header, out string payload);
+                                if (!known || payload != null)
+                                    reply = "@>" + header + (known ? "," + payload : "") + "<";
+                            }
+                            if (reply == null)
+                                continue;
                             byte[] bytes = Encoding.ASCII.GetBytes(reply);
                             stream.Write(bytes, 0, bytes.Length);
                         }

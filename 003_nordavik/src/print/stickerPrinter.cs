@@ -55,10 +55,16 @@ namespace nordavik.print
         /// </summary>
         public List<Bitmap> get_DorviVia300_bitmaps(String serialnumber, String artnumber, String artname, String comment, String box_comment, String setting, decimal qr_xdimension = 2)
         {
+            // Each label renders on its own task; one is finished before the next starts, because
+            // libgdiplus (Mono) can't draw text on several threads at once.
             box_label label_box = new box_label(artnumber,serialnumber,box_comment);
+            while(!label_box.ready()) { System.Threading.Thread.Sleep(100); }
             product_label label_product = new product_label(artname, serialnumber, comment);
+            while (!label_product.ready()) { System.Threading.Thread.Sleep(100); }
             pcb_label label_pcb = new pcb_label(serialnumber,setting,(float)qr_xdimension);
+            while (!label_pcb.ready()) { System.Threading.Thread.Sleep(100); }
             approved_label label_approved = new approved_label(serialnumber, setting, artnumber + " " + artname, (float)qr_xdimension * 1.4F);
+            while (!label_approved.ready()) { System.Threading.Thread.Sleep(100); }
 
             // Replaced on every call, so get_label_objects returns only the labels from the last
             // call.
@@ -67,12 +73,6 @@ namespace nordavik.print
             sticker_objects.Add(label_product);
             sticker_objects.Add(label_pcb);
             sticker_objects.Add(label_approved);
-
-            // Polls every 100 ms until each label's task has set generated.
-            while(!label_box.ready()) { System.Threading.Thread.Sleep(100); }
-            while (!label_product.ready()) { System.Threading.Thread.Sleep(100); }
-            while (!label_pcb.ready()) { System.Threading.Thread.Sleep(100); }
-            while (!label_approved.ready()) { System.Threading.Thread.Sleep(100); }
 
             List<Bitmap> bitmaps = new List<Bitmap>();
 

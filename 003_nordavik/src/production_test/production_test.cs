@@ -100,6 +100,10 @@ namespace nordavik.production_test
 
         private static Frm_Main.CallbackProductiontest callback = null;
         private static int sticker_check;
+        /// <summary>
+        /// Every result of the current run, in order, for the test result log.
+        /// </summary>
+        private static List<string> test_results = new List<string>();
         private static state_machine state = state_machine.idle;
         /// <summary>
         /// This is the QR module size passed to the label printer and to the check dialog. It
@@ -160,11 +164,22 @@ namespace nordavik.production_test
             if (state != state_machine.idle && state != state_machine.done)
                 return false;
 
-            test_thread = new Thread(run_test);
-            test_thread.IsBackground = true;
-            test_thread.Start();
+            // The thread of a finished run ends within one pass; left running it would take up
+            // the new run too. A run refused at check_azure leaves its thread waiting at idle,
+            // and that thread runs the new one.
+            if (state == state_machine.done && test_thread != null)
+                test_thread.Join();
+
+            test_results.Clear();
+            // Set before a new thread starts, which would otherwise still see done and end.
             modem_settings = info;
             state = state_machine.check_azure;
+            if (test_thread == null || !test_thread.IsAlive)
+            {
+                test_thread = new Thread(run_test);
+                test_thread.IsBackground = true;
+                test_thread.Start();
+            }
             return true;
         }
 
@@ -1235,8 +1250,38 @@ namespace nordavik.production_test
                         break;
 
                     case state_machine.write_testresult_log:
-
-                        state++;
+                        // One log per modem in the modems folder: what was written to it and the
+                        // results so far. A retest of the same serial number is appended.
+                        List<string> log = new List<string>()
+                        {
+                            "Production test " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " by " + modem_settings.test_user,
+                            "Serialnumber: " + modem_settings.serialnumber,
+                            "Article: " + modem_settings.article_number + " " + modem_settings.article_name,
+                            "PCB number: " + modem_settings.pcb_number,
+                            "SIM number: " + modem_settings.sim_number,
+                            "IMEI: " + modem_settings.imei_number,
+                            "Modem module: " + modem_settings.modem_module,
+                            modem_settings.firmware_version,
+                            "APN: " + modem_settings.apn_server,
+                            "MQTT server: " + modem_settings.mqtt_address + ":" + modem_settings.mqtt_port,
+                            "NTP server: " + modem_settings.ntp_server,
+                            "QR page: " + modem_settings.QR_url,
+                            "Send delay: " + modem_settings.send_delay + " s",
+                            "Signal: " + modem_settings.rssi
+                        };
+                        log.AddRange(test_results);
+                        try
+                        {
+                            System.IO.File.AppendAllLines(new general.helper().get_local_data_location() + "\\Royal_Quametec\\DorviVia\\modems\\" + modem_settings.serialnumber + ".log", log);
+                            call_callback(callback_type.task_completed, "Test result log written");
+                            state++;
+                        }
+                        catch (Exception ex)
+                        {
+                            new app_logger("application", true).exception("production_test.cs", ex);
+                            state = state_machine.finish_settings;
+                            call_callback(callback_type.task_fail, "Fail to write test result log");
+                        }
                         break;
 
                     case state_machine.print_stickers:
@@ -1341,6 +1386,7 @@ namespace nordavik.production_test
                 callback_data data = new callback_data();
                 data.type = type;
                 data.message = message;
+                test_results.Add(type + ": " + message);
 
                 callback(data);
             }
