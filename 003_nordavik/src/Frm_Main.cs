@@ -591,6 +591,10 @@ namespace nordavik
                 else if (on_click_device_job(sender))
                 {
                 }
+                /* production test, sensor selection and labels (Frm_Main.5.cs) */
+                else if (on_click_production_job(sender))
+                {
+                }
                 else throw new Exception("no action for " + ((sender as Control)?.Name ?? (sender as ToolStripItem)?.Name));
             }
             catch (Exception ex)
