@@ -76,7 +76,8 @@ namespace nordavik
             }
             else if (sender == lbl_serialnumber_1 || sender == lbl_serialnumber_2)
             {
-                Clipboard.SetText(((Label)sender).Text);
+                // The serial number is text parameter 04; the reply fills both labels.
+                rx_thread.add_command(t400.read_parameter(T400.parameters.COMMUNICATION_TEXT_PARAMETERS));
             }
 
             /* modem settings */

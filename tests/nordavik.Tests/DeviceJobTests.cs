@@ -64,6 +64,10 @@ namespace nordavik.Tests
                 Assert.True(ble.connect_device(index).Result, "the played device was not connected");
                 MainWindow.Setting("ble_device_name", device.Name);
             }
+            // What an earlier job still has queued would take the answers given here.
+            Stopwatch watch = Stopwatch.StartNew();
+            while (new ANT_Protocol.ble_transceiver().get_queued_items() > 0 && watch.ElapsedMilliseconds < 30000)
+                Thread.Sleep(50);
             lock (device.Received)
             {
                 device.Received.Clear();
@@ -147,7 +151,7 @@ namespace nordavik.Tests
         }
 
         [Fact]
-        public void Dashboard_sets_the_time_starts_and_stops_the_engine_resets_and_copies_the_serial()
+        public void Dashboard_sets_the_time_starts_and_stops_the_engine_resets_and_reads_the_serial()
         {
             click("bt_set_time");
             DateTime now = DateTime.UtcNow;
@@ -168,9 +172,10 @@ namespace nordavik.Tests
             click("bt_reset_modem");
             received("@>E00<");
 
-            set(() => control<Label>("lbl_serialnumber_2").Text = "SN0042");
+            device.Answers["R20"] = "internet.test,mqtt.test,g2p/SN0077/feed_values,SN0077,p2g/SN0077/feed_values,ntp.test,apnuser,apnpass,SN0077,secret";
             click("lbl_serialnumber_2");
-            Assert.Equal("SN0042", window.OnUi(() => Clipboard.GetText()));
+            Assert.True(window.Until(() => control<Label>("lbl_serialnumber_1").Text == "SN0077" && control<Label>("lbl_serialnumber_2").Text == "SN0077"),
+                "the serial number was not read");
         }
 
         [Fact]
