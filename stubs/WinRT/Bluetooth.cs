@@ -318,6 +318,8 @@ namespace Windows.Devices.Bluetooth.Advertisement
             int mine = Interlocked.Increment(ref generation);
             Task.Run(async () =>
             {
+                // A device is heard when it next advertises, not the moment the scan starts.
+                await Task.Delay(advertising_interval_msec);
                 while (Status == BluetoothLEAdvertisementWatcherStatus.Started && generation == mine)
                 {
                     foreach (Bluetooth.LoopbackDevices.Entry e in Bluetooth.LoopbackDevices.Read())
