@@ -13,7 +13,4 @@ fi
 export MONO_CONFIG="${TMPDIR:-/tmp}/nordavik-mono.config"
 sed 's|^<configuration>|&\n\t<dllmap dll="MonoPosixHelper"><dllentry dll="libc.so.6" name="set_signal" target="isatty"/></dllmap>|' \
   /etc/mono/config > "$MONO_CONFIG"
-# 003's settings and data stay in a folder of this run, whichever test touches them first.
-export XDG_DATA_HOME="$(mktemp -d)"
-export XDG_CONFIG_HOME="$XDG_DATA_HOME"
 xvfb-run -a dotnet test Suite.slnx

@@ -88,8 +88,6 @@ namespace Windows.Devices.Bluetooth
 
         public ulong BluetoothAddress => entry.Address;
 
-        public string Name => entry.Name;
-
         public BluetoothConnectionStatus ConnectionStatus
         {
             get

@@ -6,7 +6,6 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
     internal sealed class Buffer : IBuffer
@@ -17,8 +16,6 @@ namespace Windows.Storage.Streams
         {
             Data = data;
         }
-
-        public uint Length => (uint)Data.Length;
     }
 
     public sealed class DataWriter

@@ -373,7 +373,8 @@ namespace nordavik.bluetooth
                                 // writes in send go to the one named Rx. The naming follows the
                                 // modem's side of the link. Handler registration comes before
                                 // enabling notify so that early notifications are not lost.
-                                // Picking a device again must not hear each reply twice.
+                                // Picking a device again must not hear each reply twice: the
+                                // handler is static, so any ble_uart instance removes the same one.
                                 uartTxCharacteristic.ValueChanged -= rxCharacteristicValueChanged;
                                 uartTxCharacteristic.ValueChanged += rxCharacteristicValueChanged;
                                 await uartTxCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
@@ -430,7 +431,7 @@ namespace nordavik.bluetooth
 
         }
 
-        private void rxCharacteristicValueChanged(GattCharacteristic characteristic, GattValueChangedEventArgs args)
+        private static void rxCharacteristicValueChanged(GattCharacteristic characteristic, GattValueChangedEventArgs args)
         {
             try
             {
