@@ -25,7 +25,7 @@ namespace nordavik
         /// assigned when the constructor runs with init true, so the static paths need that form to
         /// exist first.
         /// </summary>
-        static volatile Frm_Main It;
+        internal static volatile Frm_Main It;
 
         private System.ComponentModel.IContainer components;
         private StatusStrip statusStrip;

@@ -478,14 +478,20 @@ namespace nordavik.Tests
         }
 
         /// <summary>
-        /// Mono opens a serial port by its name as a path, so "COM7" is a file in the working
-        /// folder, here missing. A pseudo-terminal linked there (socat's or one opened here) can't
-        /// play the barometer: Debian 12's Mono 6.8 refuses to open one (TIOCMGET gives ENOTTY on
-        /// kernels since 5.13, which that Mono takes for an error), so only the refusals are tested.
+        /// Mono opens a serial port by its name as a path, so "COM43" is a file in the working folder:
+        /// the played barometer is a pseudo-terminal linked there, and "COM7" is missing.
         /// </summary>
         [Fact]
-        public void The_reference_barometer_refuses_a_port_not_named_COM_and_a_port_it_cannot_open()
+        public void The_reference_barometer_is_read_and_refuses_a_port_not_named_COM_and_a_port_it_cannot_open()
         {
+            using (PlayedBarometer barometer = new PlayedBarometer("1010.5 cmH2O", 43))
+            {
+                MainWindow.Setting("cbBaroCOM", barometer.PortName);
+                click("btReadBaro");
+                Assert.True(window.Until(() => control<TextBox>("txtBaroValue").Text == "1010.5 cmH2O"));
+                Assert.Equal(1010.5, (double)MainWindow.Setting("reference_baro_pressure"));
+            }
+
             MainWindow.Setting("reference_baro_pressure", 1013.25);
             MainWindow.Setting("cbBaroCOM", "ttyS0");
             click("btReadBaro");

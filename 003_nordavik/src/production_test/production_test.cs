@@ -1285,23 +1285,27 @@ namespace nordavik.production_test
                         break;
 
                     case state_machine.print_stickers:
+                        // Labels are drawn, printed and checked on the window's thread: libgdiplus (Mono)
+                        // crashes when two threads draw text at once.
+                        Frm_Main.It.Invoke((MethodInvoker)delegate
+                        {
+                            stickerPrinter print = new stickerPrinter();
+                            // 99 means no result yet. sticker_callback sets 1 for a pass and 2 for a
+                            // failure.
+                            sticker_check = 99;
+                            // The QR content is QR_url followed by the encrypted serial number. The
+                            // same arguments go to the check dialog so the printed labels and the ones
+                            // checked match.
+                            List<Bitmap> labels = print.get_DorviVia300_bitmaps(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
+                                modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), qr_xdimension);
 
-                        stickerPrinter print = new stickerPrinter();
-                        // 99 means no result yet. sticker_callback sets 1 for a pass and 2 for a
-                        // failure.
-                        sticker_check = 99;
-                        // The QR content is QR_url followed by the encrypted serial number. The
-                        // same arguments go to the check dialog so the printed labels and the ones
-                        // checked match.
-                        List<Bitmap> labels = print.get_DorviVia300_bitmaps(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
-                            modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), qr_xdimension);
+                            print.print(Properties.Settings.Default.SelectedPrinterName, labels, true);
 
-                        print.print(Properties.Settings.Default.SelectedPrinterName, labels, true);
-
-                        frm_check_stickers = new Frm_CheckStickers(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
-                        modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), sticker_callback, qr_xdimension);
-                        // ShowDialog blocks this thread until the operator closes the check form.
-                        frm_check_stickers.ShowDialog();
+                            frm_check_stickers = new Frm_CheckStickers(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
+                            modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), sticker_callback, qr_xdimension);
+                            // ShowDialog blocks this thread until the operator closes the check form.
+                            frm_check_stickers.ShowDialog();
+                        });
 
                         state++;
                         break;
