@@ -6,7 +6,11 @@ export MONO_IOMAP=all
 # 003 prints its labels to CUPS' PDF printer "PDF" (Debian: cups, printer-driver-cups-pdf).
 if command -v cupsd >/dev/null; then
   pgrep -x cupsd >/dev/null || cupsd
-  lpstat -v PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -E -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
+  # A scheduler just started may not answer yet.
+  lpstat -v PDF >/dev/null 2>&1 || for _ in $(seq 20); do
+    lpadmin -p PDF -v cups-pdf:/ -E -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null && break
+    sleep 0.5
+  done
 fi
 # Mono 6.8 refuses a pseudo-terminal as a serial port on Linux 5.13 and later (setting DTR/RTS
 # gives ENOTTY where it expects EINVAL); the tests' barometer is one, so that call goes to isatty.
