@@ -18,11 +18,17 @@ namespace nordavik.Tests
 
         public AzureTests()
         {
+            SignInTo(vault, "tenant-6", "station-6", "station-secret");
+        }
+
+        /// <summary>Points azure at the stand-in vault, signing in as this client.</summary>
+        internal static void SignInTo(KeyVaultServer vault, string tenant, string client, string secret)
+        {
             ServicePointManager.ServerCertificateValidationCallback =
                 (sender, certificate, chain, errors) => certificate.GetCertHashString() == vault.Certificate.GetCertHashString();
-            Environment.SetEnvironmentVariable("AZURE_TENANT_ID", "tenant-6");
-            Environment.SetEnvironmentVariable("AZURE_CLIENT_ID", "station-6");
-            Environment.SetEnvironmentVariable("AZURE_CLIENT_SECRET", "station-secret");
+            Environment.SetEnvironmentVariable("AZURE_TENANT_ID", tenant);
+            Environment.SetEnvironmentVariable("AZURE_CLIENT_ID", client);
+            Environment.SetEnvironmentVariable("AZURE_CLIENT_SECRET", secret);
             Environment.SetEnvironmentVariable("AZURE_AUTHORITY_HOST", vault.Url);
             Properties.Settings.Default.azure_vault_url = vault.Url;
         }

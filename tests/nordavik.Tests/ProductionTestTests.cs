@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,13 +32,7 @@ namespace nordavik.Tests
         public ProductionTestTests(MainWindow window_)
         {
             window = window_;
-            ServicePointManager.ServerCertificateValidationCallback =
-                (sender, certificate, chain, errors) => certificate.GetCertHashString() == vault.Certificate.GetCertHashString();
-            Environment.SetEnvironmentVariable("AZURE_TENANT_ID", "tenant-5");
-            Environment.SetEnvironmentVariable("AZURE_CLIENT_ID", "station-5");
-            Environment.SetEnvironmentVariable("AZURE_CLIENT_SECRET", "station-secret-5");
-            Environment.SetEnvironmentVariable("AZURE_AUTHORITY_HOST", vault.Url);
-            MainWindow.Setting("azure_vault_url", vault.Url);
+            AzureTests.SignInTo(vault, "tenant-5", "station-5", "station-secret-5");
             MainWindow.Setting("cbBaroCOM", barometer.PortName);
             MainWindow.Setting("SelectedPrinterName", "PDF");
             MainWindow.Setting("productiontest_sensortest", 0);
@@ -198,7 +191,8 @@ namespace nordavik.Tests
             // The operator scans every code on the printed stickers; the test reads them off the
             // labels the test printed.
             Form check = dialog(f => f is Frm_CheckStickers, 90000);
-            List<string> codes = new stickerPrinter().get_label_objects().SelectMany(l => codes_in(((label)l).getBitmap())).Distinct().ToList();
+            // Drawn and read on the window's thread: libgdiplus crashes when two threads draw at once.
+            List<string> codes = window.OnUi(() => new stickerPrinter().get_label_objects().SelectMany(l => codes_in(((label)l).getBitmap())).Distinct().ToList());
             Assert.Contains("51001", codes);
             Assert.Contains("300-100", codes);
             Assert.Contains(codes, c => c.StartsWith("https://127.0.0.1/qr?id="));
@@ -362,7 +356,7 @@ namespace nordavik.Tests
 
             click("bt_preview_stickers");
             Assert.True(window.Until(() => window.Control<PictureBox>("pbx_sticker_preview").Image != null, 30000));
-            List<string> codes = codes_in(window.OnUi(() => (Bitmap)window.Control<PictureBox>("pbx_sticker_preview").Image.Clone()));
+            List<string> codes = window.OnUi(() => codes_in((Bitmap)window.Control<PictureBox>("pbx_sticker_preview").Image));
             Assert.Equal(new[] { "300-100", "55001", "https://127.0.0.1/qr?id=55001" }, codes.OrderBy(c => c, StringComparer.Ordinal));
 
             int pdfs = Directory.Exists(pdf_folder) ? Directory.GetFiles(pdf_folder).Length : 0;
