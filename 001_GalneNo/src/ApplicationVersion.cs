@@ -6,5 +6,7 @@ namespace GalneNo
     public static class ApplicationVersion
     {
         public static string Display { get; } = (typeof(ApplicationVersion).Assembly.GetName().Version ?? new Version(1, 0, 0)).ToString(3);
+        /// <summary>Release date of this build: the write time of the program's own file.</summary>
+        public static DateTime ReleaseDate => System.IO.File.GetLastWriteTime(typeof(ApplicationVersion).Assembly.Location);
     }
 }

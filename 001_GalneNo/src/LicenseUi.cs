@@ -90,7 +90,7 @@ namespace GalneNo
         public static void ActivatePaid(Window owner)
         {
             WpfUtils.JsonResponse response = null;
-            Wlicense dialog = new Wlicense(1, WpfUtils.JSON_TE_RALRORIO, start_page.GUID_OS, start_page.SOFT_VER, start_page.OS_SOFT, "");
+            Wlicense dialog = new Wlicense(1, WpfUtils.JSON_TE_UNILABEL, start_page.GUID_OS, start_page.SOFT_VER, start_page.OS_SOFT, "");
             dialog.Owner = owner;
             dialog.onLicEvent += (value) => response = value;
             dialog.ShowDialog();

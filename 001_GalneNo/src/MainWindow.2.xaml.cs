@@ -18,11 +18,14 @@ namespace GalneNo {
     public partial class MainWindow : Window, INotifyPropertyChanged {
 
         /// <summary>
-        /// Closing the main window stops the local server and the scanner first, then asks about
+        /// The Closing handlers (MainWin_Closing, the ChZ guard) run first; if they cancel, nothing
+        /// else happens. Then closing the main window stops the local server and the scanner, asks about
         /// unsaved changes and any running print. Setting e.Cancel to true keeps the window open.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
+            base.OnClosing(e);
+            if (e.Cancel) return;
             MessageBoxResult result;
             HttpServer.stop_postec();
             DeInitBarcodeScaner();
@@ -179,13 +182,14 @@ namespace GalneNo {
 
         /// <summary>
         /// Clamps elements so each one stays inside the visible preview area. With no argument it
-        /// clamps every element, otherwise only that same instance.
+        /// clamps every element, otherwise only that same instance. A group (id 8) is left alone: its
+        /// position is only an offset that moves its members.
         /// </summary>
         private void MakeCheckOutOfSizeAllElements(PrintElement element = null)
         {
             foreach (PrintElement item in PreviewElement.pelem.Elements)
             {
-                if (item != null && (element == null || ReferenceEquals(item, element)))
+                if (item != null && item.id != PrintElement.ID_GROUP && (element == null || ReferenceEquals(item, element)))
                 {
                     // slider.Value is the zoom in percent, so at 50 the scale is 2. With
                     // bPreviewAll 400 wide and bPreview 200 wide, right is (800+200)/2 = 500 and

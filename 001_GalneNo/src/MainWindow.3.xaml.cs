@@ -478,6 +478,7 @@ namespace GalneNo
 
         private void exit_Click(object sender, RoutedEventArgs e)
         {
+            Close();
         }
         private void Editor_Click(object sender, RoutedEventArgs e)
         {

@@ -567,9 +567,9 @@ namespace GalneNo
             Encoding.GetEncoding("Windows-1251");
 
             Log.Write("Старт приложения");
-            DateTime dateTime = File.GetLastWriteTime("UnionLabel.exe");
+            DateTime dateTime = ApplicationVersion.ReleaseDate;
             // The assignment inside the expression also overwrites RELEASE_DATE, so after this
-            // line it holds the write time of UnionLabel.exe as dd.MM.yyyy rather than its initial
+            // line it holds the write time of the program's file as dd.MM.yyyy rather than its initial
             // value. A missing resource contributes an empty string because of the
             // null-conditional.
             version = ApplicationVersion.Display + System.Windows.Application.Current.Resources["m_at"]?.ToString() + (RELEASE_DATE = dateTime.ToString("dd.MM.yyyy"));

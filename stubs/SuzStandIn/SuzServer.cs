@@ -49,7 +49,7 @@ public sealed class SuzServer : IDisposable
     }
 
     public string SuzHost { get; }
-    public string TrueApiHost => SuzHost + "/true-api";
+    public string TrueApiHost => SuzHost + "/api/v3/true-api";
 
     /// <summary>Adds an order of one product group with one buffer holding the given codes.</summary>
     public void AddOrder(string orderId, string productGroup, string gtin, int templateId, params string[] codes)
@@ -81,13 +81,13 @@ public sealed class SuzServer : IDisposable
         var q = req.QueryString;
         lock (_lock)
         {
-            if (path == "/true-api/auth/key" && req.HttpMethod == "GET")
+            if (path == "/api/v3/true-api/auth/key" && req.HttpMethod == "GET")
             {
                 var uuid = Guid.NewGuid().ToString();
                 _keys[uuid] = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
                 return (200, new { uuid, data = _keys[uuid] });
             }
-            if (path == "/true-api/auth/simpleSignIn/" + _connectionId && req.HttpMethod == "POST")
+            if (path == "/api/v3/true-api/auth/simpleSignIn/" + _connectionId && req.HttpMethod == "POST")
             {
                 using var doc = JsonDocument.Parse(new StreamReader(req.InputStream).ReadToEnd());
                 var uuid = doc.RootElement.TryGetProperty("uuid", out var u) ? u.GetString() ?? "" : "";

@@ -1,4 +1,5 @@
 using GalneNo.Utilites;
+using GalneNo.windows;
 using Xunit;
 
 namespace GalneNo.Tests;
@@ -93,6 +94,17 @@ public class ChzCodeStoreTests : IDisposable
 
         var code = Assert.Single(ChzCodeStore.Load());
         Assert.Equal(("o;1", "a\"b", "x;\"y\""), (code.OrderId, code.ProductGroup, code.Code));
+    }
+
+    [Fact]
+    public void SelectedCodesWithSeparatorsAndQuotesComeBackWholeAsTheLabelsTable()
+    {
+        ChzCodeStore.AppendLoadedCodes("o1", Gtin, "milk", new[] { "x;\"y\"", Code1 });
+        ChzCodeStore.ExportSelectedForDataSource(ChzCodeStore.GetBatches());
+
+        var table = new ExcelData(ChzCodeStore.SelectedPath);
+        Assert.Equal(new[] { "x;\"y\"", Code1 }, table.ColumnValues(ExcelData.CodeColumn));
+        Assert.Equal(new[] { "x;\"y\"", ChzCodeStore.GetCodeWithoutCryptoTail(Code1) }, table.ColumnValues("КМ без криптохвоста"));
     }
 
     [Theory]

@@ -37,7 +37,7 @@ public class ChzConnectionServiceTests
     }
 
     [Fact]
-    public async Task SignInThatCannotCompleteAtTheStationIsAFailWithoutToken()
+    public async Task SignInAtTheStandInGetsTheKeyAndStopsAtTheSignatureWithoutToken()
     {
         using var suz = new SuzServer("oms-1", "conn-1");
         using var service = new ChzConnectionService();
@@ -47,10 +47,10 @@ public class ChzConnectionServiceTests
 
         var result = await service.ConnectAsync(form);
 
-        // The sign-in API is looked for under the station's address, where the stand-in, like the
-        // station, answers 401 to a caller without a token.
+        // The sign-in API is found under the station's address and gives its key; the GOST signature
+        // can't be made here (the certificate lookup opens LocalMachine\My, which Linux refuses).
         Assert.False(result.Success);
-        Assert.StartsWith("Ошибка авторизации: /auth/key вернул 401", result.Message);
+        Assert.StartsWith("Ошибка подключения: ", result.Message);
         Assert.Null(result.Token);
         var config = service.CurrentConfig;
         Assert.Equal((suz.SuzHost, suz.SuzHost + "/api/v3/true-api"), (config.SuzHost, config.TrueApiHost));

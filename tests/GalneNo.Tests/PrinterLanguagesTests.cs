@@ -110,6 +110,15 @@ public class PrinterLanguagesTests
     }
 
     [Fact]
+    public void Shipped_language_list_names_a_maker_for_each_language_printed_raw()
+    {
+        // printer_languages.ini as 001 ships it to its working folder: "name start=language" under [makers].
+        var lines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "printer_languages.ini"));
+        var makers = lines.SkipWhile(l => l != "[makers]").Skip(1).TakeWhile(l => !l.StartsWith('[')).ToHashSet();
+        Assert.Superset(new HashSet<string> { "Printronix=pgl", "TSC=tspl", "Bixolon=slcs", "Zebra=zpl" }, makers);
+    }
+
+    [Fact]
     public void Zpl_image_field_holds_rows_top_down_with_set_bits_as_dots()
     {
         var image = White(10, 4);

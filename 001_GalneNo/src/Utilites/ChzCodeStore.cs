@@ -336,7 +336,7 @@ public static class ChzCodeStore
     /// Splits one physical line. A quoted value that contains a line break is split across lines by
     /// ReadAllLines and is not put back together.
     /// </summary>
-    private static string[] ParseCsvLine(string line)
+    internal static string[] ParseCsvLine(string line)
     {
         var result = new List<string>();
         var sb = new StringBuilder();

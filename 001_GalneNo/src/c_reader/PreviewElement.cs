@@ -358,7 +358,8 @@ namespace c_reader
                 circle = false;
                 PrintMode = PrinterMode.WINDOWS;
             }
-            OnPropertyChanged(nameof(Elements));
+            // An empty name makes every binding of the document read it again: size, corners, background, print mode, elements.
+            OnPropertyChanged(string.Empty);
         }
 
         /// <summary>Shows side 0 (front) or 1 (back) of a card; the other side's elements are kept aside.</summary>

@@ -114,8 +114,9 @@ namespace c_reader
         public string oldvalue;
         public List<string> values;
         public string dsource;
-        public bool dexcel, dchz;
-        /// <summary>The element takes its value from the local print server's tickets (by alias) or from the scanner.</summary>
+        public bool dchz;
+        /// <summary>The element takes its value from a data-table column, the local print server's tickets (by alias) or the scanner.</summary>
+        public bool dexcel { get; set; }
         public bool dserver { get; set; }
         public bool dscaner { get; set; }
         public bool marked;
@@ -155,8 +156,9 @@ namespace c_reader
         private HorizontalAlignment _halign;
         private byte[] _graphicImageData, _photoImageData;
 
-        public double position_x { get => _x; set => Set(ref _x, value, nameof(position_x), nameof(position_xmm)); }
-        public double position_y { get => _y; set => Set(ref _y, value, nameof(position_y), nameof(position_ymm)); }
+        // A group (id 8) passes its move on to its members.
+        public double position_x { get => _x; set { foreach (var m in cGroupElements) m.position_x += value - _x; Set(ref _x, value, nameof(position_x), nameof(position_xmm)); } }
+        public double position_y { get => _y; set { foreach (var m in cGroupElements) m.position_y += value - _y; Set(ref _y, value, nameof(position_y), nameof(position_ymm)); } }
         [JsonIgnore] public double position_xmm { get => Math.Round(_x / PreviewElement.K, 2); set => position_x = value * PreviewElement.K; }
         [JsonIgnore] public double position_ymm { get => Math.Round(_y / PreviewElement.K, 2); set => position_y = value * PreviewElement.K; }
         public int width { get => _width; set => Set(ref _width, Math.Max(1, value), nameof(width), nameof(view_width)); }

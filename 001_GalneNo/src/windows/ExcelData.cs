@@ -70,11 +70,11 @@ namespace GalneNo.windows
             var dt = new DataTable();
             var lines = File.ReadAllLines(path, Encoding.UTF8).Where(l => l.Length > 0).ToList();
             if (lines.Count == 0) return dt;
-            foreach (var name in lines[0].Split(';'))
+            foreach (var name in ChzCodeStore.ParseCsvLine(lines[0]))
                 dt.Columns.Add(UniqueName(dt, name), typeof(string));
             foreach (var line in lines.Skip(1))
             {
-                var parts = line.Split(';');
+                var parts = ChzCodeStore.ParseCsvLine(line);
                 var r = dt.NewRow();
                 for (int c = 0; c < dt.Columns.Count && c < parts.Length; c++)
                     r[c] = parts[c];
