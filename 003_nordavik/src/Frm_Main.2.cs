@@ -452,7 +452,9 @@ namespace nordavik
                             // The APN row is stored with three fields: address, username and
                             // password.
                             set.add_item(settings.tables.table_items.sim_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], values[2].Split('=')[1] });
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1];
+                            // Each box takes the new row in the form it lists rows in (dropdown_event).
+                            new_id = ((ComboBox)sender).Text = (ComboBox)sender == cb_apn_address_productiontest
+                                ? values[0].Split('=')[1] + " / " + values[1].Split('=')[1] + " / " + values[2].Split('=')[1] : values[0].Split('=')[1];
                         }
 
                         if ((ComboBox)sender == cb_apn_address)
@@ -520,7 +522,8 @@ namespace nordavik
                             settings set = new settings();
                             // NTP rows are also stored with an empty third field.
                             set.add_item(settings.tables.table_items.ntp_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1];
+                            // As the box lists the row: "address / port / ".
+                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1] + " / " + values[1].Split('=')[1] + " / ";
                         }
 
                         //values stored as "address;;port" in database

@@ -14,6 +14,9 @@ namespace nordavik
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
             Application.Run(new Frm_Main(true));
+            // Mono aborts the background threads at exit and waits for each to end; the device queue
+            // loop can go on after its abort. Ending here ends them all, as Windows does.
+            Environment.Exit(0);
         }
 
         static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs ex)

@@ -23,7 +23,7 @@ namespace KeyVaultStandIn
 {
     public sealed class KeyVaultServer : IDisposable
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener _listener;
         private readonly string _tenantId;
         private readonly string _clientId;
         private readonly string _clientSecret;
@@ -32,8 +32,10 @@ namespace KeyVaultStandIn
         private readonly Dictionary<string, List<(string Version, string Value, long Created)>> _secrets =
             new Dictionary<string, List<(string, string, long)>>();
 
-        public KeyVaultServer(string tenantId, string clientId, string clientSecret)
+        /// <summary>Serves on 127.0.0.1 at port, or at a free port when it is 0.</summary>
+        public KeyVaultServer(string tenantId, string clientId, string clientSecret, int port = 0)
         {
+            _listener = new TcpListener(IPAddress.Loopback, port);
             _tenantId = tenantId;
             _clientId = clientId;
             _clientSecret = clientSecret;

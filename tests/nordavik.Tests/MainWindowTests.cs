@@ -184,8 +184,8 @@ namespace nordavik.Tests
                 window.OnUi(() => { window.Control<Label>("lbl_external_voltage").Text = "..."; return true; });
 
                 ToolStripStatusLabel status = window.Control<ToolStripStatusLabel>("status_label");
-                typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(window.Form, new object[] { status, EventArgs.Empty });
+                window.OnUi(() => typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(window.Form, new object[] { status, EventArgs.Empty }));
                 ContextMenuStrip menu = null;
                 Assert.True(window.Until(() =>
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -139,6 +140,27 @@ namespace nordavik.Tests
             return (reader.DecodeMultiple(bitmap) ?? new Result[0]).Select(r => r.Text).Distinct().ToList();
         }
 
+        /// <summary>
+        /// The codes read off the pages the printer prints the labels on, printed into bitmaps
+        /// through its own page handler; on the window's thread, as drawing must be.
+        /// </summary>
+        List<string> printed_codes()
+        {
+            return window.OnUi(() =>
+            {
+                printer printer = new printer();
+                typeof(printer).GetField("printGraphics", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(printer, new stickerPrinter().get_label_objects().Select(l => ((label)l).getBitmap()).ToList());
+                PreviewPrintController pages = new PreviewPrintController();
+                PrintDocument document = new PrintDocument { PrintController = pages };
+                document.PrinterSettings.PrinterName = "PDF";
+                document.PrintPage += (PrintPageEventHandler)Delegate.CreateDelegate(typeof(PrintPageEventHandler), printer,
+                    typeof(printer).GetMethod("printEvent", BindingFlags.NonPublic | BindingFlags.Instance));
+                document.Print();
+                return pages.GetPreviewPageInfo().SelectMany(page => codes_in((Bitmap)page.Image)).Distinct().ToList();
+            });
+        }
+
         List<string> results()
         {
             return window.OnUi(() => window.Control<ListView>("lv_productiontest_results").Items.Cast<ListViewItem>()
@@ -189,10 +211,9 @@ namespace nordavik.Tests
             Assert.Equal("Stop Productiontest", window.OnUi(() => window.Control<Button>("bt_start_productiontest").Text));
 
             // The operator scans every code on the printed stickers; the test reads them off the
-            // labels the test printed.
+            // pages the labels are printed on.
             Form check = dialog(f => f is Frm_CheckStickers, 90000);
-            // Drawn and read on the window's thread: libgdiplus crashes when two threads draw at once.
-            List<string> codes = window.OnUi(() => new stickerPrinter().get_label_objects().SelectMany(l => codes_in(((label)l).getBitmap())).Distinct().ToList());
+            List<string> codes = printed_codes();
             Assert.Contains("51001", codes);
             Assert.Contains("300-100", codes);
             Assert.Contains(codes, c => c.StartsWith("https://127.0.0.1/qr?id="));
@@ -338,11 +359,22 @@ namespace nordavik.Tests
             });
             press(add, "OK");
 
-            Assert.True(window.Until(() => window.Control<ComboBox>("cb_apn_address_productiontest").Text == "m2m.example"));
+            // The box holds the new row as it lists rows, the form the production test reads.
+            Assert.True(window.Until(() => window.Control<ComboBox>("cb_apn_address_productiontest").Text == "m2m.example / m2muser / m2mpass"));
             Assert.Contains("m2m.example;;m2muser;;m2mpass", new settings().get_items(settings.tables.table_items.sim_settings));
             window.OnUi(() => typeof(Frm_Main).GetMethod("dropdown_event", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(window.Form, new object[] { window.Control<ComboBox>("cb_apn_address_productiontest"), EventArgs.Empty }));
             Assert.Contains("m2m.example / m2muser / m2mpass", window.OnUi(() => window.Control<ComboBox>("cb_apn_address_productiontest").Items.Cast<string>().ToList()));
+
+            window.Form.BeginInvoke((MethodInvoker)delegate { window.Control<ComboBox>("cb_ntp_server_productiontest").Text = "add new"; });
+            add = dialog(f => f is Frm_AddItem);
+            on_dialog(add, f =>
+            {
+                f.Controls["NTP address"].Text = "ntp.example";
+                f.Controls["NTP port"].Text = "123";
+            });
+            press(add, "OK");
+            Assert.True(window.Until(() => window.Control<ComboBox>("cb_ntp_server_productiontest").Text == "ntp.example / 123 / "));
         }
 
         [Fact]
@@ -362,6 +394,7 @@ namespace nordavik.Tests
             int pdfs = Directory.Exists(pdf_folder) ? Directory.GetFiles(pdf_folder).Length : 0;
             click("bt_print_stickers");
             Assert.True(window.Until(() => Directory.Exists(pdf_folder) && Directory.GetFiles(pdf_folder).Length > pdfs, 30000), "nothing was printed");
+            Assert.Equal(new[] { "300-100", "55001", "https://127.0.0.1/qr?id=55001" }, printed_codes().OrderBy(c => c, StringComparer.Ordinal));
 
             foreach (string scan in new[] { "55001", "55002" })
             {

@@ -87,7 +87,10 @@ namespace nordavik.print
             {
                 if (multiplePages == true)
                 {
-                    e.Graphics.DrawImage(printGraphics[pageNo], new PointF(10, 3));
+                    // Drawn at the size its resolution gives, in the page's hundredths of an inch:
+                    // libgdiplus (Mono) draws DrawImage(bitmap, point) a page unit per pixel.
+                    Bitmap bitmap = printGraphics[pageNo];
+                    e.Graphics.DrawImage(bitmap, new RectangleF(10, 3, bitmap.Width * 100 / bitmap.HorizontalResolution, bitmap.Height * 100 / bitmap.VerticalResolution));
                     // With 4 bitmaps, pages 0 to 3 are printed. After the fourth page, pageNo
                     // becomes 4 and HasMorePages is false.
                     e.HasMorePages = (++pageNo < printGraphics.Count);

@@ -153,6 +153,15 @@ namespace nordavik.production_test
                 mainfrm = frm;
         }
 
+        /// <summary>
+        /// A question to the operator is asked on the window's thread, as the external power prompt
+        /// is: under Mono a dialog of this thread draws beside the window and crashes the process.
+        /// </summary>
+        private static T on_window<T>(Func<T> dialog)
+        {
+            return mainfrm != null ? (T)mainfrm.Invoke(dialog) : dialog();
+        }
+
         public void set_qr_xdimension(decimal value)
         {
             qr_xdimension = value;
@@ -223,7 +232,7 @@ namespace nordavik.production_test
 
                         if (!azure_result)
                         {
-                            DialogResult dialog_result = MessageBox.Show("Azure vault authentication NOT ok. Proceed?", "Azure", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                            DialogResult dialog_result = on_window(() => MessageBox.Show("Azure vault authentication NOT ok. Proceed?", "Azure", MessageBoxButtons.YesNo, MessageBoxIcon.Question));
                             if (dialog_result == DialogResult.No)
                             {
                                 call_callback(callback_type.task_fail, "Azure vault NOT ok");
@@ -254,7 +263,7 @@ namespace nordavik.production_test
                                 call_callback(callback_type.task_fail, "Serialnumber used before: " + modem_settings.serialnumber);
                                 state = state_machine.finish_settings;
                             }
-                            else if (MessageBox.Show("Serialnumber is used before. Switch to " + new_serial + "?", "Change serialnumber", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
+                            else if (on_window(() => MessageBox.Show("Serialnumber is used before. Switch to " + new_serial + "?", "Change serialnumber", MessageBoxButtons.YesNo, MessageBoxIcon.Question)) == DialogResult.No)
                             {
                                 call_callback(callback_type.task_fail, "Serialnumber used before: " + modem_settings.serialnumber);
                                 state = state_machine.finish_settings;
@@ -264,8 +273,9 @@ namespace nordavik.production_test
                                 modem_settings.serialnumber = new_serial;
                                 call_callback(callback_type.task_completed, "Start test for: " + new_serial);
                                 // This pushes the replacement serial number to the main form's
-                                // production test field.
-                                new Frm_Main(false).set_serial_productiontest(new_serial);
+                                // production test field (a form built on this thread would measure
+                                // its text beside the window's drawing).
+                                Frm_Main.It.set_serial_productiontest(new_serial);
                                 state++;
                             }
                         }
@@ -339,7 +349,7 @@ namespace nordavik.production_test
                     case state_machine.get_pcb_number:
                         // An empty entry keeps the previous value and still moves on, so the PCB
                         // number and SIM number are optional.
-                        var result = Microsoft.VisualBasic.Interaction.InputBox("Please enter PCB number", "PCB Number");
+                        var result = on_window(() => Microsoft.VisualBasic.Interaction.InputBox("Please enter PCB number", "PCB Number"));
                         if (result.Length > 0)
                         {
                             modem_settings.pcb_number = result;
@@ -349,7 +359,7 @@ namespace nordavik.production_test
                         break;
 
                     case state_machine.get_sim_number:
-                        result = Microsoft.VisualBasic.Interaction.InputBox("Please enter SIM number", "PCB Number");
+                        result = on_window(() => Microsoft.VisualBasic.Interaction.InputBox("Please enter SIM number", "PCB Number"));
                         if (result.Length > 0)
                         {
                             modem_settings.sim_number = result;
