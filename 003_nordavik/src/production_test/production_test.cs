@@ -154,8 +154,9 @@ namespace nordavik.production_test
         }
 
         /// <summary>
-        /// A question to the operator is asked on the window's thread, as the external power prompt
-        /// is: under Mono a dialog of this thread draws beside the window and crashes the process.
+        /// A question to the operator is asked on the window's thread (through the main form's Invoke,
+        /// so it stays modal to that form): under Mono a dialog of this thread draws beside the window
+        /// and crashes the process.
         /// </summary>
         private static T on_window<T>(Func<T> dialog)
         {
@@ -989,18 +990,7 @@ namespace nordavik.production_test
                             // attempts re-read the voltage after a 1 s pause without asking again.
                             if (retry_counter == 0)
                             {
-                                if (mainfrm != null)
-                                {
-                                    // On this background thread the message box is shown through
-                                    // the main form's Invoke, so it runs on the UI thread and
-                                    // stays modal to that form.
-                                    mainfrm.Invoke((MethodInvoker)delegate
-                                    {
-                                        MessageBox.Show("1. Please connect external power supply\n2. Click OK", "Connect external power", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                                    });
-                                }
-                                else
-                                    MessageBox.Show("1. Please connect external power supply\n2. Click OK", "Connect external power", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                on_window(() => MessageBox.Show("1. Please connect external power supply\n2. Click OK", "Connect external power", MessageBoxButtons.OK, MessageBoxIcon.Information));
 
                                 // This gives the supply 2 s to settle before the voltage is read.
                                 Thread.Sleep(2000);
