@@ -522,8 +522,8 @@ namespace nordavik
                             settings set = new settings();
                             // NTP rows are also stored with an empty third field.
                             set.add_item(settings.tables.table_items.ntp_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
-                            // As the box lists the row: "address / port / ".
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1] + " / " + values[1].Split('=')[1] + " / ";
+                            // As the box lists the row: "address / port".
+                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1] + " / " + values[1].Split('=')[1];
                         }
 
                         //values stored as "address;;port" in database

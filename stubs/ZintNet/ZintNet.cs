@@ -2,7 +2,7 @@
 // data_matrix) use it. ZintNet is not served; ZXing.Net encodes the symbol into a module matrix and
 // this class draws the modules: ElementXDimension is the module width in millimetres, scaled by
 // Multiplier and the resolution of the Graphics drawn on; BarcodeHeight is the bar height of a
-// linear symbol in millimetres (times Multiplier).
+// linear symbol in millimetres.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -117,7 +117,7 @@ namespace ZintNet
             float module_x = ElementXDimension * Multiplier * graphics.DpiX / 25.4F;
             float module_y = ElementXDimension * Multiplier * graphics.DpiY / 25.4F;
             bool linear = symbology == Symbology.CODE39;
-            float bar_height = BarcodeHeight * Multiplier * graphics.DpiY / 25.4F;
+            float bar_height = BarcodeHeight * graphics.DpiY / 25.4F;
 
             System.Drawing.Drawing2D.GraphicsState state = graphics.Save();
             graphics.TranslateTransform(position.X, position.Y);

@@ -374,7 +374,10 @@ namespace nordavik.Tests
                 f.Controls["NTP port"].Text = "123";
             });
             press(add, "OK");
-            Assert.True(window.Until(() => window.Control<ComboBox>("cb_ntp_server_productiontest").Text == "ntp.example / 123 / "));
+            Assert.True(window.Until(() => window.Control<ComboBox>("cb_ntp_server_productiontest").Text == "ntp.example / 123"));
+            window.OnUi(() => typeof(Frm_Main).GetMethod("dropdown_event", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(window.Form, new object[] { window.Control<ComboBox>("cb_ntp_server_productiontest"), EventArgs.Empty }));
+            Assert.Contains("ntp.example / 123", window.OnUi(() => window.Control<ComboBox>("cb_ntp_server_productiontest").Items.Cast<string>().ToList()));
         }
 
         [Fact]
