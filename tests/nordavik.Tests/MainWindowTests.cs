@@ -22,6 +22,7 @@ namespace nordavik.Tests
         public readonly PlayedDevice Device = new PlayedDevice("T400-0042");
         public readonly List<Exception> Errors = new List<Exception>();
         public Frm_Main Form;
+        public readonly string StartLog;
         readonly Thread ui;
 
         public MainWindow()
@@ -59,6 +60,9 @@ namespace nordavik.Tests
             ui.IsBackground = true;
             ui.Start();
             Assert.True(shown.Wait(30000) && Errors.Count == 0, "the window was not shown: " + string.Join("\n", Errors));
+            // The log of the start alone: the tests share this window, and their runs log too.
+            Until(() => Control<ToolStripStatusLabel>("status_label").Text == Device.Name);
+            StartLog = Log();
         }
 
         public static void Setting(string name, object value)
@@ -166,7 +170,7 @@ namespace nordavik.Tests
             Assert.Null(window.OnUi(() => window.Control<TabControl>("tbDataLog").TabPages["tpProduction"]));
             Assert.True(Directory.Exists(Path.Combine(window.DataFolder, "Royal_Quametec", "DorviVia", "settings")));
             Assert.Empty(window.Errors);
-            Assert.DoesNotContain("EXCEPT", window.Log());
+            Assert.DoesNotContain("EXCEPT", window.StartLog);
         }
 
         [Fact]
