@@ -32,7 +32,13 @@ public class InstanceOpenChannelTests
         // A blank path is refused before the running side sees it.
         Assert.ThrowsAny<IOException>(() => InstanceOpenChannel.Send(new[] { " " }));
 
-        InstanceOpenChannel.Send(new[] { "/labels/b.upt" });
+        // Here (Linux) a pipe is a socket: a sender that connects while the refused request's pipe
+        // is being closed is reset before the running side reads it, so it tries again.
+        for (int attempt = 1; ; attempt++)
+        {
+            try { InstanceOpenChannel.Send(new[] { "/labels/b.upt" }); break; }
+            catch (IOException) when (attempt < 5) { Thread.Sleep(100); }
+        }
         Assert.True(received.Task.Wait(TimeSpan.FromSeconds(5)));
         Assert.Equal(new[] { "/labels/b.upt" }, received.Task.Result);
         Assert.Equal(2, calls);
