@@ -154,9 +154,9 @@ namespace nordavik.production_test
         }
 
         /// <summary>
-        /// A question to the operator is asked on the window's thread (through the main form's Invoke,
-        /// so it stays modal to that form): under Mono a dialog of this thread draws beside the window
-        /// and crashes the process.
+        /// A question to the operator, or the labels' drawing and check, runs on the window's thread
+        /// (through the main form's Invoke, so a dialog stays modal to that form): under Mono a dialog
+        /// or drawing of this thread draws beside the window and crashes the process.
         /// </summary>
         private static T on_window<T>(Func<T> dialog)
         {
@@ -1287,7 +1287,7 @@ namespace nordavik.production_test
                     case state_machine.print_stickers:
                         // Labels are drawn, printed and checked on the window's thread: libgdiplus (Mono)
                         // crashes when two threads draw text at once.
-                        Frm_Main.It.Invoke((MethodInvoker)delegate
+                        on_window(() =>
                         {
                             stickerPrinter print = new stickerPrinter();
                             // 99 means no result yet. sticker_callback sets 1 for a pass and 2 for a
@@ -1304,7 +1304,7 @@ namespace nordavik.production_test
                             frm_check_stickers = new Frm_CheckStickers(modem_settings.serialnumber, modem_settings.article_number, modem_settings.article_name, "",
                             modem_settings.apn_server.Split('/')[0].Replace(" ", ""), (modem_settings.QR_url + WELTALOR_platform.weltalor_functions.Encrypt(modem_settings.serialnumber)), sticker_callback, qr_xdimension);
                             // ShowDialog blocks this thread until the operator closes the check form.
-                            frm_check_stickers.ShowDialog();
+                            return frm_check_stickers.ShowDialog();
                         });
 
                         state++;
