@@ -125,17 +125,7 @@ namespace GalneNo.Utilites
 
         private BitmapSource BitmapImageFromStream(Stream stream)
         {
-            // Rewinding requires a seekable stream.
-            stream.Position = 0;
-
-            var bitmapImage = new BitmapImage();
-            bitmapImage.BeginInit();
-            // OnLoad reads the whole stream in EndInit, so the caller may close it afterwards.
-            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-            bitmapImage.StreamSource = stream;
-            bitmapImage.EndInit();
-            bitmapImage.Freeze(); // Важно для использования в других потоках
-            return bitmapImage;
+            return WpfUtils.LoadImageFromStream(stream);
         }
 
         #endregion
