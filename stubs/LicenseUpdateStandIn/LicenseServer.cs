@@ -27,16 +27,21 @@ public sealed class LicenseServer : IDisposable
     public LicenseServer(int port = 0)
     {
         if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+            port = FreePort();
         BaseAddress = $"http://127.0.0.1:{port}/";
         _listener.Prefixes.Add(BaseAddress);
         _listener.Start();
         _loop = Task.Run(LoopAsync);
+    }
+
+    /// <summary>A port free on 127.0.0.1 now, for a server given port 0.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private async Task LoopAsync()

@@ -6,7 +6,6 @@
 // POST update/getupdate with {"id":…} answers DownloadUpdateAsync with the installer's bytes.
 // A body without a device id gets 400 with {"error":"1","error_descr":…}.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -38,12 +37,7 @@ public sealed class UpdateServer : IAsyncDisposable
         _installer = installer;
 
         if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+            port = LicenseServer.FreePort();
         BaseAddress = $"https://127.0.0.1:{port}/";
 
         X509Certificate2 certificate = MakeCertificate();
