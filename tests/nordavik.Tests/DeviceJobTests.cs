@@ -80,25 +80,8 @@ namespace nordavik.Tests
             device.Reply = null;
             device.Raw = null;
             device.Answers["R07"] = "02";
-            click("bt_start_engine");
+            window.Click("bt_start_engine");
             window.Until(() => window.Control<Label>("lbl_modem_status").Text == "Device “STARTED” (wakeup enabled).");
-        }
-
-        void click(string name)
-        {
-            object control = typeof(Frm_Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
-            window.OnUi(() => typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(window.Form, new object[] { control, EventArgs.Empty }));
-        }
-
-        /// <summary>A click whose job opens a dialog, so it returns at once.</summary>
-        void click_later(string name)
-        {
-            object control = typeof(Frm_Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
-            window.Form.BeginInvoke((MethodInvoker)delegate
-            {
-                typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Form, new object[] { control, EventArgs.Empty });
-            });
         }
 
         void set(Action action)
@@ -153,7 +136,7 @@ namespace nordavik.Tests
         [Fact]
         public void Dashboard_sets_the_time_starts_and_stops_the_engine_resets_and_reads_the_serial()
         {
-            click("bt_set_time");
+            window.Click("bt_set_time");
             DateTime now = DateTime.UtcNow;
             string[] time = received("@>W01,").Trim('@', '>', '<').Split(',');
             DateTime sent = new DateTime(2000 + Convert.ToInt32(time[1], 16), Convert.ToInt32(time[2], 16), Convert.ToInt32(time[3], 16),
@@ -162,18 +145,18 @@ namespace nordavik.Tests
             received("@>R01<");
 
             device.Answers["R07"] = "00";
-            click("bt_stop_engine");
+            window.Click("bt_stop_engine");
             received("@>E04<");
             Assert.True(window.Until(() => control<Label>("lbl_modem_status").Text == "Device “STOPPED”"), "the stopped state was not shown");
             device.Answers["R07"] = "02";
-            click("bt_start_engine");
+            window.Click("bt_start_engine");
             received("@>E03<");
             Assert.True(window.Until(() => control<Label>("lbl_modem_status").Text == "Device “STARTED” (wakeup enabled)."));
-            click("bt_reset_modem");
+            window.Click("bt_reset_modem");
             received("@>E00<");
 
             device.Answers["R20"] = "internet.test,mqtt.test,g2p/SN0077/feed_values,SN0077,p2g/SN0077/feed_values,ntp.test,apnuser,apnpass,SN0077,secret";
-            click("lbl_serialnumber_2");
+            window.Click("lbl_serialnumber_2");
             Assert.True(window.Until(() => control<Label>("lbl_serialnumber_1").Text == "SN0077" && control<Label>("lbl_serialnumber_2").Text == "SN0077"),
                 "the serial number was not read");
         }
@@ -184,7 +167,7 @@ namespace nordavik.Tests
             device.Answers["R20"] = "internet.test,mqtt.test,g2p/SN0042/feed_values,SN0042,p2g/SN0042/feed_values,ntp.test,apnuser,apnpass,SN0042,secret";
             device.Answers["R21"] = "07,5B,00,00,00,00,00,7B,20,20,20";
             device.Answers["R08"] = "A5,0B,06,01,04,00,00,00";
-            click("bt_read_modem_settings");
+            window.Click("bt_read_modem_settings");
 
             Assert.True(window.Until(() => control<ToggleButton>("tgb_extended_timeouts").Checked), "the options were not read");
             Assert.Equal("internet.test", window.OnUi(() => control<ComboBox>("cb_apn_address").Text));
@@ -209,7 +192,7 @@ namespace nordavik.Tests
                 control<ToggleButton>("tgb_FTP_header").Checked = true;
                 control<ComboBox>("cb_data_send_mode").SelectedItem = "FTP";
             });
-            click("bt_write_modem_settings");
+            window.Click("bt_write_modem_settings");
             received("@>W20,01,other.test<");
             received("@>W20,08,apnpass<");
             received("@>W21,22,B3,00,00,00,00,00,7B,20,20,20<");
@@ -223,7 +206,7 @@ namespace nordavik.Tests
             // Every 15 minutes, sent every 4th (1 hour), from 06:48, wakeup delay 120 s.
             device.Answers["R02"] = "00,0F,00,01,04,00,06,30,00,78";
             device.Answers["R08"] = "85,03,0A,01,04,00,00,00";
-            click("bt_read_sensor_settings");
+            window.Click("bt_read_sensor_settings");
             Assert.True(window.Until(() => control<ComboBox>("cb_logger_interval").Text == "15 minutes"), "the logging was not read");
             Assert.Equal("1 hour", window.OnUi(() => control<ComboBox>("cb_send_interval").Text));
             Assert.Equal("06:48", window.OnUi(() => control<DateTimePicker>("dtp_logger_starttime").Value.ToString("HH:mm")));
@@ -238,12 +221,12 @@ namespace nordavik.Tests
                 control<ComboBox>("cb_send_interval").SelectedItem = "24 hours";
                 control<ToggleButton>("tgb_startup_test").Checked = true;
             });
-            click("bt_write_sensor_settings");
+            window.Click("bt_write_sensor_settings");
             received("@>W02,01,00,00,01,18,00,06,30,00,78<");
             received("@>W08,85,07,0A,");
 
             device.Answers["E60"] = "02,00,00,OK,Readings:\r\n 01 DIV  pressure:1013.2(mbar)\r\n 02 DIV  temperature:21.5(C)\r\n";
-            click("bt_read_sensors");
+            window.Click("bt_read_sensors");
             Assert.True(window.Until(() => control<TextBox>("tb_sensor_reading").Text.Contains("01 DIV pressure: 1013.2 mbar")),
                 "the reading was not shown: " + window.OnUi(() => control<TextBox>("tb_sensor_reading").Text));
             Assert.Contains("02 DIV temperature: 21.5 C", window.OnUi(() => control<TextBox>("tb_sensor_reading").Text));
@@ -253,22 +236,22 @@ namespace nordavik.Tests
         public void Reading_sensors_fails_on_no_reply_an_ERR_reading_and_a_reply_without_its_end_byte()
         {
             device.Answers["E80"] = null;
-            click("bt_read_sensors");
+            window.Click("bt_read_sensors");
             Assert.True(window.Until(() => control<TextBox>("tb_sensor_reading").Text == "Fail to start sensor reading"));
             device.Answers.Remove("E80");
 
             device.Answers["E60"] = "02,00,00,ERR";
-            click("bt_read_sensors");
+            window.Click("bt_read_sensors");
             Assert.True(window.Until(() => control<TextBox>("tb_sensor_reading").Text == "Fail to read sensors"));
 
             device.Reply = text => text.StartsWith("@>E60") ? "@>E60,02,00,00,OK,Readings:\r\n 01 DIV  pressure:1013.2(mbar)\r\n" : null;
-            click("bt_read_sensors");
+            window.Click("bt_read_sensors");
             Assert.True(window.Until(() => control<TextBox>("tb_sensor_reading").Text == "Fail to get sensor reading"));
             device.Reply = null;
 
             // Nothing unanswered is left to block the next job.
             device.Answers["E60"] = "02,00,00,OK,Readings:\r\n 01 DIV  pressure:1000.0(mbar)\r\n";
-            click("bt_read_sensors");
+            window.Click("bt_read_sensors");
             Assert.True(window.Until(() => control<TextBox>("tb_sensor_reading").Text.Contains("1000.0")));
         }
 
@@ -283,7 +266,7 @@ namespace nordavik.Tests
                 string[] fields = text.Trim('<').Split(',');
                 return fields[4] == "01" ? "@>E99,Date;Pressure\r\n2025-12-01 06:00;1013.2\r\n<" : "@>E99,2025-12-02 06:00;1012.8\r\n<";
             };
-            click("bt_read_data_log");
+            window.Click("bt_read_data_log");
             Assert.True(window.Until(() => control<Button>("bt_read_data_log").Enabled, 60000), "the read did not end");
             string log = window.OnUi(() => control<RichTextBox>("tb_data_log").Text);
             Assert.Equal(1, log.Split(new[] { "1013.2" }, StringSplitOptions.None).Length - 1);
@@ -292,16 +275,16 @@ namespace nordavik.Tests
             received("@>E99,00,00,00,01,64,01<");
             received("@>E99,00,00,00,65,64,00<");
 
-            click("bt_save_data_log");
+            window.Click("bt_save_data_log");
             string[] files = Directory.GetFiles(Path.Combine(window.DataFolder, "Royal_Quametec", "DorviVia", "Logfiles"), "*_data_log_*.csv");
             Assert.Single(files);
             Assert.Equal(log, File.ReadAllText(files[0]));
 
-            click("bt_read_modem_log");
+            window.Click("bt_read_modem_log");
             Assert.True(window.Until(() => control<Button>("bt_read_modem_log").Enabled, 60000));
             received("@>E99,00,00,00,01,64,02<");
             Assert.Contains("1012.8", window.OnUi(() => control<RichTextBox>("tbModemLog").Text));
-            click("bt_clear_modem_log");
+            window.Click("bt_clear_modem_log");
             received("@>E0D,02<");
             Assert.Equal("", window.OnUi(() => control<RichTextBox>("tbModemLog").Text));
         }
@@ -311,20 +294,20 @@ namespace nordavik.Tests
         {
             play_modem(new Dictionary<string, string>() { { "AT+CSQ", "+CSQ: 20,99\r\n\r\nOK" }, { "AT+XYZ", "ERROR" } });
             set(() => control<TextBox>("tbRawATcommand").Text = "AT+CSQ");
-            click("bt_send_AT_command");
+            window.Click("bt_send_AT_command");
             received("@>E92,02,01<");
             Assert.True(window.Until(() => rows("lv_AT_command_result").Contains("RX <- +CSQ: 20,99 <OK>"), 30000),
                 "no reply listed: " + string.Join(" | ", rows("lv_AT_command_result")));
             Assert.Equal(new[] { "modem module started", "TX -> AT+CSQ", "RX <- +CSQ: 20,99 <OK>" }, rows("lv_AT_command_result"));
 
             set(() => control<TextBox>("tbRawATcommand").Text = "AT+XYZ");
-            click("bt_send_AT_command");
+            window.Click("bt_send_AT_command");
             Assert.True(window.Until(() => rows("lv_AT_command_result").Contains("No response"), 30000));
 
-            click("bt_radio_switch_off");
+            window.Click("bt_radio_switch_off");
             Assert.True(window.Until(() => rows("lv_AT_command_result").Contains("modem module stopped"), 30000));
             received("@>E92,02,00<");
-            click("bt_clear_AT_command_result");
+            window.Click("bt_clear_AT_command_result");
             Assert.Empty(rows("lv_AT_command_result"));
         }
 
@@ -332,10 +315,10 @@ namespace nordavik.Tests
         public void The_modem_console_sends_a_frame_and_lists_its_reply()
         {
             set(() => control<TextBox>("tbRawModemCommand").Text = "@>R04<");
-            click("bt_modem_command");
+            window.Click("bt_modem_command");
             Assert.True(window.Until(() => rows("lv_modem_command_result").Contains("RX <- @>R04,41,AC,00,00<")));
             Assert.Equal("TX -> @>R04<", rows("lv_modem_command_result")[0]);
-            click("bt_modem_command_clear");
+            window.Click("bt_modem_command_clear");
             Assert.Empty(rows("lv_modem_command_result"));
         }
 
@@ -354,7 +337,7 @@ namespace nordavik.Tests
                 { "AT+CSQ", "+CSQ: 20,99\r\n\r\nOK" },
             });
             set(() => control<ComboBox>("cb_apn_address").Text = "iot.test");
-            click("bt_set_CATM1");
+            window.Click("bt_set_CATM1");
             Assert.True(window.Until(() => rows("lv_network_test_result").Contains("DONE"), 120000),
                 "the test did not end: " + string.Join(" | ", rows("lv_network_test_result")));
             string[] result = rows("lv_network_test_result");
@@ -373,7 +356,7 @@ namespace nordavik.Tests
         public void The_network_test_stops_when_the_module_does_not_answer()
         {
             play_modem(new Dictionary<string, string>() { { "ATI3", "ERROR" } });
-            click("bt_test_network");
+            window.Click("bt_test_network");
             Assert.True(window.Until(() => rows("lv_network_test_result").Contains("DONE"), 60000));
             Assert.Contains("Fail to get module info", rows("lv_network_test_result"));
         }
@@ -381,13 +364,13 @@ namespace nordavik.Tests
         [Fact]
         public void Weltalor_update_runs_the_platform_test_and_the_QR_page_is_built_from_the_serial()
         {
-            click("bt_update_weltalor");
+            window.Click("bt_update_weltalor");
             received("@>E95<");
             Assert.True(window.Until(() => rows("lv_network_test_result").Contains("WELTALOR: done")));
 
             MainWindow.Setting("qr_page_productiontest", "http://127.0.0.1/qr/?k=");
             set(() => control<Label>("lbl_serialnumber_1").Text = "SN0042");
-            click("bt_open_qrpage");
+            window.Click("bt_open_qrpage");
             // Mono opens it with xdg-open where there is one; either way the page is listed.
             Assert.Contains("http://127.0.0.1/qr/?k=" + WELTALOR_platform.weltalor_functions.Encrypt("SN0042"), rows("lv_network_test_result"));
         }
@@ -395,7 +378,7 @@ namespace nordavik.Tests
         [Fact]
         public void User_login_asks_and_office365_refuses()
         {
-            click_later("user_login");
+            window.Click("user_login", false);
             Form dialog = null;
             Assert.True(window.Until(() => (dialog = Application.OpenForms.OfType<Frm_AddItem>().FirstOrDefault()) != null), "no login dialog");
             set(() =>
@@ -434,7 +417,7 @@ namespace nordavik.Tests
                 }
             };
 
-            click_later("bt_firmware_update");
+            window.Click("bt_firmware_update", false);
             Frm_FirmwareUpdate update = null;
             Assert.True(window.Until(() => (update = Application.OpenForms.OfType<Frm_FirmwareUpdate>().FirstOrDefault()) != null), "the update window did not open");
             Label percent = (Label)typeof(Frm_FirmwareUpdate).GetField("lbl_percent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(update);
@@ -487,18 +470,18 @@ namespace nordavik.Tests
             using (PlayedBarometer barometer = new PlayedBarometer("1010.5 cmH2O", 43))
             {
                 MainWindow.Setting("cbBaroCOM", barometer.PortName);
-                click("btReadBaro");
+                window.Click("btReadBaro");
                 Assert.True(window.Until(() => control<TextBox>("txtBaroValue").Text == "1010.5 cmH2O"));
                 Assert.Equal(1010.5, (double)MainWindow.Setting("reference_baro_pressure"));
             }
 
             MainWindow.Setting("reference_baro_pressure", 1013.25);
             MainWindow.Setting("cbBaroCOM", "ttyS0");
-            click("btReadBaro");
+            window.Click("btReadBaro");
             Assert.True(window.Until(() => control<TextBox>("txtBaroValue").Text == "COM error"));
 
             MainWindow.Setting("cbBaroCOM", "COM7");
-            click("btReadBaro");
+            window.Click("btReadBaro");
             Assert.True(window.Until(() => control<TextBox>("txtBaroValue").Text == "error"));
             Assert.Equal(1013.25, (double)MainWindow.Setting("reference_baro_pressure"));
             MainWindow.Setting("cbBaroCOM", "none");

@@ -92,6 +92,23 @@ namespace nordavik.Tests
             return (T)typeof(Frm_Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
         }
 
+        /// <summary>
+        /// Clicks the control through the window's click handler, on the window's thread; without
+        /// wait it returns at once, for a click that opens a dialog.
+        /// </summary>
+        public void Click(string name, bool wait = true)
+        {
+            object control = typeof(Frm_Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            MethodInvoker click = delegate
+            {
+                typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { control, EventArgs.Empty });
+            };
+            if (wait)
+                Form.Invoke(click);
+            else
+                Form.BeginInvoke(click);
+        }
+
         public T OnUi<T>(Func<T> read)
         {
             return (T)Form.Invoke(read);
@@ -187,9 +204,7 @@ namespace nordavik.Tests
                 Assert.True(window.Until(() => window.Control<ToolStripStatusLabel>("status_label").Text == "T400-0042"));
                 window.OnUi(() => { window.Control<Label>("lbl_external_voltage").Text = "..."; return true; });
 
-                ToolStripStatusLabel status = window.Control<ToolStripStatusLabel>("status_label");
-                window.OnUi(() => typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(window.Form, new object[] { status, EventArgs.Empty }));
+                window.Click("status_label");
                 ContextMenuStrip menu = null;
                 Assert.True(window.Until(() =>
                 {

@@ -86,10 +86,8 @@ namespace nordavik.Tests
                 Assert.True(window.Until(() => state.GetValue(null).ToString() == "done" || state.GetValue(null).ToString() == "idle"));
                 window.OnUi(() => { window.Control<ListView>("lv_productiontest_results").Items.Clear(); return true; });
             }
-            object sender = typeof(Frm_Main).GetField(control, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window.Form);
-            MethodInfo handler = typeof(Frm_Main).GetMethod("on_click_event", BindingFlags.NonPublic | BindingFlags.Instance);
-            // BeginInvoke: a click may open a dialog that waits for the test.
-            window.Form.BeginInvoke((MethodInvoker)delegate { handler.Invoke(window.Form, new object[] { sender, EventArgs.Empty }); });
+            // Not waited for: a click may open a dialog that waits for the test.
+            window.Click(control, false);
         }
 
         void set_text(string control, string text)
