@@ -282,9 +282,12 @@ namespace GalneNo
                     }
                 );
 
-                System.Drawing.Imaging.ImageAttributes attributes = new System.Drawing.Imaging.ImageAttributes();
+                using System.Drawing.Imaging.ImageAttributes attributes = new System.Drawing.Imaging.ImageAttributes();
                 attributes.SetColorMatrix(colorMatrix);
 
+                // The white background keeps transparent areas of an image that needed no scaling
+                // from thresholding as black.
+                g.Clear(Color.White);
                 g.DrawImage(original, new Rectangle(0, 0, original.Width, original.Height), 
                     0, 0, original.Width, original.Height, System.Drawing.GraphicsUnit.Pixel, attributes);
             }

@@ -190,9 +190,11 @@ namespace GalneNo
                     new float[] { 0, 0, 0, 0, 1 }
                 });
                 
-                ImageAttributes attributes = new ImageAttributes();
+                using ImageAttributes attributes = new ImageAttributes();
                 attributes.SetColorMatrix(colorMatrix);
                 
+                // The white background keeps transparent areas from thresholding as black.
+                g.Clear(Color.White);
                 g.DrawImage(original, new Rectangle(0, 0, original.Width, original.Height), 
                            0, 0, original.Width, original.Height, 
                            GraphicsUnit.Pixel, attributes);
@@ -324,8 +326,8 @@ namespace GalneNo
             // Конвертируем байты в строку, кодируя служебные символы
             foreach (byte b in pcxData)
             {
-                // Every byte outside 0x20 to 0x7E becomes a four-character \xHH text escape. For
-                // example, 0x0A becomes the text \x0A and 0xC5 becomes \xC5.
+                // Every byte outside 0x20 to 0x7E, and the backslash, becomes a four-character \xHH
+                // text escape. For example, 0x0A becomes the text \x0A and 0xC5 becomes \xC5.
                 if (b == 0x1E || b == 0x1F)  // Служебные символы
                 {
                     result.Append($"\\x{b:X2}");  // Экранируем служебные символы
@@ -334,9 +336,10 @@ namespace GalneNo
                 {
                     result.Append($"\\x{b:X2}");
                 }
-                else if (b >= 0x20 && b <= 0x7E)  // Обычные печатаемые символы ASCII
+                else if (b >= 0x20 && b <= 0x7E && b != 0x5C)  // Обычные печатаемые символы ASCII
                 {
-                    // Printable ASCII is passed through unchanged, including the backslash itself.
+                    // Printable ASCII other than the backslash, which starts an escape, is passed
+                    // through unchanged.
                     result.Append((char)b);
                 }
                 else
@@ -367,7 +370,7 @@ namespace GalneNo
                 commands.Add($"LOGODEF;IMG_LOGO;{bitmap.Height};{bitmap.Width}"); // Высота, Ширина
                 
                 // Конвертируем изображение в 1-битный формат
-                Bitmap binaryBitmap = ConvertToBinaryBitmap(bitmap, 128);
+                using Bitmap binaryBitmap = ConvertToBinaryBitmap(bitmap, 128);
                 
                 // Читаем данные из битмапа
                 BitmapData bitmapData = binaryBitmap.LockBits(new Rectangle(0, 0, binaryBitmap.Width, binaryBitmap.Height),
@@ -411,7 +414,7 @@ namespace GalneNo
                 }
                 finally
                 {
-                    // binaryBitmap is unlocked here but is not disposed.
+                    // binaryBitmap is unlocked here and disposed by its using declaration.
                     binaryBitmap.UnlockBits(bitmapData);
                 }
                 

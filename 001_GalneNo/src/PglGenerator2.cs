@@ -174,9 +174,11 @@ namespace GalneNo
                     new float[] { 0, 0, 0, 0, 1 }
                 });
                 
-                ImageAttributes attributes = new ImageAttributes();
+                using ImageAttributes attributes = new ImageAttributes();
                 attributes.SetColorMatrix(colorMatrix);
                 
+                // The white background keeps transparent areas from thresholding as black.
+                g.Clear(Color.White);
                 g.DrawImage(original, new Rectangle(0, 0, original.Width, original.Height), 
                            0, 0, original.Width, original.Height, 
                            GraphicsUnit.Pixel, attributes);
@@ -196,8 +198,8 @@ namespace GalneNo
                 // Устанавливаем значения заголовка PCX
                 header[0] = 0x0A; // Manufacturer (Zsoft .pcx file)
                 header[1] = 0x05; // Version 5
-                // The header says 1 (RLE) while the rows below are written unencoded.
-                header[2] = 0x01; // Encoding (1 = RLE)
+                // The rows below are written unencoded, so the header says 0, not 1 (RLE).
+                header[2] = 0x00; // Encoding (0 = none, 1 = RLE)
                 header[3] = 0x01; // Bits per pixel
                 
                 // Размеры изображения (ширина-1, высота-1)
@@ -218,10 +220,9 @@ namespace GalneNo
                 
                 // Прочие поля заголовка
                 header[65] = 0x01; // Number of color planes (1 = monochrome)
-                header[66] = (byte)(bitmap.Width & 0xFF);  // Bytes per line (low)
-                // This field holds the pixel width, while each row below is written as (Width + 7)
-                // / 8 bytes.
-                header[67] = (byte)((bitmap.Width >> 8) & 0xFF);  // Bytes per line (high)
+                header[66] = (byte)((bitmap.Width + 7) / 8 & 0xFF);  // Bytes per line (low)
+                // This field holds the byte count of each row below, (Width + 7) / 8.
+                header[67] = (byte)((bitmap.Width + 7) / 8 >> 8 & 0xFF);  // Bytes per line (high)
                 header[68] = (byte)(bitmap.Height & 0xFF);  // Image height (low)
                 header[69] = (byte)((bitmap.Height >> 8) & 0xFF);  // Image height (high)
                 

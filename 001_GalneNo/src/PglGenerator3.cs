@@ -35,7 +35,7 @@ namespace GalneNo
 
             r.Add("~CREATE;IMG_FORM;1");
             r.Add($"SCALE;DOT;{dpi};{dpi}");
-            r.Add("BITMAP;0;0;;;" + imageS);
+            r.Add($"BITMAP;0;0;{res.Item1};{res.Item2};{imageS}");
             r.Add("END");
 
             int cnt = copy ?? 1;
@@ -177,9 +177,11 @@ namespace GalneNo
                         new float[] {0, 0, 0, 0, 1}                 // Смещение
                     });
 
-                ImageAttributes attributes = new ImageAttributes();
+                using ImageAttributes attributes = new ImageAttributes();
                 attributes.SetColorMatrix(colorMatrix);
 
+                // The white background keeps transparent areas from thresholding as black.
+                g.Clear(Color.White);
                 g.DrawImage(original,
                     new Rectangle(0, 0, original.Width, original.Height),
                     0, 0, original.Width, original.Height,

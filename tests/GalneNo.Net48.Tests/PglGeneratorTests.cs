@@ -76,5 +76,115 @@ namespace GalneNo.Net48.Tests
             Assert.Contains("~CREATE;IMG_FORM;1\r\nSCALE;DOT;203;203\r\nLOGO\r\n0;0;IMG_LOGO\r\nSTOP\r\nEND\r\n", job);
             Assert.EndsWith("~EXECUTE;IMG_FORM;2\r\n~NORMAL\r\n~DELETE FORM;IMG_FORM\r\n~DELETE LOGO;IMG_LOGO\r\n", job);
         }
+
+        /// <summary>A 100 x 50 label image with a black 16 x 4 block in its top-left corner on a transparent background.</summary>
+        private static Bitmap TransparentImageWithBlock()
+        {
+            var image = new Bitmap(100, 50);
+            using (var g = Graphics.FromImage(image))
+            {
+                g.Clear(Color.Transparent);
+                g.FillRectangle(Brushes.Black, 0, 0, 16, 4);
+            }
+            return image;
+        }
+
+        /// <summary>Rows of 1-bit data, rowBytes each: only the block's first 2 bytes of the first 4 rows are set.</summary>
+        private static void AssertOnlyBlock(byte[] rows, int rowBytes)
+        {
+            Assert.Equal(rowBytes * 50, rows.Length);
+            for (int y = 0; y < 50; y++)
+                for (int x = 0; x < rowBytes; x++)
+                    Assert.Equal(y < 4 && x < 2 ? 0xFF : 0x00, rows[y * rowBytes + x]);
+        }
+
+        [Fact]
+        public void Transparent_background_of_an_image_that_fits_the_label_prints_white()
+        {
+            string job;
+            using (var image = TransparentImageWithBlock())
+                job = PglGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 0, 1, null, 128, 203);
+            byte[] bytes = Encoding.GetEncoding(1251).GetBytes(job);
+
+            int logo = job.IndexOf("~LOGO;IMG_LOGO;PCX;", StringComparison.Ordinal);
+            int lf = job.IndexOf('\n', logo);
+            int count = int.Parse(job.Substring(logo + 19, lf - logo - 19));
+            AssertOnlyBlock(UnPcx(bytes, lf + 1 + 128, count - 128), BitConverter.ToUInt16(bytes, lf + 1 + 66));
+        }
+
+        [Fact]
+        public void PglGenerator1_prints_a_transparent_background_white()
+        {
+            string job;
+            using (var image = TransparentImageWithBlock())
+                job = PglGenerator1.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+
+            // The logo's PCX follows its header line (ended by AppendLine) as text with \xHH escapes,
+            // up to ~RASTEREND.
+            string header = "~LOGO;IMG_LOGO;PCX" + Environment.NewLine;
+            int start = job.IndexOf(header, StringComparison.Ordinal) + header.Length;
+            string text = job.Substring(start, job.IndexOf("~RASTEREND", start, StringComparison.Ordinal) - start);
+            var pcx = new System.Collections.Generic.List<byte>();
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (text[i] == '\\' && i + 3 < text.Length && text[i + 1] == 'x')
+                {
+                    pcx.Add(Convert.ToByte(text.Substring(i + 2, 2), 16));
+                    i += 3;
+                }
+                else pcx.Add((byte)text[i]);
+            }
+            byte[] bytes = pcx.ToArray();
+            AssertOnlyBlock(UnPcx(bytes, 128, bytes.Length - 128), BitConverter.ToUInt16(bytes, 66));
+        }
+
+        [Fact]
+        public void PglGenerator2_pcx_reads_back_as_its_header_declares()
+        {
+            string job;
+            using (var image = new Bitmap(100, 50))
+            {
+                using (var g = Graphics.FromImage(image))
+                {
+                    g.Clear(Color.White);
+                    g.FillRectangle(Brushes.Black, 0, 0, 16, 4);
+                }
+                job = PglGenerator2.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+            }
+
+            // The PCX bytes follow the logo line, as code page 1251 text, up to ~RASTEREND.
+            int start = job.IndexOf("~LOGO;IMG_LOGO;PCX\r\n", StringComparison.Ordinal) + 20;
+            byte[] bytes = Encoding.GetEncoding(1251).GetBytes(
+                job.Substring(start, job.IndexOf("~RASTEREND", start, StringComparison.Ordinal) - start));
+            // Encoding 1 is run-length data, 0 raw rows; each row holds the header's bytes per line.
+            byte[] rows = bytes[2] == 1 ? UnPcx(bytes, 128, bytes.Length - 128) : bytes.Skip(128).ToArray();
+            AssertOnlyBlock(rows, BitConverter.ToUInt16(bytes, 66));
+        }
+
+        [Fact]
+        public void PglGenerator3_format_1_bitmap_gives_its_width_and_height()
+        {
+            string job;
+            using (var image = new Bitmap(100, 50))
+            {
+                using (var g = Graphics.FromImage(image))
+                    g.Clear(Color.White);
+                job = PglGenerator3.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+            }
+
+            string bitmap = job.Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("BITMAP;"));
+            Assert.Equal("BITMAP;0;0;100;50;" + new string('0', 13 * 50 * 2), bitmap);
+        }
+
+        [Fact]
+        public void PglGenerator3_prints_a_transparent_background_white()
+        {
+            string job;
+            using (var image = TransparentImageWithBlock())
+                job = PglGenerator3.GeneratePglFromImage1(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+
+            string hex = job.Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("BITMAP;")).Substring("BITMAP;0;0;100;50;".Length);
+            AssertOnlyBlock(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray(), 13);
+        }
     }
 }

@@ -88,6 +88,9 @@ public class MagickVectorizer
                     {
                         using (var imagePrsWmzSvg = new MagickImage(svgStream))
                         {
+                            // The SVG settings go on the image that is written as SVG.
+                            imagePrsWmzSvg.Settings.SetDefine(MagickFormat.Svg, "vector-effect", "non-scaling-stroke");
+                            imagePrsWmzSvg.Settings.SetDefine(MagickFormat.Svg, "simplify", "0.8");
                             imagePrsWmzSvg.Format = MagickFormat.Svg;
                             using (var svgStreamPrsWmzSvg = new MemoryStream())
                             {
@@ -159,9 +162,11 @@ public class MagickVectorizer
     private string SetSvgSize(string svgContent, float widthPt, float heightPt)
     {
         // Заменяем атрибуты width и height в SVG
+        // The new sizes are written with the invariant culture: SVG lengths take a point, not the
+        // comma of a culture such as Russian.
         return svgContent.Replace(
             $"width=\"{GetWidthFromSvg(svgContent)}\" height=\"{GetHeightFromSvg(svgContent)}\"",
-            $"width=\"{widthPt}\" height=\"{heightPt}\""
+            FormattableString.Invariant($"width=\"{widthPt}\" height=\"{heightPt}\"")
         );
     }
 

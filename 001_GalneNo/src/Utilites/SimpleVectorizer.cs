@@ -109,9 +109,21 @@ namespace GalneNo.Utilites
                 bitmap.PixelFormat);
 
             // Int32Rect.Empty copies the whole image. The buffer size is Height * Stride of the
-            // locked 32bpp bitmap.
-            bitmapSource.CopyPixels(System.Windows.Int32Rect.Empty,
-                bitmapData.Scan0, bitmapData.Height * bitmapData.Stride, bitmapData.Stride);
+            // locked 32bpp bitmap. The source is first converted to Bgra32, the byte layout of
+            // Format32bppArgb, whatever format it was decoded in (24-bit JPEG, palette PNG...).
+            try
+            {
+                new FormatConvertedBitmap(bitmapSource, PixelFormats.Bgra32, null, 0).CopyPixels(System.Windows.Int32Rect.Empty,
+                    bitmapData.Scan0, bitmapData.Height * bitmapData.Stride, bitmapData.Stride);
+            }
+            catch
+            {
+                // A failed copy releases the bitmap here, as the caller's using block does not
+                // have it yet.
+                bitmap.UnlockBits(bitmapData);
+                bitmap.Dispose();
+                throw;
+            }
 
             bitmap.UnlockBits(bitmapData);
             return bitmap;

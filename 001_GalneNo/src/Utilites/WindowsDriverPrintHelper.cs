@@ -429,10 +429,11 @@ public static class WindowsDriverPrintHelper
                 // Default settings come from the first sheet; QueryPageSettings then sets each
                 // page, so mixed sizes can share one job.
                 ConfigurePage(document.DefaultPageSettings, document.PrinterSettings, sheets[0]);
-                // Duplex is on for the whole job if any sheet has a back; in that job single-sided
-                // sheets still print one page each.
-                bool duplex = sheets.Any(s => s.Back != null);
-                if (duplex && document.PrinterSettings.CanDuplex)
+                // Duplex is on for the whole job if any sheet has a back and the printer can; in
+                // that job a single-sided sheet gets a blank back page, so the next front starts
+                // a new card.
+                bool duplex = sheets.Any(s => s.Back != null) && document.PrinterSettings.CanDuplex;
+                if (duplex)
                     document.PrinterSettings.Duplex = Duplex.Vertical;
                 else
                     document.PrinterSettings.Duplex = Duplex.Simplex;
@@ -460,10 +461,10 @@ public static class WindowsDriverPrintHelper
                     // stretch the image.
                     float w = (float)(sheet.Width / 25.4 * 100), h = (float)(sheet.Height / 25.4 * 100);
                     Log.Write($"Windows batch page: index={index}, copy={copyIndex}, back={printBack}, requested={sheet.Width:0.###}x{sheet.Height:0.###} mm, driverBounds={(e.PageBounds.Width * 0.254):0.###}x{(e.PageBounds.Height * 0.254):0.###} mm, paper={e.PageSettings.PaperSize.PaperName}");
-                    graphics.DrawImage(image, new RectangleF(0, 0, w, h));
-                    // After a front with a back, the next page is that back; otherwise the copy is
-                    // done and index moves on after the sheet's last copy.
-                    if (sheet.Back != null && !backSide) backSide = true;
+                    if (!backSide || printBack) graphics.DrawImage(image, new RectangleF(0, 0, w, h));
+                    // After a front with a back, or any front in a duplex job, the next page is its
+                    // back; otherwise the copy is done and index moves on after the sheet's last copy.
+                    if ((sheet.Back != null || duplex) && !backSide) backSide = true;
                     else
                     {
                         backSide = false;
@@ -476,7 +477,7 @@ public static class WindowsDriverPrintHelper
                 // EndPrint also reports a cancel raised by the print controller, not only the one
                 // set in PrintPage.
                 document.EndPrint += (_, e) => wasCancelled |= e.Cancel;
-                Log.Write($"Windows batch: printer={printer}, sheets={sheets.Count}, pages={sheets.Sum(s => (long)s.Copies * (s.Back == null ? 1 : 2))}");
+                Log.Write($"Windows batch: printer={printer}, sheets={sheets.Count}, pages={sheets.Sum(s => (long)s.Copies * (s.Back == null && !duplex ? 1 : 2))}");
                 document.Print();
                 // The cancel callback is checked again after Print, so a cancel that comes after
                 // the last page still reports not submitted.
