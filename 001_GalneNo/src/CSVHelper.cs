@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Security.Principal;
 using System.Windows;
-using System.Windows.Controls;
 using System.Text.Json;
 
 
@@ -25,7 +24,9 @@ namespace GalneNo
 
             foreach (var line in Regex.Split(csv, @"\r\n|\n|\r").ToList().Where(s => !string.IsNullOrEmpty(s)))
             {
-                string[] arr = Regex.Split(line, separator);
+                // The separator is split on as plain text and only outside quotes (an even number of
+                // quotes follows it), so a quoted field keeps its separators.
+                string[] arr = Regex.Split(line, Regex.Escape(separator) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
                 for (int i = 0; i < arr.Length; i++)
                 {
                     var t = arr[i].Trim('"');

@@ -198,6 +198,8 @@ namespace GalneNo
                         {
                             Reconnect();
                         }
+                        // Переподключение запускает свой цикл прослушивания, этот цикл завершается
+                        break;
                     }
                 }
             });
@@ -221,6 +223,13 @@ namespace GalneNo
         {
             try
             {
+                // Таймаут для сброса буфера если штрихкод считан не полностью; проверяется до новых
+                // клавиш, которые обновляют время последней клавиши
+                if (_barcodeBuffer.Length > 0 && (DateTime.Now - _lastKeyTime).TotalSeconds > 1.0)
+                {
+                    _barcodeBuffer.Clear();
+                }
+
                 // Стандартный формат HID-клавиатурного отчета:
                 // Байт 0: Модификаторы (Ctrl, Shift, Alt, etc.)
                 // Байт 1: Резерв (обычно 0)
@@ -258,7 +267,8 @@ namespace GalneNo
                         else
                         {
                             // Конвертируем код клавиши в символ
-                            char keyChar = ConvertHIDKeyCodeToChar(keyCode);
+                            // Левый (0x02) или правый (0x20) Shift в байте модификаторов
+                            char keyChar = ConvertHIDKeyCodeToChar(keyCode, (data[0] & 0x22) != 0);
                             if (keyChar != '\0')
                             {
                                 _barcodeBuffer.Append(keyChar);
@@ -267,12 +277,6 @@ namespace GalneNo
                         }
                     }
                 }
-
-                // Таймаут для сброса буфера если штрихкод считан не полностью
-                if (_barcodeBuffer.Length > 0 && (DateTime.Now - _lastKeyTime).TotalSeconds > 1.0)
-                {
-                    _barcodeBuffer.Clear();
-                }
             }
             catch (Exception ex)
             {
@@ -280,8 +284,41 @@ namespace GalneNo
             }
         }
 
-        private char ConvertHIDKeyCodeToChar(byte keyCode)
+        private char ConvertHIDKeyCodeToChar(byte keyCode, bool shift)
         {
+            // С Shift: заглавные буквы и верхние символы клавиш; прочие клавиши как без Shift
+            char shifted = !shift ? '\0' : keyCode switch
+            {
+                // Цифры
+                0x1E => '!', 0x1F => '@', 0x20 => '#', 0x21 => '$', 0x22 => '%',
+                0x23 => '^', 0x24 => '&', 0x25 => '*', 0x26 => '(', 0x27 => ')',
+
+                // Буквы
+                0x04 => 'A', 0x05 => 'B', 0x06 => 'C', 0x07 => 'D', 0x08 => 'E',
+                0x09 => 'F', 0x0A => 'G', 0x0B => 'H', 0x0C => 'I', 0x0D => 'J',
+                0x0E => 'K', 0x0F => 'L', 0x10 => 'M', 0x11 => 'N', 0x12 => 'O',
+                0x13 => 'P', 0x14 => 'Q', 0x15 => 'R', 0x16 => 'S', 0x17 => 'T',
+                0x18 => 'U', 0x19 => 'V', 0x1A => 'W', 0x1B => 'X', 0x1C => 'Y',
+                0x1D => 'Z',
+
+                // Специальные символы
+                0x2D => '_', // Minus
+                0x2E => '+', // Equal
+                0x2F => '{', // Left bracket
+                0x30 => '}', // Right bracket
+                0x31 => '|', // Backslash
+                0x33 => ':', // Semicolon
+                0x34 => '"', // Quote
+                0x35 => '~', // Grave accent
+                0x36 => '<', // Comma
+                0x37 => '>', // Period
+                0x38 => '?', // Forward slash
+
+                _ => '\0'
+            };
+            if (shifted != '\0')
+                return shifted;
+
             // Конвертация HID кодов клавиш в символы
             return keyCode switch
             {

@@ -64,8 +64,12 @@ namespace GalneNo
                         listenTask = HandleIncomingConnections();
                         listenTask.GetAwaiter().GetResult();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        // Closing the listener in stop_postec ends the wait for a request; any other
+                        // failure is logged.
+                        if (runServer)
+                            GalneNo.Log.Write(e);
                     }
 
                     // Close the listener
@@ -141,70 +145,86 @@ namespace GalneNo
                 HttpListenerRequest req = ctx.Request;
                 HttpListenerResponse resp = ctx.Response;
 
-                // Print out some info about the request
-                Console.WriteLine("Request #: {0}", ++requestCount);
-                Console.WriteLine(req.Url.ToString());
-                Console.WriteLine(req.HttpMethod);
-                Console.WriteLine(req.UserHostName);
-                Console.WriteLine(req.UserAgent);
-                Console.WriteLine();
-
-                if (req.HttpMethod == "POST")
+                // A request that fails (e.g. the client leaves while the reply is written) is
+                // logged and dropped; the server goes on with the next one.
+                try
                 {
-                    String data = GetRequestPostData(req);
-                    if (data != null && !data.Equals(""))
+                    // Print out some info about the request
+                    Console.WriteLine("Request #: {0}", ++requestCount);
+                    Console.WriteLine(req.Url.ToString());
+                    Console.WriteLine(req.HttpMethod);
+                    Console.WriteLine(req.UserHostName);
+                    Console.WriteLine(req.UserAgent);
+                    Console.WriteLine();
+
+                    if (req.HttpMethod == "POST")
                     {
-                        try
+                        String data = GetRequestPostData(req);
+                        if (data != null && !data.Equals(""))
                         {
-                            byte[] data_resp = null;
-                            if (c_reader.PreviewElement.print_pelem.print_go)
+                            try
                             {
-                                Console.WriteLine("Печать занята");
-                                data_resp = myencoding.GetBytes("FALSE");
+                                byte[] data_resp = null;
+                                if (c_reader.PreviewElement.print_pelem.print_go)
+                                {
+                                    Console.WriteLine("Печать занята");
+                                    data_resp = myencoding.GetBytes("FALSE");
+                                    resp.ContentType = "text/html";
+                                    resp.ContentEncoding = myencoding;
+                                    resp.ContentLength64 = data_resp.Length;
+                                    await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
+                                    resp.Close();
+                                    continue;
+                                }
+                                else
+                                {
+                                    Console.WriteLine("Начинаем печатать:");
+                                    Console.WriteLine(data);
+
+                                    WpfUtils.JsonServerMsg msg = JsonConvert.DeserializeObject<WpfUtils.JsonServerMsg>(data);
+                                
+                                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                                    {
+                                        string pdf_name_tmp = null;
+                                        if (pdf_name != null)
+                                        {
+                                            try
+                                            {
+                                                pdf_name_tmp = pdf_name.Split(".pdf")[0];
+                                                pdf_name_tmp = pdf_name_tmp + "_" + DateTime.Now.ToString("dd_MM_yy__HH_mm_ss") + ".pdf";
+                                            }
+                                            catch (Exception)
+                                            {
+                                                return;
+                                            }
+                                        }
+
+                                        MainWindow.mw.Print(PQ, 0, 1, copy, msg, pdf_name_tmp, null);
+                                    });
+                                }
+
+                                data_resp = myencoding.GetBytes("TRUE");
                                 resp.ContentType = "text/html";
                                 resp.ContentEncoding = myencoding;
                                 resp.ContentLength64 = data_resp.Length;
                                 await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
                                 resp.Close();
-                                continue;
                             }
-                            else
+                            catch (Exception ex)
                             {
-                                Console.WriteLine("Начинаем печатать:");
-                                Console.WriteLine(data);
-
-                                WpfUtils.JsonServerMsg msg = JsonConvert.DeserializeObject<WpfUtils.JsonServerMsg>(data);
-                                
-                                System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                                {
-                                    string pdf_name_tmp = null;
-                                    if (pdf_name != null)
-                                    {
-                                        try
-                                        {
-                                            pdf_name_tmp = pdf_name.Split(".pdf")[0];
-                                            pdf_name_tmp = pdf_name_tmp + "_" + DateTime.Now.ToString("dd_MM_yy__hh_mm_ss") + ".pdf";
-                                        }
-                                        catch (Exception)
-                                        {
-                                            return;
-                                        }
-                                    }
-
-                                    MainWindow.mw.Print(PQ, 0, 1, copy, msg, pdf_name_tmp, null);
-                                });
+                                GalneNo.Log.Write(ex);
+                                Console.WriteLine("Неверный запрос");
+                                byte[] data_err = myencoding.GetBytes("FALSE");
+                                resp.ContentType = "text/html";
+                                resp.ContentEncoding = myencoding;
+                                resp.ContentLength64 = data_err.Length;
+                                await resp.OutputStream.WriteAsync(data_err, 0, data_err.Length);
+                                resp.Close();
                             }
-
-                            data_resp = myencoding.GetBytes("TRUE");
-                            resp.ContentType = "text/html";
-                            resp.ContentEncoding = myencoding;
-                            resp.ContentLength64 = data_resp.Length;
-                            await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
-                            resp.Close();
                         }
-                        catch (Exception ex)
+                        else
                         {
-                            GalneNo.Log.Write(ex);
+                            // A POST without a body is answered like any other wrong request.
                             Console.WriteLine("Неверный запрос");
                             byte[] data_err = myencoding.GetBytes("FALSE");
                             resp.ContentType = "text/html";
@@ -214,29 +234,34 @@ namespace GalneNo
                             resp.Close();
                         }
                     }
-                }
-                else if (req.HttpMethod == "OPTIONS")
-                {
-                    resp.AddHeader("Access-Control-Allow-Private-Network", "true");
-                    resp.AddHeader("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
-                    resp.StatusCode = (int)HttpStatusCode.OK;
-                    byte[] data = myencoding.GetBytes(String.Empty);
-                    resp.ContentEncoding = myencoding;
-                    resp.ContentLength64 = data.Length;
-                    await resp.OutputStream.WriteAsync(data, 0, data.Length);
-                    resp.Close();
-                }
-                else
-                {
-                    Console.WriteLine("Неверный запрос");
+                    else if (req.HttpMethod == "OPTIONS")
+                    {
+                        resp.AddHeader("Access-Control-Allow-Private-Network", "true");
+                        resp.AddHeader("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
+                        resp.StatusCode = (int)HttpStatusCode.OK;
+                        byte[] data = myencoding.GetBytes(String.Empty);
+                        resp.ContentEncoding = myencoding;
+                        resp.ContentLength64 = data.Length;
+                        await resp.OutputStream.WriteAsync(data, 0, data.Length);
+                        resp.Close();
+                    }
+                    else
+                    {
+                        Console.WriteLine("Неверный запрос");
 
-                    // Write the response info
-                    byte[] data_err = myencoding.GetBytes("FALSE");
-                    resp.ContentType = "text/html";
-                    resp.ContentEncoding = myencoding;
-                    resp.ContentLength64 = data_err.Length;
-                    await resp.OutputStream.WriteAsync(data_err, 0, data_err.Length);
-                    resp.Close();
+                        // Write the response info
+                        byte[] data_err = myencoding.GetBytes("FALSE");
+                        resp.ContentType = "text/html";
+                        resp.ContentEncoding = myencoding;
+                        resp.ContentLength64 = data_err.Length;
+                        await resp.OutputStream.WriteAsync(data_err, 0, data_err.Length);
+                        resp.Close();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    GalneNo.Log.Write(ex);
+                    resp.Abort();
                 }
             }
         }

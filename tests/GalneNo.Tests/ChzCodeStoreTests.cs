@@ -110,6 +110,9 @@ public class ChzCodeStoreTests : IDisposable
     [Theory]
     // The tail is cut at the first "91" from index 18 on: the one inside the GTIN stays.
     [InlineData(Code1, "01" + Gtin + "21ABC123")]
+    // A "91" inside the serial is not the key, with group separators or without.
+    [InlineData("01" + Gtin + "21" + "AB91CD" + "91EE06" + "92tail", "01" + Gtin + "21AB91CD")]
+    [InlineData("01" + Gtin + "21" + "AB91CD" + "\u001d91EE06" + "\u001d92tail", "01" + Gtin + "21AB91CD\u001d")]
     [InlineData("0104600000000011215abc", "0104600000000011215abc")]
     [InlineData("91abc", "91abc")]
     [InlineData(" ", "")]

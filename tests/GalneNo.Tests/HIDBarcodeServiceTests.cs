@@ -47,4 +47,23 @@ public class HIDBarcodeServiceTests
 
         Assert.Equal(new[] { "2" }, scanned);
     }
+
+    [Fact]
+    public void ShiftGivesUpperCaseLettersAndShiftedSymbols()
+    {
+        using var service = new HIDBarcodeService();
+        var scanned = new List<string>();
+        service.BarcodeScanned += (_, data) => scanned.Add(data.Barcode);
+
+        // Byte 0 holds the modifiers: 0x02 is left Shift, 0x20 right Shift.
+        foreach (var report in new[]
+                 {
+                     new byte[] { 0x02, 0, 0x04, 0x1E, 0, 0, 0, 0 },   // "A!"
+                     new byte[] { 0x20, 0, 0x2D, 0x34, 0, 0, 0, 0 },   // "_\""
+                     Report(0x04, 0x1E, 0x28),                          // "a1", Enter
+                 })
+            Process.Invoke(service, new object[] { report, report.Length });
+
+        Assert.Equal(new[] { "A!_\"a1" }, scanned);
+    }
 }

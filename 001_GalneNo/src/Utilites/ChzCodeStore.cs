@@ -2,6 +2,7 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace GalneNo.Utilites;
 
@@ -184,11 +185,14 @@ public static class ChzCodeStore
         if (string.IsNullOrWhiteSpace(code))
             return "";
 
-        // Searches for "91" only from index 18 onward when the code is longer than 18 characters.
-        // For a 31-character code with "91" at index 25, the first 25 characters are returned. If
-        // "91" is not found, the whole code is returned.
+        // Searches for the key "91" only from index 18 onward when the code is longer than 18
+        // characters. The key is the "91" whose four characters are followed by "92" (after a group
+        // separator or not), so a "91" inside the serial is passed over. For a code with the key at
+        // index 25, the first 25 characters are returned. If no key is found, the whole code is
+        // returned.
         var start = code.Length > 18 ? 18 : 0;
-        var idx = code.IndexOf("91", start, StringComparison.Ordinal);
+        var key = Regex.Match(code[start..], "91.{4}\u001d?92");
+        var idx = key.Success ? start + key.Index : -1;
         return idx > 0 ? code[..idx] : code;
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -7,7 +8,8 @@ namespace GalneNo.windows
 {
     /// <summary>
     /// Each value is stored as its ToString text and parsed back by column type, so the round trip
-    /// depends on the text form of the current culture.
+    /// depends on the text form of the current culture. A DateTime is stored in its round-trip
+    /// form and a byte array as Base64; earlier DateTime text is still read by the culture.
     /// </summary>
     public static class DataTableSerializer
     {
@@ -41,7 +43,8 @@ namespace GalneNo.windows
                         continue;
                     }
                     writer.Write(false);
-                    writer.Write(val.ToString());
+                    writer.Write(val is DateTime dt ? dt.ToString("o", CultureInfo.InvariantCulture)
+                        : val is byte[] bytes ? Convert.ToBase64String(bytes) : val.ToString());
                 }
             }
 
@@ -79,7 +82,19 @@ namespace GalneNo.windows
                     if (!isNull)
                     {
                         string val = reader.ReadString();
-                        row[c] = Convert.ChangeType(val, table.Columns[c].DataType);
+                        Type colType = table.Columns[c].DataType;
+                        // Guid, TimeSpan and byte[] are not IConvertible and are parsed by their own
+                        // type; a DateTime not in the round-trip form goes to ChangeType.
+                        if (colType == typeof(DateTime) && DateTime.TryParseExact(val, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime dt))
+                            row[c] = dt;
+                        else if (colType == typeof(Guid))
+                            row[c] = Guid.Parse(val);
+                        else if (colType == typeof(TimeSpan))
+                            row[c] = TimeSpan.Parse(val, CultureInfo.InvariantCulture);
+                        else if (colType == typeof(byte[]))
+                            row[c] = Convert.FromBase64String(val);
+                        else
+                            row[c] = Convert.ChangeType(val, colType);
                     }
                 }
                 table.Rows.Add(row);
