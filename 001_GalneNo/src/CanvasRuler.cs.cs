@@ -294,7 +294,7 @@ private void DrawTicks(DrawingContext drawingContext)
 
 private static bool TouchesCornerLabel(Rect labelRect)
 {
-    return labelRect.IntersectsWith(new Rect(0, 0, 72, RulerSize));
+    return labelRect.IntersectsWith(new Rect(0, 0, CornerLabelClearance, RulerSize));
 }
 
 private void DrawSelection(DrawingContext drawingContext)

@@ -228,7 +228,7 @@ namespace GalneNo
                 // Remote buffers for this order and GTIN are set to zero locally, so the orders
                 // grid stops offering codes that are now in the store. The next order load
                 // replaces these values.
-                foreach (SuzOrderBuffer loadedBuffer in remoteOrders.Where(o => o.OrderId == row.OrderId).SelectMany(o => o.Buffers).Where(b => b.Gtin == row.Gtin))
+                foreach (SuzOrderBuffer loadedBuffer in remoteOrders.Where(o => o.OrderId == row.OrderId).SelectMany(o => o.Buffers ?? new List<SuzOrderBuffer>()).Where(b => b.Gtin == row.Gtin))
                     loadedBuffer.LeftInBuffer = 0;
                 // The cache is rewritten only if it already exists. A failure here is logged and
                 // does not undo the codes already saved.

@@ -19,6 +19,8 @@ namespace GalneNo
 {
     public partial class MainWindow : Window
     {
+        private Timer progressResetTimer;
+
         /// <summary>
         /// Prints rows c1..c2-1 of the current template on a worker thread. With msg set the range
         /// is replaced by 0..msg.tickets.Count, so c1 and c2 are ignored. Errors are logged and
@@ -93,8 +95,9 @@ namespace GalneNo
                 }
                 if (copy != null)
                 {
-                    // Example: 6 labels with copy 4 give all_labels_print = 24, which the sheet
-                    // split below divides by Ncolumns*Nrows.
+                    // Example: 6 labels with copy 4 give all_labels_print = 24, the total that
+                    // the progress counts up to; the sheet split below divides each row's own
+                    // count by Ncolumns*Nrows.
                     print_pelem.all_labels_print = num_labels * copy.Value;
                 }
                 else
@@ -265,32 +268,34 @@ namespace GalneNo
                     //если печатаем этикетку без принтера, то отступы учитывать не надо
                     double marginLeft = print_pelem.document == null ? 0 : print_pelem.marginLeft;
                     double first_margintop_for_img = print_pelem.document == null ? 0 : print_pelem.marginTop;
-                    // Manual mode lays out whole sheets from the total label count; server,
-                    // scanner and Excel modes fill sheets copy by copy.
+                    // Manual mode lays out whole sheets from the row's label count (its copies
+                    // times copy); server, scanner and Excel modes fill sheets copy by copy.
                     if (pelem.server_mode == false && pelem.scaner_mode == false && print_pelem.IsExcelPrint() == false)
                     {
                         counter++;
                         {
+                            int row_labels = copy != null ? N * copy.Value : N;
                             //24 / 4 = 6 - целая часть
-                            int col = print_pelem.all_labels_print / (print_pelem.Ncolumns * print_pelem.Nrows);
+                            int col = row_labels / (print_pelem.Ncolumns * print_pelem.Nrows);
                             //24 % 4 = 0 - остаток
-                            int ost = print_pelem.all_labels_print - (col * print_pelem.Ncolumns * print_pelem.Nrows);
+                            int ost = row_labels - (col * print_pelem.Ncolumns * print_pelem.Nrows);
                             {
 
                                 // One sheet is built with the first cell of each row getting
                                 // marginLeft and the other cells marginLeft2. It is then printed
-                                // col times through the copy argument.
-                                for (var x = 0; x < (print_pelem.Ncolumns * print_pelem.Nrows); x++)
-                                {
-                                    if (x == 0)
-                                        print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = marginLeft, marginTop = first_margintop_for_img });
-                                    else if (x % print_pelem.Ncolumns == 0)
-                                        print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = marginLeft, marginTop = first_margintop_for_img });
-                                    else
-                                        print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = print_pelem.marginLeft2, marginTop = first_margintop_for_img });
-                                }
+                                // col times through the copy argument; with no full sheet
+                                // (col 0) none is built.
                                 if (col > 0)
                                 {
+                                    for (var x = 0; x < (print_pelem.Ncolumns * print_pelem.Nrows); x++)
+                                    {
+                                        if (x == 0)
+                                            print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = marginLeft, marginTop = first_margintop_for_img });
+                                        else if (x % print_pelem.Ncolumns == 0)
+                                            print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = marginLeft, marginTop = first_margintop_for_img });
+                                        else
+                                            print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = print_pelem.marginLeft2, marginTop = first_margintop_for_img });
+                                    }
                                     currentPrintStage = "Печать полного листа этикеток";
                                     // Example: 24 labels on a 2x2 sheet give col = 6, ost = 0, so
                                     // one sheet is printed with 6 copies and no partial sheet
@@ -502,8 +507,9 @@ namespace GalneNo
 
                     Timer t1 = null;
                     // The counters are zeroed one second later, so the finished count stays
-                    // visible briefly. The timer disposes itself on its first tick.
-                    t1 = new Timer((state) =>
+                    // visible briefly. The timer disposes itself on its first tick; the field
+                    // keeps it from being collected before then.
+                    progressResetTimer = t1 = new Timer((state) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {

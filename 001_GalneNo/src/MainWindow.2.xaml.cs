@@ -19,16 +19,15 @@ namespace GalneNo {
 
         /// <summary>
         /// The Closing handlers (MainWin_Closing, the ChZ guard) run first; if they cancel, nothing
-        /// else happens. Then closing the main window stops the local server and the scanner, asks about
-        /// unsaved changes and any running print. Setting e.Cancel to true keeps the window open.
+        /// else happens. Then closing the main window asks about unsaved changes and any running print,
+        /// and stops the local server and the scanner only once the close goes ahead. Setting e.Cancel
+        /// to true keeps the window open.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
             base.OnClosing(e);
             if (e.Cancel) return;
             MessageBoxResult result;
-            HttpServer.stop_postec();
-            DeInitBarcodeScaner();
             if (MGrid.Visibility == Visibility.Visible)
             {
                 // The template is unchanged here, so the only question is whether to stop a
@@ -161,6 +160,8 @@ namespace GalneNo {
             {
                 e.Cancel = false;
             }
+            HttpServer.stop_postec();
+            DeInitBarcodeScaner();
         }
 
         /// <summary>
@@ -239,13 +240,13 @@ namespace GalneNo {
             }
 
             string pathToFile = PreviewElement.pelem.fullName;
-            // The text after the last dot picks the format: exactly "json" (case-sensitive) gives
-            // 1, anything else gives 0. A name without a dot is treated as a whole segment and
-            // saved as format 0.
+            // The text after the last dot picks the format: "json" in any case (as loading reads
+            // it) gives 1, anything else gives 0. A name without a dot is treated as a whole
+            // segment and saved as format 0.
             string[] splitFileName = PreviewElement.pelem.fullName.Split(".".ToCharArray());
             if (splitFileName.Length > 0)
             {
-                if (splitFileName[splitFileName.Length - 1].Equals("json"))
+                if (splitFileName[splitFileName.Length - 1].Equals("json", StringComparison.OrdinalIgnoreCase))
                 {
                     PreviewElement.SaveBinaryFormat(PreviewElement.pelem, pathToFile, 1);
                 }
@@ -319,7 +320,7 @@ namespace GalneNo {
 
                 if (splitFileName.Length > 0)
                 {
-                    if (splitFileName[splitFileName.Length - 1].Equals("json"))
+                    if (splitFileName[splitFileName.Length - 1].Equals("json", StringComparison.OrdinalIgnoreCase))
                     {
                         c_reader.PreviewElement.SaveBinaryFormat(c_reader.PreviewElement.pelem, pathToFile, 1);
                     }
@@ -364,7 +365,7 @@ namespace GalneNo {
         {
             string fullPath = System.IO.Path.GetFullPath(path);
             string extension = System.IO.Path.GetExtension(fullPath);
-            // Unlike saving, the extension check here ignores case.
+            // As in saving, the extension check here ignores case.
             if (!extension.Equals(".upt", StringComparison.OrdinalIgnoreCase) &&
                 !extension.Equals(".json", StringComparison.OrdinalIgnoreCase))
             {

@@ -285,15 +285,15 @@ namespace GalneNo
                             // high) with a 14.17 pt offset and a 283.46 pt label, y = 544.37.
                             float y = pageSize.GetHeight() - offset - pointsHeight;
 
+                            // Reset here, before the write is started, so the next row's WaitOne
+                            // blocks until this row's pages are added.
+                            PreviewElement.print_pelem.pdf_manualResetEventThrd.Reset();
                             Task.Run(() =>
                             {
                                 try
                                 {
-                                    // Reset at the start of the write so the next row's WaitOne
-                                    // blocks until this row's pages are added. The finally block
-                                    // sets the event again even if page creation throws, so the
-                                    // next row cannot wait forever.
-                                    PreviewElement.print_pelem.pdf_manualResetEventThrd.Reset();
+                                    // The finally block sets the event again even if page
+                                    // creation throws, so the next row cannot wait forever.
                                     ImageData imageData = ImageDataFactory.Create(imageStream.ToArray());
                                     // When copy is null, the lifted comparison i < copy is false,
                                     // so no page is added for this row.

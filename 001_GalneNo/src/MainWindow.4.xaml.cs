@@ -594,7 +594,7 @@ public partial class MainWindow : INotifyPropertyChanged
             return;
         }
 
-        var shiftPressed = Keyboard.IsKeyDown(Key.LeftShift);
+        var shiftPressed = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
 
         // Without Shift every axis counts as unlocked, so both moves run; with Shift only the axis
         // latched below moves.

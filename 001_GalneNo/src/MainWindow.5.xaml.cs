@@ -269,9 +269,9 @@ namespace GalneNo
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                Log.Write(ex);
             }
         }
 
@@ -804,10 +804,15 @@ namespace GalneNo
                 ICpreview.Items.Refresh();
             }
 
-            PreviewElement.pelem.qForward = new LinkedList<PreviewElement>();
-            PreviewElement.pelem.qBackward = new LinkedList<PreviewElement>();
-            PreviewElement.pelem.bk_changed = true;
-            PreviewElement.pelem.VirtualSave(false);
+            // Only a new document starts a fresh history; a cancelled one keeps the current
+            // label's.
+            if (create_new)
+            {
+                PreviewElement.pelem.qForward = new LinkedList<PreviewElement>();
+                PreviewElement.pelem.qBackward = new LinkedList<PreviewElement>();
+                PreviewElement.pelem.bk_changed = true;
+                PreviewElement.pelem.VirtualSave(false);
+            }
         }
 
     }

@@ -312,9 +312,8 @@ namespace GalneNo
                                 if (evName == "MouseUp")
                                 {
                                     MouseButtonEventArgs mb = e.StagingItem.Input as MouseButtonEventArgs;
-                                    // This requires ButtonState Pressed even on a MouseUp event,
-                                    // so a normal release never gets past this check.
-                                    if (mb == null || mb.ChangedButton != MouseButton.Left || mb.ButtonState != MouseButtonState.Pressed) break;
+                                    // On a MouseUp event the left button's state is Released.
+                                    if (mb == null || mb.ChangedButton != MouseButton.Left || mb.ButtonState != MouseButtonState.Released) break;
                                     if (!MD &&
                                         c_reader.PreviewElement.pelem.curElement != null &&
                                         c_reader.PreviewElement.pelem.curLabel != null &&

@@ -139,11 +139,12 @@ namespace GalneNo
             var templateFiles = Directory.GetFiles(TemplatesPath, "*.upt")
                 .OrderBy(Path.GetFileNameWithoutExtension, StringComparer.CurrentCultureIgnoreCase);
             // Key is the name without extension, compared ignoring case, so "Label.PNG" matches
-            // "label.upt". Two previews with the same name, such as a.png and a.jpg, make
-            // ToDictionary throw.
+            // "label.upt". Of two previews with the same name, such as a.png and a.jpg, the
+            // first one listed is used.
             var previewFiles = Directory.GetFiles(TemplatesPath)
                 .Where(IsPreviewFile)
-                .ToDictionary(Path.GetFileNameWithoutExtension, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(Path.GetFileNameWithoutExtension, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var template in templateFiles)
             {

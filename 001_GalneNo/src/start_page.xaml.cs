@@ -331,8 +331,11 @@ namespace GalneNo
             // Инициализация Pkcs11InteropFactories и загрузка Pkcs11Library
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             // Login throws if the PIN is wrong. Index 0 throws when no slot has a token present.
+            // The SDK copy is used where it exists; elsewhere the library is found by its name, as
+            // the installed Rutoken driver provides it.
+            string libraryPath = "E:\\work\\rutoken-sdk-latest\\sdk\\pkcs11\\lib\\windows-x86_64\\rtpkcs11ecp.dll";
             using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(
-                factories, "E:\\work\\rutoken-sdk-latest\\sdk\\pkcs11\\lib\\windows-x86_64\\rtpkcs11ecp.dll", AppType.MultiThreaded))
+                factories, File.Exists(libraryPath) ? libraryPath : "rtpkcs11ecp.dll", AppType.MultiThreaded))
             {
                 // Открытие сессии на первом слоте с токеном
                 using (ISession session = library.GetSlotList(SlotsType.WithTokenPresent)[0].OpenSession(SessionType.ReadWrite))
@@ -480,7 +483,6 @@ namespace GalneNo
                     {
                         signature = session.Sign(signMechanism, privateKey, data);
                     }
-                    session.DestroyObject(privateKey);
                     session.Logout();
                     return signature;
                 }

@@ -477,8 +477,17 @@ namespace GalneNo
                 }
                 else
                 {
+                    // The setter returns early for the item already selected, so a new URL of the
+                    // selected entry drops the session for the old host and refreshes the shown
+                    // address here.
+                    var selectedUrlChanged = ReferenceEquals(editingAddress, SelectedSuzAddress) && editingAddress.Url != address;
                     editingAddress.Url = address;
                     SelectedSuzAddress = editingAddress;
+                    if (selectedUrlChanged)
+                    {
+                        ResetConnectionReady();
+                        OnPropertyChanged(nameof(SelectedAddressText));
+                    }
                 }
 
                 ClearAddressEdit();
