@@ -293,8 +293,8 @@ namespace GalneNo {
 
         #region Вызов окна сохранения
         /// <summary>
-        /// Returns false only when the user cancels the dialog. OnClosing relies on this to keep
-        /// the window open.
+        /// Returns false when the user cancels the dialog or the file could not be written.
+        /// OnClosing relies on this to keep the window open.
         /// </summary>
         public bool SaveTemplate()
         {
@@ -333,7 +333,9 @@ namespace GalneNo {
                     StoreActiveLabelTab();
                 }
 
-                return true;
+                // SaveBinaryFormat clears changed only once the file is written; a failed write
+                // has already been reported there.
+                return !c_reader.PreviewElement.pelem.changed;
             }
             else {
                 return false;
