@@ -194,6 +194,25 @@ namespace nordavik
                 // Every error is logged and swallowed, so a bad row or index leaves the form
                 // running.
                 new app_logger("application", true).exception("Frm_Main.cs", ex);
+                // A throw between the detach and the re-attach above (a bad article row, a
+                // missing or unreadable preset file) would leave the boxes without their
+                // handlers; removing first keeps each handler attached exactly once.
+                if ((sender as ComboBox) == cb_art_number_productiontest || (sender as ComboBox) == cb_art_name_productiontest)
+                {
+                    cb_art_number_productiontest.TextChanged -= textchanged_event;
+                    cb_art_number_productiontest.TextChanged += textchanged_event;
+                    cb_art_number_productiontest.SelectedIndexChanged -= selected_index_changed;
+                    cb_art_number_productiontest.SelectedIndexChanged += selected_index_changed;
+                    cb_art_name_productiontest.TextChanged -= textchanged_event;
+                    cb_art_name_productiontest.TextChanged += textchanged_event;
+                    cb_art_name_productiontest.SelectedIndexChanged -= selected_index_changed;
+                    cb_art_name_productiontest.SelectedIndexChanged += selected_index_changed;
+                }
+                else if ((sender as ComboBox) == cb_productiontest_preconfig)
+                {
+                    cb_productiontest_preconfig.SelectedIndexChanged -= selected_index_changed;
+                    cb_productiontest_preconfig.SelectedIndexChanged += selected_index_changed;
+                }
             }
         }
 
@@ -211,7 +230,9 @@ namespace nordavik
                     {
                         ComboBox combo = (ComboBox)sender;
                         string[] pnames = SerialPort.GetPortNames();
-                        string comname = "";
+                        // The chosen port, taken before the list is cleared, is selected again
+                        // when it is still found.
+                        string comname = combo.Text;
                         // Starts at 1 because "none" occupies index 0.
                         int i = 1;
                         combo.Items.Clear();
@@ -386,12 +407,15 @@ namespace nordavik
                     {
                         if(((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Art. Number", "Art. Name" });
-                            frm.ShowDialog();
-                            // get_item is split as "label=value;label=value". For example, "Art.
-                            // Number=123;Art. Name=Meter" gives "123" from values[0]. A value that
-                            // contains ';' or '=' shifts or cuts the fields.
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Art. Number", "Art. Name" }))
+                            {
+                                frm.ShowDialog();
+                                // get_item is split as "label=value;label=value". For example, "Art.
+                                // Number=123;Art. Name=Meter" gives "123" from values[0]. A value that
+                                // contains ';' or '=' shifts or cuts the fields.
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             // The new article is stored as number then name, matching the
                             // "number;;name" rows read elsewhere.
@@ -419,9 +443,12 @@ namespace nordavik
                     {
                         if(((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Art. Number", "Art. Name" });
-                            frm.ShowDialog();
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Art. Number", "Art. Name" }))
+                            {
+                                frm.ShowDialog();
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             set.add_item(settings.tables.table_items.articles, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1] });
                             // The name box takes the new row's name, field 1, rather than its
@@ -445,9 +472,12 @@ namespace nordavik
                     {
                         if (((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "APN address", "APN Username", "APN password" });
-                            frm.ShowDialog();
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "APN address", "APN Username", "APN password" }))
+                            {
+                                frm.ShowDialog();
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             // The APN row is stored with three fields: address, username and
                             // password.
@@ -473,9 +503,12 @@ namespace nordavik
                     {
                         if (((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Server address", "Server port" });
-                            frm.ShowDialog();
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Server address", "Server port" }))
+                            {
+                                frm.ShowDialog();
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             // Server rows are stored with a third, empty field.
                             set.add_item(settings.tables.table_items.server_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
@@ -498,9 +531,12 @@ namespace nordavik
                     {
                         if (((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Server address", "Server port" });
-                            frm.ShowDialog();
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "Server address", "Server port" }))
+                            {
+                                frm.ShowDialog();
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             set.add_item(settings.tables.table_items.server_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
                             // The port box shows the new row's port, field 1.
@@ -516,9 +552,12 @@ namespace nordavik
                     {
                         if (((ComboBox)sender).Text == "add new")
                         {
-                            Frm_AddItem frm = new Frm_AddItem(new List<string>() { "NTP address", "NTP port" });
-                            frm.ShowDialog();
-                            string[] values = frm.get_item().Split(';');
+                            string[] values;
+                            using (Frm_AddItem frm = new Frm_AddItem(new List<string>() { "NTP address", "NTP port" }))
+                            {
+                                frm.ShowDialog();
+                                values = frm.get_item().Split(';');
+                            }
                             settings set = new settings();
                             // NTP rows are also stored with an empty third field.
                             set.add_item(settings.tables.table_items.ntp_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });

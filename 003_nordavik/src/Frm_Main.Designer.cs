@@ -669,7 +669,7 @@ namespace nordavik {
             // 
             this.nud_server_port.Location = new System.Drawing.Point(232, 253);
             this.nud_server_port.Maximum = new decimal(new int[] {
-            10000,
+            65535,
             0,
             0,
             0});
@@ -915,7 +915,7 @@ namespace nordavik {
             // 
             this.nud_NTP_port.Location = new System.Drawing.Point(394, 109);
             this.nud_NTP_port.Maximum = new decimal(new int[] {
-            10000,
+            65535,
             0,
             0,
             0});
@@ -2476,6 +2476,7 @@ namespace nordavik {
             this.lbl_debug.Size = new System.Drawing.Size(334, 29);
             this.lbl_debug.TabIndex = 3;
             this.lbl_debug.Text = " --- R&D DEBUG VERSION!! ---";
+            this.lbl_debug.UseMnemonic = false;
             // 
             // Frm_Main
             // 

@@ -318,9 +318,10 @@ namespace nordavik
             if (files != null && files.Length > 0)
             {
                 this.cb_productiontest_preconfig.Items.AddRange(files);
-                // Assumes the stored index is still within range. If settings files were removed
-                // since the index was saved, assigning an out-of-range index throws.
-                this.cb_productiontest_preconfig.SelectedIndex = Properties.Settings.Default.productiontest_preconfig_index;
+                // A stored index past the files (settings files removed since it was saved) selects
+                // nothing.
+                if (Properties.Settings.Default.productiontest_preconfig_index < this.cb_productiontest_preconfig.Items.Count)
+                    this.cb_productiontest_preconfig.SelectedIndex = Properties.Settings.Default.productiontest_preconfig_index;
             }
 
             /* add default AT commands */

@@ -7,6 +7,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using nordavik.general;
+using ServiceTool.GUI_interactions;
 using Xunit;
 
 namespace nordavik.Tests
@@ -14,7 +16,8 @@ namespace nordavik.Tests
     /// <summary>
     /// One main window for the tests, started as Program.Main starts it, on its own UI thread, with
     /// its data folder under a temporary folder. A device is played on loopback and was saved as
-    /// the connected device, so the start reconnects it.
+    /// the connected device, so the start reconnects it. The saved preset is the second, but the
+    /// start finds only one preset file (the other was removed since).
     /// </summary>
     public sealed class MainWindow : IDisposable
     {
@@ -23,6 +26,8 @@ namespace nordavik.Tests
         public readonly List<Exception> Errors = new List<Exception>();
         public Frm_Main Form;
         public readonly string StartLog;
+        /// <summary>The presets listed at the start, before its preset file was removed again.</summary>
+        public readonly string[] StartPresets;
         readonly Thread ui;
 
         public MainWindow()
@@ -38,6 +43,10 @@ namespace nordavik.Tests
 
             Setting("ble_device_name", Device.Name);
             Setting("ble_device_address", Address(Device.Name));
+            Directory.CreateDirectory(PresetFolder);
+            string start_preset = Path.Combine(PresetFolder, "Start preset.xml");
+            File.WriteAllText(start_preset, "<Prime_PRO/>");
+            Setting("productiontest_preconfig_index", 2);
 
             ManualResetEventSlim shown = new ManualResetEventSlim();
             ui = new Thread(() =>
@@ -63,6 +72,27 @@ namespace nordavik.Tests
             // The log of the start alone: the tests share this window, and their runs log too.
             Until(() => Control<ToolStripStatusLabel>("status_label").Text == Device.Name);
             StartLog = Log();
+            StartPresets = OnUi(() => Control<ComboBox>("cb_productiontest_preconfig").Items.Cast<string>().ToArray());
+            File.Delete(start_preset);
+            ListPresets();
+        }
+
+        public string PresetFolder
+        {
+            get { return Path.Combine(DataFolder, "Royal_Quametec", "DorviVia", "settings"); }
+        }
+
+        /// <summary>Lists the preset files in the preset box as the start lists them.</summary>
+        public void ListPresets()
+        {
+            OnUi(() =>
+            {
+                ComboBox presets = Control<ComboBox>("cb_productiontest_preconfig");
+                presets.Items.Clear();
+                presets.Items.Add("");
+                presets.Items.AddRange(new helper().get_files(PresetFolder, "*.xml", true));
+                return true;
+            });
         }
 
         public static void Setting(string name, object value)
@@ -188,6 +218,83 @@ namespace nordavik.Tests
             Assert.True(Directory.Exists(Path.Combine(window.DataFolder, "Royal_Quametec", "DorviVia", "settings")));
             Assert.Empty(window.Errors);
             Assert.DoesNotContain("EXCEPT", window.StartLog);
+        }
+
+        [Fact]
+        public void The_start_goes_on_past_a_saved_preset_whose_file_was_removed()
+        {
+            Assert.Equal(new[] { "", "Start preset" }, window.StartPresets);
+            Assert.Empty(window.Errors);
+            Assert.NotEqual(0, window.OnUi(() => window.Control<ComboBox>("cb_default_atcommands").Items.Count));
+        }
+
+        [Fact]
+        public void A_preset_that_fails_to_load_leaves_the_other_presets_loading()
+        {
+            File.WriteAllText(Path.Combine(window.PresetFolder, "Broken preset.xml"), "<Prime_PRO>");
+            File.WriteAllText(Path.Combine(window.PresetFolder, "Prime PRO 500.xml"),
+                "<Prime_PRO><article_number>500-100</article_number><article_name>Prime PRO 500</article_name>" +
+                "<APN><address>iot.example</address><username>u5</username><password>p5</password></APN>" +
+                "<broker_address>127.0.0.1</broker_address><broker_port>8883</broker_port>" +
+                "<NTP><address>127.0.0.1</address><port>123</port></NTP><QR_address>https://127.0.0.1/q/</QR_address>" +
+                "<sensors><Diver>Yes</Diver><SDI12>No</SDI12><Rain>No</Rain><Voltage>No</Voltage><Current>No</Current></sensors>" +
+                "<options><external_power>No</external_power><GNSS>No</GNSS></options></Prime_PRO>");
+            try
+            {
+                window.ListPresets();
+                window.OnUi(() =>
+                {
+                    ComboBox presets = window.Control<ComboBox>("cb_productiontest_preconfig");
+                    presets.SelectedIndex = presets.Items.IndexOf("Broken preset");
+                    presets.SelectedIndex = presets.Items.IndexOf("Prime PRO 500");
+                    return true;
+                });
+
+                Assert.Equal("500-100", window.OnUi(() => window.Control<ComboBox>("cb_art_number_productiontest").Text));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(window.PresetFolder, "Broken preset.xml"));
+                File.Delete(Path.Combine(window.PresetFolder, "Prime PRO 500.xml"));
+                window.ListPresets();
+            }
+        }
+
+        [Fact]
+        public void A_list_view_read_from_another_thread_gives_the_text_of_its_rows()
+        {
+            ListView list = window.OnUi(() =>
+            {
+                ListView created = new ListView();
+                IntPtr handle = created.Handle;
+                return created;
+            });
+            GUI gui = new GUI(window.Form);
+            gui.add_listview_item(list, "first", "OK", 1);
+            gui.add_listview_item(list, "second", "");
+
+            Assert.Equal("first" + Environment.NewLine + "second", gui.get_listview_items(list));
+            window.OnUi(() => { list.Dispose(); return true; });
+        }
+
+        [Fact]
+        public void Appended_text_with_the_newest_last_stays_when_the_limit_cuts()
+        {
+            TextBox box = window.OnUi(() => new TextBox { Multiline = true, Text = "first" });
+
+            new GUI(window.Form).appendText(box, "second", 10, false);
+
+            Assert.EndsWith("second", window.OnUi(() => box.Text));
+            window.OnUi(() => { box.Dispose(); return true; });
+        }
+
+        [Fact]
+        public void The_value_of_a_progress_bar_is_its_position()
+        {
+            ProgressBar bar = window.OnUi(() => new ProgressBar { Maximum = 100, Value = 30 });
+
+            Assert.Equal(30, new GUI(window.Form).getValue(bar));
+            window.OnUi(() => { bar.Dispose(); return true; });
         }
 
         [Fact]

@@ -52,8 +52,8 @@ namespace nordavik.print
                 if (printerName != null)
                     this.selectedPrinter = printerName;
 
-                ManualResetEvent waitHandle = new ManualResetEvent(false);
-                PrintDocument printDoc = new PrintDocument();
+                using ManualResetEvent waitHandle = new ManualResetEvent(false);
+                using PrintDocument printDoc = new PrintDocument();
                 System.Drawing.Printing.PrinterSettings pr = new System.Drawing.Printing.PrinterSettings();
 
                 printDoc.PrinterSettings = pr;

@@ -185,14 +185,14 @@ namespace ServiceTool.GUI_interactions
                 // blank line, and this step removes it.
                 tmpText = Regex.Replace(tmpText, @"^\s*$[\r\n]*", String.Empty, RegexOptions.Multiline);
 
-                // -1 means no limit. The cut keeps the first maxNmbrOfChars characters. With
-                // newest_first this keeps the newest lines; otherwise it keeps the oldest. For
-                // example, with a limit of 5, "new\r\nold" becomes "new\r\n".
+                // -1 means no limit. The cut keeps the newest maxNmbrOfChars characters: the
+                // first ones with newest_first, otherwise the last ones. For example, with a limit
+                // of 5, "new\r\nold" becomes "new\r\n", and "old\r\nnew" becomes "\r\nnew".
                 if (maxNmbrOfChars != -1)
                 {
                     if (tmpText.Length > maxNmbrOfChars)
                     {
-                        tmpText = tmpText.Substring(0, maxNmbrOfChars);
+                        tmpText = newest_first ? tmpText.Substring(0, maxNmbrOfChars) : tmpText.Substring(tmpText.Length - maxNmbrOfChars);
                     }
                 }
 
@@ -638,8 +638,7 @@ namespace ServiceTool.GUI_interactions
         /// <summary>
         /// The add is attempted only while Value is below Maximum, but the sum itself is not
         /// clamped. With Value 95, Maximum 100 and a step of 10, the result 105 throws and is
-        /// logged, and Value stays at 95. The null check uses local_form, but marshalling uses the
-        /// stored form.
+        /// logged, and Value stays at 95.
         /// </summary>
         public void addValue(object sender, int value, Form local_form = null)
         {
@@ -653,9 +652,9 @@ namespace ServiceTool.GUI_interactions
             }
             try
             {
-                if (form.InvokeRequired == true)
+                if (local_form.InvokeRequired == true)
                 {
-                    form.Invoke(new MethodInvoker(() =>
+                    local_form.Invoke(new MethodInvoker(() =>
                     {
                         if (sender is ToolStripProgressBar)
                         {
@@ -697,7 +696,7 @@ namespace ServiceTool.GUI_interactions
             };
         }
         /// <summary>
-        /// For progress bars this reports Maximum, not the current position. For NumericUpDown it
+        /// For progress bars this reports the current position (Value). For NumericUpDown it
         /// truncates the decimal Value to int, so 3.9 becomes 3. It returns -1 for other senders or
         /// on error, and that is indistinguishable from a real -1.
         /// </summary>
@@ -712,11 +711,11 @@ namespace ServiceTool.GUI_interactions
                     {
                         if (sender is ToolStripProgressBar)
                         {
-                            returnvalue = (sender as ToolStripProgressBar).Maximum;
+                            returnvalue = (sender as ToolStripProgressBar).Value;
                         }
                         else if (sender is ProgressBar)
                         {
-                            returnvalue = (sender as ProgressBar).Maximum;
+                            returnvalue = (sender as ProgressBar).Value;
                         }
                         else if (sender is NumericUpDown)
                         {
@@ -730,11 +729,11 @@ namespace ServiceTool.GUI_interactions
                 {
                     if (sender is ToolStripProgressBar)
                     {
-                        returnvalue = (sender as ToolStripProgressBar).Maximum;
+                        returnvalue = (sender as ToolStripProgressBar).Value;
                     }
                     else if (sender is ProgressBar)
                     {
-                        returnvalue = (sender as ProgressBar).Maximum;
+                        returnvalue = (sender as ProgressBar).Value;
                     }
                     else if (sender is NumericUpDown)
                     {
@@ -1189,8 +1188,8 @@ namespace ServiceTool.GUI_interactions
             }
         }
         /// <summary>
-        /// Returns "" for a disposed or disposing control. Otherwise the result comes from
-        /// ListView.Items.ToString().
+        /// Returns "" for a disposed or disposing control. Otherwise it returns the text of each
+        /// row, one row per line.
         /// </summary>
         public string get_listview_items(Control control)
         {
@@ -1200,11 +1199,18 @@ namespace ServiceTool.GUI_interactions
             }
             if (control.InvokeRequired)
             {
+                string marshalled = "";
                 control.Invoke((UniversalVoidDelegate)delegate {
-                    get_listview_items(control);
+                    marshalled = get_listview_items(control);
                 });
+                return marshalled;
             }
-            return ((ListView)control).Items.ToString();
+            List<string> items = new List<string>();
+            foreach (ListViewItem item in ((ListView)control).Items)
+            {
+                items.Add(item.Text);
+            }
+            return String.Join(Environment.NewLine, items);
         }
         /// <summary>
         /// This is a parameterless delegate type used to cast the anonymous method, so

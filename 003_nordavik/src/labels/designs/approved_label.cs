@@ -30,13 +30,13 @@ namespace nordavik.labels.designs
         {
             try
             {
-                Bitmap settingcode = setting_code.get(_setting_string, (float)XDimension);
+                using Bitmap settingcode = setting_code.get(_setting_string, (float)XDimension);
                 // Year and abbreviated month in English whatever the machine's culture,
                 // upper-cased.
                 String date = DateTime.Now.ToString("yyyy-MMM", new CultureInfo ("en-US")).ToUpper();
-                Font small_Arialfont = new Font("Microsoft Sans Serif", 8);
-                Font ArialBold = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
-                Font nicefont = new Font("Microsoft Sans Serif", 5);
+                using Font small_Arialfont = new Font("Microsoft Sans Serif", 8);
+                using Font ArialBold = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
+                using Font nicefont = new Font("Microsoft Sans Serif", 5);
                 // Layout positions are multiples of this factor. For example, 0.45 * 2000 = 900
                 // and 1.0 * 2000 = 2000.
                 int mm2dot = 2000;

@@ -33,12 +33,12 @@ namespace nordavik.labels.designs
         {
             try
             {
-                Bitmap ArtNoBmp = ArtNo.get(_artNumber);
-                Bitmap SerialNoBmp = SerialNo.get(_serialNumber);
+                using Bitmap ArtNoBmp = ArtNo.get(_artNumber);
+                using Bitmap SerialNoBmp = SerialNo.get(_serialNumber);
 
-                Font Arialfont = new Font("Microsoft Sans Serif", 7);
-                Font ArialBold = new Font("Microsoft Sans Serif", 10, FontStyle.Bold);
-                Font nicefont = new Font("Microsoft Sans Serif", 6);
+                using Font Arialfont = new Font("Microsoft Sans Serif", 7);
+                using Font ArialBold = new Font("Microsoft Sans Serif", 10, FontStyle.Bold);
+                using Font nicefont = new Font("Microsoft Sans Serif", 6);
 
                 // 0.67 of the 6000-dot barcode canvas gives 4020, the same width as the pcb and
                 // approved labels.
@@ -47,7 +47,9 @@ namespace nordavik.labels.designs
                 int SerialNoHeight = Convert.ToInt32(SerialNoBmp.Height);
                 // Measured on the 1x1 placeholder from label, because result has not been replaced
                 // yet.
-                int textHeight = (int)Math.Ceiling(Graphics.FromImage(result).MeasureString("A", Arialfont).Height);
+                int textHeight;
+                using (Graphics measure = Graphics.FromImage(result))
+                    textHeight = (int)Math.Ceiling(measure.MeasureString("A", Arialfont).Height);
 
                 // With both Code 39 canvases 900 high, the height is 1850 plus two text heights.
                 int height = ArtNoHeight + SerialNoHeight + (textHeight * 2) + 50;

@@ -30,11 +30,11 @@ namespace nordavik.labels.designs
         {
             try
             {
-                Bitmap serialnumbercode = Serialno_code.get(_serialnumber_string);
-                Bitmap settingcode = setting_code.get(_setting_string,(float)XDimension);
+                using Bitmap serialnumbercode = Serialno_code.get(_serialnumber_string);
+                using Bitmap settingcode = setting_code.get(_setting_string,(float)XDimension);
 
-                Font small_Arialfont = new Font("Microsoft Sans Serif", 8);
-                Font ArialBoldMiddel = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
+                using Font small_Arialfont = new Font("Microsoft Sans Serif", 8);
+                using Font ArialBoldMiddel = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
 
                 int mm2dot = 2000;
                 int width = 4020;

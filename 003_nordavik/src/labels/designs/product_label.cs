@@ -31,15 +31,15 @@ namespace nordavik.labels.designs
         {
             try
             {
-                Bitmap SerialNoBmp = SerialNo.get(_serialNumber);
+                using Bitmap SerialNoBmp = SerialNo.get(_serialNumber);
                 // Images are looked up by resource name. If a name is missing, GetObject returns
                 // null and the Width access below throws. The catch logs it and generated stays
                 // false.
                 Bitmap Logoimage = (Bitmap)Properties.Resources.ResourceManager.GetObject("logo_header");
                 Bitmap CEImage = (Bitmap)Properties.Resources.ResourceManager.GetObject("logo_ce");
-                Font small_Arialfont = new Font("Microsoft Sans Serif", 4.25F);
-                Font nicefont = new Font("Arial", 5);
-                Font niceboldfont = new Font("Arial", 8, FontStyle.Bold);
+                using Font small_Arialfont = new Font("Microsoft Sans Serif", 4.25F);
+                using Font nicefont = new Font("Arial", 5);
+                using Font niceboldfont = new Font("Arial", 8, FontStyle.Bold);
                 String date = DateTime.Now.ToString("yyyy-MMM", new CultureInfo("en-US")).ToUpper();
 
                 // A temporary 100x100 bitmap at 2000 dpi, used only to measure text before the
@@ -54,8 +54,12 @@ namespace nordavik.labels.designs
                 int width = Convert.ToInt32(SerialNoBmp.Width * 0.67);
                 int height = Convert.ToInt32(SerialNoBmp.Height);
 
-                int nicefonttextHeight = (int)Math.Ceiling(Graphics.FromImage(result).MeasureString("A", nicefont).Height);
-                int small_Arialfonttextheight = (int)Math.Ceiling(Graphics.FromImage(result).MeasureString("A", small_Arialfont).Height);
+                int nicefonttextHeight, small_Arialfonttextheight;
+                using (Graphics measure = Graphics.FromImage(result))
+                {
+                    nicefonttextHeight = (int)Math.Ceiling(measure.MeasureString("A", nicefont).Height);
+                    small_Arialfonttextheight = (int)Math.Ceiling(measure.MeasureString("A", small_Arialfont).Height);
+                }
 
                 // Adds up the vertical steps used in drawing below: logo, line, text lines, half
                 // the barcode height and two small text lines, plus margins. Any layout change
@@ -71,7 +75,8 @@ namespace nordavik.labels.designs
                     graphics.DrawString("Industrieweg 1\r\nNL-1000 AA Sampletown\r\nwww.quametec.example", small_Arialfont, Brushes.Black, new PointF(2150, pos + 25));
                     pos += logo_height + 5;
                     // An 8-wide line across the full width, just below the logo.
-                    graphics.DrawLine(new Pen(Brushes.Black, 8), 0, pos, width, pos);
+                    using (Pen line = new Pen(Brushes.Black, 8))
+                        graphics.DrawLine(line, 0, pos, width, pos);
 
                     pos = pos + 75;
                     // The CE mark is drawn square, with its width used for both sides.
