@@ -35,7 +35,8 @@ namespace nordavik
             done = 5
         }
         /// <summary>
-        /// Static and shared by every instance of this form.
+        /// Static and shared by every instance of this form. The Bluetooth receive thread adds to
+        /// it while the update thread reads and clears it, so each use locks it.
         /// </summary>
         static List<byte> rx_data = new List<byte>();
 
@@ -82,7 +83,7 @@ namespace nordavik
             
             pb_update_progress.Visible = true;
 
-            rx_data.Clear();
+            lock (rx_data) rx_data.Clear();
             // Incoming raw bytes are appended to rx_data, where the wait helpers poll them.
             new ble_uart().set_raw_callback(rx_callback);
 
@@ -101,7 +102,19 @@ namespace nordavik
 
             running = true;
             // Only the count is read here. Each block re-reads the file from the start.
-            int number_of_lines = System.IO.File.ReadAllLines(file_path).Length-3; // Last 3 lines are not needed
+            int number_of_lines;
+            try
+            {
+                number_of_lines = System.IO.File.ReadAllLines(file_path).Length-3; // Last 3 lines are not needed
+            }
+            catch (Exception ex)
+            {
+                // A wrong or unreadable path ends the update before anything is sent.
+                new GUI(It).ShowModalDialog(It, "Firmware update failed: " + ex.Message);
+                new GUI().enable(bt_firmware_update, It);
+                running = false;
+                return;
+            }
             int lines_send = 0;
             // The maximum is one step per seven-record block plus five setup steps. For example,
             // 703 lines give 700 records, so the maximum is 700/7+5 = 105.
@@ -109,7 +122,7 @@ namespace nordavik
             new app_logger("firmwareloader",true).debug("Firmware update started");
 
             new ble_transceiver().restart(null);
-            rx_data.Clear();
+            lock (rx_data) rx_data.Clear();
             new ble_transceiver().add_command(new T400().execute_command(T400.actions.FIRMWARE_UPGRADE, new List<byte[]> { Encoding.ASCII.GetBytes("AB") }),false);
             // The result is not checked, so the loop starts even if no reply with parameter 1
             // arrives within five seconds.
@@ -121,7 +134,7 @@ namespace nordavik
             {
                 // Bytes left from the previous step are discarded, so each wait only sees replies
                 // that arrive after this point.
-                rx_data.Clear();
+                lock (rx_data) rx_data.Clear();
                 new ble_transceiver().restart(null);
                 if (!ble.connected())
                 {
@@ -186,7 +199,16 @@ namespace nordavik
                         new app_logger("firmwareloader", true).trace("Lines send: " + lines_send + ".." + (lines_send+7));
                         // Integer percent. For example, 350 of 700 records shows "50%".
                         new GUI().setText(lbl_percent, ((100 * lines_send) / number_of_lines).ToString() + "%",It);
-                        new ble_transceiver().add_command(get_hex_block(file_path, lines_send, 7), false);
+                        byte[] block = get_hex_block(file_path, lines_send, 7);
+                        if (block == null)
+                        {
+                            // A record that cannot be read ends the update; nothing of it is sent.
+                            new GUI(It).ShowModalDialog(It, "Firmware update failed: HEX file not readable from record " + lines_send);
+                            new GUI().enable(bt_firmware_update, It);
+                            running = false;
+                            break;
+                        }
+                        new ble_transceiver().add_command(block, false);
                         while (new ble_transceiver().get_queued_items() > 0)
                         {
                             Thread.Sleep(1);
@@ -239,17 +261,18 @@ namespace nordavik
 
         bool wait_for_modem_response(string response,int timeout_sec = 5)
         {
-            string rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
+            string rx_data_string;
+            lock (rx_data) rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
             Stopwatch sw = Stopwatch.StartNew();
             // As in wait_for_ack, clearing running ends the wait and returns true.
             while (running && !rx_data_string.Contains(response) && sw.ElapsedMilliseconds < (timeout_sec*1000))
             {
-                rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
+                lock (rx_data) rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
                 Thread.Sleep(50);
             }
             if (sw.ElapsedMilliseconds >= (timeout_sec * 1000))
             {
-                Console.WriteLine("RX FAIL - received: " + Encoding.Default.GetString(rx_data.ToArray()) + " (must contain " + response + ")");
+                lock (rx_data) Console.WriteLine("RX FAIL - received: " + Encoding.Default.GetString(rx_data.ToArray()) + " (must contain " + response + ")");
                 return false;
             }
             else
@@ -266,9 +289,12 @@ namespace nordavik
             // returns true, because only the timeout returns false.
             while (running && ack != 0x06 && sw.ElapsedMilliseconds < (timeout_sec * 1000))
             {
-                if(rx_data.Count > 0)
+                lock (rx_data)
                 {
-                    ack = rx_data.ElementAt(rx_data.Count-1);
+                    if(rx_data.Count > 0)
+                    {
+                        ack = rx_data.ElementAt(rx_data.Count-1);
+                    }
                 }
             }
             if (sw.ElapsedMilliseconds >= (timeout_sec * 1000))
@@ -284,14 +310,22 @@ namespace nordavik
         }
         bool wait_for_modem_response(int parameter, int timeout_sec = 5)
         {
-            string rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
-            T400.command cmd = new T400().parse_command(rx_data);
+            string rx_data_string;
+            T400.command cmd;
+            lock (rx_data)
+            {
+                rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
+                cmd = new T400().parse_command(rx_data);
+            }
 
             Stopwatch sw = Stopwatch.StartNew();
             while (running && cmd.parameter != parameter && sw.ElapsedMilliseconds < (timeout_sec * 1000))
             {
-                cmd = new T400().parse_command(rx_data);
-                rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
+                lock (rx_data)
+                {
+                    cmd = new T400().parse_command(rx_data);
+                    rx_data_string = Encoding.ASCII.GetString(rx_data.ToArray());
+                }
                 Thread.Sleep(50);
             }
             if (sw.ElapsedMilliseconds >= (timeout_sec * 1000))
@@ -348,20 +382,23 @@ namespace nordavik
             }
             catch (Exception ex)
             {
-                // On any read or parse error, the bytes gathered so far are returned, possibly
-                // none.
+                // On any read or parse error no block is returned, so none of it is sent.
                 Console.WriteLine("Error reading HEX file: " + ex.Message);
+                return null;
             }
             return bytes.ToArray();
         }
         public void rx_callback(byte[] data)
         {
-            foreach(byte tmp in data)
+            lock (rx_data)
             {
-                rx_data.Add(tmp);
-                // Keeps only the newest 100 bytes, so replies must fit in that window.
-                if(rx_data.Count>100)
-                    rx_data.RemoveAt(0);
+                foreach(byte tmp in data)
+                {
+                    rx_data.Add(tmp);
+                    // Keeps only the newest 100 bytes, so replies must fit in that window.
+                    if(rx_data.Count>100)
+                        rx_data.RemoveAt(0);
+                }
             }
         }
 

@@ -362,6 +362,17 @@ namespace nordavik.Tests
         }
 
         [Fact]
+        public void The_network_test_ends_when_the_module_keeps_searching()
+        {
+            play_modem(new Dictionary<string, string>() { { "ATI3", "HL7800.4.4.14.0\r\n\r\nOK" }, { "AT+CREG?", "+CREG: 0,2\r\n\r\nOK" } });
+            window.Click("bt_test_network");
+            Assert.True(window.Until(() => rows("lv_network_test_result").Contains("DONE"), 120000),
+                "the test did not end: " + string.Join(" | ", rows("lv_network_test_result")));
+            Assert.Contains("Registered to network TIMEOUT!", rows("lv_network_test_result"));
+            received("@>E92,02,00<");
+        }
+
+        [Fact]
         public void Weltalor_update_runs_the_platform_test_and_the_QR_page_is_built_from_the_serial()
         {
             window.Click("bt_update_weltalor");
@@ -442,6 +453,47 @@ namespace nordavik.Tests
             lock (loaded)
                 Assert.Equal(expected, loaded.ToArray());
             Assert.Equal(file, MainWindow.Setting("last_firmware_file"));
+        }
+
+        [Fact]
+        public void The_firmware_update_ends_on_a_path_that_is_not_there()
+        {
+            window.Click("bt_firmware_update", false);
+            Frm_FirmwareUpdate update = null;
+            Assert.True(window.Until(() => (update = Application.OpenForms.OfType<Frm_FirmwareUpdate>().FirstOrDefault()) != null), "the update window did not open");
+            Button update_button = (Button)typeof(Frm_FirmwareUpdate).GetField("bt_firmware_update", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(update);
+            set(() =>
+            {
+                ((TextBox)typeof(Frm_FirmwareUpdate).GetField("tb_file_address", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(update)).Text = Path.Combine(window.DataFolder, "missing.hex");
+                typeof(Frm_FirmwareUpdate).GetMethod("bt_firmware_update_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(update, new object[] { null, EventArgs.Empty });
+            });
+            // The message that it failed, then the button again.
+            bool told = false;
+            Assert.True(window.Until(() =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != window.Form && f != update).ToList())
+                {
+                    told = true;
+                    form.Close();
+                }
+                return told && update_button.Enabled;
+            }), "the update did not end");
+            set(() => update.Close());
+        }
+
+        [Fact]
+        public void A_hex_block_with_a_record_that_is_not_hex_is_not_given()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "nordavik-bad-" + Guid.NewGuid().ToString("N") + ".hex");
+            File.WriteAllLines(file, new[] { record(0), record(0x10).Replace('A', 'G'), ":00000001FF" });
+            try
+            {
+                Assert.Null(new Frm_FirmwareUpdate().get_hex_block(file, 0, 7));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

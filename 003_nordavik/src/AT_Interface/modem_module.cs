@@ -28,7 +28,8 @@ namespace nordavik.AT_Interface
         };
 
         /// <summary>
-        /// The time start_modem waits for the modem-ready bit, in milliseconds.
+        /// The time start_modem waits for the modem-ready bit, and the network test for a
+        /// registration, in milliseconds.
         /// </summary>
         static readonly int modem_timeout_msec = 30000;
         /// <summary>
@@ -85,7 +86,9 @@ namespace nordavik.AT_Interface
 
             if (response == null || response.Length == 0)
             {
-                stop_modem();
+                // Forced, because a start that failed after setup mode went on leaves the status
+                // disconnected.
+                stop_modem(true);
                 send_callback("Fail to get module info");
                 send_callback("DONE");
                 return;
@@ -132,9 +135,10 @@ namespace nordavik.AT_Interface
             send_callback("Selected radio-technology: " + hl_module.get_RAT());
 
             int state = 0;
-            // This loop has no time limit. not_registered, searching and not_available keep
-            // polling every 250 ms, so the test ends only on home, roaming, denied or unknown.
-            while (state == 0)
+            // not_registered, searching and not_available keep polling every 250 ms, so the test
+            // ends on home, roaming, denied or unknown, or after modem_timeout_msec.
+            Stopwatch registration_time = Stopwatch.StartNew();
+            while (state == 0 && registration_time.ElapsedMilliseconds < modem_timeout_msec)
             {
                 try
                 {
@@ -179,6 +183,10 @@ namespace nordavik.AT_Interface
                 }
                 catch (Exception ex) { new app_logger("application", true).exception("modem_module.cs", ex); }
                 System.Threading.Thread.Sleep(250);
+            }
+            if (state == 0)
+            {
+                send_callback("Registered to network TIMEOUT!");
             }
 
             // The operator and signal are also read after a denied registration, because the modem
@@ -250,6 +258,8 @@ namespace nordavik.AT_Interface
 
                 List<byte[]> option = new List<byte[]>();
                 option.Add(Encoding.ASCII.GetBytes("02,01"));
+                // Cleared so the wait does not take the reply of an earlier setup mode command.
+                modem_message.parameter = 0;
                 new ble_transceiver().add_command(new T400().execute_command(T400.actions.MODEM_SETUP_MODE, option));
 
                 // 146 is the parameter number the device answers with for the setup mode command.
@@ -264,6 +274,8 @@ namespace nordavik.AT_Interface
                 do
                 {
                     Thread.Sleep(100);
+                    // Cleared so each pass waits for its own status reply.
+                    modem_message.parameter = 0;
                     new ble_transceiver().add_command(new T400().read_parameter(T400.parameters.STATUS));
                     if (wait_for_modem_response(7, 10) == false)
                     {
