@@ -87,9 +87,11 @@ namespace nordavik
             // Incoming raw bytes are appended to rx_data, where the wait helpers poll them.
             new ble_uart().set_raw_callback(rx_callback);
 
+            // Read here, on the form's thread, not by the worker.
+            string file_path = tb_file_address.Text;
             update_thread_object = new Thread(() =>
             {
-                update_threadAsync(tb_file_address.Text);
+                update_threadAsync(file_path);
             });
             update_thread_object.IsBackground = true;
             update_thread_object.Start();

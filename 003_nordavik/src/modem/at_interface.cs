@@ -40,6 +40,7 @@ namespace nordavik.modem
         };
 
         static bool run_interface = false;
+        static Thread tunnel = null;
         static List<string> commands = new List<string>();
         static CallbackAtInterface callback = null;
 
@@ -54,13 +55,15 @@ namespace nordavik.modem
 
         public void start_AT_tunnel()
         {
-            // Only one tunnel thread runs at a time.
+            // Only one tunnel thread runs at a time: a new one first waits for the one stopped
+            // before, which leaves its loop once it is no longer the current tunnel.
             if (run_interface == true) return;
             run_interface = true;
 
-            Thread thread = new Thread(new ThreadStart(run_fsm));
-            thread.IsBackground = true;
-            thread.Start();
+            Thread previous = tunnel;
+            tunnel = new Thread(() => { previous?.Join(); run_fsm(); });
+            tunnel.IsBackground = true;
+            tunnel.Start();
         }
 
         public void stop_AT_tunnel()
@@ -70,7 +73,7 @@ namespace nordavik.modem
 
         public void add_command(string command)
         {
-            commands.Add(command);
+            lock (commands) commands.Add(command);
         }
 
         private void run_fsm()
@@ -82,20 +85,21 @@ namespace nordavik.modem
             {
                 call_callback("modem module started", 1);
 
-                while (run_interface == true)
+                while (run_interface == true && tunnel == Thread.CurrentThread)
                 {
                     if (commands != null && commands.Count() > 0)
                     {
                         try
                         {
-                            string command = commands.First();
+                            string command;
+                            lock (commands) command = commands.First();
                             // The filter is the bare command name. For example, "AT+CREG?" gives
                             // "CREG" and "at+cgdcont=1,..." gives "CGDCONT".
                             string filter = command.Replace("AT", "").Replace("at", "").Replace("+", "").Replace("?", "").Split('=')[0].ToUpper();
 
                             // Removes every queued copy of the same command, so duplicates are
                             // sent once.
-                            commands.RemoveAll(item => item.SequenceEqual(command));
+                            lock (commands) commands.RemoveAll(item => item.SequenceEqual(command));
 
                             call_callback("TX -> " + command, 0);
 
@@ -113,7 +117,8 @@ namespace nordavik.modem
                     }
                     Thread.Sleep(1);
                 }
-                // Stops the modem only after stop_AT_tunnel has cleared the run flag.
+                // Stops the modem only after stop_AT_tunnel has cleared the run flag, or a newer
+                // tunnel waits for this one.
                 hl_module.stop_modem(true);
                 call_callback("modem module stopped", 1);
 
