@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using nordavik.gui;
 using Xunit;
@@ -131,6 +134,45 @@ namespace nordavik.Tests
                 string command = text.TrimEnd('\r');
                 return answers.TryGetValue(command, out string answer) ? "\r\n" + answer + "\r\n" : "\r\nOK\r\n";
             };
+        }
+
+        [Fact]
+        public async Task A_scan_closes_the_link_of_each_device_it_probes()
+        {
+            TcpListener probed = new TcpListener(IPAddress.Loopback, 0);
+            probed.Start();
+            Environment.SetEnvironmentVariable("NORDAVIK_BLE_DEVICES", "T400-0099=127.0.0.1:" + ((IPEndPoint)probed.LocalEndpoint).Port);
+            try
+            {
+                window.Click("status_label");
+                Task<TcpClient> accepted = probed.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accepted, Task.Delay(20000)) == accepted, "the device was not probed");
+                using (TcpClient link = await accepted)
+                {
+                    link.ReceiveTimeout = 10000;
+                    int read;
+                    try
+                    {
+                        read = link.GetStream().Read(new byte[1], 0, 1);
+                    }
+                    catch (IOException)
+                    {
+                        read = -1;
+                    }
+                    Assert.True(read == 0, "the probe left its link open");
+                }
+            }
+            finally
+            {
+                probed.Stop();
+                set(() => control<ContextMenuStrip>("device_menu").Close());
+                // The played device is listed before the scan can hear it again, then connected.
+                bluetooth.ble_uart ble = new bluetooth.ble_uart();
+                ble.add_device(device.Name, MainWindow.Address(device.Name));
+                Environment.SetEnvironmentVariable("NORDAVIK_BLE_DEVICES", device.Setting);
+                int index = bluetooth.ble_uart.get_list().FindIndex(d => d.address == MainWindow.Address(device.Name));
+                Assert.True(await ble.connect_device(index), "the played device was not connected again");
+            }
         }
 
         [Fact]
@@ -290,6 +332,20 @@ namespace nordavik.Tests
         }
 
         [Fact]
+        public void A_log_block_that_comes_in_several_frames_is_read_whole()
+        {
+            device.Reply = text =>
+            {
+                if (!text.StartsWith("@>E99,"))
+                    return null;
+                return text.Trim('<').Split(',')[4] == "01" ? "@>E99,Date;Pressure\r\n<@>E99,2025-12-01 06:00;1013.2\r\n<" : "@>E99,2025-12-02 06:00;1012.8\r\n<";
+            };
+            window.Click("bt_read_data_log");
+            Assert.True(window.Until(() => control<Button>("bt_read_data_log").Enabled, 60000), "the read did not end");
+            Assert.Contains("2025-12-01 06:00;1013.2", window.OnUi(() => control<RichTextBox>("tb_data_log").Text));
+        }
+
+        [Fact]
         public void The_AT_console_sends_through_the_modem_and_lists_replies_and_errors()
         {
             play_modem(new Dictionary<string, string>() { { "AT+CSQ", "+CSQ: 20,99\r\n\r\nOK" }, { "AT+XYZ", "ERROR" } });
@@ -320,6 +376,29 @@ namespace nordavik.Tests
             Assert.Equal("TX -> @>R04<", rows("lv_modem_command_result")[0]);
             window.Click("bt_modem_command_clear");
             Assert.Empty(rows("lv_modem_command_result"));
+        }
+
+        [Fact]
+        public async Task Frames_taken_while_more_arrive_come_out_whole()
+        {
+            const int count = 3000;
+            device.Raw = (chunk, link) =>
+            {
+                byte[] frames = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("@>R07,02<", count)));
+                link.Write(frames, 0, frames.Length);
+            };
+            bluetooth.ble_uart ble = new bluetooth.ble_uart();
+            ble.clear_rx_data();
+            await ble.send(Encoding.ASCII.GetBytes("@>R07<"));
+            List<string> taken = new List<string>();
+            Stopwatch watch = Stopwatch.StartNew();
+            while (taken.Count < count && watch.ElapsedMilliseconds < 20000)
+            {
+                List<byte> frame = ble.get_rx_data();
+                if (frame != null)
+                    taken.Add(Encoding.ASCII.GetString(frame.ToArray()));
+            }
+            Assert.Equal(Enumerable.Repeat("@>R07,02<", count), taken);
         }
 
         [Fact]

@@ -271,7 +271,8 @@ namespace nordavik.ANT_Protocol
                     output.parameter = Convert.ToByte(Encoding.Default.GetString(data.ToArray()).Substring(3, 2), 16);
 
                     //get data except for header and check..
-                    List<byte> payload = data.GetRange(6, (data.Count - 6 - 1));
+                    // A frame without payload, e.g. "@>E03<", is six bytes and has none.
+                    List<byte> payload = data.Count == 6 ? new List<byte>() : data.GetRange(6, (data.Count - 6 - 1));
 
                     output.data.AddRange(payload);
 
@@ -282,8 +283,9 @@ namespace nordavik.ANT_Protocol
             }
             catch
             {
+                // A frame too short for its header and end byte is refused as well.
+                return new command();
             }
-            // Any failure during parsing returns what was parsed so far, not an empty command.
             return output;
         }
 

@@ -59,9 +59,13 @@ namespace nordavik.ANT_Protocol
                     callback_rxdata = callback;
 
                 // This clears receive data through a fresh ble_uart rather than the shared one,
-                // then empties the queue without taking the lock.
-                new bluetooth.ble_uart().clear_rx_data();
-                transmit_commands.Clear();
+                // then empties the queue, under the lock so that the worker never takes a reply
+                // half-way through the clearing.
+                lock (_lockObject)
+                {
+                    new bluetooth.ble_uart().clear_rx_data();
+                    transmit_commands.Clear();
+                }
             }
             catch (Exception ex)
             {
@@ -76,18 +80,21 @@ namespace nordavik.ANT_Protocol
                 if (new bluetooth.ble_uart().connected() == false)
                     return;
 
-                if (send_login == true)
+                lock (_lockObject)
                 {
-                    // Login goes first only when the queue is empty, so a command added while
-                    // others are pending rides on the earlier login. Example: empty queue plus one
-                    // read gives two entries, login then read.
-                    if(transmit_commands == null || transmit_commands.Count == 0)
+                    if (send_login == true)
                     {
-                        transmit_commands.Add(new List<byte>(new T400().login_command()));
+                        // Login goes first only when the queue is empty, so a command added while
+                        // others are pending rides on the earlier login. Example: empty queue plus one
+                        // read gives two entries, login then read.
+                        if(transmit_commands == null || transmit_commands.Count == 0)
+                        {
+                            transmit_commands.Add(new List<byte>(new T400().login_command()));
+                        }
                     }
-                }
 
-                transmit_commands.Add(new List<byte>(data));
+                    transmit_commands.Add(new List<byte>(data));
+                }
             }
             catch (Exception ex)
             {
@@ -105,14 +112,17 @@ namespace nordavik.ANT_Protocol
                 if (new bluetooth.ble_uart().connected() == false)
                     return;
 
-                if (transmit_commands == null || transmit_commands.Count == 0)
+                lock (_lockObject)
                 {
-                    transmit_commands.Add(new List<byte>(new T400().login_command()));
-                }
+                    if (transmit_commands == null || transmit_commands.Count == 0)
+                    {
+                        transmit_commands.Add(new List<byte>(new T400().login_command()));
+                    }
 
-                foreach (byte[] d in data)
-                {
-                    transmit_commands.Add(new List<byte>(d));
+                    foreach (byte[] d in data)
+                    {
+                        transmit_commands.Add(new List<byte>(d));
+                    }
                 }
             }
             catch (Exception ex)
@@ -209,56 +219,65 @@ namespace nordavik.ANT_Protocol
                             }
 
                             // The queue may have been cleared by restart while waiting, and then
-                            // the reply is not reported.
-                            if (transmit_commands != null && transmit_commands.Count > 0)
+                            // the reply is not reported. restart takes the same lock, so it clears
+                            // before this step or after it, never between its reads.
+                            lock (_lockObject)
                             {
-                                if (transmit_command[0] == '@')
+                                if (transmit_commands != null && transmit_commands.Count > 0)
                                 {
-                                    if (ble.rx_data_available())
+                                    if (transmit_command[0] == '@')
                                     {
-                                        callback_rxdata(true, ble.get_rx_data().ToArray());
-                                        // Every identical queued copy is removed, not just the
-                                        // head, so duplicate commands collapse into one reply.
-                                        transmit_commands.RemoveAll(item => item.SequenceEqual(transmit_command));
-                                        ble.clear_rx_data();
-                                        //long message => wait for rest before continueing
-                                        if(transmit_command[1] == '9' && transmit_command[2] == '9')
+                                        if (ble.rx_data_available())
                                         {
-                                            // Data counted right after the clear means 16 or more
-                                            // bytes that arrived in between; continue moves on and
-                                            // break leaves the one-pass loop, so both reach the
-                                            // keep-alive reset.
-                                            int x = ble.get_rx_data().Count();
-                                            if(x >= 16)
-                                                continue;
-                                            else
-                                                break;
+                                            callback_rxdata(true, ble.get_rx_data().ToArray());
+                                            // Every identical queued copy is removed, not just the
+                                            // head, so duplicate commands collapse into one reply.
+                                            transmit_commands.RemoveAll(item => item.SequenceEqual(transmit_command));
+                                            //long message => wait for rest before continueing
+                                            if(transmit_command[3] == '9' && transmit_command[4] == '9')
+                                            {
+                                                // The rest comes as further frames: each one that
+                                                // completes within 2 s of the one before is reported
+                                                // as well, before the buffer is cleared.
+                                                Stopwatch rest = Stopwatch.StartNew();
+                                                while (rest.ElapsedMilliseconds < 2000)
+                                                {
+                                                    if (ble.rx_data_available())
+                                                    {
+                                                        callback_rxdata(true, ble.get_rx_data().ToArray());
+                                                        rest = Stopwatch.StartNew();
+                                                    }
+                                                    else
+                                                        Thread.Sleep(10);
+                                                }
+                                            }
+                                            ble.clear_rx_data();
                                         }
+                                        else
+                                        {
+                                            // With no reply the command stays at the head and is sent
+                                            // again on the next pass.
+                                            Console.WriteLine("NO response!");
+                                        }
+                                    
                                     }
                                     else
                                     {
-                                        // With no reply the command stays at the head and is sent
-                                        // again on the next pass.
-                                        Console.WriteLine("NO response!");
+                                        // Any non-'@' reply is reported and dequeued even when it
+                                        // holds neither OK nor ERROR.
+                                        string payload = ble.get_rx_data_string();
+                                        if (payload.Contains("OK"))
+                                        {
+                                            new app_logger("bluetooth_communication", true).trace("RX-AT <- " + payload.Replace("\r", "<CR>").Replace("\n", "<LF>"));
+                                        }
+                                        else if (payload.Contains("ERROR"))
+                                        {
+                                            new app_logger("bluetooth_communication", true).trace("RX-AT ERROR <- " + payload.Replace("\r", "<CR>").Replace("\n", "<LF>"));
+                                        }
+                                        callback_rxdata(true, System.Text.Encoding.UTF8.GetBytes(payload));
+                                        transmit_commands.RemoveAll(item => item.SequenceEqual(transmit_command));
+                                        ble.clear_rx_data();
                                     }
-                                    
-                                }
-                                else
-                                {
-                                    // Any non-'@' reply is reported and dequeued even when it
-                                    // holds neither OK nor ERROR.
-                                    string payload = ble.get_rx_data_string();
-                                    if (payload.Contains("OK"))
-                                    {
-                                        new app_logger("bluetooth_communication", true).trace("RX-AT <- " + payload.Replace("\r", "<CR>").Replace("\n", "<LF>"));
-                                    }
-                                    else if (payload.Contains("ERROR"))
-                                    {
-                                        new app_logger("bluetooth_communication", true).trace("RX-AT ERROR <- " + payload.Replace("\r", "<CR>").Replace("\n", "<LF>"));
-                                    }
-                                    callback_rxdata(true, System.Text.Encoding.UTF8.GetBytes(payload));
-                                    transmit_commands.RemoveAll(item => item.SequenceEqual(transmit_command));
-                                    ble.clear_rx_data();
                                 }
                             }
                         }

@@ -41,6 +41,12 @@ namespace nordavik.bluetooth
 
         private static List<RX_DATA> received_data = new List<RX_DATA>();
 
+        /// <summary>
+        /// Notifications fill received_data and RX_string on the link's thread while the
+        /// transceiver reads and clears them on its own, so both sides take this lock.
+        /// </summary>
+        private static readonly object rx_lock = new object();
+
         private static BluetoothLEAdvertisementWatcher watcher;
         private static BluetoothLEDevice bluetoothLeDevice;
         private static GattCharacteristic uartTxCharacteristic;
@@ -77,38 +83,45 @@ namespace nordavik.bluetooth
         /// </summary>
         private static void add_device(string local_name_, short rssi_, ulong address_)
         {
-            int i = 0;
-            foreach (device_list x in devices)
+            // Probes of several adverts may end at the same time.
+            lock (devices)
             {
-                if (x.address == address_)
+                int i = 0;
+                foreach (device_list x in devices)
                 {
-                    devices[i] = new device_list()
+                    if (x.address == address_)
                     {
-                        local_name = local_name_,
-                        rssi = rssi_,
-                        address = address_,
-                        s_address = get_mac_address_string(address_),
-                    };
-                    return;
+                        devices[i] = new device_list()
+                        {
+                            local_name = local_name_,
+                            rssi = rssi_,
+                            address = address_,
+                            s_address = get_mac_address_string(address_),
+                        };
+                        return;
+                    }
+                    i++;
                 }
-                i++;
-            }
-            devices.Add(new device_list()
-            {
-                local_name = local_name_,
-                rssi = rssi_,
-                address = address_,
-                s_address = get_mac_address_string(address_),
-            });
-            if (callback_newdevice != null)
-            {
-                callback_newdevice(local_name_, rssi_, address_, get_mac_address_string(address_));
+                devices.Add(new device_list()
+                {
+                    local_name = local_name_,
+                    rssi = rssi_,
+                    address = address_,
+                    s_address = get_mac_address_string(address_),
+                });
+                if (callback_newdevice != null)
+                {
+                    callback_newdevice(local_name_, rssi_, address_, get_mac_address_string(address_));
+                }
             }
         }
         
         public void clear_list()
         {
-            devices.Clear();
+            lock (devices)
+            {
+                devices.Clear();
+            }
         }
 
         public static List<device_list> get_list()
@@ -220,11 +233,14 @@ namespace nordavik.bluetooth
             {
                 return;
             }
-            foreach (device_list dev in devices)
+            lock (devices)
             {
-                if(dev.address == args.BluetoothAddress)
+                foreach (device_list dev in devices)
                 {
-                    return;
+                    if(dev.address == args.BluetoothAddress)
+                    {
+                        return;
+                    }
                 }
             }
 
@@ -255,8 +271,9 @@ namespace nordavik.bluetooth
             }
 
             // The watcher is stopped while this device is probed over GATT, and it is restarted on
-            // every exit path. Adverts arriving during the awaits can still run this handler
-            // concurrently.
+            // every exit path; there the probe's device object and its GATT session are released
+            // too, as connect_device opens the device again when it is chosen. Adverts arriving
+            // during the awaits can still run this handler concurrently.
             watcher.Stop();
 
             //Connect to the BLE device
@@ -280,8 +297,6 @@ namespace nordavik.bluetooth
                         var characteristicsResult = await uartService.GetCharacteristicsAsync();
                         if (characteristicsResult.Status == GattCommunicationStatus.Success)
                         {
-                            // Only the service object is released here. The device object from
-                            // FromBluetoothAddressAsync is never disposed in this handler.
                             uartService.Dispose();
                             var txCharacteristic = characteristicsResult.Characteristics.FirstOrDefault(c => c.Uuid == UARTTxCharacteristicUuid);
                             var rxCharacteristic = characteristicsResult.Characteristics.FirstOrDefault(c => c.Uuid == UARTRxCharacteristicUuid);
@@ -289,6 +304,7 @@ namespace nordavik.bluetooth
                             if (txCharacteristic == null || rxCharacteristic == null)
                             {
                                 new app_logger("bluetooth", true).trace("UART characteristics not found.");
+                                device.Dispose();
                                 watcher.Start();
                                 return;
                             }
@@ -300,6 +316,7 @@ namespace nordavik.bluetooth
                         else
                         {
                             new app_logger("bluetooth", true).trace("Failed to discover characteristics.");
+                            device.Dispose();
                             watcher.Start();
                             return;
                         }
@@ -307,6 +324,7 @@ namespace nordavik.bluetooth
                     else
                     {
                         new app_logger("bluetooth", true).trace("UART service not found.");
+                        device.Dispose();
                         watcher.Start();
                         return;
                     }
@@ -314,10 +332,12 @@ namespace nordavik.bluetooth
                 else
                 {
                     new app_logger("bluetooth", true).trace("Failed to discover services.");
+                    device.Dispose();
                     watcher.Start();
                     return;
                 }
             }
+            device.Dispose();
             watcher.Start();
         }
 
@@ -364,9 +384,8 @@ namespace nordavik.bluetooth
                                 new app_logger("bluetooth", true).error("UART characteristics not found: " + devices[device_index].local_name);
                                 return false;
                             }
-                            // Any failure while enabling notify or hooking disconnect is
-                            // swallowed. The connection is still reported as established in that
-                            // case.
+                            // A failure while enabling notify or hooking disconnect fails the
+                            // connection, as no reply would be heard.
                             try
                             {
                                 // Notifications are subscribed on the characteristic named Tx, and
@@ -377,13 +396,15 @@ namespace nordavik.bluetooth
                                 // handler is static, so any ble_uart instance removes the same one.
                                 uartTxCharacteristic.ValueChanged -= rxCharacteristicValueChanged;
                                 uartTxCharacteristic.ValueChanged += rxCharacteristicValueChanged;
-                                await uartTxCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+                                if (await uartTxCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) != GattCommunicationStatus.Success)
+                                    throw new Exception("notifications not enabled");
 
                                 bluetoothLeDevice.ConnectionStatusChanged += on_disconnect;
                             }
-                            catch
+                            catch (Exception ex)
                             {
-
+                                new app_logger("bluetooth", true).error("Failed to enable notifications: " + devices[device_index].local_name + " (" + ex.Message + ")");
+                                return false;
                             }
 
                             
@@ -447,34 +468,37 @@ namespace nordavik.bluetooth
                 // Each byte is appended to the open frame at the tail of received_data. A byte
                 // equal to 60 closes that frame and opens a new empty one, so a reply may arrive
                 // split across several notifications and still be rebuilt in order.
-                foreach (byte x in data)
+                lock (rx_lock)
                 {
-                    // RX_string takes every byte as one char, markers included, and is only reset
-                    // by send and clear_rx_data. Frames removed through get_rx_data are not taken
-                    // out of it.
-                    RX_string += ((char)x).ToString();
-                    if (received_data.Count == 0)
+                    foreach (byte x in data)
                     {
-                        received_data.Add(new RX_DATA());
-                    }
-                    RX_DATA rx_Data = received_data.Last();
-                    // RX_DATA is a struct, so a default instance can have a null list. The edited
-                    // copy must then be written back into the list, which is why the tail element
-                    // is reassigned after every change.
-                    if (rx_Data.data == null)
-                    {
-                        rx_Data.data = new List<byte>();
-                    }
-                    rx_Data.data.Add(x);
-                    received_data[received_data.Count - 1] = rx_Data;
-                    // Value 60 is the end-of-reply marker byte. It is kept as the last byte of the
-                    // completed frame.
-                    if (x == 60)
-                    {
-                        rx_Data.complete = true;
+                        // RX_string takes every byte as one char, markers included, and is only reset
+                        // by send and clear_rx_data. Frames removed through get_rx_data are not taken
+                        // out of it.
+                        RX_string += ((char)x).ToString();
+                        if (received_data.Count == 0)
+                        {
+                            received_data.Add(new RX_DATA());
+                        }
+                        RX_DATA rx_Data = received_data.Last();
+                        // RX_DATA is a struct, so a default instance can have a null list. The edited
+                        // copy must then be written back into the list, which is why the tail element
+                        // is reassigned after every change.
+                        if (rx_Data.data == null)
+                        {
+                            rx_Data.data = new List<byte>();
+                        }
+                        rx_Data.data.Add(x);
                         received_data[received_data.Count - 1] = rx_Data;
-                        received_data.Add(new RX_DATA());
-                        new app_logger("bluetooth_communication", true).trace("RX <- " + Encoding.Default.GetString(rx_Data.data.ToArray()).Replace("\r", "<CR>").Replace("\n", "<LF>"));
+                        // Value 60 is the end-of-reply marker byte. It is kept as the last byte of the
+                        // completed frame.
+                        if (x == 60)
+                        {
+                            rx_Data.complete = true;
+                            received_data[received_data.Count - 1] = rx_Data;
+                            received_data.Add(new RX_DATA());
+                            new app_logger("bluetooth_communication", true).trace("RX <- " + Encoding.Default.GetString(rx_Data.data.ToArray()).Replace("\r", "<CR>").Replace("\n", "<LF>"));
+                        }
                     }
                 }
             }
@@ -497,12 +521,15 @@ namespace nordavik.bluetooth
         /// </summary>
         public bool rx_data_available()
         {
-            if (received_data.Count == 0)
+            lock (rx_lock)
             {
-                return false;
-            }
+                if (received_data.Count == 0)
+                {
+                    return false;
+                }
 
-            return received_data.First().complete;
+                return received_data.First().complete;
+            }
         }
 
         /// <summary>
@@ -511,26 +538,32 @@ namespace nordavik.bluetooth
         /// </summary>
         public List<byte> get_rx_data()
         {
-            if (received_data.Count == 0)
+            lock (rx_lock)
             {
-                return null;
+                if (received_data.Count == 0)
+                {
+                    return null;
+                }
+
+                if (received_data.First().complete == false)
+                {
+                    return null;
+                }
+
+                List<byte> data = received_data.First().data;
+                received_data.RemoveAt(0);
+
+                return data;
             }
-
-            if (received_data.First().complete == false)
-            {
-                return null;
-            }
-
-            List<byte> data = received_data.First().data;
-            received_data.RemoveAt(0);
-
-            return data;
         }
 
         public void clear_rx_data()
         {
-            RX_string = "";
-            received_data.Clear();
+            lock (rx_lock)
+            {
+                RX_string = "";
+                received_data.Clear();
+            }
         }
 
         public async Task send(byte[] data)
@@ -552,7 +585,10 @@ namespace nordavik.bluetooth
 
                 // The text buffer is cleared before each write, so get_rx_data_string shows only
                 // what has arrived since the last send.
-                RX_string = "";
+                lock (rx_lock)
+                {
+                    RX_string = "";
+                }
                 DataWriter writer = new DataWriter();
                 writer.WriteBytes(data);
                 Windows.Foundation.IAsyncOperation<GattWriteResult> operation =
