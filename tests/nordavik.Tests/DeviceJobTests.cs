@@ -379,6 +379,21 @@ namespace nordavik.Tests
         }
 
         [Fact]
+        public void Commands_added_and_dropped_while_replies_come_in_leave_no_error()
+        {
+            int logged = window.Log().Length;
+            ANT_Protocol.ble_transceiver transceiver = new ANT_Protocol.ble_transceiver();
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 3000)
+            {
+                transceiver.add_command(new ANT_Protocol.T400().read_parameter(ANT_Protocol.T400.parameters.STATUS));
+                transceiver.restart();
+            }
+            string log = window.Log().Substring(logged);
+            Assert.False(log.Contains("EXCEPT"), log);
+        }
+
+        [Fact]
         public async Task Frames_taken_while_more_arrive_come_out_whole()
         {
             const int count = 3000;

@@ -179,9 +179,10 @@ namespace nordavik.ANT_Protocol
                         }
                         
                         // Old receive data is cleared before sending so the wait below only sees
-                        // the reply to this command.
+                        // the reply to this command. Nothing is sent when restart emptied the
+                        // queue before or after the copy.
                         ble.clear_rx_data();
-                        if (transmit_commands == null || transmit_commands.Count == 0)
+                        if (transmit_command.Length == 0 || transmit_commands == null || transmit_commands.Count == 0)
                             continue;
                         await ble.send(transmit_command);
                             
