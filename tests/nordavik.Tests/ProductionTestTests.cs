@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
@@ -294,6 +295,127 @@ namespace nordavik.Tests
             Assert.True(ended(), "the test did not end: " + string.Join(" | ", results()));
             Assert.Equal("FAIL Baro: 1017.3 ; Ref Baro: 1013.2", results().Last());
             Assert.False(new settings().serial_used("54001"));
+        }
+
+        /// <summary>Answers the frames that start with head with nothing (the device stays silent).</summary>
+        void no_answer_to(string head)
+        {
+            Func<string, string> reply = window.Device.Reply;
+            window.Device.Reply = text => text.StartsWith(head) ? "" : reply(text);
+        }
+
+        [Fact]
+        public void An_unanswered_write_fails_the_step_though_the_one_before_had_the_same_reply()
+        {
+            // The device answers the first reserved parameter write and then nothing more, so the
+            // second one gets no reply of its own.
+            bool silent = false;
+            Func<string, string> reply = window.Device.Reply;
+            window.Device.Reply = text =>
+            {
+                if (silent)
+                    return "";
+                silent = text.StartsWith("@>WEF,BC,");
+                return reply(text);
+            };
+            fill_productiontest("45001");
+
+            start_and_enter_numbers();
+
+            Assert.True(ended(), "the test did not end: " + string.Join(" | ", results()));
+            Assert.Equal("FAIL Fail to set modem configuration", results().Last());
+        }
+
+        [Fact]
+        public void A_stop_during_a_step_fails_it_and_puts_the_modem_back_into_setup_mode()
+        {
+            no_answer_to("@>W20,07,");
+            lock (window.Device.Received)
+                window.Device.Received.Clear();
+            fill_productiontest("46001");
+
+            start_and_enter_numbers();
+            Assert.True(window.Until(() => { lock (window.Device.Received) return window.Device.Received.Any(f => f.StartsWith("@>W20,07,")); }, 30000));
+            window.Click("bt_start_productiontest", false);
+
+            FieldInfo state = typeof(production_test.production_test).GetField("state", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True(window.Until(() => state.GetValue(null).ToString() == "done"), "the run did not end: " + string.Join(" | ", results()));
+            Assert.Contains("FAIL Test Aborted", results());
+            Assert.DoesNotContain("OK Modem settings written", results());
+            lock (window.Device.Received)
+                Assert.Contains("@>E92,02,00<", window.Device.Received);
+        }
+
+        [Fact]
+        public void A_module_type_missing_at_the_first_query_is_asked_again()
+        {
+            int queries = 0;
+            Func<string, string> reply = window.Device.Reply;
+            // The first query (two tries) gets ERROR; the network is then refused, which ends the run.
+            window.Device.Reply = text => text == "ATI3\r" && ++queries <= 2 ? "\r\nERROR\r\n"
+                : text == "AT+CREG?\r" ? "\r\n+CREG: 0,3\r\n\r\nOK\r\n" : reply(text);
+            fill_productiontest("47001");
+
+            start_and_enter_numbers();
+
+            Assert.True(ended(), "the test did not end: " + string.Join(" | ", results()));
+            Assert.Equal("FAIL Network registered denied", results().Last());
+            object info = typeof(production_test.production_test).GetField("modem_settings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Contains("HL7802.4.3.9.0", (string)info.GetType().GetField("modem_module").GetValue(info) ?? "");
+        }
+
+        [Fact]
+        public void A_password_the_vault_refuses_fails_the_test()
+        {
+            // The vault refuses this station; the operator goes on without it.
+            Environment.SetEnvironmentVariable("AZURE_CLIENT_SECRET", "wrong");
+            fill_productiontest("48001");
+
+            click("bt_start_productiontest");
+            Form question = dialog(f => f.Text == "Azure");
+            press(question, "Yes");
+            foreach (string prompt in new[] { "PCB", "SIM" })
+            {
+                Form input = dialog(f => f.Controls.OfType<Label>().Any(l => l.Text == "Please enter " + prompt + " number"));
+                press(input, "OK");
+            }
+
+            Assert.True(ended(), "the test did not end: " + string.Join(" | ", results()));
+            Assert.Equal("FAIL Fail to add modem to vault", results().Last());
+        }
+
+        [Fact]
+        public void An_apn_without_username_and_password_parts_is_refused_before_the_device_is_configured()
+        {
+            lock (window.Device.Received)
+                window.Device.Received.Clear();
+            fill_productiontest("49001");
+            set_text("cb_apn_address_productiontest", "iot.example");
+
+            click("bt_start_productiontest");
+
+            Assert.True(ended(), "the test did not end: " + string.Join(" | ", results()));
+            Assert.Equal("FAIL Please fill APN address", results().Last());
+            lock (window.Device.Received)
+                Assert.DoesNotContain(window.Device.Received, f => f.StartsWith("@>W"));
+        }
+
+        [Fact]
+        public void A_name_with_an_apostrophe_stays_one_value_of_the_remote_insert()
+        {
+            new settings().add_item(settings.tables.table_items.used_serialnumbers,
+                new List<string> { "50001", "", "", "", "Firmware Version: 1.10", "", "300-100", "Children's logger", "", "", "", "", "", "", "", "", "", "0" });
+            string item = new settings().get_items(settings.tables.table_items.used_serialnumbers).Single(row => row.Contains("'50001'"));
+
+            // The statement the remote database is given, run as sync_remote runs such a row locally.
+            using (SQLiteConnection remote = new SQLiteConnection("Data Source=:memory:;Version=3;"))
+            {
+                remote.Open();
+                new SQLiteCommand("CREATE TABLE used_serialnumbers (serialnumber, pcb_number, sim_number, imei_number, fw_version, user, art_number, art_name, "
+                    + "server_address, server_port, server_password, apn_server, ntp_server, wakeup_delay, QR_url, modem_module, rssi, datetime)", remote).ExecuteNonQuery();
+                new SQLiteCommand("INSERT INTO used_serialnumbers" + item, remote).ExecuteNonQuery();
+                Assert.Equal("Children's logger", new SQLiteCommand("SELECT art_name FROM used_serialnumbers", remote).ExecuteScalar());
+            }
         }
 
         [Fact]

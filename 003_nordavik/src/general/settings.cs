@@ -300,13 +300,14 @@ namespace nordavik.general
                                         string rssi = rdr.GetString(17);
                                         int datetime = rdr.GetInt32(18);
 
+                                        // Each value is quoted as SQL quotes a string (an apostrophe doubled), so a
+                                        // name such as O'Neill stays one value of the statement.
+                                        string[] values = { serialnumber, pcb_number, sim_number, imei_number, fw_version, user, art_number, art_name, server_address,
+                                            server_port, server_password, apn_server, ntp_server, wakeup_delay, qrurl, modem_module, rssi, datetime.ToString() };
                                         string req = "";
                                         req += "(`serialnumber`,`pcb_number`,`sim_number`,`imei_number`,";
-                                        req += "`fw_version`,`user`,`art_number`,`art_name`,`server_address`,`server_port`,`server_password`,`apn_server`,`ntp_server`,`wakeup_delay`,`QR_url`,`modem_module`,`rssi`,`datetime`) VALUES ('";
-                                        req += serialnumber + "', '" + pcb_number + "', '" + sim_number + "', '" + imei_number + "', ";
-                                        req += "'" + fw_version + "', '" + user + "', '" + art_number + "', '" + art_name + "', '" + server_address + "', ";
-                                        req += "'" + server_port + "', '" + server_password + "', '" + apn_server + "', '" + ntp_server + "', '" + wakeup_delay + "', ";
-                                        req += "'" + qrurl + "', " + String.Format("'{0}', '{1}', '{2}');", modem_module, rssi, datetime);
+                                        req += "`fw_version`,`user`,`art_number`,`art_name`,`server_address`,`server_port`,`server_password`,`apn_server`,`ntp_server`,`wakeup_delay`,`QR_url`,`modem_module`,`rssi`,`datetime`) VALUES (";
+                                        req += String.Join(", ", Array.ConvertAll(values, value => "'" + value.Replace("'", "''") + "'")) + ");";
                                         items.Add(req);
                                     }
                                     else if (table == tables.table_items.ntp_settings)

@@ -106,6 +106,10 @@ namespace nordavik.production_test
         private static List<string> test_results = new List<string>();
         private static state_machine state = state_machine.idle;
         /// <summary>
+        /// Set by stop: the step that was running goes to finish_settings whatever it set itself.
+        /// </summary>
+        private static bool aborted = false;
+        /// <summary>
         /// This is the QR module size passed to the label printer and to the check dialog. It
         /// defaults to 1.
         /// </summary>
@@ -181,6 +185,7 @@ namespace nordavik.production_test
                 test_thread.Join();
 
             test_results.Clear();
+            aborted = false;
             // Set before a new thread starts, which would otherwise still see done and end.
             modem_settings = info;
             state = state_machine.check_azure;
@@ -203,6 +208,7 @@ namespace nordavik.production_test
 
             // Aborting goes through finish_settings so the run loop still puts the modem back into
             // setup mode before reaching done.
+            aborted = true;
             state = state_machine.finish_settings;
             call_callback(callback_type.test_aborted, "Test Aborted");
         }
@@ -306,11 +312,22 @@ namespace nordavik.production_test
                             break;
                         }
 
-                        if (modem_settings.apn_server.Length > 0)
+                        // write_config takes the APN address, username and password from the three
+                        // slash-separated parts and the ports as numbers (NTP: the part after '/').
+                        if (modem_settings.apn_server.Split('/').Length >= 3)
                             call_callback(callback_type.task_completed, "APN address: " + modem_settings.apn_server);
                         else
                         {
                             call_callback(callback_type.task_fail, "Please fill APN address");
+                            state = state_machine.finish_settings;
+                            break;
+                        }
+
+                        int port;
+                        if (!int.TryParse(modem_settings.mqtt_port, out port) || modem_settings.ntp_server.Split('/').Length < 2
+                            || !int.TryParse(modem_settings.ntp_server.Split('/')[1].Replace(" ", ""), out port))
+                        {
+                            call_callback(callback_type.task_fail, "Please fill MQTT port and NTP port");
                             state = state_machine.finish_settings;
                             break;
                         }
@@ -1065,6 +1082,7 @@ namespace nordavik.production_test
                                 break;
                             }
                             Thread.Sleep(1000);
+                            break;
                         }
                         modem_settings.modem_module = type;
 
@@ -1079,6 +1097,8 @@ namespace nordavik.production_test
                                 call_callback(callback_type.task_fail, "Fail to get IMEI");
                                 break;
                             }
+                            Thread.Sleep(1000);
+                            break;
                         }
                         modem_settings.imei_number = imei;
 
@@ -1239,10 +1259,18 @@ namespace nordavik.production_test
 
                         call_callback(callback_type.task_completed, "Modem added to database");
 
+                        bool vault_result = false;
                         Task.Run(async () =>
                         {
-                            await azure.add(modem_settings.serialnumber, modem_settings.mqtt_password);
-                        });
+                            vault_result = await azure.add(modem_settings.serialnumber, modem_settings.mqtt_password);
+                        }).Wait();
+
+                        if (!vault_result)
+                        {
+                            state = state_machine.finish_settings;
+                            call_callback(callback_type.task_fail, "Fail to add modem to vault");
+                            break;
+                        }
 
                         call_callback(callback_type.task_completed, "Modem added to vault");
                         state++;
@@ -1376,6 +1404,13 @@ namespace nordavik.production_test
                         break;
                 }
 
+                // A stop during the step overrides the state the step set afterwards.
+                if (aborted)
+                {
+                    aborted = false;
+                    state = state_machine.finish_settings;
+                }
+
                 // A 50 ms pause between passes keeps states that wait in place from spinning, for
                 // example check_baro before the reference is ready, or check_stickers before the
                 // dialog reports back.
@@ -1398,9 +1433,9 @@ namespace nordavik.production_test
 
         /// <summary>
         /// Polls the shared modem_message until a reply with the given parameter number arrives. It
-        /// returns true only if that happens before timeout_sec runs out (5 s by default). The loop
-        /// also exits when another caller sets state to finish_settings, and the result then
-        /// depends only on the elapsed time.
+        /// returns true only if that happens before timeout_sec runs out (5 s by default). A reply
+        /// answers one wait only, so the next command's wait can't match it. The loop also exits
+        /// when another caller sets state to finish_settings; after a stop the result is false.
         /// </summary>
         private bool wait_for_modem_response(int parameter, int timeout_sec = 5)
         {
@@ -1408,7 +1443,10 @@ namespace nordavik.production_test
             while (state != state_machine.finish_settings)
             {
                 if (modem_message.parameter == parameter)
+                {
+                    modem_message.parameter = -1;
                     break;
+                }
 
                 if (stopWatch.ElapsedMilliseconds >= (timeout_sec * 1000))
                     return false;
@@ -1416,9 +1454,9 @@ namespace nordavik.production_test
                 Thread.Sleep(50);
             }
 
-            // Timing is checked again after the loop because leaving the loop early on
-            // finish_settings does not mean the reply arrived.
-            if (stopWatch.ElapsedMilliseconds >= (timeout_sec * 1000))
+            // Leaving the loop early on finish_settings does not mean the reply arrived: a stop
+            // fails the wait, so the step goes to the cleanup.
+            if (aborted || stopWatch.ElapsedMilliseconds >= (timeout_sec * 1000))
                 return false;
             else
                 return true;
