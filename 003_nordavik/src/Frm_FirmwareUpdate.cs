@@ -251,7 +251,7 @@ namespace nordavik
                         }else
                             MessageBox.Show(It, "Firmware update completed", "completed", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 
-                        // The button is enabled again only after a completed update.
+                        // The button is enabled again after a completed update, as after a failed file read.
                         new GUI().enable(bt_firmware_update, It);
                         running = false;
                         break;
