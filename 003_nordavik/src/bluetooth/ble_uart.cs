@@ -67,13 +67,16 @@ namespace nordavik.bluetooth
         /// </summary>
         public void add_device(string local_name_, ulong address_)
         {
-            devices.Add(new device_list()
+            lock (devices)
             {
-                local_name = local_name_,
-                rssi = 0,
-                address = address_,
-                s_address = get_mac_address_string(address_)
-            });
+                devices.Add(new device_list()
+                {
+                    local_name = local_name_,
+                    rssi = 0,
+                    address = address_,
+                    s_address = get_mac_address_string(address_)
+                });
+            }
         }
 
         /// <summary>
@@ -124,9 +127,29 @@ namespace nordavik.bluetooth
             }
         }
 
+        /// <summary>
+        /// A copy, so the caller can read it while a scan adds to the list.
+        /// </summary>
         public static List<device_list> get_list()
         {
-            return devices;
+            lock (devices)
+            {
+                return new List<device_list>(devices);
+            }
+        }
+
+        /// <summary>
+        /// Addresses whose probe is running. They are claimed under the list's lock together with
+        /// the check that the address is not listed, and released when the probe ends.
+        /// </summary>
+        private static readonly HashSet<ulong> probing = new HashSet<ulong>();
+
+        private static void probe_ended(ulong address)
+        {
+            lock (devices)
+            {
+                probing.Remove(address);
+            }
         }
 
         /// <summary>
@@ -273,7 +296,15 @@ namespace nordavik.bluetooth
             // The watcher is stopped while this device is probed over GATT, and it is restarted on
             // every exit path; there the probe's device object and its GATT session are released
             // too, as connect_device opens the device again when it is chosen. Adverts arriving
-            // during the awaits can still run this handler concurrently.
+            // during the awaits can still run this handler concurrently; only one of them probes an
+            // address.
+            lock (devices)
+            {
+                if (devices.Exists(dev => dev.address == args.BluetoothAddress) || !probing.Add(args.BluetoothAddress))
+                {
+                    return;
+                }
+            }
             watcher.Stop();
 
             //Connect to the BLE device
@@ -281,6 +312,7 @@ namespace nordavik.bluetooth
             if (device == null)
             {
                 new app_logger("bluetooth", true).trace("Failed to connect to the device.");
+                probe_ended(args.BluetoothAddress);
                 watcher.Start();
                 return;
             }
@@ -305,6 +337,7 @@ namespace nordavik.bluetooth
                             {
                                 new app_logger("bluetooth", true).trace("UART characteristics not found.");
                                 device.Dispose();
+                                probe_ended(args.BluetoothAddress);
                                 watcher.Start();
                                 return;
                             }
@@ -317,6 +350,7 @@ namespace nordavik.bluetooth
                         {
                             new app_logger("bluetooth", true).trace("Failed to discover characteristics.");
                             device.Dispose();
+                            probe_ended(args.BluetoothAddress);
                             watcher.Start();
                             return;
                         }
@@ -325,6 +359,7 @@ namespace nordavik.bluetooth
                     {
                         new app_logger("bluetooth", true).trace("UART service not found.");
                         device.Dispose();
+                        probe_ended(args.BluetoothAddress);
                         watcher.Start();
                         return;
                     }
@@ -333,11 +368,13 @@ namespace nordavik.bluetooth
                 {
                     new app_logger("bluetooth", true).trace("Failed to discover services.");
                     device.Dispose();
+                    probe_ended(args.BluetoothAddress);
                     watcher.Start();
                     return;
                 }
             }
             device.Dispose();
+            probe_ended(args.BluetoothAddress);
             watcher.Start();
         }
 
