@@ -157,74 +157,61 @@ namespace GalneNo
                     Console.WriteLine(req.UserAgent);
                     Console.WriteLine();
 
-                    if (req.HttpMethod == "POST")
+                    // A POST without a body gets the last branch's answer, as any other wrong request.
+                    String body = req.HttpMethod == "POST" ? GetRequestPostData(req) : null;
+                    if (body != null && !body.Equals(""))
                     {
-                        String data = GetRequestPostData(req);
-                        if (data != null && !data.Equals(""))
+                        try
                         {
-                            try
+                            byte[] data_resp = null;
+                            if (c_reader.PreviewElement.print_pelem.print_go)
                             {
-                                byte[] data_resp = null;
-                                if (c_reader.PreviewElement.print_pelem.print_go)
-                                {
-                                    Console.WriteLine("Печать занята");
-                                    data_resp = myencoding.GetBytes("FALSE");
-                                    resp.ContentType = "text/html";
-                                    resp.ContentEncoding = myencoding;
-                                    resp.ContentLength64 = data_resp.Length;
-                                    await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
-                                    resp.Close();
-                                    continue;
-                                }
-                                else
-                                {
-                                    Console.WriteLine("Начинаем печатать:");
-                                    Console.WriteLine(data);
-
-                                    WpfUtils.JsonServerMsg msg = JsonConvert.DeserializeObject<WpfUtils.JsonServerMsg>(data);
-                                
-                                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                                    {
-                                        string pdf_name_tmp = null;
-                                        if (pdf_name != null)
-                                        {
-                                            try
-                                            {
-                                                pdf_name_tmp = pdf_name.Split(".pdf")[0];
-                                                pdf_name_tmp = pdf_name_tmp + "_" + DateTime.Now.ToString("dd_MM_yy__HH_mm_ss") + ".pdf";
-                                            }
-                                            catch (Exception)
-                                            {
-                                                return;
-                                            }
-                                        }
-
-                                        MainWindow.mw.Print(PQ, 0, 1, copy, msg, pdf_name_tmp, null);
-                                    });
-                                }
-
-                                data_resp = myencoding.GetBytes("TRUE");
+                                Console.WriteLine("Печать занята");
+                                data_resp = myencoding.GetBytes("FALSE");
                                 resp.ContentType = "text/html";
                                 resp.ContentEncoding = myencoding;
                                 resp.ContentLength64 = data_resp.Length;
                                 await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
                                 resp.Close();
+                                continue;
                             }
-                            catch (Exception ex)
+                            else
                             {
-                                GalneNo.Log.Write(ex);
-                                Console.WriteLine("Неверный запрос");
-                                byte[] data_err = myencoding.GetBytes("FALSE");
-                                resp.ContentType = "text/html";
-                                resp.ContentEncoding = myencoding;
-                                resp.ContentLength64 = data_err.Length;
-                                await resp.OutputStream.WriteAsync(data_err, 0, data_err.Length);
-                                resp.Close();
+                                Console.WriteLine("Начинаем печатать:");
+                                Console.WriteLine(body);
+
+                                WpfUtils.JsonServerMsg msg = JsonConvert.DeserializeObject<WpfUtils.JsonServerMsg>(body);
+                            
+                                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    string pdf_name_tmp = null;
+                                    if (pdf_name != null)
+                                    {
+                                        try
+                                        {
+                                            pdf_name_tmp = pdf_name.Split(".pdf")[0];
+                                            pdf_name_tmp = pdf_name_tmp + "_" + DateTime.Now.ToString("dd_MM_yy__HH_mm_ss") + ".pdf";
+                                        }
+                                        catch (Exception)
+                                        {
+                                            return;
+                                        }
+                                    }
+
+                                    MainWindow.mw.Print(PQ, 0, 1, copy, msg, pdf_name_tmp, null);
+                                });
                             }
+
+                            data_resp = myencoding.GetBytes("TRUE");
+                            resp.ContentType = "text/html";
+                            resp.ContentEncoding = myencoding;
+                            resp.ContentLength64 = data_resp.Length;
+                            await resp.OutputStream.WriteAsync(data_resp, 0, data_resp.Length);
+                            resp.Close();
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            // A POST without a body is answered like any other wrong request.
+                            GalneNo.Log.Write(ex);
                             Console.WriteLine("Неверный запрос");
                             byte[] data_err = myencoding.GetBytes("FALSE");
                             resp.ContentType = "text/html";
