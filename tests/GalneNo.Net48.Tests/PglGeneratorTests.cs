@@ -31,15 +31,8 @@ namespace GalneNo.Net48.Tests
         {
             // A 40 x 20 mm label at 203 dpi with a black block in its top-left corner.
             string job;
-            using (var image = new Bitmap(100, 50))
-            {
-                using (var g = Graphics.FromImage(image))
-                {
-                    g.Clear(Color.White);
-                    g.FillRectangle(Brushes.Black, 0, 0, 16, 4);
-                }
+            using (var image = ImageWithBlock(Color.White))
                 job = PglGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 0, 2, "3000ABCD", 128, 203);
-            }
             byte[] bytes = Encoding.GetEncoding(1251).GetBytes(job);
 
             // Setup: engine size in thousandths of an inch (40 mm = 1574), intensity, speed.
@@ -77,13 +70,13 @@ namespace GalneNo.Net48.Tests
             Assert.EndsWith("~EXECUTE;IMG_FORM;2\r\n~NORMAL\r\n~DELETE FORM;IMG_FORM\r\n~DELETE LOGO;IMG_LOGO\r\n", job);
         }
 
-        /// <summary>A 100 x 50 label image with a black 16 x 4 block in its top-left corner on a transparent background.</summary>
-        private static Bitmap TransparentImageWithBlock()
+        /// <summary>A 100 x 50 label image with a black 16 x 4 block in its top-left corner on the given background.</summary>
+        private static Bitmap ImageWithBlock(Color background)
         {
             var image = new Bitmap(100, 50);
             using (var g = Graphics.FromImage(image))
             {
-                g.Clear(Color.Transparent);
+                g.Clear(background);
                 g.FillRectangle(Brushes.Black, 0, 0, 16, 4);
             }
             return image;
@@ -102,7 +95,7 @@ namespace GalneNo.Net48.Tests
         public void Transparent_background_of_an_image_that_fits_the_label_prints_white()
         {
             string job;
-            using (var image = TransparentImageWithBlock())
+            using (var image = ImageWithBlock(Color.Transparent))
                 job = PglGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 0, 1, null, 128, 203);
             byte[] bytes = Encoding.GetEncoding(1251).GetBytes(job);
 
@@ -116,7 +109,7 @@ namespace GalneNo.Net48.Tests
         public void PglGenerator1_prints_a_transparent_background_white()
         {
             string job;
-            using (var image = TransparentImageWithBlock())
+            using (var image = ImageWithBlock(Color.Transparent))
                 job = PglGenerator1.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
 
             // The logo's PCX follows its header line (ended by AppendLine) as text with \xHH escapes,
@@ -142,15 +135,8 @@ namespace GalneNo.Net48.Tests
         public void PglGenerator2_pcx_reads_back_as_its_header_declares()
         {
             string job;
-            using (var image = new Bitmap(100, 50))
-            {
-                using (var g = Graphics.FromImage(image))
-                {
-                    g.Clear(Color.White);
-                    g.FillRectangle(Brushes.Black, 0, 0, 16, 4);
-                }
+            using (var image = ImageWithBlock(Color.White))
                 job = PglGenerator2.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
-            }
 
             // The PCX bytes follow the logo line, as code page 1251 text, up to ~RASTEREND.
             int start = job.IndexOf("~LOGO;IMG_LOGO;PCX\r\n", StringComparison.Ordinal) + 20;
@@ -180,7 +166,7 @@ namespace GalneNo.Net48.Tests
         public void PglGenerator3_prints_a_transparent_background_white()
         {
             string job;
-            using (var image = TransparentImageWithBlock())
+            using (var image = ImageWithBlock(Color.Transparent))
                 job = PglGenerator3.GeneratePglFromImage1(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
 
             string hex = job.Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("BITMAP;")).Substring("BITMAP;0;0;100;50;".Length);
