@@ -39,10 +39,10 @@ namespace GalneNo
                 {
                     switch (Record.Status)
                     {
-                        case null: case "": case "Загружен": return UiText.Get("ui_5297a4436a6b");
-                        case "Отправлен на печать": return UiText.Get("status_sent");
-                        case "Напечатан": return UiText.Get("ui_a6588648562d");
-                        case "Ошибка печати": return UiText.Get("print_error_title");
+                        case null: case "": case ChzCodeStore.StatusLoaded: return UiText.Get("ui_5297a4436a6b");
+                        case ChzCodeStore.StatusSentToPrint: return UiText.Get("status_sent");
+                        case ChzCodeStore.StatusPrinted: return UiText.Get("ui_a6588648562d");
+                        case ChzCodeStore.StatusPrintError: return UiText.Get("print_error_title");
                         default: return ChzCodeStore.GetDisplayStatus(Record.Status);
                     }
                 }
@@ -121,7 +121,7 @@ namespace GalneNo
             // status is the loaded value, e.g. 10 codes with 3 printed gives Total 10 and
             // Available 7.
             var rows = codes.GroupBy(c => new { c.OrderId, c.Gtin }).ToDictionary(g => new { g.Key.OrderId, g.Key.Gtin },
-                g => new OrderRow { OrderId = g.Key.OrderId, Gtin = g.Key.Gtin, Total = g.Count(), Available = g.Count(c => c.Record.Status == "Загружен"), ProductGroup = g.First().Record.ProductGroup });
+                g => new OrderRow { OrderId = g.Key.OrderId, Gtin = g.Key.Gtin, Total = g.Count(), Available = g.Count(c => c.Record.Status == ChzCodeStore.StatusLoaded), ProductGroup = g.First().Record.ProductGroup });
             foreach (SuzOrder order in remoteOrders)
             foreach (SuzOrderBuffer buffer in order.Buffers?.Count > 0 ? order.Buffers : new List<SuzOrderBuffer> { new SuzOrderBuffer() })
             {
@@ -285,7 +285,7 @@ namespace GalneNo
             foreach (CodeRow row in codes)
                 row.IsSelected = false;
             loading = false;
-            visibleCodes = codes.Where(c => (order == null || c.OrderId == order) && (AvailableOnly.IsChecked != true || c.Record.Status == "Загружен")
+            visibleCodes = codes.Where(c => (order == null || c.OrderId == order) && (AvailableOnly.IsChecked != true || c.Record.Status == ChzCodeStore.StatusLoaded)
                     && (search.Length == 0 || c.Code.Contains(search, StringComparison.OrdinalIgnoreCase) || c.Gtin.Contains(search))).ToList();
             CodesGrid.ItemsSource = visibleCodes;
             SelectAll.IsChecked = false;
