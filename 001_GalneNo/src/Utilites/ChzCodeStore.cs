@@ -344,11 +344,11 @@ public static class ChzCodeStore
     {
         var result = new List<string>();
         var sb = new StringBuilder();
-        var q = false;
+        var inQuotes = false;
         for (var i = 0; i < line.Length; i++)
         {
             var ch = line[i];
-            if (q)
+            if (inQuotes)
             {
                 if (ch == '"' && i + 1 < line.Length && line[i + 1] == '"')
                 {
@@ -357,7 +357,7 @@ public static class ChzCodeStore
                 }
                 else if (ch == '"')
                 {
-                    q = false;
+                    inQuotes = false;
                 }
                 else
                 {
@@ -366,7 +366,7 @@ public static class ChzCodeStore
             }
             else if (ch == '"')
             {
-                q = true;
+                inQuotes = true;
             }
             else if (ch == ';')
             {
