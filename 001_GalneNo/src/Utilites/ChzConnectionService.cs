@@ -43,10 +43,10 @@ public class ChzConnectionService : IDisposable
             return ChzConnectionResult.Fail("Выберите сертификат");
         if (request.UseMchd)
         {
-            var token = (request.OrganizationInn ?? "").Trim();
+            var inn = (request.OrganizationInn ?? "").Trim();
             // \A and \z anchor the whole trimmed string, so a trailing newline is rejected. The
             // INN must be exactly 10 or 12 digits, e.g. "7701234567".
-            if (!System.Text.RegularExpressions.Regex.IsMatch(token, @"\A(?:[0-9]{10}|[0-9]{12})\z"))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(inn, @"\A(?:[0-9]{10}|[0-9]{12})\z"))
                 return ChzConnectionResult.Fail("Для МЧД укажите ИНН доверителя: 10 или 12 цифр.");
         }
 
