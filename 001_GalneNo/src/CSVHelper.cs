@@ -26,13 +26,12 @@ namespace GalneNo
             {
                 // The separator is split on as plain text and only outside quotes (an even number of
                 // quotes follows it), so a quoted field keeps its separators.
-                string[] arr = Regex.Split(line, Regex.Escape(separator) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
-                for (int i = 0; i < arr.Length; i++)
+                string[] fields = Regex.Split(line, Regex.Escape(separator) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+                for (int i = 0; i < fields.Length; i++)
                 {
-                    var t = arr[i].Trim('"');
-                    arr[i] = t;
+                    fields[i] = fields[i].Trim('"');
                 }
-                this.Add(arr);
+                this.Add(fields);
             }
         }
 
