@@ -51,7 +51,7 @@ namespace GalneNo
          }
       }
 
-      public static void Write(string ex)
+      public static void Write(string message)
       {
          try
          {
@@ -62,7 +62,7 @@ namespace GalneNo
             }
 
             string fileName = Path.Combine(logPath, string.Format("{0}_{1:dd.MM.yyy}.log", AppDomain.CurrentDomain.FriendlyName, DateTime.Now));
-            string text =  string.Format("[{0:dd.MM.yyy HH:mm:ss.fff}]  {1}\r\n", DateTime.Now,  ex);
+            string text =  string.Format("[{0:dd.MM.yyy HH:mm:ss.fff}]  {1}\r\n", DateTime.Now,  message);
             lock (sync)
             {
                File.AppendAllText(fileName, text, Encoding.GetEncoding("Windows-1251"));
