@@ -49,9 +49,9 @@ namespace GalneNo
                return true;
             }
             string[] lines = File.ReadAllLines(path);
-            foreach (string threeLines in lines)
+            foreach (string line in lines)
             {
-               if (threeLines.Contains(codeverORver))
+               if (line.Contains(codeverORver))
                {
                   return IsVerFirst; 
                }
