@@ -364,7 +364,7 @@ namespace GalneNo
                 }
             }
         }
-        private void fff()
+        private void ReadRutokenObjects()
         {
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             string driverPath = "rtpkcs11ecp.dll"; // Путь к драйверу PKCS#11 для Рутокен
@@ -488,7 +488,7 @@ namespace GalneNo
                 }
             }
         }
-        private void ggg()
+        private void PrintTokenObjects()
         {
             string driverPath = @"C:\Windows\System32\rtpkcs11ecp.dll"; // Укажите правильный путь для вашей ОС
             string pin = "12345678"; // PIN пользователя Рутокен
