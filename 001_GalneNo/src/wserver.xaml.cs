@@ -40,11 +40,11 @@ namespace GalneNo
         {
             InitializeComponent();
             // Stop is enabled only while the server runs.
-            addos.IsEnabled = HttpServer.runServer ? true : false;
+            StopButton.IsEnabled = HttpServer.runServer;
             // Passing any en value disables Start regardless of server state; null leaves Start
             // enabled only when the server is stopped.
-            if (en == null) addos_Copy.IsEnabled = !HttpServer.runServer;
-            else addos_Copy.IsEnabled = false;
+            if (en == null) StartButton.IsEnabled = !HttpServer.runServer;
+            else StartButton.IsEnabled = false;
             tb_json.Text = FormatJson(json);
         }
 
@@ -52,7 +52,7 @@ namespace GalneNo
         public event ChooseEmplEvent onStart;
         public event ChooseEmplEvent onStop;
 
-        private void ok_Click(object sender, RoutedEventArgs e)
+        private void Start_Click(object sender, RoutedEventArgs e)
         {
             // Both buttons pass the same socket setting; the subscriber decides how to start or
             // stop.
@@ -60,7 +60,7 @@ namespace GalneNo
             Close();
         }
 
-        private void cancel_Click(object sender, RoutedEventArgs e)
+        private void Stop_Click(object sender, RoutedEventArgs e)
         {
             if (onStop != null) onStop(c_reader.PreviewElement.pelem.socket);
             Close();
