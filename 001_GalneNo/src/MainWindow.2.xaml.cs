@@ -793,7 +793,7 @@ namespace GalneNo {
                 Wserver Wserverw = new Wserver(serial_data);
                 // Start runs the local print server at the document's address; each request it
                 // takes prints its tickets with the printer, copies and PDF path chosen above.
-                Wserverw.onStart += new Wserver.ChooseEmplEvent(comp => HttpServer.start_postec(comp, pq, copy, PreviewElement.print_pelem.pdfname));
+                Wserverw.onStart += new Wserver.ServerUrlEvent(comp => HttpServer.start_postec(comp, pq, copy, PreviewElement.print_pelem.pdfname));
                 Wserverw.onStop += (comp) =>
                 {
                     HttpServer.stop_postec();

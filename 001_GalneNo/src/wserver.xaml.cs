@@ -48,9 +48,9 @@ namespace GalneNo
             tb_json.Text = FormatJson(json);
         }
 
-        public delegate void ChooseEmplEvent(string url);
-        public event ChooseEmplEvent onStart;
-        public event ChooseEmplEvent onStop;
+        public delegate void ServerUrlEvent(string url);
+        public event ServerUrlEvent onStart;
+        public event ServerUrlEvent onStop;
 
         private void Start_Click(object sender, RoutedEventArgs e)
         {
