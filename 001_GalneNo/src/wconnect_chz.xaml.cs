@@ -515,7 +515,7 @@ namespace GalneNo
             NewAddressText = "";
             OnPropertyChanged(nameof(AddressActionText));
         }
-        private async void con_Click(object sender, RoutedEventArgs e)
+        private async void Connect_Click(object sender, RoutedEventArgs e)
         {
             // The handler is async, so a second click during the await would otherwise start a
             // parallel connect.
