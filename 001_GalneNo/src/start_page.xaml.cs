@@ -244,9 +244,9 @@ namespace GalneNo
                 throw new Exception("Сертификат не содержит приватного ключа!");
             }
             // Преобразуем данные в байты
-            byte[] cert_data = System.Text.Encoding.UTF8.GetBytes(data);
+            byte[] dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
             // Создаем ContentInfo для подписания
-            ContentInfo contentInfo = new ContentInfo(cert_data);
+            ContentInfo contentInfo = new ContentInfo(dataBytes);
 
             // Создаем SignedCms (CMS структура)
             SignedCms signedCms = new SignedCms(contentInfo, detached: true);
@@ -261,10 +261,10 @@ namespace GalneNo
             signedCms.ComputeSignature(cmsSigner);
 
             // Получаем закодированное сообщение (CMS PKCS#7)
-            byte[] signedHash = signedCms.Encode();
+            byte[] cmsBytes = signedCms.Encode();
 
             // Преобразуем в строку Base64 для передачи
-            return Convert.ToBase64String(signedHash);
+            return Convert.ToBase64String(cmsBytes);
         }
         private static X509Certificate2 GetSignerCert(string signerName)
         {
