@@ -106,11 +106,11 @@ namespace GalneNo.Net48.Tests
         }
 
         [Fact]
-        public void PglGenerator1_prints_a_transparent_background_white()
+        public void PglEscapedPcxGenerator_prints_a_transparent_background_white()
         {
             string job;
             using (var image = ImageWithBlock(Color.Transparent))
-                job = PglGenerator1.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+                job = PglEscapedPcxGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
 
             // The logo's PCX follows its header line (ended by AppendLine) as text with \xHH escapes,
             // up to ~RASTEREND.
@@ -132,11 +132,11 @@ namespace GalneNo.Net48.Tests
         }
 
         [Fact]
-        public void PglGenerator2_pcx_reads_back_as_its_header_declares()
+        public void PglUncompressedPcxGenerator_pcx_reads_back_as_its_header_declares()
         {
             string job;
             using (var image = ImageWithBlock(Color.White))
-                job = PglGenerator2.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+                job = PglUncompressedPcxGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
 
             // The PCX bytes follow the logo line, as code page 1251 text, up to ~RASTEREND.
             int start = job.IndexOf("~LOGO;IMG_LOGO;PCX\r\n", StringComparison.Ordinal) + 20;
@@ -148,14 +148,14 @@ namespace GalneNo.Net48.Tests
         }
 
         [Fact]
-        public void PglGenerator3_format_1_bitmap_gives_its_width_and_height()
+        public void PglHexBitmapGenerator_format_1_bitmap_gives_its_width_and_height()
         {
             string job;
             using (var image = new Bitmap(100, 50))
             {
                 using (var g = Graphics.FromImage(image))
                     g.Clear(Color.White);
-                job = PglGenerator3.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+                job = PglHexBitmapGenerator.GeneratePglFromImage(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
             }
 
             string bitmap = job.Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("BITMAP;"));
@@ -163,11 +163,11 @@ namespace GalneNo.Net48.Tests
         }
 
         [Fact]
-        public void PglGenerator3_prints_a_transparent_background_white()
+        public void PglHexBitmapGenerator_prints_a_transparent_background_white()
         {
             string job;
             using (var image = ImageWithBlock(Color.Transparent))
-                job = PglGenerator3.GeneratePglFromImage1(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
+                job = PglHexBitmapGenerator.GeneratePglFromImage1(image, false, 10, 4, 40 * K, 20 * K, K, 203 / 25.4, 1, null, 128, 203);
 
             string hex = job.Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("BITMAP;")).Substring("BITMAP;0;0;100;50;".Length);
             AssertOnlyBlock(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray(), 13);

@@ -1,6 +1,6 @@
 namespace GalneNo
 {
-    /// <summary>Stand-in for 001's ScreenInformations (it reads the monitor through WMI and WPF), so PglGenerator3 compiles here.</summary>
+    /// <summary>Stand-in for 001's ScreenInformations (it reads the monitor through WMI and WPF), so PglHexBitmapGenerator compiles here.</summary>
     public static class ScreenInformations
     {
         public static uint RawDpi => 96;

@@ -13,7 +13,7 @@ namespace GalneNo
     /// Unlike PglGenerator, this class does not scale the image and does not pad rows to an even
     /// length.
     /// </summary>
-    public static class PglGenerator1
+    public static class PglEscapedPcxGenerator
     {
         // основная функция
         public static string GeneratePglFromImage(Image image, bool thermo, int burn, int speed, double prW, double prH, double K, double Kp, int? copy = null, string? rfid = null, byte threshold = 128, int dpi = 300)

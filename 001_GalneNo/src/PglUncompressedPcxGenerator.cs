@@ -11,7 +11,7 @@ namespace GalneNo
     /// <summary>
     /// Альтернативный генератор PGL
     /// </summary>
-    public static class PglGenerator2
+    public static class PglUncompressedPcxGenerator
     {
         /// <summary>
         /// Генерирует PGL-документ из изображения

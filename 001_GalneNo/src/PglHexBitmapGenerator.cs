@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace GalneNo
 {
-    public static class PglGenerator3
+    public static class PglHexBitmapGenerator
     {
         // Метод для формата 1 (размер поля печати через коэффициенты K и Kp).
         public static string GeneratePglFromImage(Image image, bool thermo, int burn, int speed, double prW, double prH, double K, double Kp, int? copy = null, string rfid = null, byte threshold = 128, int dpi = 300)
