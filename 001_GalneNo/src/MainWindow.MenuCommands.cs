@@ -72,7 +72,6 @@ namespace GalneNo
                 StartGrid.Visibility = Visibility.Hidden;
                 MGrid.Visibility = Visibility.Visible;
 
-                string fn = filename;
                 string[] fparts = filename.Split(".".ToCharArray());
 
                 if (fparts.Length > 0)
@@ -81,9 +80,9 @@ namespace GalneNo
                     // "a.json" loads with format 1, while "a.JSON" or a name with no dot loads
                     // with format 0.
                     if (fparts[fparts.Length - 1].Equals("json"))
-                        c_reader.PreviewElement.pelem.LoadFromBinaryFile(fn, 1, false, false);
+                        c_reader.PreviewElement.pelem.LoadFromBinaryFile(filename, 1, false, false);
                     else
-                        c_reader.PreviewElement.pelem.LoadFromBinaryFile(fn, 0, false, false);
+                        c_reader.PreviewElement.pelem.LoadFromBinaryFile(filename, 0, false, false);
 
                     c_reader.PreviewElement.pelem.server_mode = false;
                     c_reader.PreviewElement.pelem.scaner_mode = false;
@@ -253,22 +252,22 @@ namespace GalneNo
             // Snapshot of every setting the dialog can edit. If the dialog is cancelled, the
             // fields below are restored from it, so the dialog may write to pelem while it is
             // open.
-            double pw = c_reader.PreviewElement.pelem.PreviewWidth,
-                ph = c_reader.PreviewElement.pelem.PreviewHeight,
-                bw = c_reader.PreviewElement.pelem.BarWidth;
-            int mh = c_reader.PreviewElement.pelem.Burn,
-                mv = c_reader.PreviewElement.pelem.Speed;
-            bool? th = c_reader.PreviewElement.pelem.thermo;
+            double previewWidth = c_reader.PreviewElement.pelem.PreviewWidth,
+                previewHeight = c_reader.PreviewElement.pelem.PreviewHeight,
+                barWidth = c_reader.PreviewElement.pelem.BarWidth;
+            int burn = c_reader.PreviewElement.pelem.Burn,
+                speed = c_reader.PreviewElement.pelem.Speed;
+            bool? thermo = c_reader.PreviewElement.pelem.thermo;
             int r = c_reader.PreviewElement.pelem.R;
             bool fnc1 = c_reader.PreviewElement.pelem.fnc1;
-            bool afit = c_reader.PreviewElement.pelem.AutoFitText;
+            bool autoFitText = c_reader.PreviewElement.pelem.AutoFitText;
             string name = c_reader.PreviewElement.pelem.Name;
 
             // A null event argument means the call came from the server or scanner mode buttons
             // rather than the menu. In that case the dialog opens with the default label
             // parameters and a fresh label name, and a confirmed dialog clears the elements.
-            bool p = (e != null);
-            int ncc = c_reader.PreviewElement.pelem.Ncolumns, nrc = c_reader.PreviewElement.pelem.Nrows;
+            bool editing = (e != null);
+            int columns = c_reader.PreviewElement.pelem.Ncolumns, rows = c_reader.PreviewElement.pelem.Nrows;
             double marginLeft = c_reader.PreviewElement.pelem.marginLeft;
             double marginTop = c_reader.PreviewElement.pelem.marginTop;
             double marginLeft2 = c_reader.PreviewElement.pelem.marginLeft2;
@@ -281,28 +280,28 @@ namespace GalneNo
             {
                 c_reader.PreviewElement.pelem.Name = GetNextLabelName();
                 c_reader.PreviewElement.pelem.AutoFitText = false;
-                result = new Settings(c_reader.PreviewElement.default_width_height, c_reader.PreviewElement.default_width_height, c_reader.PreviewElement.default_barwidth, c_reader.PreviewElement.default_burn, c_reader.PreviewElement.default_R, c_reader.PreviewElement.default_Speed, c_reader.PreviewElement.default_thermo, p, c_reader.PreviewElement.default_Ncolumns, c_reader.PreviewElement.default_Nrows, c_reader.PreviewElement.default_marginLeft, c_reader.PreviewElement.default_marginTop, c_reader.PreviewElement.default_marginLeft2, c_reader.PreviewElement.default_fnc1, c_reader.PreviewElement.default_circle, c_reader.PreviewElement.default_cornerRadius).ShowDialog();
+                result = new Settings(c_reader.PreviewElement.default_width_height, c_reader.PreviewElement.default_width_height, c_reader.PreviewElement.default_barwidth, c_reader.PreviewElement.default_burn, c_reader.PreviewElement.default_R, c_reader.PreviewElement.default_Speed, c_reader.PreviewElement.default_thermo, editing, c_reader.PreviewElement.default_Ncolumns, c_reader.PreviewElement.default_Nrows, c_reader.PreviewElement.default_marginLeft, c_reader.PreviewElement.default_marginTop, c_reader.PreviewElement.default_marginLeft2, c_reader.PreviewElement.default_fnc1, c_reader.PreviewElement.default_circle, c_reader.PreviewElement.default_cornerRadius).ShowDialog();
             }
             else
-                result = new Settings(c_reader.PreviewElement.pelem.PreviewWidth, c_reader.PreviewElement.pelem.PreviewHeight, c_reader.PreviewElement.pelem.BarWidth, c_reader.PreviewElement.pelem.Burn, c_reader.PreviewElement.pelem.R, c_reader.PreviewElement.pelem.Speed, c_reader.PreviewElement.pelem.thermo, p, c_reader.PreviewElement.pelem.Ncolumns, c_reader.PreviewElement.pelem.Nrows, c_reader.PreviewElement.pelem.marginLeft, c_reader.PreviewElement.pelem.marginTop, c_reader.PreviewElement.pelem.marginLeft2, c_reader.PreviewElement.pelem.fnc1, c_reader.PreviewElement.pelem.circle, c_reader.PreviewElement.pelem.CornerRadius).ShowDialog();
+                result = new Settings(c_reader.PreviewElement.pelem.PreviewWidth, c_reader.PreviewElement.pelem.PreviewHeight, c_reader.PreviewElement.pelem.BarWidth, c_reader.PreviewElement.pelem.Burn, c_reader.PreviewElement.pelem.R, c_reader.PreviewElement.pelem.Speed, c_reader.PreviewElement.pelem.thermo, editing, c_reader.PreviewElement.pelem.Ncolumns, c_reader.PreviewElement.pelem.Nrows, c_reader.PreviewElement.pelem.marginLeft, c_reader.PreviewElement.pelem.marginTop, c_reader.PreviewElement.pelem.marginLeft2, c_reader.PreviewElement.pelem.fnc1, c_reader.PreviewElement.pelem.circle, c_reader.PreviewElement.pelem.CornerRadius).ShowDialog();
 
             // The mode buttons read create_new after this returns to decide whether to reset the
             // canvas. Any path that returns earlier leaves its previous value in place.
             create_new = result.Value;
             if (!result.Value)
             {
-                c_reader.PreviewElement.pelem.PreviewWidth = pw;
-                c_reader.PreviewElement.pelem.PreviewHeight = ph;
-                c_reader.PreviewElement.pelem.BarWidth = bw;
-                c_reader.PreviewElement.pelem.Burn = mh;
+                c_reader.PreviewElement.pelem.PreviewWidth = previewWidth;
+                c_reader.PreviewElement.pelem.PreviewHeight = previewHeight;
+                c_reader.PreviewElement.pelem.BarWidth = barWidth;
+                c_reader.PreviewElement.pelem.Burn = burn;
                 c_reader.PreviewElement.pelem.R = r;
                 c_reader.PreviewElement.pelem.fnc1 = fnc1;
-                c_reader.PreviewElement.pelem.AutoFitText = afit;
+                c_reader.PreviewElement.pelem.AutoFitText = autoFitText;
 
-                c_reader.PreviewElement.pelem.Speed = mv;
-                c_reader.PreviewElement.pelem.thermo = th;
-                c_reader.PreviewElement.pelem.Ncolumns = ncc;
-                c_reader.PreviewElement.pelem.Nrows = nrc;
+                c_reader.PreviewElement.pelem.Speed = speed;
+                c_reader.PreviewElement.pelem.thermo = thermo;
+                c_reader.PreviewElement.pelem.Ncolumns = columns;
+                c_reader.PreviewElement.pelem.Nrows = rows;
                 c_reader.PreviewElement.pelem.marginLeft = marginLeft;
                 c_reader.PreviewElement.pelem.marginTop = marginTop;
                 marginLeft2 = c_reader.PreviewElement.pelem.marginLeft2 = marginLeft2;
@@ -626,7 +625,7 @@ namespace GalneNo
 
             // Id 8 is a group. Its members are aligned to each other: to the extreme or mean point
             // of the group, not to the label edges.
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 // Moves the leftmost point onto x = 0. A leftmost point at 12.5 gives a shift of
                 // -12.5.
@@ -639,21 +638,21 @@ namespace GalneNo
             {
                 // Each member moves so that its leftmost point matches the group's minimum.
                 // Members already at that edge get a shift of 0.
-                double minmid = double.MaxValue;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                double minEdge = double.MaxValue;
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetLeftmostPoint();
+                    Point pe = member.GetLeftmostPoint();
 
-                    if (pe.X < minmid)
-                        minmid = pe.X;
+                    if (pe.X < minEdge)
+                        minEdge = pe.X;
                 }
 
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetLeftmostPoint();
+                    Point pe = member.GetLeftmostPoint();
 
-                    double dist = minmid - pe.X;
-                    e2.position_x += dist;
+                    double dist = minEdge - pe.X;
+                    member.position_x += dist;
                 }
             }
         }
@@ -663,12 +662,12 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curElement == null || c_reader.PreviewElement.pelem.curLabel == null)
                 return;
 
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 Point p = c_reader.PreviewElement.pelem.curElement.GetCentermostPoint();
                 // Puts the element's centre on the label's middle line. With a width of 60 and a
                 // centre at x = 20, the shift is +10.
-                double dist = ((double)c_reader.PreviewElement.pelem.PreviewWidth / 2.0) - p.X;
+                double dist = (c_reader.PreviewElement.pelem.PreviewWidth / 2.0) - p.X;
 
                 c_reader.PreviewElement.pelem.curElement.position_x += dist;
             }
@@ -678,18 +677,18 @@ namespace GalneNo
                 // give 20, so they move by +10 and -10. With an empty group the division gives
                 // NaN, but the second loop has nothing to move.
                 double middle = 0;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetCentermostPoint();
+                    Point pe = member.GetCentermostPoint();
                     middle += pe.X;
                 }
                 middle /= c_reader.PreviewElement.pelem.curElement.cGroupElements.Count;
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetCentermostPoint();
+                    Point pe = member.GetCentermostPoint();
 
                     double dist = middle - pe.X;
-                    e2.position_x += dist;
+                    member.position_x += dist;
                 }
             }
         }
@@ -699,33 +698,33 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curElement == null || c_reader.PreviewElement.pelem.curLabel == null)
                 return;
 
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 Point p = c_reader.PreviewElement.pelem.curElement.GetRightmostPoint();
                 // Moves the rightmost point onto the label width. A width of 60 with the rightmost
                 // point at 55 gives +5.
-                double dist = (double)c_reader.PreviewElement.pelem.PreviewWidth - p.X;
+                double dist = c_reader.PreviewElement.pelem.PreviewWidth - p.X;
 
                 c_reader.PreviewElement.pelem.curElement.position_x += dist;
             }
             else
             {
                 // Starts at MinValue, so the first member always sets the maximum.
-                double maxmid = double.MinValue;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                double maxEdge = double.MinValue;
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetRightmostPoint();
+                    Point pe = member.GetRightmostPoint();
 
-                    if (pe.X > maxmid)
-                        maxmid = pe.X;
+                    if (pe.X > maxEdge)
+                        maxEdge = pe.X;
                 }
 
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetRightmostPoint();
+                    Point pe = member.GetRightmostPoint();
 
-                    double dist = maxmid - pe.X;
-                    e2.position_x += dist;
+                    double dist = maxEdge - pe.X;
+                    member.position_x += dist;
                 }
             }
         }
@@ -735,7 +734,7 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curElement == null || c_reader.PreviewElement.pelem.curLabel == null)
                 return;
 
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 Point p = c_reader.PreviewElement.pelem.curElement.GetTopmostPoint();
                 double dist = -p.Y;
@@ -744,21 +743,21 @@ namespace GalneNo
             }
             else
             {
-                double minmid = double.MaxValue;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                double minEdge = double.MaxValue;
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetTopmostPoint();
+                    Point pe = member.GetTopmostPoint();
 
-                    if (pe.Y < minmid)
-                        minmid = pe.Y;
+                    if (pe.Y < minEdge)
+                        minEdge = pe.Y;
                 }
 
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetTopmostPoint();
+                    Point pe = member.GetTopmostPoint();
 
-                    double dist = minmid - pe.Y;
-                    e2.position_y += dist;
+                    double dist = minEdge - pe.Y;
+                    member.position_y += dist;
                 }
             }
         }
@@ -768,11 +767,11 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curElement == null || c_reader.PreviewElement.pelem.curLabel == null)
                 return;
 
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 Point p = c_reader.PreviewElement.pelem.curElement.GetCentermostPoint();
                 // Vertical counterpart of the horizontal centre, using the label height.
-                double dist = ((double)c_reader.PreviewElement.pelem.PreviewHeight / 2.0) - p.Y;
+                double dist = (c_reader.PreviewElement.pelem.PreviewHeight / 2.0) - p.Y;
 
                 c_reader.PreviewElement.pelem.curElement.position_y += dist;
             }
@@ -780,18 +779,18 @@ namespace GalneNo
             {
                 // Same mean-of-centres rule as the horizontal case, applied to Y.
                 double middle = 0;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetCentermostPoint();
+                    Point pe = member.GetCentermostPoint();
                     middle += pe.Y;
                 }
                 middle /= c_reader.PreviewElement.pelem.curElement.cGroupElements.Count;
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetCentermostPoint();
+                    Point pe = member.GetCentermostPoint();
 
                     double dist = middle - pe.Y;
-                    e2.position_y += dist;
+                    member.position_y += dist;
                 }
             }
         }
@@ -801,31 +800,31 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curElement == null || c_reader.PreviewElement.pelem.curLabel == null)
                 return;
 
-            if (c_reader.PreviewElement.pelem.curElement.id != 8)
+            if (c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
             {
                 Point p = c_reader.PreviewElement.pelem.curElement.GetBottommostPoint();
                 // Moves the bottom point onto the label height.
-                double dist = (double)c_reader.PreviewElement.pelem.PreviewHeight - p.Y;
+                double dist = c_reader.PreviewElement.pelem.PreviewHeight - p.Y;
 
                 c_reader.PreviewElement.pelem.curElement.position_y += dist;
             }
             else
             {
-                double maxmid = double.MinValue;
-                foreach (var e1 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                double maxEdge = double.MinValue;
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e1.GetBottommostPoint();
+                    Point pe = member.GetBottommostPoint();
 
-                    if (pe.Y > maxmid)
-                        maxmid = pe.Y;
+                    if (pe.Y > maxEdge)
+                        maxEdge = pe.Y;
                 }
 
-                foreach (var e2 in c_reader.PreviewElement.pelem.curElement.cGroupElements)
+                foreach (var member in c_reader.PreviewElement.pelem.curElement.cGroupElements)
                 {
-                    Point pe = e2.GetBottommostPoint();
+                    Point pe = member.GetBottommostPoint();
 
-                    double dist = maxmid - pe.Y;
-                    e2.position_y += dist;
+                    double dist = maxEdge - pe.Y;
+                    member.position_y += dist;
                 }
             }
         }

@@ -69,29 +69,29 @@ namespace GalneNo
                 for (var tick = c1; tick < c2; tick++)
 
                 {
-                    var i_1 = 1;
+                    var rowCopies = 1;
                     try
                     {
                         if (msg == null)
                         {
-                            i_1 = print_pelem.copy_print_row[tick];
+                            rowCopies = print_pelem.copy_print_row[tick];
                         }
                         else
                         {
                             // ToArray copies the whole ticket list on every row. Indexing assumes
                             // the tickets and the range match one to one.
-                            i_1 = msg.tickets.ToArray()[tick].copy;
+                            rowCopies = msg.tickets.ToArray()[tick].copy;
                         }
 
-                        if (i_1 <= 0)
+                        if (rowCopies <= 0)
                         {
-                            if (i_1 == 0) continue;
-                            i_1 = 1;
+                            if (rowCopies == 0) continue;
+                            rowCopies = 1;
                         }
                     }
                     catch (Exception) { }
 
-                    num_labels = num_labels + i_1;
+                    num_labels = num_labels + rowCopies;
                 }
                 if (copy != null)
                 {
@@ -114,37 +114,37 @@ namespace GalneNo
                     if (msg != null)
                     {
 
-                        foreach (var i in print_pelem.elements_ref_server)
+                        foreach (var element in print_pelem.elements_ref_server)
                         {
                             // The previous value is kept in oldvalue before each server, scanner
                             // or Excel field is overwritten with this row's value. The write goes
                             // through the dispatcher because these elements are bound to the UI.
-                            i.oldvalue = i.value;
+                            element.oldvalue = element.value;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                i.value = msg.tickets.ToArray()[tick].fields[i.alias];
+                                element.value = msg.tickets.ToArray()[tick].fields[element.alias];
                             });
                         }
                     }
                     if (barcode != null)
                     {
-                        foreach (var i in print_pelem.elements_ref_scaner)
+                        foreach (var element in print_pelem.elements_ref_scaner)
                         {
-                            i.oldvalue = i.value;
+                            element.oldvalue = element.value;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                i.value = barcode;
+                                element.value = barcode;
                             });
                         }
                     }
                     if (print_pelem.IsExcelPrint())
                     {
-                        foreach (var i in print_pelem.elements_ref_excel)
+                        foreach (var element in print_pelem.elements_ref_excel)
                         {
-                            i.oldvalue = i.value;
+                            element.oldvalue = element.value;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                i.value = i.values.ToArray()[tick];
+                                element.value = element.values.ToArray()[tick];
                             });
                         }
                     }
@@ -153,14 +153,14 @@ namespace GalneNo
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        foreach (var i in print_pelem.elements_ref_numerator)
+                        foreach (var element in print_pelem.elements_ref_numerator)
                         {
                             // The numerator is set once per row, not once per element; the loops
                             // only guard on the list being non-empty. tick_numerator counts rows
                             // processed, so it starts at 1 whatever c1 is.
                             print_pelem.numerator = (uint)(tick_numerator + 1);
                         }
-                        foreach (var i in pelem.elements_ref_numerator)
+                        foreach (var element in pelem.elements_ref_numerator)
                         {
                             pelem.numerator = (uint)(tick_numerator + 1);
                         }
@@ -189,21 +189,21 @@ namespace GalneNo
                             dpi = 203;
                         }
                     });
-                    var i1 = 1;
+                    var rowCopies = 1;
                     try
                     {
                         if (msg == null)
                         {
-                            i1 = print_pelem.copy_print_row[tick];
+                            rowCopies = print_pelem.copy_print_row[tick];
                         }
                         else
                         {
-                            i1 = msg.tickets.ToArray()[tick].copy;
+                            rowCopies = msg.tickets.ToArray()[tick].copy;
                         }
 
-                        if (i1 <= 0)
+                        if (rowCopies <= 0)
                         {
-                            if (i1 == 0)
+                            if (rowCopies == 0)
                             {
                                 // On the last row a zero count still releases the PDF events;
                                 // otherwise the WaitOne calls in finally would block forever.
@@ -219,7 +219,7 @@ namespace GalneNo
                             }
                             else
                             {
-                                i1 = 1;
+                                rowCopies = 1;
                             }
                         }
                     }
@@ -228,7 +228,7 @@ namespace GalneNo
                     // Kp is pixels per millimetre. Example: 203 dpi / 25.4 ≈ 7.99, so a 58 mm
                     // label renders about 463 px wide.
                     double Kp = dpi / 25.4;
-                    int N = i1;
+                    int N = rowCopies;
                     currentPrintRowCopies = N;
                     if (Directory.Exists(dir) == false)
                     {
@@ -276,16 +276,16 @@ namespace GalneNo
                         {
                             int row_labels = copy != null ? N * copy.Value : N;
                             //24 / 4 = 6 - целая часть
-                            int col = row_labels / (print_pelem.Ncolumns * print_pelem.Nrows);
+                            int fullSheets = row_labels / (print_pelem.Ncolumns * print_pelem.Nrows);
                             //24 % 4 = 0 - остаток
-                            int ost = row_labels - (col * print_pelem.Ncolumns * print_pelem.Nrows);
+                            int remainder = row_labels - (fullSheets * print_pelem.Ncolumns * print_pelem.Nrows);
                             {
 
                                 // One sheet is built with the first cell of each row getting
                                 // marginLeft and the other cells marginLeft2. It is then printed
-                                // col times through the copy argument; with no full sheet
-                                // (col 0) none is built.
-                                if (col > 0)
+                                // fullSheets times through the copy argument; with no full sheet
+                                // (fullSheets 0) none is built.
+                                if (fullSheets > 0)
                                 {
                                     for (var x = 0; x < (print_pelem.Ncolumns * print_pelem.Nrows); x++)
                                     {
@@ -297,17 +297,17 @@ namespace GalneNo
                                             print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = print_pelem.marginLeft2, marginTop = first_margintop_for_img });
                                     }
                                     currentPrintStage = "Печать полного листа этикеток";
-                                    // Example: 24 labels on a 2x2 sheet give col = 6, ost = 0, so
+                                    // Example: 24 labels on a 2x2 sheet give fullSheets = 6, remainder = 0, so
                                     // one sheet is printed with 6 copies and no partial sheet
                                     // follows.
-                                    PrintRow($"{dir}\\temptemplate.prn", pq, col, ref counter, dpi, tick, tick >= c2 - 1, 1, false, windowsBatch);
+                                    PrintRow($"{dir}\\temptemplate.prn", pq, fullSheets, ref counter, dpi, tick, tick >= c2 - 1, 1, false, windowsBatch);
 
                                 }
                             }
                             {
                                 int v = 0;
-                                // The remainder fills a partial sheet of ost cells, printed once.
-                                for (v = 0; v < ost; v++)
+                                // The remainder fills a partial sheet of remainder cells, printed once.
+                                for (v = 0; v < remainder; v++)
                                 {
                                     if (v == 0)
                                         print_pelem.templates.Add(new MovieData() { Title = fname.Split(".".ToCharArray())[0], ImageData = bitmapImage, UPT = "", marginLeft = marginLeft, marginTop = first_margintop_for_img });
@@ -505,19 +505,19 @@ namespace GalneNo
                     }
                     BtnPrint.IsEnabled = !print_pelem.print_go;
 
-                    Timer t1 = null;
+                    Timer resetTimer = null;
                     // The counters are zeroed one second later, so the finished count stays
                     // visible briefly. The timer disposes itself on its first tick; the field
                     // keeps it from being collected before then.
-                    progressResetTimer = t1 = new Timer((state) =>
+                    progressResetTimer = resetTimer = new Timer((state) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             print_pelem.PrintedLabels = print_pelem.all_labels_print = 0;
                             try
                             {
-                                t1.Dispose();
-                                t1 = null;
+                                resetTimer.Dispose();
+                                resetTimer = null;
                             }
                             catch
                             {
