@@ -75,7 +75,7 @@ namespace GalneNo
                 }
                 // If the queue gives no full name, the printer name falls back to the queue name
                 // and then to the stored printer.
-                string selectedPrinterName = pq?.FullName ?? (pq as PrintSystemObject)?.Name ?? PreviewElement.printer;
+                string selectedPrinterName = pq?.FullName ?? pq?.Name ?? PreviewElement.printer;
                 Log.Write($"Print start: printer='{selectedPrinterName}', range={c1}-{c2}, copy={(copy?.ToString() ?? "null")}, " +
                     $"mode={PreviewElement.print_pelem.PrintMode}, excel={PreviewElement.print_pelem.IsExcelPrint()}, " +
                     $"server={PreviewElement.pelem.server_mode}, scanner={PreviewElement.pelem.scaner_mode}, " +
@@ -260,8 +260,8 @@ namespace GalneNo
                         {
                             // Converts millimetres to PDF points at 72 per inch. For example, 100
                             // mm / 25.4 * 72 = 283.46 pt.
-                            float pointsWidth = (float)((double)bPreviewManyWidth / 25.4 * 72.0);
-                            float pointsHeight = (float)((double)bPreviewManyHeight / 25.4 * 72.0);
+                            float pointsWidth = (float)(bPreviewManyWidth / 25.4 * 72.0);
+                            float pointsHeight = (float)(bPreviewManyHeight / 25.4 * 72.0);
 
 
                             PageSize pageSize;
@@ -305,22 +305,22 @@ namespace GalneNo
                                                 PreviewElement.print_pelem.document.AddNewPage(pageSize),
                                                 pageSize);
 
-                                            Image image2 = new Image(imageData);
-                                            image2.SetAutoScale(false)
+                                            Image image = new Image(imageData);
+                                            image.SetAutoScale(false)
                                               .SetWidth(pointsWidth)
                                               .SetHeight(pointsHeight);
 
 
                                             if (PreviewElement.print_pelem.pagesize.GetHeight() == 0 && PreviewElement.print_pelem.pagesize.GetWidth() == 0) // если не заполнены размеры
                                             {
-                                                image2.SetFixedPosition(0, 0);
+                                                image.SetFixedPosition(0, 0);
                                             }
                                             else
                                             {
-                                                image2.SetFixedPosition(x, y);
+                                                image.SetFixedPosition(x, y);
                                             }
 
-                                            canvas.Add(image2);
+                                            canvas.Add(image);
                                             canvas.Close();
 
                                             // Each PDF page counts as one full sheet, columns
@@ -453,9 +453,9 @@ namespace GalneNo
                 // The command text is encoded in code page 1251 before it is saved to the temp
                 // file and sent. Any text that cannot be represented in that code page is replaced
                 // during encoding.
-                byte[] by = System.Text.Encoding.GetEncoding(1251).GetBytes(PreviewElement.script_many);
-                File.WriteAllBytes(file, by);
-                PreviewElement.FileToPrinter(by, pq, copy, last_tick, end_print_only);
+                byte[] scriptBytes = System.Text.Encoding.GetEncoding(1251).GetBytes(PreviewElement.script_many);
+                File.WriteAllBytes(file, scriptBytes);
+                PreviewElement.FileToPrinter(scriptBytes, pq, copy, last_tick, end_print_only);
                 if (copy != null)
                     UpdateProgress(PreviewElement.print_pelem.Ncolumns * PreviewElement.print_pelem.Nrows * copy.Value);
                 else
@@ -537,13 +537,11 @@ namespace GalneNo
             if (bPreview == null)
                 return;
 
-            double valuea_scroll;
-            valuea_scroll = e.NewValue;
             // The slider gives a percentage. For example, 150 becomes a zoom factor of 1.5.
-            bPreviewAll.Zomm((float)valuea_scroll / 100f);
+            bPreviewAll.Zomm((float)e.NewValue / 100f);
 
 
-            PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+            PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
             PreviewElement.pelem.lastElement = null;
             // Leaves edit mode on the current label only while the mouse is outside it. Otherwise
             // the element being edited stays open.
@@ -599,7 +597,7 @@ namespace GalneNo
             g += 20;
             // Lines and frames are inserted at the front of Elements, while text, RFID and
             // barcodes are appended at the end.
-            PreviewElement.pelem.Elements.Insert(0, PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), 5, 0, 0, 20, 1, 35, 3, "", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
+            PreviewElement.pelem.Elements.Insert(0, PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_LINE, 0, 0, 20, 1, 35, 3, "", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
             PreviewElement.pelem.OnPropertyChanged("Elements");
             ICpreview.Items.Refresh();
             ICpreviewHid.Items.Refresh();
@@ -613,7 +611,7 @@ namespace GalneNo
             (e.Source as Button).Focusable = false;
 
             g += 20;
-            PreviewElement.pelem.Elements.Insert(0, PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), 6, 0, 0, 20, 1, 20, 10, "", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
+            PreviewElement.pelem.Elements.Insert(0, PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_RECT, 0, 0, 20, 1, 20, 10, "", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
             PreviewElement.pelem.OnPropertyChanged("Elements");
             ICpreview.Items.Refresh();
             ICpreviewHid.Items.Refresh();
@@ -626,7 +624,7 @@ namespace GalneNo
             (e.Source as Button).Focusable = false;
 
             g += 20;
-            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), 0, 0, 0, 20, 1, 35, 7, Application.Current.Resources["m_enter_text"] as string, 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
+            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_TEXT, 0, 0, 20, 1, 35, 7, Application.Current.Resources["m_enter_text"] as string, 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
             PreviewElement.pelem.OnPropertyChanged("Elements");
             ICpreview.Items.Refresh();
             ICpreviewHid.Items.Refresh();
@@ -646,7 +644,7 @@ namespace GalneNo
                 return;
             }
             g += 20;
-            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = PreviewElement.pelem.element_rfid = new PrintElement(PrintElement.GetGuid(), 4, 0, 0, 16, 0, 8, 6, "123456789ABC", 0, 0, "Segoe UI", "Normal", "Normal", null, "rfid.png", true));
+            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = PreviewElement.pelem.element_rfid = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_RFID, 0, 0, 16, 0, 8, 6, "123456789ABC", 0, 0, "Segoe UI", "Normal", "Normal", null, "rfid.png", true));
             PreviewElement.pelem.OnPropertyChanged("Elements");
             ICpreview.Items.Refresh();
             ICpreviewHid.Items.Refresh();
@@ -658,7 +656,7 @@ namespace GalneNo
             (e.Source as Button).Focusable = false;
 
             g += 20;
-            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), 1, 0, 0, 16, 0, 40, 34, "0000000000000", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
+            PreviewElement.pelem.Elements.Add(PreviewElement.pelem.curElement = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_BAR, 0, 0, 16, 0, 40, 34, "0000000000000", 0, 0, "Segoe UI", "Normal", "Normal", null, null, true));
             PreviewElement.pelem.OnPropertyChanged("Elements");
             ICpreview.Items.Refresh();
             ICpreviewHid.Items.Refresh();

@@ -506,8 +506,8 @@ namespace GalneNo {
 
             // Without spreadsheet data the range defaults to 0..1, a single label.
             c1 = 0; c2 = 1;
-            bool is_excel_exc = PreviewElement.pelem.IsExcelPrint();
-            if (is_excel_exc)
+            bool isExcelPrint = PreviewElement.pelem.IsExcelPrint();
+            if (isExcelPrint)
             {
                 if (PreviewElement.pelem.IsValidExcelPrint() == false)
                 {
@@ -519,10 +519,10 @@ namespace GalneNo {
                     // Spreadsheet printing asks for a row range. The callback overwrites c1 and c2
                     // only when the dialog reports a choice.
                     range = new Wchoise_range(0, PreviewElement.pelem.GetCountExcelPrint());
-                    range.onEmplEvent += new Wchoise_range.ChooseEmplEvent(rang =>
+                    range.onEmplEvent += new Wchoise_range.ChooseEmplEvent(chosenRange =>
                     {
-                        c1 = rang.Item1;
-                        c2 = rang.Item2;
+                        c1 = chosenRange.Item1;
+                        c2 = chosenRange.Item2;
                     });
                     range.ShowDialog();
                 }
@@ -564,17 +564,17 @@ namespace GalneNo {
 
                 try
                 {
-                    string pn = dialog.PrinterSettings.PrinterName;
+                    string printerName = dialog.PrinterSettings.PrinterName;
                     // PrintMode 2 prints through the Windows driver. It skips the PDF file path,
                     // the printer language detection and the PrintQueue lookup.
-                    bool useWindowsDriver = PreviewElement.print_pelem.PrintMode == 2;
-                    Log.Write($"Выбор принтера: pn='{pn}', mode={PreviewElement.print_pelem.PrintMode}, windowsDriver={useWindowsDriver}, isValid={dialog.PrinterSettings.IsValid}, copies={dialog.PrinterSettings.Copies}");
+                    bool useWindowsDriver = PreviewElement.print_pelem.PrintMode == PrinterMode.WINDOWS;
+                    Log.Write($"Выбор принтера: pn='{printerName}', mode={PreviewElement.print_pelem.PrintMode}, windowsDriver={useWindowsDriver}, isValid={dialog.PrinterSettings.IsValid}, copies={dialog.PrinterSettings.Copies}");
                     
                     PreviewElement.print_pelem.document = null;
 
                     // A printer whose name contains "pdf" prints to a file. In interactive mode
                     // the iText writer and document are opened here, before the copies dialog.
-                    if (!useWindowsDriver && pn.ToLower().Contains("pdf") && !PreviewElement.pelem.server_mode && !PreviewElement.pelem.scaner_mode)
+                    if (!useWindowsDriver && printerName.ToLower().Contains("pdf") && !PreviewElement.pelem.server_mode && !PreviewElement.pelem.scaner_mode)
                     {
                         Microsoft.Win32.SaveFileDialog save_dialog = new Microsoft.Win32.SaveFileDialog();
                         save_dialog.InitialDirectory = start_page.dir;
@@ -645,7 +645,7 @@ namespace GalneNo {
 
                         // In server or scanner mode only the target path and settings are
                         // collected, and no PDF writer is opened at this point.
-                        if (!useWindowsDriver && pn.ToLower().Contains("pdf") && (PreviewElement.pelem.server_mode || PreviewElement.pelem.scaner_mode)) {// печать названия через сервер или сканер - задаём путь печати файла
+                        if (!useWindowsDriver && printerName.ToLower().Contains("pdf") && (PreviewElement.pelem.server_mode || PreviewElement.pelem.scaner_mode)) {// печать названия через сервер или сканер - задаём путь печати файла
                             Microsoft.Win32.SaveFileDialog save_dialog = new Microsoft.Win32.SaveFileDialog();
                             save_dialog.InitialDirectory = start_page.dir;
                             if (!System.IO.Directory.Exists(save_dialog.InitialDirectory))
@@ -698,7 +698,7 @@ namespace GalneNo {
                             copy = dialog.PrinterSettings.Copies;
                         }
                     }
-                    PreviewElement.printer = pn;
+                    PreviewElement.printer = printerName;
                     // Only the part after the last backslash is matched against the language
                     // lists, so "\\srv\Zebra" is checked as "Zebra".
                     string[] split = PreviewElement.printer.Split('\\', StringSplitOptions.None);
@@ -721,7 +721,7 @@ namespace GalneNo {
                     {
                         try
                         {
-                            pq = ResolvePrintQueue(pn);
+                            pq = ResolvePrintQueue(printerName);
                         }
                         catch (Exception exc1)
                         {
@@ -766,22 +766,22 @@ namespace GalneNo {
                 // Two sample tickets with placeholder values and copies 1 and 2 are built so the
                 // server window can show the expected JSON. A failed Add, such as one from a
                 // repeated alias, is reported as non-unique fields.
-                ticket tick = new ticket();
+                ticket sampleTicket = new ticket();
                 try
                 {
                     foreach (var x in PreviewElement.print_pelem.elements_ref_server)
                     {
-                        tick.fields.Add(x.alias, "value_ticket_1");
-                        tick.copy = 1;
+                        sampleTicket.fields.Add(x.alias, "value_ticket_1");
+                        sampleTicket.copy = 1;
                     }
-                    PreviewElement.print_pelem.msg_server.tickets.Add(tick);
-                    tick = new ticket();
+                    PreviewElement.print_pelem.msg_server.tickets.Add(sampleTicket);
+                    sampleTicket = new ticket();
                     foreach (var x in PreviewElement.print_pelem.elements_ref_server)
                     {
-                        tick.fields.Add(x.alias, "value_ticket_2");
-                        tick.copy = 2;
+                        sampleTicket.fields.Add(x.alias, "value_ticket_2");
+                        sampleTicket.copy = 2;
                     }
-                    PreviewElement.print_pelem.msg_server.tickets.Add(tick);
+                    PreviewElement.print_pelem.msg_server.tickets.Add(sampleTicket);
                 }
                 catch (Exception exc)
                 {
@@ -790,15 +790,15 @@ namespace GalneNo {
                     return;
                 }
                 string serial_data = JsonConvert.SerializeObject(PreviewElement.print_pelem.msg_server);
-                Wserver Wserverw = new Wserver(serial_data);
+                Wserver serverWindow = new Wserver(serial_data);
                 // Start runs the local print server at the document's address; each request it
                 // takes prints its tickets with the printer, copies and PDF path chosen above.
-                Wserverw.onStart += new Wserver.ServerUrlEvent(comp => HttpServer.start_postec(comp, pq, copy, PreviewElement.print_pelem.pdfname));
-                Wserverw.onStop += (comp) =>
+                serverWindow.onStart += new Wserver.ServerUrlEvent(comp => HttpServer.start_postec(comp, pq, copy, PreviewElement.print_pelem.pdfname));
+                serverWindow.onStop += (comp) =>
                 {
                     HttpServer.stop_postec();
                 };
-                Wserverw.ShowDialog();
+                serverWindow.ShowDialog();
             }
             // This is a separate check, not an else, so scanner mode is handled after the other
             // modes.
