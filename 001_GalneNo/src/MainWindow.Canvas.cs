@@ -39,7 +39,7 @@ public partial class MainWindow : INotifyPropertyChanged
         var width = Math.Max(1, (int)Math.Round(png.PixelWidth * scale));
         var height = Math.Max(1, (int)Math.Round(png.PixelHeight * scale));
 
-        var element = new PrintElement(PrintElement.GetGuid(), 3, 0, 0, 16, 0,
+        var element = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_IMG, 0, 0, 16, 0,
             width, height, "", 0, 0, "Segoe UI", "Normal", "Normal", null,
             "UnionLabel.png", true, VerticalAlignment.Top, HorizontalAlignment.Left, false)
         {
@@ -55,8 +55,8 @@ public partial class MainWindow : INotifyPropertyChanged
 
         PreviewElement.pelem.OnPropertyChanged("Elements");
 
-        ((CollectionView)ICpreview.Items).Refresh();
-        ((CollectionView)ICpreviewHid.Items).Refresh();
+        ICpreview.Items.Refresh();
+        ICpreviewHid.Items.Refresh();
         PreviewElement.pelem.bk_changed = true;
 
         // Saved again after the add, so the new element is in the saved state.
@@ -74,25 +74,25 @@ public partial class MainWindow : INotifyPropertyChanged
         if (b != null)
             b.Focusable = false;
         g += 20;
-        var label = new PrintElement(PrintElement.GetGuid(), 3, 0, 0, 16, 0,
+        var element = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_IMG, 0, 0, 16, 0,
             30, 40, "", 0, 0, "Segoe UI", "Normal", "Normal", null,
             "UnionLabel.png", true, VerticalAlignment.Top, HorizontalAlignment.Left, false);
-        label.name = PreviewElement.pelem.GetNextElementName(Application.Current.Resources["menu_photo"] as string);
-        label.alias = Application.Current.Resources["menu_photo"] as string;
-        label.photo_has_image = false;
-        label.is_photo_placeholder = true;
-        label._image_path = null;
-        label.image = null;
+        element.name = PreviewElement.pelem.GetNextElementName(Application.Current.Resources["menu_photo"] as string);
+        element.alias = Application.Current.Resources["menu_photo"] as string;
+        element.photo_has_image = false;
+        element.is_photo_placeholder = true;
+        element._image_path = null;
+        element.image = null;
 
-        PreviewElement.pelem.Elements.Add(label);
-        PreviewElement.pelem.curElement = label; //this hack needs for label_MouseDown event happen later
+        PreviewElement.pelem.Elements.Add(element);
+        PreviewElement.pelem.curElement = element; //this hack needs for label_MouseDown event happen later
 
         PreviewElement.pelem.OnPropertyChanged("Elements");
 
-        ((CollectionView)ICpreview.Items).Refresh();
-        ((CollectionView)ICpreviewHid.Items).Refresh();
+        ICpreview.Items.Refresh();
+        ICpreviewHid.Items.Refresh();
 
-        PreviewElement.pelem.curLabel = WpfUtils.FindUid(ICpreview, label.GUID) as Grid;
+        PreviewElement.pelem.curLabel = WpfUtils.FindUid(ICpreview, element.GUID) as Grid;
     }
 
     //Нажатие на кнопку Дата
@@ -106,16 +106,16 @@ public partial class MainWindow : INotifyPropertyChanged
         ((Button)e.Source).Focusable = false;
         g += 20;
 
-        var label = new PrintElement(PrintElement.GetGuid(), 2, 0, 0, 20, 1, 26, 7,
+        var element = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_DATE, 0, 0, 20, 1, 26, 7,
             DateTime.Now.ToString("dd.MM.yyyy"), 0, 0, "Segoe UI", "Normal", "Normal");
 
-        PreviewElement.pelem.curElement = label; //this hack needs for label_MouseDown event happen later
-        PreviewElement.pelem.Elements.Add(label);
+        PreviewElement.pelem.curElement = element; //this hack needs for label_MouseDown event happen later
+        PreviewElement.pelem.Elements.Add(element);
 
         PreviewElement.pelem.OnPropertyChanged("Elements");
 
-        ((CollectionView)ICpreview.Items).Refresh();
-        ((CollectionView)ICpreviewHid.Items).Refresh();
+        ICpreview.Items.Refresh();
+        ICpreviewHid.Items.Refresh();
 
         PreviewElement.pelem.curLabel = WpfUtils.FindUid(ICpreview, PreviewElement.pelem.curElement.GUID) as Grid;
     }
@@ -132,16 +132,16 @@ public partial class MainWindow : INotifyPropertyChanged
 
         g += 20;
 
-        var label = new PrintElement(PrintElement.GetGuid(), 7, 0, 0, 20, 1, 10, 7,
+        var element = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_NUM, 0, 0, 20, 1, 10, 7,
             PreviewElement.pelem.numerator.ToString(), 0, 0, "Segoe UI", "Normal", "Normal");
 
-        PreviewElement.pelem.curElement = label; //this hack needs for label_MouseDown event happen later
-        PreviewElement.pelem.Elements.Add(label);
+        PreviewElement.pelem.curElement = element; //this hack needs for label_MouseDown event happen later
+        PreviewElement.pelem.Elements.Add(element);
 
         PreviewElement.pelem.OnPropertyChanged("Elements");
 
-        ((CollectionView)ICpreview.Items).Refresh();
-        ((CollectionView)ICpreviewHid.Items).Refresh();
+        ICpreview.Items.Refresh();
+        ICpreviewHid.Items.Refresh();
 
         PreviewElement.pelem.curLabel = WpfUtils.FindUid(ICpreview, PreviewElement.pelem.curElement.GUID) as Grid;
     }
@@ -152,16 +152,16 @@ public partial class MainWindow : INotifyPropertyChanged
         // Grid_LoadedHid works on print_pelem, not pelem, so the hidden print layer keeps its own
         // element list.
         PreviewElement.print_pelem.curLabel = sender as Grid;
-        PrintElement tmp =
+        PrintElement element =
             PreviewElement.GetElementByUid(PreviewElement.print_pelem.curLabel.Uid, PreviewElement.print_pelem.Elements);
 
         // Any failure here, including an unknown Uid giving null, is swallowed so that loading
         // other items goes on.
         try
         {
-            tmp.type_of_layer = PrintElement.LAYER_HID;
-            tmp.ApplyAutoFitFontSize(PreviewElement.print_pelem.AutoFitText);
-            tmp.label = PreviewElement.print_pelem.curLabel;
+            element.type_of_layer = PrintElement.LAYER_HID;
+            element.ApplyAutoFitFontSize(PreviewElement.print_pelem.AutoFitText);
+            element.label = PreviewElement.print_pelem.curLabel;
         }
         catch (Exception)
         {
@@ -172,14 +172,14 @@ public partial class MainWindow : INotifyPropertyChanged
     private void Grid_Loaded(object sender, RoutedEventArgs e)
     {
         PreviewElement.pelem.curLabel = sender as Grid;
-        PrintElement tmp =
+        PrintElement element =
             PreviewElement.GetElementByUid(PreviewElement.pelem.curLabel.Uid, PreviewElement.pelem.Elements);
 
         try
         {
-            tmp.type_of_layer = PrintElement.LAYER_EDIT;
-            tmp.ApplyAutoFitFontSize(PreviewElement.pelem.AutoFitText);
-            tmp.label = PreviewElement.pelem.curLabel;
+            element.type_of_layer = PrintElement.LAYER_EDIT;
+            element.ApplyAutoFitFontSize(PreviewElement.pelem.AutoFitText);
+            element.label = PreviewElement.pelem.curLabel;
 
             PreviewElement.pelem.VirtualSave();
 
@@ -188,15 +188,15 @@ public partial class MainWindow : INotifyPropertyChanged
             // reaches zero.
             if (PreviewElement.pelem.EPmarked != null && PreviewElement.pelem.count_loaded_UI > 0)
             {
-                if (tmp.GUID == PreviewElement.pelem.EPmarked.GUID)
-                    PreviewElement.pelem.curElement = tmp;
+                if (element.GUID == PreviewElement.pelem.EPmarked.GUID)
+                    PreviewElement.pelem.curElement = element;
 
                 --PreviewElement.pelem.count_loaded_UI;
                 if (PreviewElement.pelem.count_loaded_UI == 0)
                     PreviewElement.pelem.EPmarked = null;
             }
-            else if (PreviewElement.pelem.curElement != null && PreviewElement.pelem.curElement.GUID == tmp.GUID)
-                PreviewElement.pelem.curElement = tmp;
+            else if (PreviewElement.pelem.curElement != null && PreviewElement.pelem.curElement.GUID == element.GUID)
+                PreviewElement.pelem.curElement = element;
         }
         catch (Exception)
         {
@@ -208,11 +208,11 @@ public partial class MainWindow : INotifyPropertyChanged
         PreviewElement.pelem.DeleteMerkedElements();
 
         // The group item is removed separately, as it has no visual of its own.
-        PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+        PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
 
         PreviewElement.pelem.curElement = null;
 
-        ((CollectionView)ICpreview.Items).Refresh();
+        ICpreview.Items.Refresh();
 
         // An empty synchronous Invoke waits for dispatcher work that is already queued before
         // returning.
@@ -354,7 +354,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
         // Items with id 8 are the group items themselves and are never selected.
         var matches = editor.Elements
-            .Where(element => element != null && element.id != 8)
+            .Where(element => element != null && element.id != PrintElement.ID_GROUP)
             .Where(element => ElementIntersectsSelection(element, selectionBounds))
             .ToList();
 
@@ -367,7 +367,7 @@ public partial class MainWindow : INotifyPropertyChanged
         // Toggle mode: an element already marked that is hit again is removed, and an unmarked one
         // that is hit is added.
         var selectedIds = new HashSet<string>(editor.Elements
-            .Where(element => element != null && element.id != 8 && element.marked)
+            .Where(element => element != null && element.id != PrintElement.ID_GROUP && element.marked)
             .Select(element => element.GUID));
 
         foreach (var element in matches)
@@ -378,7 +378,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
         // The result keeps the order of editor.Elements, not the order in which elements were hit.
         SetEditorSelection(editor.Elements.Where(element => element != null &&
-                                                             element.id != 8 &&
+                                                             element.id != PrintElement.ID_GROUP &&
                                                              selectedIds.Contains(element.GUID)));
     }
 
@@ -416,13 +416,13 @@ public partial class MainWindow : INotifyPropertyChanged
             return;
 
         var selected = elements
-            .Where(element => element != null && element.id != 8)
+            .Where(element => element != null && element.id != PrintElement.ID_GROUP)
             .Distinct()
             .ToList();
 
         editor.curElement = null;
         editor.curLabel = null;
-        editor.Elements.RemoveAll(element => element.id == 8);
+        editor.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
 
         if (selected.Count == 0)
         {
@@ -435,7 +435,7 @@ public partial class MainWindow : INotifyPropertyChanged
         }
         else
         {
-            var group = new PrintElement(PrintElement.GetGuid(), 8);
+            var group = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_GROUP);
             group.cGroupElements.AddRange(selected);
             editor.Elements.Insert(0, group);
             // curLabel points at the first member so label-based code still has a visual while the
@@ -457,8 +457,8 @@ public partial class MainWindow : INotifyPropertyChanged
             var diff = DateTime.Now - mdt;
             mdt = DateTime.Now;
 
-            var tmp = (Grid)sender;
-            var element = PreviewElement.GetElementByUid(tmp.Uid, PreviewElement.pelem.Elements);
+            var grid = (Grid)sender;
+            var element = PreviewElement.GetElementByUid(grid.Uid, PreviewElement.pelem.Elements);
             if (element == null)
                 return;
 
@@ -467,12 +467,11 @@ public partial class MainWindow : INotifyPropertyChanged
             if ((Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) &&
                 e.LeftButton == MouseButtonState.Pressed)
             {
-                var group = PreviewElement.pelem.Elements.FirstOrDefault(comparer =>
-                    comparer.id == 8);
+                var group = PreviewElement.pelem.Elements.FirstOrDefault(item =>
+                    item.id == PrintElement.ID_GROUP);
                 if (group == null)
                 {
-                    var guid = PrintElement.GetGuid();
-                    group = new PrintElement(guid, 8);
+                    group = new PrintElement(PrintElement.GetGuid(), PrintElement.ID_GROUP);
                     PreviewElement.pelem.Elements.Insert(0, group);
                 }
 
@@ -480,25 +479,24 @@ public partial class MainWindow : INotifyPropertyChanged
                 // first, so it stays selected.
                 if (group.cGroupElements.Count == 0 &&
                     PreviewElement.pelem.lastElement != null &&
-                    PreviewElement.pelem.lastElement.id != 8 &&
+                    PreviewElement.pelem.lastElement.id != PrintElement.ID_GROUP &&
                     !group.cGroupElements.Contains(PreviewElement.pelem.lastElement))
                     group.cGroupElements.Add(PreviewElement.pelem.lastElement);
 
-                PreviewElement.pelem.curLabel = tmp;
-                var temp_element = element;
+                PreviewElement.pelem.curLabel = grid;
 
-                if (!group.cGroupElements.Contains(temp_element))
+                if (!group.cGroupElements.Contains(element))
                 {
-                    group.cGroupElements.Add(temp_element);
+                    group.cGroupElements.Add(element);
                 }
                 else
                 {
-                    group.cGroupElements.Remove(temp_element);
+                    group.cGroupElements.Remove(element);
                     // Removing the last member removes the group and clears the selection.
                     if (group.cGroupElements.Count == 0)
                     {
-                        PreviewElement.pelem.Elements.RemoveAll(number =>
-                            number.id == 8);
+                        PreviewElement.pelem.Elements.RemoveAll(item =>
+                            item.id == PrintElement.ID_GROUP);
                         group = null;
                         PreviewElement.pelem.curLabel = null;
                         PreviewElement.pelem.lastElement = null;
@@ -511,10 +509,10 @@ public partial class MainWindow : INotifyPropertyChanged
             {
                 // A press on a member of the current group starts dragging the whole group without
                 // breaking it up.
-                var multiTouchForTouch = PreviewElement.pelem.curElement?.id == 8 &&
+                var pressOnGroupMember = PreviewElement.pelem.curElement?.id == PrintElement.ID_GROUP &&
                                          PreviewElement.pelem.curElement.cGroupElements.Contains(element);
                 //Одинарное нажатие ЛКМ
-                if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 1 && multiTouchForTouch)
+                if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 1 && pressOnGroupMember)
                 {
                     offset = e.GetPosition(ICpreview);
                     mouse_drive_down = true;
@@ -523,8 +521,8 @@ public partial class MainWindow : INotifyPropertyChanged
                 else
                 {
                     //Одинарные события
-                    PreviewElement.pelem.Elements.RemoveAll(number =>
-                        number.id == 8); // Удаляем группу
+                    PreviewElement.pelem.Elements.RemoveAll(item =>
+                        item.id == PrintElement.ID_GROUP); // Удаляем группу
                     if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 1)
                     {
                         offset = e.GetPosition(ICpreview);
@@ -532,7 +530,7 @@ public partial class MainWindow : INotifyPropertyChanged
                         pastedElement = false;
 
 
-                        PreviewElement.pelem.curLabel = tmp;
+                        PreviewElement.pelem.curLabel = grid;
 
                         if (!ReferenceEquals(PreviewElement.pelem.curElement, element))
                             PreviewElement.pelem.curElement = element;
@@ -545,11 +543,11 @@ public partial class MainWindow : INotifyPropertyChanged
                     {
                         // A double-click does not start in-place editing for elements with id 5 or
                         // 6.
-                        if (PreviewElement.pelem.curElement?.id != 5)
+                        if (PreviewElement.pelem.curElement?.id != PrintElement.ID_LINE)
                         {
-                            if (PreviewElement.pelem.curElement?.id != 6)
+                            if (PreviewElement.pelem.curElement?.id != PrintElement.ID_RECT)
                             {
-                                if (PreviewElement.pelem.MakeElementEditable(PreviewElement.pelem.curElement, tmp))
+                                if (PreviewElement.pelem.MakeElementEditable(PreviewElement.pelem.curElement, grid))
                                     MD = true;
                             }
                         }
@@ -626,9 +624,9 @@ public partial class MainWindow : INotifyPropertyChanged
             // 0.5, at 50 gives 2.
             var scale = 100 / slider.Value;
             var currElementY = PreviewElement.pelem.curElement.position_y;
-            var nYc = diff.Y; // delta
+            var deltaY = diff.Y; // delta
             var curElementX = PreviewElement.pelem.curElement.position_x;
-            var nXc = diff.X; // delta
+            var deltaX = diff.X; // delta
             // Drag bounds are half of (zoomed total extent ± visible preview extent), horizontally
             // centred; e.g. scale 2, bPreviewAll 400 wide, bPreview 200 wide gives limitLeft 300
             // and limitRight 500.
@@ -661,7 +659,7 @@ public partial class MainWindow : INotifyPropertyChanged
                 if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
                 {
                     if (!MD && PreviewElement.pelem.curElement != null)
-                        if ((Math.Abs(nYc) >= 1 || Math.Abs(nXc) >= 1))
+                        if ((Math.Abs(deltaY) >= 1 || Math.Abs(deltaX) >= 1))
                         {
                             // The copy goes through the clipboard so the shared Paste path can
                             // insert it; this replaces whatever the clipboard held.
@@ -679,12 +677,12 @@ public partial class MainWindow : INotifyPropertyChanged
             // move.
             if (CheckIsLock(_lockPosHorizontal))
             {
-                PreviewElement.pelem.curElement.position_x += nXc;
+                PreviewElement.pelem.curElement.position_x += deltaX;
                 // The offset is reset after each applied step, so the next delta is measured from
                 // here and movement does not build up.
                 offset = e.GetPosition(ICpreview); // New somewhere
 
-                var currentElement = PreviewElement.pelem.curElement.GetAllSides;
+                var currentSides = PreviewElement.pelem.curElement.GetAllSides;
                 foreach (var element in PreviewElement.pelem.elements)
                 {
                     if (element.GUID != PreviewElement.pelem.curElement.GUID)
@@ -692,7 +690,7 @@ public partial class MainWindow : INotifyPropertyChanged
                         foreach (var elementSide in element.GetAllSides)
                         {
                             var sidePoint = elementSide.Key;
-                            foreach (var compareElement in currentElement)
+                            foreach (var compareElement in currentSides)
                             {
                                 // Sides are compared after Math.Floor, so two edges match when
                                 // they fall within the same whole unit on either axis.
@@ -708,7 +706,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
                                     OnPropertyChanged("bPreview");
 
-                                    if (PreviewElement.pelem.curElement?.id != 1)
+                                    if (PreviewElement.pelem.curElement?.id != PrintElement.ID_BAR)
                                         WpfUtils.UpdateAllBindings(PreviewElement.pelem.curLabel);
                                     // Only the first matching side of the dragged element is
                                     // handled for each side of the other element.
@@ -724,12 +722,12 @@ public partial class MainWindow : INotifyPropertyChanged
             // applied again.
             if (CheckIsLock(_lockPosVertical))
             {
-                PreviewElement.pelem.curElement.position_y += nYc;
+                PreviewElement.pelem.curElement.position_y += deltaY;
                 offset = e.GetPosition(ICpreview);
             }
 
             // Bindings are refreshed on every move except for elements with id 1.
-            if (PreviewElement.pelem.curElement?.id != 1)
+            if (PreviewElement.pelem.curElement?.id != PrintElement.ID_BAR)
                 WpfUtils.UpdateAllBindings(PreviewElement.pelem.curLabel);
 
             RefreshCanvasRuler();
