@@ -46,10 +46,10 @@ namespace GalneNo
     {
         private void ChooseGraphicImage(bool upload)
         {
-            var e = PreviewElement.pelem?.curElement;
+            var element = PreviewElement.pelem?.curElement;
             // Only elements with id 3 that are not photo placeholders use the graphic picker.
             // Placeholders take their photo through the photo handlers instead.
-            if (e?.id != 3 || e.is_photo_placeholder) return;
+            if (element?.id != PrintElement.ID_IMG || element.is_photo_placeholder) return;
 
             var picker = new WGraphicPicker(upload) { Owner = this };
             if (picker.ShowDialog() != true) return;
@@ -58,9 +58,9 @@ namespace GalneNo
             // as it was. The second save after the change records the new image, so one picker
             // choice is a single undo step.
             c_reader.PreviewElement.pelem.VirtualSave();
-            e._image_path = picker.SelectedName;
-            e.GraphicImageData = picker.SelectedPng;
-            e.OnPropertyChanged(nameof(e.image_file_name));
+            element._image_path = picker.SelectedName;
+            element.GraphicImageData = picker.SelectedPng;
+            element.OnPropertyChanged(nameof(element.image_file_name));
             c_reader.PreviewElement.pelem.VirtualSave();
         }
 
@@ -238,22 +238,22 @@ namespace GalneNo
 
         }
 
-        private void kkk_MouseEnter(object sender, MouseEventArgs e)
+        private void TextStyleIcon_MouseEnter(object sender, MouseEventArgs e)
         {
-            DrawingImage di = null;
-            if (sender == Btext_B) di = Application.Current.Resources["text_Bover"] as DrawingImage;
-            else if (sender == Btext_I) di = Application.Current.Resources["text_Iover"] as DrawingImage;
-            else if (sender == Btext_U) di = Application.Current.Resources["text_Uover"] as DrawingImage;
-            if (di != null) (sender as Image).Source = di;
+            DrawingImage icon = null;
+            if (sender == Btext_B) icon = Application.Current.Resources["text_Bover"] as DrawingImage;
+            else if (sender == Btext_I) icon = Application.Current.Resources["text_Iover"] as DrawingImage;
+            else if (sender == Btext_U) icon = Application.Current.Resources["text_Uover"] as DrawingImage;
+            if (icon != null) (sender as Image).Source = icon;
         }
 
-        private void kkk_MouseLeave(object sender, MouseEventArgs e)
+        private void TextStyleIcon_MouseLeave(object sender, MouseEventArgs e)
         {
-            DrawingImage di = null;
-            if (sender == Btext_B) di = Application.Current.Resources["text_B"] as DrawingImage;
-            else if (sender == Btext_I) di = Application.Current.Resources["text_I"] as DrawingImage;
-            else if (sender == Btext_U) di = Application.Current.Resources["text_U"] as DrawingImage;
-            if (di != null) (sender as Image).Source = di;
+            DrawingImage icon = null;
+            if (sender == Btext_B) icon = Application.Current.Resources["text_B"] as DrawingImage;
+            else if (sender == Btext_I) icon = Application.Current.Resources["text_I"] as DrawingImage;
+            else if (sender == Btext_U) icon = Application.Current.Resources["text_U"] as DrawingImage;
+            if (icon != null) (sender as Image).Source = icon;
         }
 
         private void ctrlz_Click(object sender, RoutedEventArgs e)
@@ -269,7 +269,7 @@ namespace GalneNo
             c_reader.PreviewElement.pelem.VirtualLoad(true);
         }
 
-        private void Text_left_Click(object sender, RoutedEventArgs e)
+        private void TextAlign_Click(object sender, RoutedEventArgs e)
         {
             if ((sender == BtntextL) || (sender == BtntextC) || (sender == BtntextR) || (sender == BtntextJ))
             {
@@ -297,19 +297,19 @@ namespace GalneNo
                 // Only Ctrl+Enter with no other modifier inserts a line break. Plain Enter and
                 // Shift+Enter pass through untouched.
                 if (Keyboard.Modifiers != ModifierKeys.Control) return;
-                var theSender = (TextBox)sender;
-                var senderIndex = theSender.CaretIndex;
-                var newText = theSender.Text.Substring(0, theSender.CaretIndex);
+                var textBox = (TextBox)sender;
+                var caretIndex = textBox.CaretIndex;
+                var newText = textBox.Text.Substring(0, textBox.CaretIndex);
                 newText += Environment.NewLine;
                 // The tail's length is Text.Length minus the caret index, so the tail runs from
                 // the caret to the end of the text.
-                newText += theSender.Text.Substring(theSender.CaretIndex, theSender.Text.Length - theSender.Text.Substring(0, theSender.CaretIndex).Length);
-                theSender.Text = newText;
+                newText += textBox.Text.Substring(textBox.CaretIndex, textBox.Text.Length - textBox.Text.Substring(0, textBox.CaretIndex).Length);
+                textBox.Text = newText;
                 // Environment.NewLine is "\r\n" on Windows, two characters long, so the caret
                 // lands just after it. Example: "ab|c" with the caret at 2 becomes "ab\r\nc" with
                 // the caret at 4.
-                theSender.CaretIndex = senderIndex + 2;
-                theSender.Focus();
+                textBox.CaretIndex = caretIndex + 2;
+                textBox.Focus();
                 // Marking the key handled keeps the TextBox from also processing the Enter itself.
                 e.Handled = true;
             }
@@ -386,8 +386,8 @@ namespace GalneNo
             if (!c_reader.PreviewElement.pelem.IsExcelPrint())
                 return;
 
-            dataExcel de = null;
-            // Each matching element replaces de, so the data source of the last element in the
+            dataExcel dialog = null;
+            // Each matching element replaces dialog, so the data source of the last element in the
             // list wins. Dialogs built for earlier matches are never shown.
             c_reader.PreviewElement.pelem.elements_ref_excel.ForEach(item =>
             {
@@ -395,21 +395,21 @@ namespace GalneNo
                 {
                     if (item.dexcel || item.dchz)
                     {
-                        de = new dataExcel(item.dsource, true, c_reader.PreviewElement.pelem.curElement?.GUID);
+                        dialog = new dataExcel(item.dsource, true, c_reader.PreviewElement.pelem.curElement?.GUID);
                     }
                 }
             });
-            if (de == null)
+            if (dialog == null)
             {
                 // With no bound source, the dialog opens empty so the user can choose a file.
-                de = new dataExcel(null, true, c_reader.PreviewElement.pelem.curElement?.GUID);
+                dialog = new dataExcel(null, true, c_reader.PreviewElement.pelem.curElement?.GUID);
             }
 
             // The catch covers both showing the dialog and refreshing the preview. VirtualSave
             // below runs whether or not either one failed.
             try
             {
-                de?.ShowDialog();
+                dialog?.ShowDialog();
                 RefreshExcelElementsPreview();
             }
             catch (Exception)
@@ -462,8 +462,8 @@ namespace GalneNo
                 item.dsource = dataSource;
 
             // Auto-open so the user can verify/inspect the codes immediately
-            var dw = new GalneNo.windows.dataExcel(dataSource, true, c_reader.PreviewElement.pelem.curElement?.GUID);
-            dw.ShowDialog();
+            var dataWindow = new GalneNo.windows.dataExcel(dataSource, true, c_reader.PreviewElement.pelem.curElement?.GUID);
+            dataWindow.ShowDialog();
             RefreshExcelElementsPreview();
             c_reader.PreviewElement.pelem.VirtualSave();
         }
@@ -473,27 +473,27 @@ namespace GalneNo
             // Tickets are cleared first so that reopening this window does not pile up the
             // previous sample tickets.
             c_reader.PreviewElement.print_pelem.msg_server.tickets.Clear();
-            var tik = new ticket();
+            var sampleTicket = new ticket();
             try
             {
                 foreach (var item in c_reader.PreviewElement.pelem.elements_ref_server)
                 {
                     // fields rejects a second entry with the same key. Two server elements sharing
                     // an alias therefore throw, and that is reported as non-unique fields.
-                    tik.fields.Add(item.alias, "value_ticket_1");
-                    tik.copy = 1;
+                    sampleTicket.fields.Add(item.alias, "value_ticket_1");
+                    sampleTicket.copy = 1;
                 }
 
                 // Two sample tickets are prepared, with copy counts 1 and 2, each filling every
                 // alias with a placeholder value.
-                c_reader.PreviewElement.print_pelem.msg_server.tickets.Add(tik);
-                tik = new ticket();
+                c_reader.PreviewElement.print_pelem.msg_server.tickets.Add(sampleTicket);
+                sampleTicket = new ticket();
                 foreach (var item in c_reader.PreviewElement.pelem.elements_ref_server)
                 {
-                    tik.fields.Add(item.alias, "value_ticket_2");
-                    tik.copy = 2;
+                    sampleTicket.fields.Add(item.alias, "value_ticket_2");
+                    sampleTicket.copy = 2;
                 }
-                c_reader.PreviewElement.print_pelem.msg_server.tickets.Add(tik);
+                c_reader.PreviewElement.print_pelem.msg_server.tickets.Add(sampleTicket);
             }
             catch (Exception ex)
             {
@@ -502,16 +502,16 @@ namespace GalneNo
                 return;
             }
 
-            var ws = new Wserver(JsonConvert.SerializeObject(print_pelem.msg_server), false);
-            ws.onStart += m =>
+            var serverWindow = new Wserver(JsonConvert.SerializeObject(print_pelem.msg_server), false);
+            serverWindow.onStart += m =>
             {
             };
             // Stopping from the window also stops the HTTP listener.
-            ws.onStop += m =>
+            serverWindow.onStop += m =>
             {
                 HttpServer.stop_postec();
             };
-            ws.ShowDialog();
+            serverWindow.ShowDialog();
         }
 
         private void num_reset_click(object sender, RoutedEventArgs e)
@@ -526,7 +526,7 @@ namespace GalneNo
             {
                 var element = PreviewElement.GetElementByUid(grid.Uid, c_reader.PreviewElement.pelem.Elements);
                 // Elements with id 8 are left out of layer ordering, so they get no context menu.
-                if (element != null && element.id != 8)
+                if (element != null && element.id != PrintElement.ID_GROUP)
                 {
                     c_reader.PreviewElement.pelem.curLabel = grid;
                     c_reader.PreviewElement.pelem.curElement = element;
@@ -661,7 +661,7 @@ namespace GalneNo
             // OrderBy is a stable sort, so elements with equal LayerZIndex keep their current list
             // order.
             return c_reader.PreviewElement.pelem.Elements
-                .Where(item => item != null && item.id != 8)
+                .Where(item => item != null && item.id != PrintElement.ID_GROUP)
                 .OrderBy(item => item.LayerZIndex)
                 .ToList();
         }
@@ -679,11 +679,11 @@ namespace GalneNo
 
         private void ReorderElementsByLayerOrder()
         {
-            var tables = c_reader.PreviewElement.pelem.elements.Where(item => item != null && item.id == 8).ToList();
-            var nonTables = GetOrderableElements();
+            var groups = c_reader.PreviewElement.pelem.elements.Where(item => item != null && item.id == PrintElement.ID_GROUP).ToList();
+            var layeredElements = GetOrderableElements();
             // Elements with id 8 always come first in the list, followed by the others in layer
             // order.
-            c_reader.PreviewElement.pelem.elements = tables.Concat(nonTables).ToList();
+            c_reader.PreviewElement.pelem.elements = groups.Concat(layeredElements).ToList();
         }
 
         private void TextBox_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)

@@ -172,40 +172,40 @@ namespace GalneNo
             {
                 if (System.Windows.Clipboard.GetDataObject().GetDataPresent(typeof(PrintElement).FullName))
                 {
-                    PrintElement p = (PrintElement)System.Windows.Clipboard.GetDataObject().GetData(typeof(PrintElement).FullName);
+                    PrintElement pasted = (PrintElement)System.Windows.Clipboard.GetDataObject().GetData(typeof(PrintElement).FullName);
 
 
-                    if (p?.id == 8)
+                    if (pasted?.id == PrintElement.ID_GROUP)
                     {
 
 
-                        PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
-                        PrintElement group = PreviewElement.pelem.Elements.FirstOrDefault(comparer => comparer.id == 8);
+                        PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
+                        PrintElement group = PreviewElement.pelem.Elements.FirstOrDefault(item => item.id == PrintElement.ID_GROUP);
 
                         if (group == null)
                         {
-                            group = new PrintElement(PrintElement.GetGuid(4, 4, true, 16), 8);
+                            group = new PrintElement(PrintElement.GetGuid(4, 4, true, 16), PrintElement.ID_GROUP);
 
                         }
 
 
 
-                        foreach (PrintElement e in p.cGroupElements)
+                        foreach (PrintElement member in pasted.cGroupElements)
                         {
-                            e.position_x += 18;
-                            e.position_y += 15;
-                            e.GUID = PrintElement.GetGuid(4, 4, true, 16);
-                            e.name = PreviewElement.pelem.GetNextElementName(e.DefaultName);
+                            member.position_x += 18;
+                            member.position_y += 15;
+                            member.GUID = PrintElement.GetGuid(4, 4, true, 16);
+                            member.name = PreviewElement.pelem.GetNextElementName(member.DefaultName);
 
-                            if (e.id == 5 || e.id == 6)
+                            if (member.id == PrintElement.ID_LINE || member.id == PrintElement.ID_RECT)
                             {
-                                PreviewElement.pelem.Elements.Insert(0, e);
+                                PreviewElement.pelem.Elements.Insert(0, member);
 
                             }
                             else
                             {
 
-                                PreviewElement.pelem.Elements.Add(e);
+                                PreviewElement.pelem.Elements.Add(member);
                             }
 
                             if (clear)
@@ -215,9 +215,9 @@ namespace GalneNo
 
                             }
 
-                            if (!group.cGroupElements.Contains(e))
+                            if (!group.cGroupElements.Contains(member))
                             {
-                                group.cGroupElements.Add(e);
+                                group.cGroupElements.Add(member);
                             }
                         }
 
@@ -240,20 +240,20 @@ namespace GalneNo
                     }
                     else
                     {
-                        p.position_x += 18;
-                        p.position_y += 15;
-                        p.GUID = PrintElement.GetGuid(4, 4, true, 16);
-                        p.name = PreviewElement.pelem.GetNextElementName(p.DefaultName);
+                        pasted.position_x += 18;
+                        pasted.position_y += 15;
+                        pasted.GUID = PrintElement.GetGuid(4, 4, true, 16);
+                        pasted.name = PreviewElement.pelem.GetNextElementName(pasted.DefaultName);
 
-                        if (p.id == 5 || p.id == 6)
+                        if (pasted.id == PrintElement.ID_LINE || pasted.id == PrintElement.ID_RECT)
                         {
-                            PreviewElement.pelem.Elements.Insert(0, p);
+                            PreviewElement.pelem.Elements.Insert(0, pasted);
 
                         }
                         else
                         {
 
-                            PreviewElement.pelem.Elements.Add(p);
+                            PreviewElement.pelem.Elements.Add(pasted);
                         }
 
                         if (clear)
@@ -263,7 +263,7 @@ namespace GalneNo
 
                         }
 
-                        PreviewElement.pelem.curElement = clear ? null : p;
+                        PreviewElement.pelem.curElement = clear ? null : pasted;
                         ICpreview.Items.Refresh();
                         MD = false;
                     }
@@ -301,16 +301,16 @@ namespace GalneNo
             if (PreviewElement.pelem.curLabel == null || PreviewElement.pelem.curElement == null)
                 return;
 
-            Grid g = PreviewElement.pelem.curLabel;
+            Grid grid = PreviewElement.pelem.curLabel;
 
-            PreviewElement.pelem.curElement.lines = (g.Children[0] as System.Windows.Controls.TextBlock).GetLineCount();
-            if (PreviewElement.pelem.curElement.id.Equals(0))
+            PreviewElement.pelem.curElement.lines = (grid.Children[0] as System.Windows.Controls.TextBlock).GetLineCount();
+            if (PreviewElement.pelem.curElement.id.Equals(PrintElement.ID_TEXT))
             {
-                System.Windows.Media.FontFamily ff = (g.Children[0] as System.Windows.Controls.TextBlock).FontFamily;
-                int qwe = (int)(Math.Ceiling(PreviewElement.pelem.curElement.size * ff.LineSpacing * PreviewElement.pelem.curElement.lines) / PreviewElement.K + 1);
-                if (qwe != PreviewElement.pelem.curElement.height)
+                System.Windows.Media.FontFamily fontFamily = (grid.Children[0] as System.Windows.Controls.TextBlock).FontFamily;
+                int height = (int)(Math.Ceiling(PreviewElement.pelem.curElement.size * fontFamily.LineSpacing * PreviewElement.pelem.curElement.lines) / PreviewElement.K + 1);
+                if (height != PreviewElement.pelem.curElement.height)
                 {
-                    PreviewElement.pelem.curElement.height = qwe;
+                    PreviewElement.pelem.curElement.height = height;
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                     });
@@ -337,7 +337,7 @@ namespace GalneNo
 
             if (PreviewElement.pelem.curElement != null && PreviewElement.pelem.curLabel != null)
             {
-                PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
                 
                 if (MD)
                     PreviewElement.MakeElementUnEditable(PreviewElement.pelem.curLabel, AddText);
@@ -731,7 +731,7 @@ namespace GalneNo
             createCardRequested = true;
             try
             {
-                Button_Click(sender, e);
+                NewLabel_Click(sender, e);
             }
             finally
             {
@@ -739,7 +739,7 @@ namespace GalneNo
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void NewLabel_Click(object sender, RoutedEventArgs e)
         {
             if (PreviewElement.pelem.changed && !PreviewElement.pelem.first_start)
             {
