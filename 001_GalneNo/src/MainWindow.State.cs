@@ -36,8 +36,8 @@ namespace GalneNo
             defbrush = Foreground;
             RegisterMenuButtons(TopFastPanel);
             RegisterMenuButtons(gmenu2);
-            InputManager.Current.PreProcessInput += OnPreProcessInputEventHandler12;
-            Closed += (_, _) => InputManager.Current.PreProcessInput -= OnPreProcessInputEventHandler12;
+            InputManager.Current.PreProcessInput += OnPreProcessInput;
+            Closed += (_, _) => InputManager.Current.PreProcessInput -= OnPreProcessInput;
             DisableButtonMenu();
             Home.IsEnabled = true;
         }
@@ -73,10 +73,10 @@ namespace GalneNo
 
         // Menu buttons: the button of each key and its icon styles (normal and under the pointer).
         private Button onButton;
-        private string b_tile;
-        private readonly Dictionary<string, Button> htBut = new Dictionary<string, Button>();
-        private readonly Dictionary<string, Image> wmenu = new Dictionary<string, Image>();
-        private readonly Dictionary<string, Image> bmenu = new Dictionary<string, Image>();
+        private string hoveredButtonKey;
+        private readonly Dictionary<string, Button> menuButtons = new Dictionary<string, Button>();
+        private readonly Dictionary<string, Image> menuIcons = new Dictionary<string, Image>();
+        private readonly Dictionary<string, Image> menuIconsHovered = new Dictionary<string, Image>();
         private readonly Dictionary<string, Style> ButtonToSvgStyle = new Dictionary<string, Style>();
         private readonly Dictionary<string, Style> ButtonToSvgStyleHovered = new Dictionary<string, Style>();
 
@@ -104,8 +104,8 @@ namespace GalneNo
         {
             foreach (var button in panel.Children.OfType<Button>())
             {
-                if (button.Tag is not string key || htBut.ContainsKey(key)) continue;
-                htBut[key] = button;
+                if (button.Tag is not string key || menuButtons.ContainsKey(key)) continue;
+                menuButtons[key] = button;
                 if (TryFindResource(key) is Style normal) ButtonToSvgStyle[key] = normal;
                 if (TryFindResource(key + "_hover") is Style hovered) ButtonToSvgStyleHovered[key] = hovered;
             }

@@ -21,7 +21,7 @@ namespace GalneNo
         /// run before any focused control sees the input. The try/catch logs and swallows every
         /// exception so a bad canvas state never breaks input dispatch.
         /// </summary>
-        private void OnPreProcessInputEventHandler12(object sender, PreProcessInputEventArgs e)
+        private void OnPreProcessInput(object sender, PreProcessInputEventArgs e)
         {
             try
             {
@@ -84,9 +84,9 @@ namespace GalneNo
                             // Elements with id 8 are treated as temporary. A press outside MGrid
                             // while one is selected removes every id 8 element and clears the
                             // whole selection, including lastElement.
-                            if (!MGrid.IsMouseOver && c_reader.PreviewElement.pelem.curElement.id == 8)
+                            if (!MGrid.IsMouseOver && c_reader.PreviewElement.pelem.curElement.id == c_reader.PrintElement.ID_GROUP)
                             {
-                                c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                                c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                                 c_reader.PreviewElement.pelem.curLabel = null;
                                 c_reader.PreviewElement.pelem.curElement = null;
                                 c_reader.PreviewElement.pelem.lastElement = null;
@@ -106,7 +106,7 @@ namespace GalneNo
                                             !Del.IsMouseOver)
                                         {
                                             if (c_reader.PreviewElement.pelem.Elements.FirstOrDefault(selectElem => selectElem.label.IsMouseOver) == null) c_reader.PreviewElement.pelem.lastElement = null;
-                                            c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                                            c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                                             c_reader.PreviewElement.pelem.curLabel = null;
                                             c_reader.PreviewElement.pelem.curElement = null;
                                         }
@@ -137,9 +137,9 @@ namespace GalneNo
                 {
                     // Either Ctrl key counts. Each shortcut returns right after it is handled, so
                     // only one action fires per key press.
-                    bool ControlPushed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
+                    bool controlPressed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
 
-                    if (ControlPushed && Keyboard.IsKeyDown(Key.C))
+                    if (controlPressed && Keyboard.IsKeyDown(Key.C))
                     {
                         // Copy is ignored while an element is being edited, so Ctrl+C inside the
                         // editor does not replace the clipboard with the element.
@@ -147,25 +147,25 @@ namespace GalneNo
                         return;
                     }
 
-                    if (ControlPushed && Keyboard.IsKeyDown(Key.V))
+                    if (controlPressed && Keyboard.IsKeyDown(Key.V))
                     {
                         Paste();
                         // After a paste, the new selection goes back onto the clipboard so the
                         // next Ctrl+V pastes a fresh copy. Temporary id 8 elements are never
                         // copied.
-                        if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != 8)
+                        if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
                             Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                         return;
                     }
 
-                    if (ControlPushed && Keyboard.IsKeyDown(Key.Z))
+                    if (controlPressed && Keyboard.IsKeyDown(Key.Z))
                     {
                         // VirtualLoad(false) steps backward through history (undo) and
                         // VirtualLoad(true) steps forward (redo).
                         c_reader.PreviewElement.pelem.VirtualLoad(false); return;
                     }
 
-                    if (ControlPushed && Keyboard.IsKeyDown(Key.Y))
+                    if (controlPressed && Keyboard.IsKeyDown(Key.Y))
                     {
                         c_reader.PreviewElement.pelem.VirtualLoad(true); return;
                     }
@@ -177,7 +177,7 @@ namespace GalneNo
                     }
                     if (Keyboard.IsKeyDown(Key.Escape))
                     {
-                        c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                        c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                         c_reader.PreviewElement.pelem.curLabel = null;
                         c_reader.PreviewElement.pelem.curElement = null;
                         c_reader.PreviewElement.pelem.lastElement = null;
@@ -197,7 +197,7 @@ namespace GalneNo
 
                     // ctrlp guards against Print_Click running again while it is still executing.
                     // print_go blocks a new print while a print job is running.
-                    if (ControlPushed && Keyboard.IsKeyDown(Key.P)) { if (!c_reader.PreviewElement.print_pelem.print_go && !ctrlp) { ctrlp = true; Print_Click(null, null); ctrlp = false; } return; }
+                    if (controlPressed && Keyboard.IsKeyDown(Key.P)) { if (!c_reader.PreviewElement.print_pelem.print_go && !ctrlp) { ctrlp = true; Print_Click(null, null); ctrlp = false; } return; }
                 }
 
             }
@@ -220,7 +220,7 @@ namespace GalneNo
         /// no exception guard, calls VirtualLoad() with no argument for Ctrl+Z, and does not stop
         /// after the first matching shortcut.
         /// </summary>
-        private void OnPreProcessInputEventHandler1(object sender, PreProcessInputEventArgs e)
+        private void OnPreProcessInputByEventName(object sender, PreProcessInputEventArgs e)
         {
             string evName = e.StagingItem.Input.RoutedEvent.Name;
 
@@ -274,9 +274,9 @@ namespace GalneNo
                                                 c_reader.PreviewElement.pelem.LastId = c_reader.PreviewElement.pelem.curElement.GUID;
                                             }
                                         }
-                                        if (!MGrid.IsMouseOver && c_reader.PreviewElement.pelem.curElement.id == 8)
+                                        if (!MGrid.IsMouseOver && c_reader.PreviewElement.pelem.curElement.id == c_reader.PrintElement.ID_GROUP)
                                         {
-                                            c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                                            c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                                             c_reader.PreviewElement.pelem.curLabel = null;
                                             c_reader.PreviewElement.pelem.curElement = null;
                                             c_reader.PreviewElement.pelem.lastElement = null;
@@ -292,7 +292,7 @@ namespace GalneNo
                                                         !Del.IsMouseOver)
                                                     {
                                                         if (c_reader.PreviewElement.pelem.Elements.FirstOrDefault(selectElem => selectElem.label.IsMouseOver) == null) c_reader.PreviewElement.pelem.lastElement = null;
-                                                        c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                                                        c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                                                         c_reader.PreviewElement.pelem.curLabel = null;
                                                         c_reader.PreviewElement.pelem.curElement = null;
                                                     }
@@ -327,20 +327,20 @@ namespace GalneNo
                     case 14://PreviewKeyDown
                         if (evName == "PreviewKeyDown")
                         {
-                            bool ControlPushed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
+                            bool controlPressed = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
 
-                            if (ControlPushed && Keyboard.IsKeyDown(Key.C))
+                            if (controlPressed && Keyboard.IsKeyDown(Key.C))
                             {
                                 if (!MD && c_reader.PreviewElement.pelem.curElement != null) Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                             }
-                            if (ControlPushed && Keyboard.IsKeyDown(Key.V))
+                            if (controlPressed && Keyboard.IsKeyDown(Key.V))
                             {
                                 Paste();
-                                if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != 8)
+                                if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
                                     Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                             }
 
-                            if (ControlPushed && Keyboard.IsKeyDown(Key.Z))
+                            if (controlPressed && Keyboard.IsKeyDown(Key.Z))
                             {
                                 c_reader.PreviewElement.pelem.VirtualLoad(); 
                             }
@@ -353,7 +353,7 @@ namespace GalneNo
                             }
                             else if (Keyboard.IsKeyDown(Key.Escape))
                             {
-                                c_reader.PreviewElement.pelem.Elements.RemoveAll(number => number.id == 8);
+                                c_reader.PreviewElement.pelem.Elements.RemoveAll(element => element.id == c_reader.PrintElement.ID_GROUP);
                                 c_reader.PreviewElement.pelem.curLabel = null;
                                 c_reader.PreviewElement.pelem.curElement = null;
                                 c_reader.PreviewElement.pelem.lastElement = null;
@@ -368,11 +368,11 @@ namespace GalneNo
                                     }
                                 }
                             } 
-                            if (ControlPushed && Keyboard.IsKeyDown(Key.Y))
+                            if (controlPressed && Keyboard.IsKeyDown(Key.Y))
                             {
                                 c_reader.PreviewElement.pelem.VirtualLoad(true); 
                             }
-                            if (ControlPushed && Keyboard.IsKeyDown(Key.P)) { if (!c_reader.PreviewElement.print_pelem.print_go && !ctrlp) { ctrlp = true; Print_Click(null, null); ctrlp = false; } }
+                            if (controlPressed && Keyboard.IsKeyDown(Key.P)) { if (!c_reader.PreviewElement.print_pelem.print_go && !ctrlp) { ctrlp = true; Print_Click(null, null); ctrlp = false; } }
                         }
                         break;
                 }
@@ -495,8 +495,6 @@ namespace GalneNo
 
         void ComboBox_KeyUp(object sender, KeyEventArgs e)
         {
-            ComboBox cmb = sender as ComboBox;
-
         }
 
         /// <summary>
@@ -557,24 +555,23 @@ namespace GalneNo
 
         private void cmb_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            ComboBox cmb = sender as ComboBox;
         }
 
         private void OnMenuButton_MouseEnter(object sender, MouseEventArgs e)
         {
             // onButton stays set after the pointer leaves, so MouseLeave restores the same button.
-            // b_tile records its key in htBut.
+            // hoveredButtonKey records its key in menuButtons.
             onButton = sender as Button;
             // In the top quick panel and gmenu2 the icon is the first StackPanel child. In other
             // menus it is the second child. The icon is either an SVG ContentControl, which gets a
             // style, or an Image, which gets a bitmap source.
             if (TopFastPanel.Children.Contains(onButton) || gmenu2.Children.Contains(onButton))
             {
-                foreach (string key in htBut.Keys)
+                foreach (string key in menuButtons.Keys)
                 {
-                    if (htBut[key].Equals(onButton))
+                    if (menuButtons[key].Equals(onButton))
                     {
-                        b_tile = key;
+                        hoveredButtonKey = key;
                         try
                         {
                             onButton.Foreground = (Brush)Application.Current.Resources["backColor"];
@@ -587,7 +584,7 @@ namespace GalneNo
                             }
                             else
                             {
-                                ((onButton.Content as StackPanel).Children[0] as System.Windows.Controls.Image).Source = bmenu[key].Source;
+                                ((onButton.Content as StackPanel).Children[0] as System.Windows.Controls.Image).Source = menuIconsHovered[key].Source;
                             }
                         }
                         catch (Exception en)
@@ -599,11 +596,11 @@ namespace GalneNo
             }
             else
             {
-                foreach (string key in htBut.Keys)
+                foreach (string key in menuButtons.Keys)
                 {
-                    if (htBut[key].Equals(onButton))
+                    if (menuButtons[key].Equals(onButton))
                     {
-                        b_tile = key;
+                        hoveredButtonKey = key;
                         try
                         {
                             onButton.Foreground = (Brush)Application.Current.Resources["backColor"];
@@ -613,7 +610,7 @@ namespace GalneNo
                             }
                             else
                             {
-                                ((onButton.Content as StackPanel).Children[1] as System.Windows.Controls.Image).Source = bmenu[key].Source;
+                                ((onButton.Content as StackPanel).Children[1] as System.Windows.Controls.Image).Source = menuIconsHovered[key].Source;
                             }
                         }
                         catch { }
@@ -639,11 +636,11 @@ namespace GalneNo
                             if ((onButton.Content as StackPanel).Children[0] is ContentControl)
                             {
 
-                                ((onButton.Content as StackPanel).Children[0] as ContentControl).Style = ButtonToSvgStyle[b_tile];
+                                ((onButton.Content as StackPanel).Children[0] as ContentControl).Style = ButtonToSvgStyle[hoveredButtonKey];
                             }
                             else
                             {
-                                ((onButton.Content as StackPanel).Children[0] as System.Windows.Controls.Image).Source = wmenu[b_tile].Source;
+                                ((onButton.Content as StackPanel).Children[0] as System.Windows.Controls.Image).Source = menuIcons[hoveredButtonKey].Source;
                             }
                         }
                         catch (Exception en)
@@ -659,11 +656,11 @@ namespace GalneNo
                             onButton.Foreground = defbrush;
                             if ((onButton.Content as StackPanel).Children[1] is ContentControl)
                             {
-                                ((onButton.Content as StackPanel).Children[1] as ContentControl).Style = ButtonToSvgStyle[b_tile];
+                                ((onButton.Content as StackPanel).Children[1] as ContentControl).Style = ButtonToSvgStyle[hoveredButtonKey];
                             }
                             else
                             {
-                                ((onButton.Content as StackPanel).Children[1] as System.Windows.Controls.Image).Source = wmenu[b_tile].Source;
+                                ((onButton.Content as StackPanel).Children[1] as System.Windows.Controls.Image).Source = menuIcons[hoveredButtonKey].Source;
                             }
                         }
                         catch { }
