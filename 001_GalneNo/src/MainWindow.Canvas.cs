@@ -241,9 +241,9 @@ public partial class MainWindow : INotifyPropertyChanged
 
     private void DrawGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        // Space held means panning, and MD means an element is being edited in place; neither may
+        // Space held means panning, and editingInPlace means an element is being edited in place; neither may
         // start a drag box.
-        if (e.ChangedButton != MouseButton.Left || MD || Keyboard.IsKeyDown(Key.Space))
+        if (e.ChangedButton != MouseButton.Left || editingInPlace || Keyboard.IsKeyDown(Key.Space))
             return;
 
         // A press that lands inside an item container belongs to the element handlers, not to
@@ -548,7 +548,7 @@ public partial class MainWindow : INotifyPropertyChanged
                             if (PreviewElement.pelem.curElement?.id != PrintElement.ID_RECT)
                             {
                                 if (PreviewElement.pelem.MakeElementEditable(PreviewElement.pelem.curElement, grid))
-                                    MD = true;
+                                    editingInPlace = true;
                             }
                         }
                     }
@@ -618,7 +618,7 @@ public partial class MainWindow : INotifyPropertyChanged
         {
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
-            if (!mouse_drive_down || MD) return;
+            if (!mouse_drive_down || editingInPlace) return;
             var diff = e.GetPosition(ICpreview) - offset;
             // Converts screen deltas into canvas units at the current zoom; slider at 200 gives
             // 0.5, at 50 gives 2.
@@ -658,7 +658,7 @@ public partial class MainWindow : INotifyPropertyChanged
                 //Здесь проиходит копирование при зажатии Alt + клик и перетаскивание по холсту
                 if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
                 {
-                    if (!MD && PreviewElement.pelem.curElement != null)
+                    if (!editingInPlace && PreviewElement.pelem.curElement != null)
                         if ((Math.Abs(deltaY) >= 1 || Math.Abs(deltaX) >= 1))
                         {
                             // The copy goes through the clipboard so the shared Paste path can

@@ -57,7 +57,7 @@ namespace GalneNo
                 e.Key == Key.Up    ||
                 e.Key == Key.Right)
             {
-                if (PreviewElement.pelem.curElement != null && !MD)
+                if (PreviewElement.pelem.curElement != null && !editingInPlace)
                 {
                     if (GridToggle?.IsChecked == true)
                     {
@@ -231,7 +231,7 @@ namespace GalneNo
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 PreviewElement.pelem.curElement = clear ? null : group;
-                                if (!MD && PreviewElement.pelem.curElement != null)
+                                if (!editingInPlace && PreviewElement.pelem.curElement != null)
                                 {
                                     System.Windows.Clipboard.SetDataObject(PreviewElement.pelem.curElement.DeepCopy());
                                 }
@@ -265,7 +265,7 @@ namespace GalneNo
 
                         PreviewElement.pelem.curElement = clear ? null : pasted;
                         ICpreview.Items.Refresh();
-                        MD = false;
+                        editingInPlace = false;
                     }
                 }
             }
@@ -279,7 +279,7 @@ namespace GalneNo
         {   
             if (e.Key == Key.Escape)
             {
-                MD = false;
+                editingInPlace = false;
                 (sender as System.Windows.Controls.TextBox).Visibility = System.Windows.Visibility.Hidden;
                 ICpreview.Items.Refresh();
                 e.Handled = true;
@@ -288,7 +288,7 @@ namespace GalneNo
             if (e.Key == Key.Enter)
             {
                 if (PreviewElement.MakeElementUnEditable(PreviewElement.pelem.curLabel, AddText))
-                    MD = false;
+                    editingInPlace = false;
                 e.Handled = true;
             }
         }
@@ -339,7 +339,7 @@ namespace GalneNo
             {
                 PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);
                 
-                if (MD)
+                if (editingInPlace)
                     PreviewElement.MakeElementUnEditable(PreviewElement.pelem.curLabel, AddText);
                 PreviewElement.pelem.curLabel = null;
                 PreviewElement.pelem.curElement = null;

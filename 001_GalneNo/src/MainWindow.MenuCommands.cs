@@ -496,11 +496,11 @@ namespace GalneNo
 
             // An element that is being edited inline has to be committed first. If committing is
             // refused, the switch is abandoned and the editing state is kept.
-            if (MD && c_reader.PreviewElement.pelem.curLabel != null)
+            if (editingInPlace && c_reader.PreviewElement.pelem.curLabel != null)
             {
                 if (!c_reader.PreviewElement.MakeElementUnEditable(c_reader.PreviewElement.pelem.curLabel, AddText))
                     return;
-                MD = false;
+                editingInPlace = false;
             }
 
             StoreActiveLabelTab();

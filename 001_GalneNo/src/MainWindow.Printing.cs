@@ -545,10 +545,10 @@ namespace GalneNo
             PreviewElement.pelem.lastElement = null;
             // Leaves edit mode on the current label only while the mouse is outside it. Otherwise
             // the element being edited stays open.
-            if (MD && PreviewElement.pelem.curElement != null && PreviewElement.pelem.curLabel != null && !PreviewElement.pelem.curLabel.IsMouseOver)
+            if (editingInPlace && PreviewElement.pelem.curElement != null && PreviewElement.pelem.curLabel != null && !PreviewElement.pelem.curLabel.IsMouseOver)
             {
                 if (PreviewElement.MakeElementUnEditable(PreviewElement.pelem.curLabel, AddText))
-                    MD = false;
+                    editingInPlace = false;
                 PreviewElement.pelem.curElement = null;
                 PreviewElement.pelem.curLabel = null;
             }

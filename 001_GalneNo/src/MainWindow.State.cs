@@ -60,8 +60,8 @@ namespace GalneNo
         private ChzWorkspace chzWorkspace;
         private bool _windowClosed;
 
-        // Editing on the canvas: MD is set while an element's text is edited in place.
-        private bool MD;
+        // Editing on the canvas: editingInPlace is set while an element's text is edited in place.
+        private bool editingInPlace;
         private int g;
         private DateTime mdt = DateTime.Now;
         private Point offset;

@@ -53,21 +53,21 @@ namespace GalneNo
 
                     if (evRoute == Mouse.MouseDownEvent)
                     {
-                        if (MD &&
+                        if (editingInPlace &&
                             c_reader.PreviewElement.pelem.curElement != null &&
                             c_reader.PreviewElement.pelem.curLabel != null)
                         {
                             bool unselect = !c_reader.PreviewElement.pelem.curLabel.IsMouseOver;
                             bool at_menu = e.InputManager.IsInMenuMode;
-                            // While editing (MD), a press outside the edited label ends editing.
+                            // While editing (editingInPlace), a press outside the edited label ends editing.
                             // Presses while a menu is open are ignored so picking a menu item does
-                            // not commit the edit. MD is cleared only when MakeElementUnEditable
+                            // not commit the edit. editingInPlace is cleared only when MakeElementUnEditable
                             // reports success.
-                            if (unselect && !at_menu && c_reader.PreviewElement.MakeElementUnEditable(c_reader.PreviewElement.pelem.curLabel, AddText)) MD = false;
+                            if (unselect && !at_menu && c_reader.PreviewElement.MakeElementUnEditable(c_reader.PreviewElement.pelem.curLabel, AddText)) editingInPlace = false;
                             return;
                         }
 
-                        if (!MD &&
+                        if (!editingInPlace &&
                             c_reader.PreviewElement.pelem.curElement != null &&
                             c_reader.PreviewElement.pelem.curLabel != null)
                         {
@@ -123,7 +123,7 @@ namespace GalneNo
                         // A left release over the canvas saves an undo checkpoint for the selected
                         // element. The undo and redo buttons are excluded so clicking them does
                         // not push a new state in the middle of history navigation.
-                        if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curLabel != null && !ctrlz.IsMouseOver && !ctrly.IsMouseOver)
+                        if (!editingInPlace && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curLabel != null && !ctrlz.IsMouseOver && !ctrly.IsMouseOver)
                             c_reader.PreviewElement.pelem.VirtualSave();
                         return;
                     }
@@ -143,7 +143,7 @@ namespace GalneNo
                     {
                         // Copy is ignored while an element is being edited, so Ctrl+C inside the
                         // editor does not replace the clipboard with the element.
-                        if (!MD && c_reader.PreviewElement.pelem.curElement != null) Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
+                        if (!editingInPlace && c_reader.PreviewElement.pelem.curElement != null) Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                         return;
                     }
 
@@ -153,7 +153,7 @@ namespace GalneNo
                         // After a paste, the new selection goes back onto the clipboard so the
                         // next Ctrl+V pastes a fresh copy. Temporary id 8 elements are never
                         // copied.
-                        if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
+                        if (!editingInPlace && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
                             Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                         return;
                     }
@@ -172,7 +172,7 @@ namespace GalneNo
                     if (Keyboard.IsKeyDown(Key.Delete))
                     {
                         // Delete is ignored in edit mode so the key reaches the text being edited.
-                        if (!MD) DeletePrintElements();
+                        if (!editingInPlace) DeletePrintElements();
                         return;
                     }
                     if (Keyboard.IsKeyDown(Key.Escape))
@@ -189,7 +189,7 @@ namespace GalneNo
                         {
                             if (c_reader.PreviewElement.pelem.MakeElementEditable(c_reader.PreviewElement.pelem.curElement, c_reader.PreviewElement.pelem.curLabel))
                             {
-                                MD = true;
+                                editingInPlace = true;
                             }
                         }
                         return;
@@ -252,17 +252,17 @@ namespace GalneNo
                                     MouseButtonEventArgs mb = e.StagingItem.Input as MouseButtonEventArgs;
                                     if (mb == null || mb.ChangedButton != MouseButton.Left || mb.ButtonState != MouseButtonState.Pressed) break;
 
-                                    if (MD &&
+                                    if (editingInPlace &&
                                         c_reader.PreviewElement.pelem.curElement != null &&
                                         c_reader.PreviewElement.pelem.curLabel != null)
                                     {
                                         bool unselect = !c_reader.PreviewElement.pelem.curLabel.IsMouseOver;
                                         bool at_menu = e.InputManager.IsInMenuMode;
-                                        if (unselect && !at_menu && c_reader.PreviewElement.MakeElementUnEditable(c_reader.PreviewElement.pelem.curLabel, AddText)) MD = false;
+                                        if (unselect && !at_menu && c_reader.PreviewElement.MakeElementUnEditable(c_reader.PreviewElement.pelem.curLabel, AddText)) editingInPlace = false;
                                         break;
                                     }
 
-                                    if (!MD &&
+                                    if (!editingInPlace &&
                                         c_reader.PreviewElement.pelem.curElement != null &&
                                         c_reader.PreviewElement.pelem.curLabel != null)
                                     {
@@ -314,7 +314,7 @@ namespace GalneNo
                                     MouseButtonEventArgs mb = e.StagingItem.Input as MouseButtonEventArgs;
                                     // On a MouseUp event the left button's state is Released.
                                     if (mb == null || mb.ChangedButton != MouseButton.Left || mb.ButtonState != MouseButtonState.Released) break;
-                                    if (!MD &&
+                                    if (!editingInPlace &&
                                         c_reader.PreviewElement.pelem.curElement != null &&
                                         c_reader.PreviewElement.pelem.curLabel != null &&
                                         !ctrlz.IsMouseOver &&
@@ -331,12 +331,12 @@ namespace GalneNo
 
                             if (controlPressed && Keyboard.IsKeyDown(Key.C))
                             {
-                                if (!MD && c_reader.PreviewElement.pelem.curElement != null) Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
+                                if (!editingInPlace && c_reader.PreviewElement.pelem.curElement != null) Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                             }
                             if (controlPressed && Keyboard.IsKeyDown(Key.V))
                             {
                                 Paste();
-                                if (!MD && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
+                                if (!editingInPlace && c_reader.PreviewElement.pelem.curElement != null && c_reader.PreviewElement.pelem.curElement.id != c_reader.PrintElement.ID_GROUP)
                                     Clipboard.SetDataObject(c_reader.PreviewElement.pelem.curElement.DeepCopy());
                             }
 
@@ -349,7 +349,7 @@ namespace GalneNo
                             // fire on one key event.
                             if (Keyboard.IsKeyDown(Key.Delete))
                             {
-                                if (!MD) DeletePrintElements();
+                                if (!editingInPlace) DeletePrintElements();
                             }
                             else if (Keyboard.IsKeyDown(Key.Escape))
                             {
@@ -364,7 +364,7 @@ namespace GalneNo
                                 {
                                     if (c_reader.PreviewElement.pelem.MakeElementEditable(c_reader.PreviewElement.pelem.curElement, c_reader.PreviewElement.pelem.curLabel))
                                     {
-                                        MD = true;
+                                        editingInPlace = true;
                                     }
                                 }
                             } 
@@ -426,8 +426,8 @@ namespace GalneNo
             {
                 // The checkpoint runs later at Background priority, so the state may have changed
                 // by then. It is skipped if another tab became active, an element is in edit mode
-                // (MD), or the start screen is showing.
-                if (!ReferenceEquals(tab, activeLabelTab) || MD || StartGrid.Visibility == Visibility.Visible)
+                // (editingInPlace), or the start screen is showing.
+                if (!ReferenceEquals(tab, activeLabelTab) || editingInPlace || StartGrid.Visibility == Visibility.Visible)
                     return;
                 c_reader.PreviewElement.pelem?.VirtualSave();
             }));
