@@ -205,7 +205,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
     private void DeletePrintElements()
     {
-        PreviewElement.pelem.DeleteMerkedElements();
+        PreviewElement.pelem.DeleteMarkedElements();
 
         // The group item is removed separately, as it has no visual of its own.
         PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);

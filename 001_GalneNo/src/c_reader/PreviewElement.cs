@@ -300,7 +300,7 @@ namespace c_reader
         public static PrintElement GetElementByUid(string uid, List<PrintElement> list) => list?.FirstOrDefault(e => e != null && e.GUID == uid);
 
         /// <summary>Removes the selected elements: the members of the current group, or the current element.</summary>
-        public void DeleteMerkedElements()
+        public void DeleteMarkedElements()
         {
             var doomed = new List<PrintElement>();
             if (curElement?.id == PrintElement.ID_GROUP) doomed.AddRange(curElement.cGroupElements);
