@@ -348,7 +348,7 @@ private Rect GetSelectedRect()
 
     // Id 8 with children is treated as a group: the highlighted range is the bounding box of all
     // child elements, not the group's own position and size.
-    if (element.id == 8 && element.cGroupElements.Count > 0)
+    if (element.id == c_reader.PrintElement.ID_GROUP && element.cGroupElements.Count > 0)
     {
         // Positions are multiplied by zoom only, while widths and heights are multiplied by K and
         // zoom, so positions are taken as already in canvas pixels and sizes in millimetres.

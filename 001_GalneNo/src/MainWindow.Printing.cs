@@ -538,7 +538,7 @@ namespace GalneNo
                 return;
 
             // The slider gives a percentage. For example, 150 becomes a zoom factor of 1.5.
-            bPreviewAll.Zomm((float)e.NewValue / 100f);
+            bPreviewAll.Zoom((float)e.NewValue / 100f);
 
 
             PreviewElement.pelem.Elements.RemoveAll(element => element.id == PrintElement.ID_GROUP);

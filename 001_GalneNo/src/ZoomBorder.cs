@@ -6,7 +6,7 @@ using System.Windows.Media;
 namespace GalneNo
 {
     /// <summary>
-    /// Viewport of the label canvas: zooms its child around the centre (Zomm) and pans it while
+    /// Viewport of the label canvas: zooms its child around the centre (Zoom) and pans it while
     /// Space is held and the left button drags; MouseMoveToNull puts the pan back to the origin.
     /// </summary>
     public class ZoomBorder : Border
@@ -37,7 +37,7 @@ namespace GalneNo
             Background = Brushes.Transparent;
         }
 
-        public void Zomm(float factor)
+        public void Zoom(float factor)
         {
             if (factor <= 0) return;
             scale.ScaleX = scale.ScaleY = factor;

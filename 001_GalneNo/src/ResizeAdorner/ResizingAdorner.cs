@@ -94,9 +94,9 @@ namespace ResizeAdorner
 
             // No handles are made for id 8, or while the current element has id 8. For id 5 only
             // the middle-row left and right handles are made.
-            if (element != null && element.id != 8 && PreviewElement.pelem?.curElement?.id != 8)
+            if (element != null && element.id != PrintElement.ID_GROUP && PreviewElement.pelem?.curElement?.id != PrintElement.ID_GROUP)
             {
-                bool selectionOnly = element.id == 5;
+                bool selectionOnly = element.id == PrintElement.ID_LINE;
                 for (int dy = -1; dy <= 1; dy++)
                     for (int dx = -1; dx <= 1; dx++)
                     {
@@ -226,7 +226,7 @@ namespace ResizeAdorner
             // edge maps straight onto width or height.
             Vector rootMove = rootToLocal.Transform(Mouse.GetPosition(rootInput)) - mouseStart;
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && h.X == 1
-                && (h.Y == 1 || element.id == 5))
+                && (h.Y == 1 || element.id == PrintElement.ID_LINE))
             {
                 // The angle comes from vertical motion over the start width. With a width of 100
                 // and a move of 100 down, it adds 45 degrees.
@@ -250,7 +250,7 @@ namespace ResizeAdorner
                 // Proportional elements stay square. Their side comes from the width when the
                 // handle has a horizontal part, else from the height.
                 bool proportional = element.is_photo_placeholder && element.PhotoFrameShape == 2
-                    || element.id == 1 && element.id_bar is 1 or 2 or 3;
+                    || element.id == PrintElement.ID_BAR && element.id_bar is 1 or 2 or 3;
                 double step = MainWindow.mw?.SelectionResizeStepMm ?? 1;
                 // Multiplying by h.X turns a rightward drag on the left handle into a smaller
                 // width. Middle handles leave that axis at its start value.
