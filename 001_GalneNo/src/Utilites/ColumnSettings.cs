@@ -21,15 +21,15 @@ namespace GalneNo.Utilites
 		}
 
 		/// <summary>
-		/// An omitted t leaves Title null, not "". An omitted i leaves Index 0, and an omitted v
+		/// An omitted title leaves Title null, not "". An omitted index leaves Index 0, and an omitted visibility
 		/// keeps Visibility true.
 		/// </summary>
-		public ColumnSettings( string n, string? t = null, int? i = null, bool? v = null)
+		public ColumnSettings( string name, string? title = null, int? index = null, bool? visibility = null)
 		{
-			Name = n;
-			if ( t != null ) Title = t;
-			if( i != null ) Index = ( int )i;
-			if ( v != null ) Visibility = ( bool )v;
+			Name = name;
+			if ( title != null ) Title = title;
+			if( index != null ) Index = ( int )index;
+			if ( visibility != null ) Visibility = ( bool )visibility;
 		}
 
 		public string Name { get; set; }
