@@ -20,15 +20,15 @@ public class MagickVectorizer
     {
         // Reads from the start regardless of the current position, and restores that position even
         // on failure. The stream must be seekable.
-        long posOrig = imageStream.Position;
+        long originalPosition = imageStream.Position;
         imageStream.Position = 0;
         try
         {
             using (var image = new MagickImage(imageStream))
             {
                 // Size is captured before conversion, in pixels of the source image.
-                var widthPt = (int)image.Width;
-                var heightPt = (int)image.Height;
+                var widthPx = (int)image.Width;
+                var heightPx = (int)image.Height;
                 // The image is reduced to black and white before it is written as SVG.
                 image.ColorType = ColorType.Bilevel;
                 // Указываем формат вывода как SVG
@@ -44,7 +44,7 @@ public class MagickVectorizer
                     using (var reader = new StreamReader(svgStream))
                     {
                         string svgContent = reader.ReadToEnd();
-                        return (svgContent, widthPt, heightPt);
+                        return (svgContent, widthPx, heightPx);
                     }
                 }
             }
@@ -52,7 +52,7 @@ public class MagickVectorizer
         }
         finally
         {
-            imageStream.Position = posOrig;
+            imageStream.Position = originalPosition;
         }
     }
     /// <summary>
@@ -64,14 +64,14 @@ public class MagickVectorizer
     public (string, int, int) ConvertImageToSvgOpt(Stream imageStream)
     {
         // Same position handling as ConvertImageToSvg.
-        long posOrig = imageStream.Position;
+        long originalPosition = imageStream.Position;
         imageStream.Position = 0;
         try
         {
             using (var image = new MagickImage(imageStream))
             {
-                var widthPt = (int)image.Width;
-                var heightPt = (int)image.Height;
+                var widthPx = (int)image.Width;
+                var heightPx = (int)image.Height;
                 // 1. СНАЧАЛА настройки БЕЗ принудительной конвертации в SVG
                 // Устанавливаем настройки, которые будут применяться при конвертации
                 image.Settings.SetDefine(MagickFormat.Svg, "vector-effect", "non-scaling-stroke");
@@ -86,31 +86,31 @@ public class MagickVectorizer
                     svgStream.Position = 0;
                     if (image.Format == MagickFormat.Pdf)
                     {
-                        using (var imagePrsWmzSvg = new MagickImage(svgStream))
+                        using (var pdfImage = new MagickImage(svgStream))
                         {
                             // The SVG settings go on the image that is written as SVG.
-                            imagePrsWmzSvg.Settings.SetDefine(MagickFormat.Svg, "vector-effect", "non-scaling-stroke");
-                            imagePrsWmzSvg.Settings.SetDefine(MagickFormat.Svg, "simplify", "0.8");
-                            imagePrsWmzSvg.Format = MagickFormat.Svg;
-                            using (var svgStreamPrsWmzSvg = new MemoryStream())
+                            pdfImage.Settings.SetDefine(MagickFormat.Svg, "vector-effect", "non-scaling-stroke");
+                            pdfImage.Settings.SetDefine(MagickFormat.Svg, "simplify", "0.8");
+                            pdfImage.Format = MagickFormat.Svg;
+                            using (var pdfSvgStream = new MemoryStream())
                             {
-                                imagePrsWmzSvg.Write(svgStreamPrsWmzSvg);
-                                svgStreamPrsWmzSvg.Position = 0;
-                                var readerPrsWmzSvg = new StreamReader(svgStreamPrsWmzSvg);
-                                string svgStringPrsWmzSvg = readerPrsWmzSvg.ReadToEnd();
-                                return (svgStringPrsWmzSvg, widthPt, heightPt);
+                                pdfImage.Write(pdfSvgStream);
+                                pdfSvgStream.Position = 0;
+                                var pdfSvgReader = new StreamReader(pdfSvgStream);
+                                string pdfSvgString = pdfSvgReader.ReadToEnd();
+                                return (pdfSvgString, widthPx, heightPx);
                             }
                         }
                     }
                     var reader = new StreamReader(svgStream);
                     string svgString = reader.ReadToEnd();
-                    return (svgString, widthPt, heightPt);
+                    return (svgString, widthPx, heightPx);
                 }
             }
         }
         finally
         {
-            imageStream.Position = posOrig;
+            imageStream.Position = originalPosition;
         }
     }
 
