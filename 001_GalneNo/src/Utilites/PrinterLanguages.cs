@@ -140,29 +140,29 @@ internal static class PrinterLanguages
             case "zpl":
                 sb.Append(Inv($"^XA^CI28^PW{widthDots}^LL{heightDots}^PR{Math.Max(1, speed)}\r\n"));
                 if (!string.IsNullOrEmpty(rfid)) sb.Append("^RFW,H^FD").Append(rfid).Append("^FS\r\n");
-                foreach (var i in items)
+                foreach (var item in items)
                 {
-                    string r = "NRIB"[(i.Rotation / 90) & 3].ToString();
-                    switch (i.Kind)
+                    string r = "NRIB"[(item.Rotation / 90) & 3].ToString();
+                    switch (item.Kind)
                     {
                         case KindText:
-                            sb.Append(Inv($"^FO{i.X},{i.Y}^A0{r},{i.FontDots},{i.FontDots}^FB{i.Width},9,0,L^FD{i.Value}^FS\r\n"));
+                            sb.Append(Inv($"^FO{item.X},{item.Y}^A0{r},{item.FontDots},{item.FontDots}^FB{item.Width},9,0,L^FD{item.Value}^FS\r\n"));
                             break;
                         case KindBarcode:
-                            sb.Append(Inv($"^FO{i.X},{i.Y}")).Append(i.BarcodeType switch
+                            sb.Append(Inv($"^FO{item.X},{item.Y}")).Append(item.BarcodeType switch
                             {
-                                1 => Inv($"^BQN,2,{Math.Max(1, i.Width / 25)}^FDQA,{i.Value}"),
-                                2 => Inv($"^BX{r},{Math.Max(1, i.Width / 24)},200^FD{i.Value}"),
-                                4 => Inv($"^BC{r},{i.Height},Y,N,N^FD{i.Value}"),
-                                5 => Inv($"^B3{r},N,{i.Height},Y,N^FD{i.Value}"),
-                                _ => Inv($"^BE{r},{i.Height},Y,N^FD{i.Value}")
+                                1 => Inv($"^BQN,2,{Math.Max(1, item.Width / 25)}^FDQA,{item.Value}"),
+                                2 => Inv($"^BX{r},{Math.Max(1, item.Width / 24)},200^FD{item.Value}"),
+                                4 => Inv($"^BC{r},{item.Height},Y,N,N^FD{item.Value}"),
+                                5 => Inv($"^B3{r},N,{item.Height},Y,N^FD{item.Value}"),
+                                _ => Inv($"^BE{r},{item.Height},Y,N^FD{item.Value}")
                             }).Append("^FS\r\n");
                             break;
                         case KindLine:
-                            sb.Append(Inv($"^FO{i.X},{i.Y}^GB{i.Width},{Math.Max(1, i.Thickness)},{Math.Max(1, i.Thickness)}^FS\r\n"));
+                            sb.Append(Inv($"^FO{item.X},{item.Y}^GB{item.Width},{Math.Max(1, item.Thickness)},{Math.Max(1, item.Thickness)}^FS\r\n"));
                             break;
                         case KindBox:
-                            sb.Append(Inv($"^FO{i.X},{i.Y}^GB{i.Width},{i.Height},{Math.Max(1, i.Thickness)}^FS\r\n"));
+                            sb.Append(Inv($"^FO{item.X},{item.Y}^GB{item.Width},{item.Height},{Math.Max(1, item.Thickness)}^FS\r\n"));
                             break;
                     }
                 }
@@ -171,28 +171,28 @@ internal static class PrinterLanguages
             case "tspl":
                 sb.Append(Inv($"SIZE {widthDots * 25.4 / dpi:0.##} mm, {heightDots * 25.4 / dpi:0.##} mm\r\nGAP {GapMm:0.##} mm,0\r\n"));
                 sb.Append(Inv($"DENSITY {Math.Clamp(density, 0, 15)}\r\nSPEED {Math.Max(1, speed)}\r\nDIRECTION 0\r\nCLS\r\n"));
-                foreach (var i in items)
+                foreach (var item in items)
                 {
-                    switch (i.Kind)
+                    switch (item.Kind)
                     {
                         case KindText:
-                            sb.Append(Inv($"TEXT {i.X},{i.Y},\"0\",{i.Rotation},{Math.Max(1, i.FontDots * 72 / dpi)},{Math.Max(1, i.FontDots * 72 / dpi)},\"{i.Value?.Replace("\"", "\\[\"]")}\"\r\n"));
+                            sb.Append(Inv($"TEXT {item.X},{item.Y},\"0\",{item.Rotation},{Math.Max(1, item.FontDots * 72 / dpi)},{Math.Max(1, item.FontDots * 72 / dpi)},\"{item.Value?.Replace("\"", "\\[\"]")}\"\r\n"));
                             break;
                         case KindBarcode:
-                            sb.Append(i.BarcodeType switch
+                            sb.Append(item.BarcodeType switch
                             {
-                                1 => Inv($"QRCODE {i.X},{i.Y},M,{Math.Max(1, i.Width / 25)},A,{i.Rotation},\"{i.Value}\"\r\n"),
-                                2 => Inv($"DMATRIX {i.X},{i.Y},{i.Width},{i.Height},\"{i.Value}\"\r\n"),
-                                4 => Inv($"BARCODE {i.X},{i.Y},\"128\",{i.Height},1,{i.Rotation},2,2,\"{i.Value}\"\r\n"),
-                                5 => Inv($"BARCODE {i.X},{i.Y},\"39\",{i.Height},1,{i.Rotation},2,4,\"{i.Value}\"\r\n"),
-                                _ => Inv($"BARCODE {i.X},{i.Y},\"EAN13\",{i.Height},1,{i.Rotation},2,2,\"{i.Value}\"\r\n")
+                                1 => Inv($"QRCODE {item.X},{item.Y},M,{Math.Max(1, item.Width / 25)},A,{item.Rotation},\"{item.Value}\"\r\n"),
+                                2 => Inv($"DMATRIX {item.X},{item.Y},{item.Width},{item.Height},\"{item.Value}\"\r\n"),
+                                4 => Inv($"BARCODE {item.X},{item.Y},\"128\",{item.Height},1,{item.Rotation},2,2,\"{item.Value}\"\r\n"),
+                                5 => Inv($"BARCODE {item.X},{item.Y},\"39\",{item.Height},1,{item.Rotation},2,4,\"{item.Value}\"\r\n"),
+                                _ => Inv($"BARCODE {item.X},{item.Y},\"EAN13\",{item.Height},1,{item.Rotation},2,2,\"{item.Value}\"\r\n")
                             });
                             break;
                         case KindLine:
-                            sb.Append(Inv($"BAR {i.X},{i.Y},{i.Width},{Math.Max(1, i.Thickness)}\r\n"));
+                            sb.Append(Inv($"BAR {item.X},{item.Y},{item.Width},{Math.Max(1, item.Thickness)}\r\n"));
                             break;
                         case KindBox:
-                            sb.Append(Inv($"BOX {i.X},{i.Y},{i.X + i.Width},{i.Y + i.Height},{Math.Max(1, i.Thickness)}\r\n"));
+                            sb.Append(Inv($"BOX {item.X},{item.Y},{item.X + item.Width},{item.Y + item.Height},{Math.Max(1, item.Thickness)}\r\n"));
                             break;
                     }
                 }
@@ -200,31 +200,31 @@ internal static class PrinterLanguages
                 break;
             case "epl":
                 sb.Append(Inv($"\r\nN\r\nq{widthDots}\r\nQ{heightDots},{Dots(GapMm, dpi)}\r\nS{Math.Clamp(speed, 1, 6)}\r\nD{Math.Clamp(density, 0, 15)}\r\n"));
-                foreach (var i in items)
+                foreach (var item in items)
                 {
-                    int r = (i.Rotation / 90) & 3;
-                    switch (i.Kind)
+                    int r = (item.Rotation / 90) & 3;
+                    switch (item.Kind)
                     {
                         case KindText:
                             // Font 4 (the largest resident font) scaled by whole multiples.
-                            int m = Math.Clamp(i.FontDots / 24, 1, 9);
-                            sb.Append(Inv($"A{i.X},{i.Y},{r},4,{m},{m},N,\"{i.Value?.Replace("\"", "\\\"")}\"\r\n"));
+                            int m = Math.Clamp(item.FontDots / 24, 1, 9);
+                            sb.Append(Inv($"A{item.X},{item.Y},{r},4,{m},{m},N,\"{item.Value?.Replace("\"", "\\\"")}\"\r\n"));
                             break;
                         case KindBarcode:
-                            sb.Append(i.BarcodeType switch
+                            sb.Append(item.BarcodeType switch
                             {
-                                1 => Inv($"b{i.X},{i.Y},Q,s{Math.Max(1, i.Width / 25)},\"{i.Value}\"\r\n"),
-                                2 => Inv($"b{i.X},{i.Y},D,c{i.Width},r{i.Height},\"{i.Value}\"\r\n"),
-                                4 => Inv($"B{i.X},{i.Y},{r},1,2,2,{i.Height},B,\"{i.Value}\"\r\n"),
-                                5 => Inv($"B{i.X},{i.Y},{r},3,2,4,{i.Height},B,\"{i.Value}\"\r\n"),
-                                _ => Inv($"B{i.X},{i.Y},{r},E30,2,2,{i.Height},B,\"{i.Value}\"\r\n")
+                                1 => Inv($"b{item.X},{item.Y},Q,s{Math.Max(1, item.Width / 25)},\"{item.Value}\"\r\n"),
+                                2 => Inv($"b{item.X},{item.Y},D,c{item.Width},r{item.Height},\"{item.Value}\"\r\n"),
+                                4 => Inv($"B{item.X},{item.Y},{r},1,2,2,{item.Height},B,\"{item.Value}\"\r\n"),
+                                5 => Inv($"B{item.X},{item.Y},{r},3,2,4,{item.Height},B,\"{item.Value}\"\r\n"),
+                                _ => Inv($"B{item.X},{item.Y},{r},E30,2,2,{item.Height},B,\"{item.Value}\"\r\n")
                             });
                             break;
                         case KindLine:
-                            sb.Append(Inv($"LO{i.X},{i.Y},{i.Width},{Math.Max(1, i.Thickness)}\r\n"));
+                            sb.Append(Inv($"LO{item.X},{item.Y},{item.Width},{Math.Max(1, item.Thickness)}\r\n"));
                             break;
                         case KindBox:
-                            sb.Append(Inv($"X{i.X},{i.Y},{Math.Max(1, i.Thickness)},{i.X + i.Width},{i.Y + i.Height}\r\n"));
+                            sb.Append(Inv($"X{item.X},{item.Y},{Math.Max(1, item.Thickness)},{item.X + item.Width},{item.Y + item.Height}\r\n"));
                             break;
                     }
                 }
