@@ -14,117 +14,117 @@ namespace GalneNo
         public static string GeneratePglFromImage(Image image, bool thermo, int burn, int speed, double prW, double prH, double K, double Kp, int? copy = null, string rfid = null, byte threshold = 128, int dpi = 300)
         {
             // Конвертируем изображение из Bitmap в формат PGL
-            var res = ConvertImageToPglBitmap(image, threshold);
-            var imageS = BitConverter.ToString(res.Item3).Replace("-", "");
-            int wp = (int)(Math.Round(prW / K) * Kp);
-            int Hp = (int)(Math.Round(prH / K) * Kp);
-            string printMetod = thermo ? "TTO" : "DT";
+            var pglBitmap = ConvertImageToPglBitmap(image, threshold);
+            var imageHex = BitConverter.ToString(pglBitmap.Item3).Replace("-", "");
+            int engineWidth = (int)(Math.Round(prW / K) * Kp);
+            int engineHeight = (int)(Math.Round(prH / K) * Kp);
+            string printMethod = thermo ? "TTO" : "DT";
 
-            List<string> r = new List<string>() {
+            List<string> commands = new List<string>() {
                 "!PTX_SETUP",
-              $"ENGINE-WIDTH;{wp}:LENGTH;{Hp}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
-            , "~CONFIG", "PRINT-METHOD;" + printMetod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
+              $"ENGINE-WIDTH;{engineWidth}:LENGTH;{engineHeight}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
+            , "~CONFIG", "PRINT-METHOD;" + printMethod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
             "END" };
 
             if (!string.IsNullOrEmpty(rfid))
             {
-                r.Add("~RFID");
-                r.Add("WRITE;DATA;" + rfid);
-                r.Add("END");
+                commands.Add("~RFID");
+                commands.Add("WRITE;DATA;" + rfid);
+                commands.Add("END");
             }
 
-            r.Add("~CREATE;IMG_FORM;1");
-            r.Add($"SCALE;DOT;{dpi};{dpi}");
-            r.Add($"BITMAP;0;0;{res.Item1};{res.Item2};{imageS}");
-            r.Add("END");
+            commands.Add("~CREATE;IMG_FORM;1");
+            commands.Add($"SCALE;DOT;{dpi};{dpi}");
+            commands.Add($"BITMAP;0;0;{pglBitmap.Item1};{pglBitmap.Item2};{imageHex}");
+            commands.Add("END");
 
-            int cnt = copy ?? 1;
-            r.Add($"~EXECUTE;IMG_FORM;{cnt}");
-            r.Add("~NORMAL");
+            int copies = copy ?? 1;
+            commands.Add($"~EXECUTE;IMG_FORM;{copies}");
+            commands.Add("~NORMAL");
 
-            r.Add("~DELETE FORM;IMG_FORM");
+            commands.Add("~DELETE FORM;IMG_FORM");
 
-            return string.Join("\r\n", r);
+            return string.Join("\r\n", commands);
         }
 
         // Метод для формата 2 (размер поля печати пересчитывается по DPI принтера).
         public static string GeneratePglFromImage2(Image image, bool thermo, int burn, int speed, double prW, double prH, double K, double Kp, int? copy = null, string rfid = null, byte threshold = 128, int dpi = 203)
         {
             // Конвертируем изображение из Bitmap в формат PGL
-            var res = ConvertImageToPglBitmap(image, threshold);
-            int imgW = res.Item1;
-            int imgH = res.Item2;
-            var imageS = BitConverter.ToString(res.Item3).Replace("-", "");
+            var pglBitmap = ConvertImageToPglBitmap(image, threshold);
+            int imgW = pglBitmap.Item1;
+            int imgH = pglBitmap.Item2;
+            var imageHex = BitConverter.ToString(pglBitmap.Item3).Replace("-", "");
 
             // Размер поля печати в пикселях для Engine
-            int wp = (int)(prW * dpi / ScreenInformations.RawDpi);
-            int Hp = (int)(prH * dpi / ScreenInformations.RawDpi);
+            int engineWidth = (int)(prW * dpi / ScreenInformations.RawDpi);
+            int engineHeight = (int)(prH * dpi / ScreenInformations.RawDpi);
 
-            string printMetod = thermo ? "TTO" : "DT";
+            string printMethod = thermo ? "TTO" : "DT";
 
-            List<string> r = new List<string>() {
+            List<string> commands = new List<string>() {
                 "!PTX_SETUP",
-              $"ENGINE-WIDTH;{wp}:LENGTH;{Hp}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
-            , "~CONFIG", "PRINT-METHOD;" + printMetod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
+              $"ENGINE-WIDTH;{engineWidth}:LENGTH;{engineHeight}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
+            , "~CONFIG", "PRINT-METHOD;" + printMethod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
             "END" };
 
             if (!string.IsNullOrEmpty(rfid))
             {
-                r.Add("~RFID");
-                r.Add("WRITE;DATA;" + rfid);
-                r.Add("END");
+                commands.Add("~RFID");
+                commands.Add("WRITE;DATA;" + rfid);
+                commands.Add("END");
             }
 
-            r.Add("~CREATE;IMG_FORM;1");
-            r.Add($"SCALE;DOT;{dpi};{dpi}");
-            r.Add($"BITMAP;0;0;{imgW};{imgH};{imageS}");
-            r.Add("END");
+            commands.Add("~CREATE;IMG_FORM;1");
+            commands.Add($"SCALE;DOT;{dpi};{dpi}");
+            commands.Add($"BITMAP;0;0;{imgW};{imgH};{imageHex}");
+            commands.Add("END");
 
-            int cnt = copy ?? 1;
-            r.Add($"~EXECUTE;IMG_FORM;{cnt}");
-            r.Add("~NORMAL");
+            int copies = copy ?? 1;
+            commands.Add($"~EXECUTE;IMG_FORM;{copies}");
+            commands.Add("~NORMAL");
 
-            r.Add("~DELETE FORM;IMG_FORM");
+            commands.Add("~DELETE FORM;IMG_FORM");
 
-            return string.Join("\r\n", r);
+            return string.Join("\r\n", commands);
         }
 
         public static string GeneratePglFromImage1(Image image, bool thermo, int burn, int speed, double prW, double prH, double K, double Kp, int? copy = null, string rfid = null, byte threshold = 128, int dpi = 203)
         {
-            var res = ConvertImageToPglBitmap(image, threshold);
-            int imgW = res.Item1;
-            int imgH = res.Item2;
-            var imageS = BitConverter.ToString(res.Item3).Replace("-", "");
-            int wp = (int)(Math.Round(prW / K) * Kp);
-            int Hp = (int)(Math.Round(prH / K) * Kp);
+            var pglBitmap = ConvertImageToPglBitmap(image, threshold);
+            int imgW = pglBitmap.Item1;
+            int imgH = pglBitmap.Item2;
+            var imageHex = BitConverter.ToString(pglBitmap.Item3).Replace("-", "");
+            int engineWidth = (int)(Math.Round(prW / K) * Kp);
+            int engineHeight = (int)(Math.Round(prH / K) * Kp);
 
-            string printMetod = thermo ? "TTO" : "DT";
+            string printMethod = thermo ? "TTO" : "DT";
 
-            List<string> r = new List<string>() {
+            List<string> commands = new List<string>() {
                 "!PTX_SETUP",
-              $"ENGINE-WIDTH;{wp}:LENGTH;{Hp}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
-            , "~CONFIG", "PRINT-METHOD;" + printMetod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
+              $"ENGINE-WIDTH;{engineWidth}:LENGTH;{engineHeight}:MIRROR;0.",  $"PTX_END",  $"~PAPER;ROTATE 0"
+            , "~CONFIG", "PRINT-METHOD;" + printMethod, $"PRINT-DENSITY;{burn}", $"PRINT-SPEED;{speed}",
             "END" };
 
             if (!string.IsNullOrEmpty(rfid))
             {
-                r.Add("~RFID");
-                r.Add("WRITE;DATA;" + rfid);
-                r.Add("END");
+                commands.Add("~RFID");
+                commands.Add("WRITE;DATA;" + rfid);
+                commands.Add("END");
             }
 
-            r.Add("~CREATE;IMG_FORM;1");
-            r.Add($"SCALE;DOT;{dpi};{dpi}");
-            r.Add($"BITMAP;0;0;{imgW};{imgH};{imageS}");
-            r.Add("END");
+            commands.Add("~CREATE;IMG_FORM;1");
+            commands.Add($"SCALE;DOT;{dpi};{dpi}");
+            commands.Add($"BITMAP;0;0;{imgW};{imgH};{imageHex}");
+            commands.Add("END");
 
-            int cnt = copy ?? 1;
-            r.Add($"~EXECUTE;IMG_FORM;{cnt}");
-            r.Add("~NORMAL");
+            int copies = copy ?? 1;
+            commands.Add($"~EXECUTE;IMG_FORM;{copies}");
+            commands.Add("~NORMAL");
 
-            r.Add("~DELETE FORM;IMG_FORM");
+            commands.Add("~DELETE FORM;IMG_FORM");
 
-            return string.Join("\r\n", r);
+            return string.Join("\r\n", commands);
         }
 
         /// <summary>
