@@ -98,7 +98,7 @@ namespace GalneNo
                 Encoding enc = Encoding.GetEncoding(1251);
 
                 // Инициализация
-                void ii(string s)
+                void WriteText(string s)
                 {
                     byte[] b = enc.GetBytes(s);
                     mem.Write(b, 0, b.Length);
@@ -106,54 +106,54 @@ namespace GalneNo
 
                 // The setup block comes first so that engine size, intensity and speed are in
                 // force before the logo and form are defined.
-                ii("!PTX_SETUP\r\n");
-                ii(string.Format("ENGINE-WIDTH;{0}:LENGTH;{1}:MIRROR;0.\r\n", logoWidth, logoHeight));
-                ii("PTX_END\r\n");
-                ii("~PAPER;ROTATE 0\r\n");
-                ii(string.Format("~PAPER;INTENSITY {0}\r\n", burn));
-                ii(string.Format("~PAPER;SPEED IPS {0}\r\n", speed));
-                ii("~CONFIG\r\n");
-                ii("END\r\n");
+                WriteText("!PTX_SETUP\r\n");
+                WriteText(string.Format("ENGINE-WIDTH;{0}:LENGTH;{1}:MIRROR;0.\r\n", logoWidth, logoHeight));
+                WriteText("PTX_END\r\n");
+                WriteText("~PAPER;ROTATE 0\r\n");
+                WriteText(string.Format("~PAPER;INTENSITY {0}\r\n", burn));
+                WriteText(string.Format("~PAPER;SPEED IPS {0}\r\n", speed));
+                WriteText("~CONFIG\r\n");
+                WriteText("END\r\n");
 
                 // The RFID write is emitted before the logo and form; a null or empty rfid omits
                 // the whole block.
                 if (!string.IsNullOrEmpty(rfid))
                 {
-                    ii("~RFID\r\n");
+                    WriteText("~RFID\r\n");
                     // rfid is inserted verbatim, so a CR/LF inside it would end the command early.
-                    ii("WRITE;DATA;" + rfid + "\r\n");
-                    ii("END\r\n");
+                    WriteText("WRITE;DATA;" + rfid + "\r\n");
+                    WriteText("END\r\n");
                 }
 
                 // Записываем PCX как логотип
-                ii($"~LOGO;IMG_LOGO;PCX;{pcxFile.Length}");
+                WriteText($"~LOGO;IMG_LOGO;PCX;{pcxFile.Length}");
                 // A lone LF ends the header line, and the byte count in it tells the printer how
                 // many raw bytes follow.
                 mem.WriteByte(0x0A); // Перевод строки
                 // Raw PCX bytes go into the stream directly, not through the encoding, so they are
                 // not altered on the way in.
                 mem.Write(pcxFile, 0, pcxFile.Length);
-                ii("~RASTEREND\r\n");
-                ii("END\r\n");
+                WriteText("~RASTEREND\r\n");
+                WriteText("END\r\n");
 
                 // Создаём форму с логотипом, размещённым в левом верхнем углу
-                ii("~CREATE;IMG_FORM;1\r\n");
+                WriteText("~CREATE;IMG_FORM;1\r\n");
                 // Устанавливаем масштаб: dpi точек/дюйм
-                ii($"SCALE;DOT;{dpi};{dpi}\r\n");
-                ii("LOGO\r\n");
+                WriteText($"SCALE;DOT;{dpi};{dpi}\r\n");
+                WriteText("LOGO\r\n");
                 // Размещаем логотип в начале координат (левый верхний угол)
-                ii("0;0;IMG_LOGO\r\n");
+                WriteText("0;0;IMG_LOGO\r\n");
                 // STOP ends the LOGO field list, and END then closes the form.
-                ii("STOP\r\n");
-                ii("END\r\n");
+                WriteText("STOP\r\n");
+                WriteText("END\r\n");
 
                 // Выполняем печать
-                ii($"~EXECUTE;IMG_FORM;{printCopy}\r\n");
-                ii("~NORMAL\r\n");
+                WriteText($"~EXECUTE;IMG_FORM;{printCopy}\r\n");
+                WriteText("~NORMAL\r\n");
                 // Deleting the form and logo afterwards frees the fixed names IMG_FORM and
                 // IMG_LOGO for the next job.
-                ii("~DELETE FORM;IMG_FORM\r\n");
-                ii("~DELETE LOGO;IMG_LOGO\r\n");
+                WriteText("~DELETE FORM;IMG_FORM\r\n");
+                WriteText("~DELETE LOGO;IMG_LOGO\r\n");
                 
                 // The whole buffer, PCX bytes included, is decoded through code page 1251, which
                 // is one byte per char. The caller must encode with 1251 to get the same bytes
