@@ -256,7 +256,7 @@ public partial class MainWindow : INotifyPropertyChanged
         // Ctrl held at the start makes the box toggle elements rather than replace the selection.
         marqueeToggleSelection = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
         marqueeStart = ClampToSelectionSurface(e.GetPosition(DrawGrid));
-        mouse_drive_down = false;
+        draggingElement = false;
         HideMarqueeSelection();
         // Capture keeps mouse-up arriving here even when it is released outside the canvas.
         DrawGrid.CaptureMouse();
@@ -454,8 +454,8 @@ public partial class MainWindow : INotifyPropertyChanged
             if (Keyboard.IsKeyDown(Key.Space))
                 return;
 
-            var diff = DateTime.Now - mdt;
-            mdt = DateTime.Now;
+            var diff = DateTime.Now - lastMouseDownTime;
+            lastMouseDownTime = DateTime.Now;
 
             var grid = (Grid)sender;
             var element = PreviewElement.GetElementByUid(grid.Uid, PreviewElement.pelem.Elements);
@@ -515,7 +515,7 @@ public partial class MainWindow : INotifyPropertyChanged
                 if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 1 && pressOnGroupMember)
                 {
                     offset = e.GetPosition(ICpreview);
-                    mouse_drive_down = true;
+                    draggingElement = true;
                     pastedElement = false;
                 }
                 else
@@ -526,7 +526,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 1)
                     {
                         offset = e.GetPosition(ICpreview);
-                        mouse_drive_down = true;
+                        draggingElement = true;
                         pastedElement = false;
 
 
@@ -570,7 +570,7 @@ public partial class MainWindow : INotifyPropertyChanged
         {
             // Ending a drag clears the offset and duplicate flag so the next press starts fresh.
             PreviewElement.pelem.curLabel?.ReleaseMouseCapture();
-            mouse_drive_down = false;
+            draggingElement = false;
             pastedElement = false;
             offset = new Point();
         }
@@ -618,7 +618,7 @@ public partial class MainWindow : INotifyPropertyChanged
         {
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
-            if (!mouse_drive_down || editingInPlace) return;
+            if (!draggingElement || editingInPlace) return;
             var diff = e.GetPosition(ICpreview) - offset;
             // Converts screen deltas into canvas units at the current zoom; slider at 200 gives
             // 0.5, at 50 gives 2.
@@ -653,7 +653,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
             // pastedElement makes the Alt duplicate happen once per press; it is cleared again on
             // mouse up or on a new press.
-            if (!pastedElement && mouse_drive_down)
+            if (!pastedElement && draggingElement)
             {
                 //Здесь проиходит копирование при зажатии Alt + клик и перетаскивание по холсту
                 if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))

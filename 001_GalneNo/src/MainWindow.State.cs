@@ -63,9 +63,9 @@ namespace GalneNo
         // Editing on the canvas: editingInPlace is set while an element's text is edited in place.
         private bool editingInPlace;
         private int g;
-        private DateTime mdt = DateTime.Now;
+        private DateTime lastMouseDownTime = DateTime.Now;
         private Point offset;
-        private bool mouse_drive_down;
+        private bool draggingElement;
         private bool pastedElement;
         private bool _lockPosHorizontal, _lockPosVertical;
         private bool marqueeSelecting, marqueeMoved, marqueeToggleSelection;
