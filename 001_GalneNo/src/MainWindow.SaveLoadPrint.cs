@@ -705,11 +705,11 @@ namespace GalneNo {
                     sprinter = split[split.Length - 1];
 
                     if (useWindowsDriver == false) {
-                        // The language is looked up in Plangs first, then in Pprod, and Pdef is
+                        // The language is looked up in LanguagesByModel first, then in LanguagesByMaker, and DefaultLanguage is
                         // used if neither matches.
-                        if (!PreviewElement.PrinterLang(sprinter, WpfUtils.Plangs, 1)) // по списку CPL
-                            if (!PreviewElement.PrinterLang(sprinter, WpfUtils.Pprod, 0)) { // по списку CPCL - 07-05-19 разные модели принтера Honeywell RP4 - это разные фирмы, для одного изделия отдны производитель="IPC" и "CPCL"
-                                WpfUtils.SetBoolLang(WpfUtils.Pdef);
+                        if (!PreviewElement.PrinterLang(sprinter, WpfUtils.LanguagesByModel, 1)) // по списку CPL
+                            if (!PreviewElement.PrinterLang(sprinter, WpfUtils.LanguagesByMaker, 0)) { // по списку CPCL - 07-05-19 разные модели принтера Honeywell RP4 - это разные фирмы, для одного изделия отдны производитель="IPC" и "CPCL"
+                                WpfUtils.SetBoolLang(WpfUtils.DefaultLanguage);
                             }
                     }
 

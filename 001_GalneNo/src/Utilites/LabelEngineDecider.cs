@@ -6,14 +6,14 @@ namespace GalneNo.Utilites
     public static class LabelEngineDecider
     {
         /// <summary>
-        /// Looks the name up by model (WpfUtils.Plangs), then by maker (WpfUtils.Pprod), and takes
-        /// the default language (WpfUtils.Pdef) when neither matches.
+        /// Looks the name up by model (WpfUtils.LanguagesByModel), then by maker (WpfUtils.LanguagesByMaker), and takes
+        /// the default language (WpfUtils.DefaultLanguage) when neither matches.
         /// </summary>
         public static void RefreshPrinter(string printerName)
         {
-            if (!PreviewElement.PrinterLang(printerName, WpfUtils.Plangs, 1)
-                && !PreviewElement.PrinterLang(printerName, WpfUtils.Pprod, 0))
-                WpfUtils.SetBoolLang(WpfUtils.Pdef);
+            if (!PreviewElement.PrinterLang(printerName, WpfUtils.LanguagesByModel, 1)
+                && !PreviewElement.PrinterLang(printerName, WpfUtils.LanguagesByMaker, 0))
+                WpfUtils.SetBoolLang(WpfUtils.DefaultLanguage);
         }
     }
 }
