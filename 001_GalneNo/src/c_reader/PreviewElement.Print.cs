@@ -24,8 +24,8 @@ namespace c_reader
         {
             if (pgl || slcs)
                 return MakeTemplateForFileManyImage(MainWindow.mw.bPreviewMany, copy, element_rfid, dpi);
-            int d = dpi > 0 ? dpi : 203;
-            int Dots(double canvasUnits) => PrinterLanguages.Dots(canvasUnits / K, d);
+            int printDpi = dpi > 0 ? dpi : 203;
+            int Dots(double canvasUnits) => PrinterLanguages.Dots(canvasUnits / K, printDpi);
             var items = elements.Where(e => e.print && e.id is PrintElement.ID_TEXT or PrintElement.ID_DATE or PrintElement.ID_NUM
                     or PrintElement.ID_BAR or PrintElement.ID_LINE or PrintElement.ID_RECT)
                 .OrderBy(e => e.LayerZIndex)
@@ -34,7 +34,7 @@ namespace c_reader
                     Dots(e.position_x), Dots(e.position_y), Dots(e.view_width), Dots(e.view_height), Math.Max(1, Dots(e.thickness)),
                     Dots(e.fontsize), (int)(Math.Round(e.angle / 90) * 90) % 360, e.value ?? "", e.id_bar))
                 .ToList();
-            return PrinterLanguages.Commands(Language, items, Dots(PreviewWidth), Dots(PreviewHeight), d, Burn, Speed,
+            return PrinterLanguages.Commands(Language, items, Dots(PreviewWidth), Dots(PreviewHeight), printDpi, Burn, Speed,
                 copy ?? 1, element_rfid?.value);
         }
 
