@@ -219,7 +219,7 @@ public partial class MainWindow : INotifyPropertyChanged
         Application.Current.Dispatcher.Invoke(() => { });
     }
 
-    private void Res2_Click(object sender, RoutedEventArgs e)
+    private void Delete_Click(object sender, RoutedEventArgs e)
     {
         if (!((Button)e.Source).IsMouseOver)
         {

@@ -749,7 +749,7 @@ namespace GalneNo
                     return;
 
                 if (result == MessageBoxResult.Yes)
-                    BDload1_Click(null, null);
+                    SaveAs_Click(null, null);
 
             }
 

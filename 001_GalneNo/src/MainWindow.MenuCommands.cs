@@ -38,7 +38,7 @@ namespace GalneNo
     {
         private void ButtonTempl_Click(object sender, RoutedEventArgs e)
         {
-            // On Yes, BDload1_Click runs and the switch goes on whatever it returned. Only Cancel
+            // On Yes, SaveAs_Click runs and the switch goes on whatever it returned. Only Cancel
             // aborts here, unlike Home, which stops when saving fails.
             if (c_reader.PreviewElement.pelem.changed && !c_reader.PreviewElement.pelem.first_start)
             {
@@ -47,7 +47,7 @@ namespace GalneNo
                     return;
 
                 if (result == MessageBoxResult.Yes)
-                    BDload1_Click(null, null);
+                    SaveAs_Click(null, null);
             }
 
             // Both mode flags are cleared and the HTTP server and scanner are stopped before a
@@ -147,7 +147,7 @@ namespace GalneNo
                     return;
 
                 if (result == MessageBoxResult.Yes)
-                    BDload1_Click(null, null);
+                    SaveAs_Click(null, null);
             }
 
             slider.Value = 100;
@@ -203,7 +203,7 @@ namespace GalneNo
                     return;
 
                 if (result == MessageBoxResult.Yes)
-                    BDload1_Click(null, null);
+                    SaveAs_Click(null, null);
             }
 
             slider.Value = 100;

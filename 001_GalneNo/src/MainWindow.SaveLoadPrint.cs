@@ -224,18 +224,18 @@ namespace GalneNo {
             RefreshCanvasRuler();
         }
 
-        private void BDload_Click(object sender, RoutedEventArgs e)
+        private void Open_Click(object sender, RoutedEventArgs e)
         {
             LoadTemplate();
         }
 
-        private void BDload2_Click(object sender, RoutedEventArgs e)
+        private void Save_Click(object sender, RoutedEventArgs e)
         {
             SyncActiveLabelNameToDocument();
             // With no file name yet, the quick save falls back to the Save As dialog.
             if (PreviewElement.pelem.fullName == "")
             {
-                BDload1_Click(sender, e);
+                SaveAs_Click(sender, e);
                 return;
             }
 
@@ -262,7 +262,7 @@ namespace GalneNo {
             }
         }
 
-        private void BDload1_Click(object sender, RoutedEventArgs e)
+        private void SaveAs_Click(object sender, RoutedEventArgs e)
         {
             SaveTemplate();
         }
