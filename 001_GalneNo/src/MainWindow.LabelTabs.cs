@@ -47,7 +47,7 @@ namespace GalneNo
 
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        private void si_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void MainWin_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (ChzHost is { Visibility: System.Windows.Visibility.Visible })
                 return;

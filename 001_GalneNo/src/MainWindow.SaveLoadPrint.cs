@@ -480,7 +480,7 @@ namespace GalneNo {
 
         #endregion
         #region Печать из меню
-        private void MenuItem_Click(object sender, RoutedEventArgs e) {
+        private void PrintMenuItem_Click(object sender, RoutedEventArgs e) {
             // ctrlp is set only for the duration of the call, marking a print started from the
             // menu.
             ctrlp = true;
