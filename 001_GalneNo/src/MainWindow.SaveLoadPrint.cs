@@ -519,7 +519,7 @@ namespace GalneNo {
                     // Spreadsheet printing asks for a row range. The callback overwrites c1 and c2
                     // only when the dialog reports a choice.
                     range = new Wchoise_range(0, PreviewElement.pelem.GetCountExcelPrint());
-                    range.onEmplEvent += new Wchoise_range.ChooseEmplEvent(chosenRange =>
+                    range.onRangeChosen += new Wchoise_range.ChooseRangeEvent(chosenRange =>
                     {
                         c1 = chosenRange.Item1;
                         c2 = chosenRange.Item2;

@@ -9,8 +9,8 @@ namespace GalneNo
     /// </summary>
     public partial class Wchoise_range : Window
     {
-        public delegate void ChooseEmplEvent(Tuple<int, int> range);
-        public event ChooseEmplEvent onEmplEvent;
+        public delegate void ChooseRangeEvent(Tuple<int, int> range);
+        public event ChooseRangeEvent onRangeChosen;
 
         private readonly int min, max;
         private bool answered;
@@ -23,7 +23,7 @@ namespace GalneNo
             Info.Text = $"{min + 1} – {max}";
             From.Text = (min + 1).ToString();
             To.Text = max.ToString();
-            Closed += (_, _) => { if (!answered) onEmplEvent?.Invoke(Tuple.Create(0, 0)); };
+            Closed += (_, _) => { if (!answered) onRangeChosen?.Invoke(Tuple.Create(0, 0)); };
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
@@ -35,7 +35,7 @@ namespace GalneNo
                 return;
             }
             answered = true;
-            onEmplEvent?.Invoke(Tuple.Create(first - 1, last));
+            onRangeChosen?.Invoke(Tuple.Create(first - 1, last));
             DialogResult = true;
         }
 

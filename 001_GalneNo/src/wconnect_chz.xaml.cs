@@ -644,8 +644,8 @@ namespace GalneNo
         {
         }
 
-        public delegate void ChooseEmplEvent(int c1, int c2);
-        public event ChooseEmplEvent onEmplEvent;
+        public delegate void ChooseRangeEvent(int c1, int c2);
+        public event ChooseRangeEvent onRangeChosen;
     }
 
     public class SuzAddressItem : INotifyPropertyChanged
