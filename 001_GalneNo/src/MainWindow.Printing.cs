@@ -528,7 +528,7 @@ namespace GalneNo
         {
         }
 
-        private void slider_ValueChanged1(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void AngleSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
         }
 
