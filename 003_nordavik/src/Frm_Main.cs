@@ -592,7 +592,7 @@ namespace nordavik
                 else if (on_click_device_job(sender))
                 {
                 }
-                /* production test, sensor selection and labels (Frm_Main.5.cs) */
+                /* production test, sensor selection and labels (Frm_Main.ProductionTest.cs) */
                 else if (on_click_production_job(sender))
                 {
                 }
