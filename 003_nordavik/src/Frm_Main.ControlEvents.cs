@@ -32,7 +32,7 @@ namespace nordavik
                         helper help = new helper();
                         // The tab is saved by its index, so reordering the tabs changes which tab
                         // the saved value opens.
-                        help.set_app_setting("active_tab", (int)((TabControl)sender).SelectedIndex);
+                        help.set_app_setting("active_tab", ((TabControl)sender).SelectedIndex);
                     }
                 }
                 else if (sender is ComboBox)
@@ -42,17 +42,17 @@ namespace nordavik
                         helper help = new helper();
                         // The port box is saved under its control name, so renaming the control
                         // changes the setting key.
-                        help.set_app_setting(((ComboBox)sender).Name, (string)((ComboBox)sender).Text);
+                        help.set_app_setting(((ComboBox)sender).Name, ((ComboBox)sender).Text);
                     }
                     else if ((ComboBox)sender == cbPowerCOM)
                     {
                         helper help = new helper();
-                        help.set_app_setting(((ComboBox)sender).Name, (string)((ComboBox)sender).Text);
+                        help.set_app_setting(((ComboBox)sender).Name, ((ComboBox)sender).Text);
                     }
                     else if ((ComboBox)sender == cbPrinterSelect)
                     {
                         helper help = new helper();
-                        help.set_app_setting("SelectedPrinterName", (string)cbPrinterSelect.Text);
+                        help.set_app_setting("SelectedPrinterName", cbPrinterSelect.Text);
                     }
                     else if ((ComboBox)sender == cb_art_number_productiontest || (ComboBox)sender == cb_art_name_productiontest)
                     {
@@ -108,7 +108,7 @@ namespace nordavik
                     else if ((ComboBox)sender == cb_productiontest_preconfig)
                     {
                         helper help = new helper();
-                        help.set_app_setting("productiontest_preconfig_index", (int)((ComboBox)sender).SelectedIndex);
+                        help.set_app_setting("productiontest_preconfig_index", ((ComboBox)sender).SelectedIndex);
 
                         // Index 0 and an empty text skip loading. This is what keeps the
                         // SelectedIndex = 0 resets made in textchanged_event from reloading a
@@ -402,7 +402,7 @@ namespace nordavik
                 }
                 else if (sender is ComboBox)
                 {
-                    string new_id = ((ComboBox)sender).Text;
+                    string new_value = ((ComboBox)sender).Text;
                     if ((ComboBox)sender == cb_stickers_artnumber || (ComboBox)sender == cb_art_number_productiontest)
                     {
                         if(((ComboBox)sender).Text == "add new")
@@ -422,18 +422,18 @@ namespace nordavik
                             set.add_item(settings.tables.table_items.articles, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1] });
                             // The new number replaces "add new" in the box and is what gets saved
                             // below.
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1];
+                            new_value = ((ComboBox)sender).Text = values[0].Split('=')[1];
                         }
 
                         if ((ComboBox)sender == cb_stickers_artnumber)
                         {
                             helper help = new helper();
-                            help.set_app_setting("stickers_artnumber", (string)new_id);
+                            help.set_app_setting("stickers_artnumber", new_value);
                         }
                         else if ((ComboBox)sender == cb_art_number_productiontest)
                         {
                             helper help = new helper();
-                            help.set_app_setting("art_number_productiontest", (string)new_id);
+                            help.set_app_setting("art_number_productiontest", new_value);
                             // A hand-edited field no longer matches the loaded preset, so the
                             // preset selection is dropped. Index 0 is saved but loads nothing.
                             cb_productiontest_preconfig.SelectedIndex = 0;
@@ -453,18 +453,18 @@ namespace nordavik
                             set.add_item(settings.tables.table_items.articles, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1] });
                             // The name box takes the new row's name, field 1, rather than its
                             // number.
-                            new_id = ((ComboBox)sender).Text = values[1].Split('=')[1];
+                            new_value = ((ComboBox)sender).Text = values[1].Split('=')[1];
                         }
 
                         if ((ComboBox)sender == cb_stickers_artname)
                         {
                             helper help = new helper();
-                            help.set_app_setting("stickers_artname", (string)new_id);
+                            help.set_app_setting("stickers_artname", new_value);
                         }
                         else if ((ComboBox)sender == cb_art_name_productiontest)
                         {
                             helper help = new helper();
-                            help.set_app_setting("art_name_productiontest", (string)new_id);
+                            help.set_app_setting("art_name_productiontest", new_value);
                             cb_productiontest_preconfig.SelectedIndex = 0;
                         }
                     }
@@ -483,19 +483,19 @@ namespace nordavik
                             // password.
                             set.add_item(settings.tables.table_items.sim_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], values[2].Split('=')[1] });
                             // Each box takes the new row in the form it lists rows in (dropdown_event).
-                            new_id = ((ComboBox)sender).Text = (ComboBox)sender == cb_apn_address_productiontest
+                            new_value = ((ComboBox)sender).Text = (ComboBox)sender == cb_apn_address_productiontest
                                 ? values[0].Split('=')[1] + " / " + values[1].Split('=')[1] + " / " + values[2].Split('=')[1] : values[0].Split('=')[1];
                         }
 
                         if ((ComboBox)sender == cb_apn_address)
                         {
                             helper help = new helper();
-                            help.set_app_setting("apn_address", (string)new_id);
+                            help.set_app_setting("apn_address", new_value);
                         }
                         else if ((ComboBox)sender == cb_apn_address_productiontest)
                         {
                             helper help = new helper();
-                            help.set_app_setting("apn_address_productiontest", (string)new_id);
+                            help.set_app_setting("apn_address_productiontest", new_value);
                             cb_productiontest_preconfig.SelectedIndex = 0;
                         }
                     }
@@ -512,18 +512,18 @@ namespace nordavik
                             settings set = new settings();
                             // Server rows are stored with a third, empty field.
                             set.add_item(settings.tables.table_items.server_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1];
+                            new_value = ((ComboBox)sender).Text = values[0].Split('=')[1];
                         }
 
                         if ((ComboBox)sender == cb_server_address)
                         {
                             helper help = new helper();
-                            help.set_app_setting("server_address", (string)new_id);
+                            help.set_app_setting("server_address", new_value);
                         }
                         else if ((ComboBox)sender == cb_mqtt_address_productiontest)
                         {
                             helper help = new helper();
-                            help.set_app_setting("mqtt_address_productiontest", (string)new_id);
+                            help.set_app_setting("mqtt_address_productiontest", new_value);
                             cb_productiontest_preconfig.SelectedIndex = 0;
                         }
                     }
@@ -540,12 +540,12 @@ namespace nordavik
                             settings set = new settings();
                             set.add_item(settings.tables.table_items.server_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
                             // The port box shows the new row's port, field 1.
-                            new_id = ((ComboBox)sender).Text = values[1].Split('=')[1];
+                            new_value = ((ComboBox)sender).Text = values[1].Split('=')[1];
                         }
 
                         //values stored as "address;;port" in database
                         helper help = new helper();
-                        help.set_app_setting("mqtt_port_productiontest", (string)new_id);
+                        help.set_app_setting("mqtt_port_productiontest", new_value);
                         cb_productiontest_preconfig.SelectedIndex = 0;
                     }
                     else if ((ComboBox)sender == cb_ntp_server_productiontest)
@@ -562,18 +562,18 @@ namespace nordavik
                             // NTP rows are also stored with an empty third field.
                             set.add_item(settings.tables.table_items.ntp_settings, new List<string> { values[0].Split('=')[1], values[1].Split('=')[1], "" });
                             // As the box lists the row: "address / port".
-                            new_id = ((ComboBox)sender).Text = values[0].Split('=')[1] + " / " + values[1].Split('=')[1];
+                            new_value = ((ComboBox)sender).Text = values[0].Split('=')[1] + " / " + values[1].Split('=')[1];
                         }
 
                         //values stored as "address;;port" in database
                         helper help = new helper();
-                        help.set_app_setting("ntp_server_productiontest", (string)new_id);
+                        help.set_app_setting("ntp_server_productiontest", new_value);
                         cb_productiontest_preconfig.SelectedIndex = 0;
                     }
                     else if ((ComboBox)sender == cb_qr_page_productiontest)
                     {
                         helper help = new helper();
-                        help.set_app_setting("qr_page_productiontest", (string)new_id);
+                        help.set_app_setting("qr_page_productiontest", new_value);
                         cb_productiontest_preconfig.SelectedIndex = 0;
                     }
                     else throw new Exception();
@@ -582,16 +582,16 @@ namespace nordavik
                 {
                     // The port is saved from the control's text. The QR X dimension below is saved
                     // as a decimal value.
-                    string new_id = ((NumericUpDown)sender).Text;
+                    string new_value = ((NumericUpDown)sender).Text;
                     if ((NumericUpDown)sender == nud_server_port)
                     {
                         helper help = new helper();
-                        help.set_app_setting("server_port", (string)new_id);
+                        help.set_app_setting("server_port", new_value);
                     }
                     else if ((NumericUpDown)sender == num_xdimension)
                     {
                         helper help = new helper();
-                        help.set_app_setting("QR_XDimension", (decimal)num_xdimension.Value);
+                        help.set_app_setting("QR_XDimension", num_xdimension.Value);
                     }
                     else throw new Exception();
                 }
@@ -626,7 +626,7 @@ namespace nordavik
                 reference_baro barometer = new reference_baro();
                 barometer.setValueString(((TextBox)sender).Text);
                 helper help = new helper();
-                help.set_app_setting("reference_baro_pressure", (double)barometer.getValueDouble());
+                help.set_app_setting("reference_baro_pressure", barometer.getValueDouble());
             }
         }
 
@@ -660,8 +660,8 @@ namespace nordavik
         private static void sensor_interface_callback(int sensors_connected, int accessoires_connected)
         {
             helper help = new helper();
-            help.set_app_setting("productiontest_sensortest", (int)sensors_connected);
-            help.set_app_setting("productiontest_optiontest", (int)accessoires_connected);
+            help.set_app_setting("productiontest_sensortest", sensors_connected);
+            help.set_app_setting("productiontest_optiontest", accessoires_connected);
 
             string sensors = "";
 
