@@ -344,17 +344,17 @@ namespace nordavik
                     }
                     else if ((ComboBox)sender == cb_ntp_server_productiontest)
                     {
-                        List<string> server_ports;
+                        List<string> ntp_servers;
                         settings sset = new settings();
-                        server_ports = sset.get_items(settings.tables.table_items.ntp_settings);
-                        List<string> server_ports_production_test = new List<string>();
-                        foreach (string port in server_ports)
+                        ntp_servers = sset.get_items(settings.tables.table_items.ntp_settings);
+                        List<string> ntp_servers_production_test = new List<string>();
+                        foreach (string server in ntp_servers)
                         {
-                            server_ports_production_test.Add(port.Replace(";;", " / "));
+                            ntp_servers_production_test.Add(server.Replace(";;", " / "));
                         }
 
                         ((ComboBox)sender).Items.Clear();
-                        ((ComboBox)sender).Items.AddRange(server_ports_production_test.ToArray());
+                        ((ComboBox)sender).Items.AddRange(ntp_servers_production_test.ToArray());
                         ((ComboBox)sender).Items.Add("add new");
                     }
                     else throw new Exception();
