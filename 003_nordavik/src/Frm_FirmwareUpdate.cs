@@ -22,7 +22,7 @@ namespace nordavik
     public partial class Frm_FirmwareUpdate : Form
     {
         private static string selected_file = "";
-        public delegate void CallbackRawDate(byte[] data);
+        public delegate void CallbackRawData(byte[] data);
 
         private static Thread update_thread_object;
         private enum update_tasks
@@ -98,7 +98,7 @@ namespace nordavik
         }
         private async void update_threadAsync(string file_path)
         {
-            int streaks = 0;
+            int progress_steps = 0;
             update_tasks update_task = update_tasks.wait_reboot;
             ble_uart ble = new ble_uart();
 
@@ -129,7 +129,7 @@ namespace nordavik
             // The result is not checked, so the loop starts even if no reply with parameter 1
             // arrives within five seconds.
             wait_for_modem_response(1, 5);
-            new GUI().setValue(pb_update_progress, ++streaks, It);
+            new GUI().setValue(pb_update_progress, ++progress_steps, It);
 
             
             while (running)
@@ -163,14 +163,14 @@ namespace nordavik
                         // proceed.
                         Thread.Sleep(1000);
                         update_task = update_tasks.instruct_proceed;
-                        new GUI().setValue(pb_update_progress, ++streaks, It);
+                        new GUI().setValue(pb_update_progress, ++progress_steps, It);
                         break;
                     case update_tasks.instruct_proceed:
                         new ble_transceiver().add_command(Encoding.ASCII.GetBytes("l"), false);
                         if (wait_for_ack(5))
                         {
                             update_task = update_tasks.wait_erase;                      
-                            new GUI().setValue(pb_update_progress, ++streaks, It);
+                            new GUI().setValue(pb_update_progress, ++progress_steps, It);
                             new app_logger("firmwareloader", true).debug("Bootloader proceed");
                         }
                         break;
@@ -179,7 +179,7 @@ namespace nordavik
                         if (wait_for_modem_response(">", 5))
                         {
                             update_task = update_tasks.send_number_off_lines_per_block;
-                            new GUI().setValue(pb_update_progress, ++streaks, It);
+                            new GUI().setValue(pb_update_progress, ++progress_steps, It);
                             new app_logger("firmwareloader", true).debug("Flash erased");
                         }
                         break;
@@ -188,7 +188,7 @@ namespace nordavik
                         // match the 7 passed to get_hex_block and added to lines_send.
                         new ble_transceiver().add_command(new byte[] { 0x07 }, false);
                         update_task = update_tasks.send_block;
-                        new GUI().setValue(pb_update_progress, ++streaks, It);
+                        new GUI().setValue(pb_update_progress, ++progress_steps, It);
                         // Waits until the transceiver queue has drained before the next state
                         // sends anything.
                         while (new ble_transceiver().get_queued_items() > 0)
@@ -219,7 +219,7 @@ namespace nordavik
                         // on the next pass.
                         if (wait_for_ack(3))
                         {
-                            new GUI().setValue(pb_update_progress, ++streaks, It);
+                            new GUI().setValue(pb_update_progress, ++progress_steps, It);
 
                             new app_logger("firmwareloader", true).trace("Lines ACK: " + (lines_send-7) + ".." + (lines_send));
                             lines_send += 7;
@@ -394,9 +394,9 @@ namespace nordavik
         {
             lock (rx_data)
             {
-                foreach(byte tmp in data)
+                foreach(byte received in data)
                 {
-                    rx_data.Add(tmp);
+                    rx_data.Add(received);
                     // Keeps only the newest 100 bytes, so replies must fit in that window.
                     if(rx_data.Count>100)
                         rx_data.RemoveAt(0);
@@ -406,7 +406,7 @@ namespace nordavik
 
         private void tb_file_address_TextChanged(object sender, EventArgs e)
         {
-            string tmp = "";
+            string version = "";
             try
             {
                 string fileNameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(tb_file_address.Text);
@@ -415,13 +415,13 @@ namespace nordavik
                 // The version is the text after "CREATED=" on the last line, with quotes removed.
                 // If the marker is missing, the index throws and the field is left blank.
                 lastLine = lastLine.Replace("CREATED=", "|").Split('|')[1].Replace("\"","");
-                tmp = fileNameWithoutExt + "  :  " + lastLine;
+                version = fileNameWithoutExt + "  :  " + lastLine;
             }
             catch
             {
 
             }
-            txt_version.Text = tmp;
+            txt_version.Text = version;
         }
     }
 }

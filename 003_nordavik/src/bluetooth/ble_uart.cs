@@ -175,7 +175,7 @@ namespace nordavik.bluetooth
 
         private static List<device_list> devices = new List<device_list>();
 
-        private static Frm_FirmwareUpdate.CallbackRawDate callback_rawdata = null;
+        private static Frm_FirmwareUpdate.CallbackRawData callback_rawdata = null;
 
         public static bool is_connected = false;
 
@@ -192,7 +192,7 @@ namespace nordavik.bluetooth
             }
         }
 
-        public void set_raw_callback(Frm_FirmwareUpdate.CallbackRawDate _callback)
+        public void set_raw_callback(Frm_FirmwareUpdate.CallbackRawData _callback)
         {
             callback_rawdata = _callback;
         }
