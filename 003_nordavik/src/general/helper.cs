@@ -81,22 +81,22 @@ namespace nordavik.general
         {
             try
             {
-                string[] dirs = Directory.GetFiles(directory, extension);
-                List<string> ret_dirs = new List<string>();
-                foreach (string dir in dirs)
+                string[] files = Directory.GetFiles(directory, extension);
+                List<string> found_files = new List<string>();
+                foreach (string file in files)
                 {
-                    Console.WriteLine(Path.GetFileNameWithoutExtension(dir) + " ->" + dir);
+                    Console.WriteLine(Path.GetFileNameWithoutExtension(file) + " ->" + file);
                     if (name_only)
                     {
-                        ret_dirs.Add(Path.GetFileNameWithoutExtension(dir));
+                        found_files.Add(Path.GetFileNameWithoutExtension(file));
                     }
                     else
                     {
-                        ret_dirs.Add(dir);
+                        found_files.Add(file);
 
                     }
                 }
-                return ret_dirs.ToArray();
+                return found_files.ToArray();
             }
             catch (Exception ex)
             {
@@ -143,15 +143,15 @@ namespace nordavik.general
             string buffer = "";
             foreach (string word in words)
             {
-                string temp = buffer + (buffer.Length > 0 ? " " : "") + word;
-                if (graphics.MeasureString(temp, font).Width > max_width)
+                string extended = buffer + (buffer.Length > 0 ? " " : "") + word;
+                if (graphics.MeasureString(extended, font).Width > max_width)
                 {
                     lines += buffer + "\n";
                     buffer = word;
                 }
                 else
                 {
-                    buffer = temp;
+                    buffer = extended;
                 }
             }
 

@@ -58,12 +58,12 @@ namespace nordavik.production_test
         /// </summary>
         public double getValueDouble()
         {
-            double vala = 0D;
-            if (double.TryParse(getValue(baroValue), out vala))
+            double value = 0D;
+            if (double.TryParse(getValue(baroValue), out value))
             {
-                vala = double.Parse(getValue(baroValue));
+                value = double.Parse(getValue(baroValue));
             }
-            return vala;
+            return value;
         }
 
 
@@ -73,10 +73,10 @@ namespace nordavik.production_test
 
             try
             {
-                int num;
+                int port_number;
                 // The port name must be "COM" followed by an integer, such as "COM3". A name
                 // shorter than three characters throws in Substring and ends in the catch below.
-                if (string.IsNullOrEmpty(port) || (!port.Substring(0,3).Equals("COM")) || !int.TryParse(port.Substring(3, port.Length- 3), out num))
+                if (string.IsNullOrEmpty(port) || (!port.Substring(0,3).Equals("COM")) || !int.TryParse(port.Substring(3, port.Length- 3), out port_number))
                 {
                     failure = true;
                     ready = true;
