@@ -63,9 +63,9 @@ namespace nordavik.modem
                     string[] split_response = response.Split(',');
                     if (split_response.Length == 2)
                     {
-                        if (int.TryParse(split_response[1], out int parsed_int))
+                        if (int.TryParse(split_response[1], out int stat))
                         {
-                            switch (parsed_int)
+                            switch (stat)
                             {
                                 case 0: return network_registration_status.not_registered;
                                 case 1: return network_registration_status.registered_home;
@@ -96,21 +96,21 @@ namespace nordavik.modem
                     string[] split_response = response.Split(',');
                     if (split_response.Length == 2)
                     {
-                        if (int.TryParse(split_response[0], out int parsed_int))
+                        if (int.TryParse(split_response[0], out int rssi))
                         {
-                            if (int.TryParse(split_response[1], out int parsed_int_2))
+                            if (int.TryParse(split_response[1], out int ber))
                             {
                                 int return_value = -999;
 
-                                if (parsed_int == 0)
+                                if (rssi == 0)
                                 {
                                     return_value = -113;
                                 }
-                                else if (parsed_int <= 30)
+                                else if (rssi <= 30)
                                 {
-                                    return_value = -113 + (parsed_int * 2);
+                                    return_value = -113 + (rssi * 2);
                                 }
-                                else if (parsed_int == 31)
+                                else if (rssi == 31)
                                 {
                                     return_value = -51;
                                 }
@@ -165,7 +165,7 @@ namespace nordavik.modem
         
         public bool set_pdp_context(char cid, string PDP_type, string apn, int retries = 2)
         {
-            for (int a = 0; a < retries; a++)
+            for (int attempt = 0; attempt < retries; attempt++)
             {
                 string response = send("AT+CGDCONT=" + cid + ",\"" + PDP_type + "\",\"" + apn + "\"");
                 if (response == null)

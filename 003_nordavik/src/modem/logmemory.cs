@@ -83,13 +83,13 @@ namespace nordavik.modem
 
                     // The 32-bit index is sent as four hex bytes, high byte first. For example,
                     // 257 gives "00,00,01,01".
-                    string high = (index.ToString("X8")).Substring(0, 2);
-                    string low = (index.ToString("X8")).Substring(2, 2);
-                    string over = (index.ToString("X8")).Substring(4, 2);
-                    string high_over = (index.ToString("X8")).Substring(6, 2);
+                    string index_byte_3 = (index.ToString("X8")).Substring(0, 2);
+                    string index_byte_2 = (index.ToString("X8")).Substring(2, 2);
+                    string index_byte_1 = (index.ToString("X8")).Substring(4, 2);
+                    string index_byte_0 = (index.ToString("X8")).Substring(6, 2);
                     string size = (100).ToString("X2");
 
-                    string extract_cmd = high + "," + low + "," + over + "," + high_over + "," + size + "," + memory_option;
+                    string extract_cmd = index_byte_3 + "," + index_byte_2 + "," + index_byte_1 + "," + index_byte_0 + "," + size + "," + memory_option;
 
                     last_data = "";
 
