@@ -128,7 +128,7 @@ namespace nordavik
             new ble_transceiver().add_command(new T400().execute_command(T400.actions.FIRMWARE_UPGRADE, new List<byte[]> { Encoding.ASCII.GetBytes("AB") }),false);
             // The result is not checked, so the loop starts even if no reply with parameter 1
             // arrives within five seconds.
-            wait_for_modem_response(1, 5);
+            wait_for_modem_response((int)T400.actions.FIRMWARE_UPGRADE, 5);
             new GUI().setValue(pb_update_progress, ++progress_steps, It);
 
             

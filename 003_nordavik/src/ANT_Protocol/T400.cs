@@ -97,7 +97,7 @@ namespace nordavik.ANT_Protocol
 
         public List<byte[]> get_modem_info_commandset()
         {
-            List<byte[]> output = new List<byte[]>()
+            return new List<byte[]>()
             {
                 read_parameter(parameters.HW_FW_INFORMATION),
                 read_parameter(parameters.STATUS),
@@ -110,8 +110,6 @@ namespace nordavik.ANT_Protocol
                 read_parameter(parameters.COMMUNICATION_TEXT_PARAMETERS),
                 read_parameter(parameters.COMMUNICATION_NUMERIC_PARAMETERS),
             };
-
-            return output;
         }
 
         public byte[] read_parameter(parameters parameter)
@@ -161,7 +159,7 @@ namespace nordavik.ANT_Protocol
             output.Add((byte)'W');
 
             // Text parameters always go to parameter 0x20, and N_par selects which one.
-            output.AddRange(Encoding.ASCII.GetBytes(BitConverter.ToString(new byte[] { (byte)0x20 })));
+            output.AddRange(Encoding.ASCII.GetBytes(BitConverter.ToString(new byte[] { (byte)parameters.COMMUNICATION_TEXT_PARAMETERS })));
 
             output.Add((byte)',');
             output.AddRange(Encoding.ASCII.GetBytes(N_par));
@@ -186,7 +184,7 @@ namespace nordavik.ANT_Protocol
             output.Add((byte)'>');
             output.Add((byte)'W');
 
-            output.AddRange(Encoding.ASCII.GetBytes(BitConverter.ToString(new byte[] { (byte)0x99 })));
+            output.AddRange(Encoding.ASCII.GetBytes(BitConverter.ToString(new byte[] { (byte)parameters.QUAMETEC_CUSTOM_SETTING_COMMANDS })));
 
             output.Add((byte)',');
             output.AddRange(Encoding.ASCII.GetBytes(Index));
@@ -242,11 +240,11 @@ namespace nordavik.ANT_Protocol
             try
             {
                 int start_index = data.IndexOf((byte)'@');
-                int start_index2 = data.IndexOf((byte)'#');
+                int hash_index = data.IndexOf((byte)'#');
                 if(start_index != -1)
                     data.RemoveRange(0, start_index);
-                else if(start_index2 != -1)
-                    data.RemoveRange(0, start_index2);
+                else if(hash_index != -1)
+                    data.RemoveRange(0, hash_index);
 
                 //T400 / #
                 if ((data[0] != '@') && (data[0] != '#'))
@@ -354,8 +352,8 @@ namespace nordavik.ANT_Protocol
             if (!(Encoding.Default.GetString(data.ToArray()).Contains("Readings:")))
                 return output;
 
-            string[] result = Encoding.Default.GetString(data.ToArray()).Split(new string[] { "Readings:" }, StringSplitOptions.None)[1].Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-            foreach (string line in result)
+            string[] lines = Encoding.Default.GetString(data.ToArray()).Split(new string[] { "Readings:" }, StringSplitOptions.None)[1].Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+            foreach (string line in lines)
             {
                 // Each reading line is fixed-column: characters 1-2 are the channel, 4-6 the
                 // sensor, and from 9 on "name:value(unit)". Lines of 9 characters or fewer are

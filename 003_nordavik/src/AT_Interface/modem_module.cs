@@ -195,20 +195,20 @@ namespace nordavik.AT_Interface
             {
                 try
                 {
-                    string response_ = hl_module.get_connected_network();
+                    string cops_response = hl_module.get_connected_network();
                     // A four-field COPS reply is mode,format,operator,act. For example, 0,0,"Op",7
                     // is shown as Network: "Op" (CAT-M1); any other act value shows as GPRS.
-                    if (response_ != null && response_.Split(',').Length == 4)
+                    if (cops_response != null && cops_response.Split(',').Length == 4)
                     {
                         string network_type = "GPRS";
-                        if (response_.Split(',')[3] == "7") network_type = "CAT-M1";
-                        if (response_.Split(',')[3] == "9") network_type = "NB-IoT";
+                        if (cops_response.Split(',')[3] == "7") network_type = "CAT-M1";
+                        if (cops_response.Split(',')[3] == "9") network_type = "NB-IoT";
 
-                        send_callback(("Network: " + response_.Split(',')[2]) + " (" + network_type + ")");
+                        send_callback(("Network: " + cops_response.Split(',')[2]) + " (" + network_type + ")");
                     }
-                    else if (response_ != null)
+                    else if (cops_response != null)
                     {
-                        send_callback("Network: " + response_);
+                        send_callback("Network: " + cops_response);
                     }
 
                     send_callback("Signal strength: " + hl_module.get_network_quality() + "dBm");
@@ -263,13 +263,13 @@ namespace nordavik.AT_Interface
                 new ble_transceiver().add_command(new T400().execute_command(T400.actions.MODEM_SETUP_MODE, option));
 
                 // 146 is the parameter number the device answers with for the setup mode command.
-                if (wait_for_modem_response(146, 10) == false)
+                if (wait_for_modem_response((int)T400.actions.MODEM_SETUP_MODE, 10) == false)
                 {
                     status = modem_connection_status.disconnected;
                     return status;
                 }
 
-                int status_ = 0;
+                int ready_bit = 0;
                 Stopwatch StopWatch = Stopwatch.StartNew();
                 do
                 {
@@ -277,7 +277,7 @@ namespace nordavik.AT_Interface
                     // Cleared so each pass waits for its own status reply.
                     modem_message.parameter = 0;
                     new ble_transceiver().add_command(new T400().read_parameter(T400.parameters.STATUS));
-                    if (wait_for_modem_response(7, 10) == false)
+                    if (wait_for_modem_response((int)T400.parameters.STATUS, 10) == false)
                     {
                         status = modem_connection_status.disconnected;
                         return modem_connection_status.disconnected;
@@ -285,10 +285,10 @@ namespace nordavik.AT_Interface
 
                     // The first comma field of the status reply is parsed as hex. For example,
                     // "0C" gives 12, and 12 & 0x08 gives 8, so the modem is ready.
-                    status_ = (int.Parse(Encoding.Default.GetString(modem_message.data.ToArray()).Split(',')[0], System.Globalization.NumberStyles.HexNumber)) & 0x08;
-                } while (status_ == 0 && StopWatch.ElapsedMilliseconds < modem_timeout_msec);
+                    ready_bit = (int.Parse(Encoding.Default.GetString(modem_message.data.ToArray()).Split(',')[0], System.Globalization.NumberStyles.HexNumber)) & 0x08;
+                } while (ready_bit == 0 && StopWatch.ElapsedMilliseconds < modem_timeout_msec);
 
-                if (status_ == 0)
+                if (ready_bit == 0)
                 {
                     status = modem_connection_status.disconnected;
                 }
@@ -335,7 +335,7 @@ namespace nordavik.AT_Interface
                 option.Add(Encoding.ASCII.GetBytes("02,00"));
                 new ble_transceiver().add_command(new T400().execute_command(T400.actions.MODEM_SETUP_MODE, option));
 
-                wait_for_modem_response(146, 10);
+                wait_for_modem_response((int)T400.actions.MODEM_SETUP_MODE, 10);
             }
             catch (Exception ex) { new app_logger("application", true).exception("modem_module.cs", ex); }
 
@@ -348,7 +348,7 @@ namespace nordavik.AT_Interface
         /// </summary>
         public string send(string cmd, string response_filter = "", int timeout = modem_timeout_msec2, int retries = 2)
         {
-            for (int a = 0; a < retries; a++)
+            for (int attempt = 0; attempt < retries; attempt++)
             {
                 try
                 {
@@ -367,7 +367,7 @@ namespace nordavik.AT_Interface
                         new app_logger("bluetooth_communication", true).trace("AT response OK (" + response + ")");
                         return response;
                     }
-                    new app_logger("bluetooth_communication", true).trace("AT response NOK (" + get_AT_response("no-filter") + "), try: " + a.ToString());
+                    new app_logger("bluetooth_communication", true).trace("AT response NOK (" + get_AT_response("no-filter") + "), try: " + attempt.ToString());
                 }
                 catch (Exception ex) { new app_logger("application", true).exception("modem_module.cs", ex); }
             }
