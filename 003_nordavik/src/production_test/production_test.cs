@@ -347,7 +347,7 @@ namespace nordavik.production_test
 
                     case state_machine.get_firmware_version:
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().read_parameter(parameters.HW_FW_INFORMATION), true);
-                        if (wait_for_modem_response(3))
+                        if (wait_for_modem_response((int)parameters.HW_FW_INFORMATION))
                         {
                             string[] fields = Encoding.Default.GetString(modem_message.data.ToArray()).Split(',');
                             // The response is comma-separated hex. Fields 3 and 4 are the major
@@ -392,7 +392,7 @@ namespace nordavik.production_test
                         // 01, field 1 to parameter 07 and field 2 to parameter 08. The value
                         // therefore needs at least three slash-separated parts.
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("01", modem_settings.apn_server.Split('/')[0].Replace(" ", "")), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -400,7 +400,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("02", modem_settings.mqtt_address.Replace(" ", "")), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -408,7 +408,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("06", modem_settings.ntp_server.Split('/')[0].Replace(" ", "")), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -431,7 +431,7 @@ namespace nordavik.production_test
                         comm_string += ",20,20,20";
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.COMMUNICATION_NUMERIC_PARAMETERS, new List<byte[]>() { Encoding.ASCII.GetBytes(comm_string) }), true);
-                        if (!wait_for_modem_response(33))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_NUMERIC_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -439,7 +439,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("07", (modem_settings.apn_server.Split('/')[1].Replace(" ", ""))), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -447,7 +447,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("08", (modem_settings.apn_server.Split('/')[2].Replace(" ", ""))), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -455,7 +455,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("09", (modem_settings.serialnumber)), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -467,7 +467,7 @@ namespace nordavik.production_test
                         // the vault, so those three must stay in step.
                         modem_settings.mqtt_password = new general.helper().RandomString(10);
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("0A", modem_settings.mqtt_password), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -478,7 +478,7 @@ namespace nordavik.production_test
                         // step must run after any serial number change made in check_serialnumber.
                         string base_name = "g2p/" + modem_settings.serialnumber + "/feed_values";
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("03", base_name), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -487,7 +487,7 @@ namespace nordavik.production_test
 
                         base_name = "p2g/" + modem_settings.serialnumber + "/feed_values";
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("05", base_name), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -495,7 +495,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_text_parameter("04", modem_settings.serialnumber), true);
-                        if (!wait_for_modem_response(32))
+                        if (!wait_for_modem_response((int)parameters.COMMUNICATION_TEXT_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -505,7 +505,7 @@ namespace nordavik.production_test
                         // Reserved parameters BC and BA are set before the logging settings. Both
                         // are acknowledged with parameter 239.
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.SET_RESERVED_PARAMETERS, new List<byte[]>() { Encoding.ASCII.GetBytes("BC"), Encoding.ASCII.GetBytes("1A") }), true);
-                        if (!wait_for_modem_response(239))
+                        if (!wait_for_modem_response((int)parameters.SET_RESERVED_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -513,7 +513,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.SET_RESERVED_PARAMETERS, new List<byte[]>() { Encoding.ASCII.GetBytes("BA"), Encoding.ASCII.GetBytes("00") }), true);
-                        if (!wait_for_modem_response(239))
+                        if (!wait_for_modem_response((int)parameters.SET_RESERVED_PARAMETERS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set modem configuration");
@@ -541,7 +541,7 @@ namespace nordavik.production_test
 
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.LOGGING, new List<byte[]>() { Encoding.ASCII.GetBytes(local_string) }), true);
-                        if (!wait_for_modem_response(2))
+                        if (!wait_for_modem_response((int)parameters.LOGGING))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set logging configuration");
@@ -551,7 +551,7 @@ namespace nordavik.production_test
                         local_string = "85,08,06,01,04,00,00,00";
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.GENERAL_OPTIONS, new List<byte[]>() { Encoding.ASCII.GetBytes(local_string) }), true);
 
-                        if (!wait_for_modem_response(8))
+                        if (!wait_for_modem_response((int)parameters.GENERAL_OPTIONS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set general configuration");
@@ -582,7 +582,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(probe_string) }), true);
 
-                        if (!wait_for_modem_response(48))
+                        if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -597,7 +597,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -612,7 +612,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -628,7 +628,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(probe_string) }), true);
 
-                        if (!wait_for_modem_response(48))
+                        if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -643,7 +643,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -658,7 +658,7 @@ namespace nordavik.production_test
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -677,7 +677,7 @@ namespace nordavik.production_test
                             probe_string += "D" + modem_settings.serialnumber;
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(probe_string) }), true);
 
-                            if (!wait_for_modem_response(48))
+                            if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -692,7 +692,7 @@ namespace nordavik.production_test
 
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                            if (!wait_for_modem_response(49))
+                            if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -707,7 +707,7 @@ namespace nordavik.production_test
 
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                            if (!wait_for_modem_response(49))
+                            if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -724,7 +724,7 @@ namespace nordavik.production_test
                             probe_string += "SDI12_GUID";
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(probe_string) }), true);
 
-                            if (!wait_for_modem_response(48))
+                            if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -739,7 +739,7 @@ namespace nordavik.production_test
 
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes(measure_string) }), true);
 
-                            if (!wait_for_modem_response(49))
+                            if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -750,7 +750,7 @@ namespace nordavik.production_test
                         // An all-zero probe and measure are written at the next free index after
                         // the last real entry.
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes((++probe_index).ToString("X2") + ",00,00,00,00,") }), true);
-                        if (!wait_for_modem_response(48))
+                        if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -758,7 +758,7 @@ namespace nordavik.production_test
                         }
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes((++measure_index).ToString("X2") + ",00,00,00,00,00,00") }), true);
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to set probe configuration");
@@ -779,7 +779,7 @@ namespace nordavik.production_test
                     case state_machine.read_sensors:
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().execute_command(actions.READ_SENSORS), true);
 
-                        if (!wait_for_modem_response(128))
+                        if (!wait_for_modem_response((int)actions.READ_SENSORS))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to start sensor reading");
@@ -794,7 +794,7 @@ namespace nordavik.production_test
                             Thread.Sleep(100);
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().execute_command(actions.CHECK_TASK_STATUS, new List<byte[]>() { Encoding.ASCII.GetBytes("02") }), true);
 
-                            if (!wait_for_modem_response(96))
+                            if (!wait_for_modem_response((int)actions.CHECK_TASK_STATUS))
                             {
                                 state = state_machine.finish_settings;
                                 call_callback(callback_type.task_fail, "Fail to get sensor reading");
@@ -972,7 +972,7 @@ namespace nordavik.production_test
                     case state_machine.check_internal_power:
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().read_parameter(parameters.VSUPPLY), true);
-                        if (wait_for_modem_response(9))
+                        if (wait_for_modem_response((int)parameters.VSUPPLY))
                         {
                             string[] vsupply_result = Encoding.Default.GetString(modem_message.data.ToArray()).Split(',');
                             // VSUPPLY returns hex byte fields. Fields 0–3 form the battery voltage
@@ -1014,7 +1014,7 @@ namespace nordavik.production_test
                             }
                             
                             new ANT_Protocol.ble_transceiver(null).add_command(new T400().read_parameter(parameters.VSUPPLY), true);
-                            if (wait_for_modem_response(9))
+                            if (wait_for_modem_response((int)parameters.VSUPPLY))
                             {
                                 string[] vsupply_result = Encoding.Default.GetString(modem_message.data.ToArray()).Split(',');
                                 float voltage_ext = new general.helper().hexstring_to_float(vsupply_result[4] + vsupply_result[5] + vsupply_result[6] + vsupply_result[7]);
@@ -1218,7 +1218,7 @@ namespace nordavik.production_test
                         param.Add(Encoding.ASCII.GetBytes("65"));
                         param.Add(Encoding.ASCII.GetBytes(modem_settings.serialnumber));
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.SET_RESERVED_PARAMETERS, param), true);
-                        if (wait_for_modem_response(239))
+                        if (wait_for_modem_response((int)parameters.SET_RESERVED_PARAMETERS))
                         {
                             state++;
                         }
@@ -1358,22 +1358,22 @@ namespace nordavik.production_test
                         // The probe, measure and monitoring tables are cleared by writing entry 01
                         // with zeros. A failure here is only logged and does not fail the unit.
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.PROBES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes("01,00,00,00,00,") }), true);
-                        if (!wait_for_modem_response(48))
+                        if (!wait_for_modem_response((int)parameters.PROBES_CONFIGURATION))
                             new app_logger("application", true).error("productiontest: Failed to clear probes config");
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURES_CONFIGURATION, new List<byte[]>() { Encoding.ASCII.GetBytes("01,00,00,00,00,00,00") }), true);
-                        if (!wait_for_modem_response(49))
+                        if (!wait_for_modem_response((int)parameters.MEASURES_CONFIGURATION))
                             new app_logger("application", true).error("productiontest: Failed to clear measure config");
 
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.MEASURE_MONITORING, new List<byte[]>() { Encoding.ASCII.GetBytes("01,00,00,00,00,00,00,00,00,00,00") }), true);
-                        if (!wait_for_modem_response(65))
+                        if (!wait_for_modem_response((int)parameters.MEASURE_MONITORING))
                             new app_logger("application", true).error("productiontest: Failed to clear measure monitoring");
 
 
                         // The test counts as passed only if the START command is acknowledged.
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().execute_command(actions.START), true);
 
-                        if (!wait_for_modem_response(3))
+                        if (!wait_for_modem_response((int)actions.START))
                         {
                             state = state_machine.finish_settings;
                             call_callback(callback_type.task_fail, "Fail to start engine");
@@ -1390,7 +1390,7 @@ namespace nordavik.production_test
                     case state_machine.finish_settings:
                         new ANT_Protocol.ble_transceiver(null).restart();
                         new ANT_Protocol.ble_transceiver(null).add_command(new T400().execute_command(actions.MODEM_SETUP_MODE, new List<byte[]>() { Encoding.ASCII.GetBytes("02,00") }), true);
-                        if(!wait_for_modem_response(146))
+                        if(!wait_for_modem_response((int)actions.MODEM_SETUP_MODE))
                             new app_logger("application", true).error("productiontest: Failed to stop modem module");
 
                         state++;
