@@ -193,7 +193,7 @@ namespace nordavik.ANT_Protocol
                             if(transmit_command[0] == 'A' || transmit_command[0] == '@')
                             {
                                 //timeout timer
-                                Stopwatch t = Stopwatch.StartNew();
+                                Stopwatch timer = Stopwatch.StartNew();
                                 int timeout = 2000; 
 
                                 //longer timeouts for writing date/time and logging, and for extracting the data log
@@ -208,7 +208,7 @@ namespace nordavik.ANT_Protocol
                                     timeout = 30000;
 
                                 //waiting for response...
-                                while(t.ElapsedMilliseconds < timeout)
+                                while(timer.ElapsedMilliseconds < timeout)
                                 {
                                     //do we have data in buffer?
                                     if( (ble.rx_data_available() == true) || (transmit_commands == null)

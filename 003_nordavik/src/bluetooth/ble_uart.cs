@@ -90,9 +90,9 @@ namespace nordavik.bluetooth
             lock (devices)
             {
                 int i = 0;
-                foreach (device_list x in devices)
+                foreach (device_list device in devices)
                 {
-                    if (x.address == address_)
+                    if (device.address == address_)
                     {
                         devices[i] = new device_list()
                         {
@@ -161,13 +161,13 @@ namespace nordavik.bluetooth
         public static string get_mac_address_string(ulong address, int chunkSize = 2)
         {
             string macAddress = "";
-            foreach(string x in Enumerable.Range(0, address.ToString("X").Length / chunkSize).Select(i => address.ToString("X").Substring(i*chunkSize, chunkSize)))
+            foreach(string pair in Enumerable.Range(0, address.ToString("X").Length / chunkSize).Select(i => address.ToString("X").Substring(i*chunkSize, chunkSize)))
             {
                 if(macAddress.Length > 0)
                 {
                     macAddress += ":";
                 }
-                macAddress += x;
+                macAddress += pair;
             }
             return macAddress;
         }
@@ -507,12 +507,12 @@ namespace nordavik.bluetooth
                 // split across several notifications and still be rebuilt in order.
                 lock (rx_lock)
                 {
-                    foreach (byte x in data)
+                    foreach (byte received in data)
                     {
                         // RX_string takes every byte as one char, markers included, and is only reset
                         // by send and clear_rx_data. Frames removed through get_rx_data are not taken
                         // out of it.
-                        RX_string += ((char)x).ToString();
+                        RX_string += ((char)received).ToString();
                         if (received_data.Count == 0)
                         {
                             received_data.Add(new RX_DATA());
@@ -525,11 +525,11 @@ namespace nordavik.bluetooth
                         {
                             rx_Data.data = new List<byte>();
                         }
-                        rx_Data.data.Add(x);
+                        rx_Data.data.Add(received);
                         received_data[received_data.Count - 1] = rx_Data;
                         // Value 60 is the end-of-reply marker byte. It is kept as the last byte of the
                         // completed frame.
-                        if (x == 60)
+                        if (received == 60)
                         {
                             rx_Data.complete = true;
                             received_data[received_data.Count - 1] = rx_Data;
