@@ -64,8 +64,8 @@ namespace nordavik
                         // Once the file passes the limit, the first 1000 lines are dropped. The
                         // whole file is read into memory and rewritten, so this cost is paid on
                         // each write that finds it too large.
-                        var l = System.IO.File.ReadAllLines(location);
-                        File.WriteAllLines(location, l.Skip(1000).ToArray());
+                        var lines = System.IO.File.ReadAllLines(location);
+                        File.WriteAllLines(location, lines.Skip(1000).ToArray());
                     }
                 }
 

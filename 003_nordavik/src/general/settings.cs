@@ -49,7 +49,7 @@ namespace nordavik.general
                 new column() {name = "datetime", type = "int" },
                 };
 
-            create_table("used_serialnumbers", columns);
+            create_table(tables.used_serialnumbers, columns);
             add_column(tables.table_items.used_serialnumbers, "datetime_online", "int");
 
             columns = new List<column>() {
@@ -57,7 +57,7 @@ namespace nordavik.general
                 new column() {name = "number", type = "varchar(20)" },
                 new column() {name = "name", type = "varchar(20)" }
                 };
-            create_table("articles", columns);
+            create_table(tables.articles, columns);
 
             columns = new List<column>() {
                 new column() { name = "ID", type = "INTEGER PRIMARY KEY AUTOINCREMENT" },
@@ -66,7 +66,7 @@ namespace nordavik.general
                 new column() {name = "password", type = "varchar(20)" },
                 new column() {name = "sim_pin", type = "varchar(20)" }
                 };
-            create_table("sim_settings", columns);
+            create_table(tables.sim_settings, columns);
 
             columns = new List<column>() {
                 new column() { name = "ID", type = "INTEGER PRIMARY KEY AUTOINCREMENT" },
@@ -74,14 +74,14 @@ namespace nordavik.general
                 new column() {name = "port", type = "varchar(20)" },
                 new column() {name = "password", type = "varchar(20)" }
                 };
-            create_table("server_settings", columns);
+            create_table(tables.server_settings, columns);
 
             columns = new List<column>() {
                 new column() { name = "ID", type = "INTEGER PRIMARY KEY AUTOINCREMENT" },
                 new column() {name = "address", type = "varchar(50)" },
                 new column() {name = "port", type = "varchar(20)" }
                 };
-            create_table("ntp_settings", columns);
+            create_table(tables.ntp_settings, columns);
         }
 
         private struct column
@@ -408,23 +408,22 @@ namespace nordavik.general
 
         public string get_next_unused_serial()
         {
-            string query1 = "";
-            query1 += "SELECT IFNULL(MAX(CAST(serialnumber AS INTEGER)), 0) + 1 FROM " + tables.table_items.used_serialnumbers + ";";
+            string query = "";
+            query += "SELECT IFNULL(MAX(CAST(serialnumber AS INTEGER)), 0) + 1 FROM " + tables.table_items.used_serialnumbers + ";";
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 try
                 {
                     conn.Open();
 
-                    using (SQLiteCommand cmd = new SQLiteCommand(query1, conn))
+                    using (SQLiteCommand cmd = new SQLiteCommand(query, conn))
                     {
                         using (SQLiteDataReader rdr = cmd.ExecuteReader())
                         {
                             if (rdr.HasRows)
                             {
                                 rdr.Read();
-                                int value = rdr.GetInt32(0);
-                                return value.ToString();
+                                return rdr.GetInt32(0).ToString();
                             }
                         }
                     }
@@ -546,19 +545,19 @@ namespace nordavik.general
             }
 
 
-            string filter1 = "";
+            string filter = "";
             List<string> serials = get_serials(tables.table_items.used_serialnumbers);
             foreach (string serial in serials)
             {
-                if (filter1.Length > 0)
+                if (filter.Length > 0)
                 {
-                    filter1 += " AND ";
+                    filter += " AND ";
                 }
 
-                filter1 += "serialnumber != " + serial;
+                filter += "serialnumber != " + serial;
             }
 
-            List<string> items = database.get(filter1);
+            List<string> items = database.get(filter);
             foreach (string item in items)
             {
                 excecute_nonquery("INSERT INTO " + tables.table_names[(int)tables.table_items.used_serialnumbers] + item);
