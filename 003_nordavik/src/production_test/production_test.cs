@@ -531,16 +531,16 @@ namespace nordavik.production_test
                         // sent as "03,E8".
                         int send_delay = new Random().Next(15, 2700);
                         modem_settings.send_delay = send_delay.ToString();
-                        string local_string = "";
-                        local_string += modem_settings.sample_interval + ",";
-                        local_string += modem_settings.save_interval + ",";
-                        local_string += modem_settings.send_interval + ",";
-                        local_string += "00,";
-                        local_string += modem_settings.start_time + ",";
-                        local_string += ((send_delay >> 8) & 0xFF).ToString("X2") + "," + ((send_delay >> 0) & 0xFF).ToString("X2");
+                        string parameter_data = "";
+                        parameter_data += modem_settings.sample_interval + ",";
+                        parameter_data += modem_settings.save_interval + ",";
+                        parameter_data += modem_settings.send_interval + ",";
+                        parameter_data += "00,";
+                        parameter_data += modem_settings.start_time + ",";
+                        parameter_data += ((send_delay >> 8) & 0xFF).ToString("X2") + "," + ((send_delay >> 0) & 0xFF).ToString("X2");
 
 
-                        new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.LOGGING, new List<byte[]>() { Encoding.ASCII.GetBytes(local_string) }), true);
+                        new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.LOGGING, new List<byte[]>() { Encoding.ASCII.GetBytes(parameter_data) }), true);
                         if (!wait_for_modem_response((int)parameters.LOGGING))
                         {
                             state = state_machine.finish_settings;
@@ -548,8 +548,8 @@ namespace nordavik.production_test
                             break;
                         }
 
-                        local_string = "85,08,06,01,04,00,00,00";
-                        new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.GENERAL_OPTIONS, new List<byte[]>() { Encoding.ASCII.GetBytes(local_string) }), true);
+                        parameter_data = "85,08,06,01,04,00,00,00";
+                        new ANT_Protocol.ble_transceiver(null).add_command(new T400().write_parameter(parameters.GENERAL_OPTIONS, new List<byte[]>() { Encoding.ASCII.GetBytes(parameter_data) }), true);
 
                         if (!wait_for_modem_response((int)parameters.GENERAL_OPTIONS))
                         {
