@@ -30,7 +30,7 @@ namespace nordavik.labels.designs
         {
             try
             {
-                using Bitmap settingcode = setting_code.get(_setting_string, (float)XDimension);
+                using Bitmap settingcode = setting_code.get(_setting_string, XDimension);
                 // Year and abbreviated month in English whatever the machine's culture,
                 // upper-cased.
                 String date = DateTime.Now.ToString("yyyy-MMM", new CultureInfo ("en-US")).ToUpper();
@@ -59,8 +59,8 @@ namespace nordavik.labels.designs
                     graph.DrawString("Manufact.: " + date, nicefont, Brushes.Black, new PointF(0.0F, 1635F));
                     // The 1000x1000 QR canvas is drawn scaled to a 2000x2000 square at x 2000,
                     // from the top edge.
-                    graph.DrawImage(settingcode, new Rectangle((int)(1.0F * mm2dot), (int)(0), (int)(1.0F * mm2dot), (int)(1.0F * mm2dot)));
-                    barcode_coordinate_list.Add(new barcode_coordinates { x = (int)(1.0F * mm2dot), y = (int)0});            string_list.Add(_setting_string);
+                    graph.DrawImage(settingcode, new Rectangle((int)(1.0F * mm2dot), 0, (int)(1.0F * mm2dot), (int)(1.0F * mm2dot)));
+                    barcode_coordinate_list.Add(new barcode_coordinates { x = (int)(1.0F * mm2dot), y = 0});            string_list.Add(_setting_string);
                 }
                 generated = true;
             }

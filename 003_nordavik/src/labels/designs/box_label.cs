@@ -43,8 +43,8 @@ namespace nordavik.labels.designs
                 // 0.67 of the 6000-dot barcode canvas gives 4020, the same width as the pcb and
                 // approved labels.
                 int width = Convert.ToInt32(ArtNoBmp.Width * 0.67f);
-                int ArtNoHeight = Convert.ToInt32(ArtNoBmp.Height);
-                int SerialNoHeight = Convert.ToInt32(SerialNoBmp.Height);
+                int ArtNoHeight = ArtNoBmp.Height;
+                int SerialNoHeight = SerialNoBmp.Height;
                 // Measured on the 1x1 placeholder from label, because result has not been replaced
                 // yet.
                 int textHeight;

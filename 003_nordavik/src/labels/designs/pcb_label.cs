@@ -31,7 +31,7 @@ namespace nordavik.labels.designs
             try
             {
                 using Bitmap serialnumbercode = Serialno_code.get(_serialnumber_string);
-                using Bitmap settingcode = setting_code.get(_setting_string,(float)XDimension);
+                using Bitmap settingcode = setting_code.get(_setting_string,XDimension);
 
                 using Font small_Arialfont = new Font("Microsoft Sans Serif", 8);
                 using Font ArialBoldMiddel = new Font("Microsoft Sans Serif", 12, FontStyle.Bold);
@@ -54,8 +54,8 @@ namespace nordavik.labels.designs
                     // The 1000x1000 QR canvas is drawn doubled to 2000x2000 at x 2000. Its
                     // coordinate is recorded after the data matrix's, in the same order as
                     // string_list.
-                    graph.DrawImage(settingcode, new Rectangle((int)(1 * mm2dot), (int)(0), (int)(1 * mm2dot), (int)(1 * mm2dot)));
-                    barcode_coordinate_list.Add(new barcode_coordinates {x=(int)(1 * mm2dot), y=0}); string_list.Add(_setting_string);
+                    graph.DrawImage(settingcode, new Rectangle(1 * mm2dot, 0, 1 * mm2dot, 1 * mm2dot));
+                    barcode_coordinate_list.Add(new barcode_coordinates {x=1 * mm2dot, y=0}); string_list.Add(_setting_string);
                 }
                 generated = true;
             }

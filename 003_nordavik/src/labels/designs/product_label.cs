@@ -47,12 +47,12 @@ namespace nordavik.labels.designs
                 result = new Bitmap(100, 100);
                 result.SetResolution(2000F, 2000F);
 
-                int logo_width = Convert.ToInt32(Logoimage.Width);
-                int logo_height = Convert.ToInt32(Logoimage.Height);
+                int logo_width = Logoimage.Width;
+                int logo_height = Logoimage.Height;
 
                 // 0.67 * 6000 = 4020 dots, the same width as the other labels.
                 int width = Convert.ToInt32(SerialNoBmp.Width * 0.67);
-                int height = Convert.ToInt32(SerialNoBmp.Height);
+                int height = SerialNoBmp.Height;
 
                 int nicefonttextHeight, small_Arialfonttextheight;
                 using (Graphics measure = Graphics.FromImage(result))
@@ -80,7 +80,7 @@ namespace nordavik.labels.designs
 
                     pos = pos + 75;
                     // The CE mark is drawn square, with its width used for both sides.
-                    graphics.DrawImage(CEImage, new Rectangle(3100, (int)pos - 10, Convert.ToInt32(CEImage.Width), Convert.ToInt32(CEImage.Width)));
+                    graphics.DrawImage(CEImage, new Rectangle(3100, (int)pos - 10, CEImage.Width, CEImage.Width));
                     graphics.DrawString("Art. no.:   ", nicefont, Brushes.Black, new PointF(10, pos)); graphics.DrawString(_artNumber, nicefont, Brushes.Black, new PointF(600, pos));
                     pos = pos + graphics.MeasureString(_artNumber, nicefont).Height + 50;
 
