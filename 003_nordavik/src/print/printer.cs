@@ -54,9 +54,9 @@ namespace nordavik.print
 
                 using ManualResetEvent waitHandle = new ManualResetEvent(false);
                 using PrintDocument printDoc = new PrintDocument();
-                System.Drawing.Printing.PrinterSettings pr = new System.Drawing.Printing.PrinterSettings();
+                System.Drawing.Printing.PrinterSettings settings = new System.Drawing.Printing.PrinterSettings();
 
-                printDoc.PrinterSettings = pr;
+                printDoc.PrinterSettings = settings;
                 printDoc.PrinterSettings.PrinterName = this.selectedPrinter;
                 // Reset for each job so that printing starts at the first bitmap.
                 pageNo = 0;

@@ -19,7 +19,7 @@ namespace nordavik.print
         /// </summary>
         public void testprint(string printer_name)
         {
-            List<Bitmap> bitmaps2 = new List<Bitmap>();
+            List<Bitmap> bitmaps = new List<Bitmap>();
             printer printer = new printer();
             box_label label_box = new box_label("11.22.33AB","12345678", "test label");
             product_label label1 = new product_label("11.22.33AB Prime Pro 300", "12345678","Power Uin 7-26V max. 2W");
@@ -38,15 +38,15 @@ namespace nordavik.print
             while (label_pcb3.ready() == false) { }
 
             // The order in which bitmaps are added here is the page order.
-            bitmaps2.Add(label_box.getBitmap());
-            bitmaps2.Add(label1.getBitmap());
-            bitmaps2.Add(label2.getBitmap());
-            bitmaps2.Add(label_pcb.getBitmap());
-            bitmaps2.Add(label_pcb2.getBitmap());
-            bitmaps2.Add(label_pcb3.getBitmap());
+            bitmaps.Add(label_box.getBitmap());
+            bitmaps.Add(label1.getBitmap());
+            bitmaps.Add(label2.getBitmap());
+            bitmaps.Add(label_pcb.getBitmap());
+            bitmaps.Add(label_pcb2.getBitmap());
+            bitmaps.Add(label_pcb3.getBitmap());
 
-            if (bitmaps2.Count > 0)
-                printer.print(bitmaps2,printer_name);
+            if (bitmaps.Count > 0)
+                printer.print(bitmaps,printer_name);
         }
 
         /// <summary>
