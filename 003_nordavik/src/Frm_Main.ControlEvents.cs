@@ -153,26 +153,26 @@ namespace nordavik
                             int sensors = 0;
                             if (reader.get_attribute("sensors/Diver") == "Yes")
                             {
-                                sensors += 1;
+                                sensors += (int)production_test.production_test.sensors.Diver;
                             }
                             if (reader.get_attribute("sensors/SDI12") == "Yes")
-                                sensors += 2;
+                                sensors += (int)production_test.production_test.sensors.SDI12;
                             if (reader.get_attribute("sensors/Rain") == "Yes")
-                                sensors += 4;
+                                sensors += (int)production_test.production_test.sensors.pulse;
                             // Voltage is given 16 and Current 8, matching
                             // sensor_interface_callback, where 8 is shown as Analog (mA) and 16 as
                             // Analog (V). Rain's bit 4 is shown there as Pulse.
                             if (reader.get_attribute("sensors/Voltage") == "Yes")
-                                sensors += 16;
+                                sensors += (int)production_test.production_test.sensors.analog_voltage;
                             if (reader.get_attribute("sensors/Current") == "Yes")
-                                sensors += 8;
+                                sensors += (int)production_test.production_test.sensors.analog_current;
 
                             // External power is bit 1 and GNSS is bit 2, so both together give 3.
                             int accessoires = 0;
                             if (reader.get_attribute("options/external_power") == "Yes")
-                                accessoires += 1;
+                                accessoires += (int)production_test.production_test.accessories.External_power;
                             if (reader.get_attribute("options/GNSS") == "Yes")
-                                accessoires += 2;
+                                accessoires += (int)production_test.production_test.accessories.GNSS;
 
                             // This goes through the same callback as a live sensor test, so the
                             // masks are saved as app settings and the connection label is redrawn.
@@ -665,34 +665,34 @@ namespace nordavik
 
             string sensors = "";
 
-            if (help.has_flag(sensors_connected, 1)) //int 1
+            if (help.has_flag(sensors_connected, (int)production_test.production_test.sensors.Diver)) //int 1
             {
                 help.add_string(ref sensors, "Diver", " | ");
             }
-            if (help.has_flag(sensors_connected, 2)) // int 2
+            if (help.has_flag(sensors_connected, (int)production_test.production_test.sensors.SDI12)) // int 2
             {
                 help.add_string(ref sensors, "SDI-12", " | ");
             }
-            if (help.has_flag(sensors_connected, 4)) //int 4
+            if (help.has_flag(sensors_connected, (int)production_test.production_test.sensors.pulse)) //int 4
             {
                 help.add_string(ref sensors, "Pulse", " | ");
             }
-            if (help.has_flag(sensors_connected, 8)) //int 8
+            if (help.has_flag(sensors_connected, (int)production_test.production_test.sensors.analog_current)) //int 8
             {
                 help.add_string(ref sensors, "Analog (mA)", " | ");
             }
-            if (help.has_flag(sensors_connected, 16)) //int 16
+            if (help.has_flag(sensors_connected, (int)production_test.production_test.sensors.analog_voltage)) //int 16
             {
                 help.add_string(ref sensors, "Analog (V)", " | ");
             }
 
             string accessoires = "";
 
-            if (help.has_flag(accessoires_connected, 1))
+            if (help.has_flag(accessoires_connected, (int)production_test.production_test.accessories.External_power))
             {
                 help.add_string(ref accessoires, "External power", " | ");
             }
-            if (help.has_flag(accessoires_connected, 2))
+            if (help.has_flag(accessoires_connected, (int)production_test.production_test.accessories.GNSS))
             {
                 help.add_string(ref accessoires, "GNSS", " | ");
             }
