@@ -21,13 +21,13 @@ namespace nordavik
 
         static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs ex)
         {
-            DialogResult result = MessageBox.Show(ex.Exception.Message + "\nApplication will close", "Unhandled Thread Exception", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show(ex.Exception.Message + "\nApplication will close", "Unhandled Thread Exception", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             new app_logger("application", true).exception("program.cs", ex.Exception);
         }
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs ex)
         {
-            DialogResult result = MessageBox.Show((ex.ExceptionObject as Exception).Message + "\nApplication will close", "Unhandled UI Exception", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show((ex.ExceptionObject as Exception).Message + "\nApplication will close", "Unhandled UI Exception", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             new app_logger("application", true).exception("program.cs", ex.ExceptionObject as Exception);
         }
     }

@@ -17,7 +17,6 @@ namespace nordavik.labels
 
         private ZintNetLib set_barcode_properties(ZintNetLib barcode_, string data)
         {
-            using Font fonte = new Font("Arial", 10, FontStyle.Regular);
             // Module width shrinks as the data grows, so the symbol keeps about the same width. 8
             // characters give 2.116664 / 8 = 0.264583, and 16 give about 0.1323.
             barcode_.ElementXDimension = (float)(2.116664 / data.Length);
