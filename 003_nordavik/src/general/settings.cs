@@ -102,7 +102,7 @@ namespace nordavik.general
                 columns_str += column.name + " " + column.type;
             }
 
-            excecute_nonquery("CREATE TABLE IF NOT EXISTS " + table_name + " (" + columns_str + ")");
+            execute_nonquery("CREATE TABLE IF NOT EXISTS " + table_name + " (" + columns_str + ")");
         }
 
         public class tables
@@ -135,15 +135,15 @@ namespace nordavik.general
 
                     if (table == tables.table_items.articles)
                     {
-                        excecute_nonquery("INSERT INTO " + tables.table_items.articles + " (number, name) VALUES(@p0, @p1);", items[0], items[1]);
+                        execute_nonquery("INSERT INTO " + tables.table_items.articles + " (number, name) VALUES(@p0, @p1);", items[0], items[1]);
                     }
                     else if (table == tables.table_items.server_settings)
                     {
-                        excecute_nonquery("INSERT INTO " + tables.table_items.server_settings + " (address, port, password) VALUES(@p0, @p1, @p2);", items[0], items[1], items[2]);
+                        execute_nonquery("INSERT INTO " + tables.table_items.server_settings + " (address, port, password) VALUES(@p0, @p1, @p2);", items[0], items[1], items[2]);
                     }
                     else if (table == tables.table_items.sim_settings)
                     {
-                        excecute_nonquery("INSERT INTO " + tables.table_items.sim_settings + " (address, username, password) VALUES(@p0, @p1, @p2);", items[0], items[1], items[2]);
+                        execute_nonquery("INSERT INTO " + tables.table_items.sim_settings + " (address, username, password) VALUES(@p0, @p1, @p2);", items[0], items[1], items[2]);
                     }
                     else if (table == tables.table_items.used_serialnumbers)
                     {
@@ -196,7 +196,7 @@ namespace nordavik.general
                         query += "@p17";
                         query += ");";
 
-                        excecute_nonquery(query,
+                        execute_nonquery(query,
                             items[0],
                             items[1],
                             items[2],
@@ -218,7 +218,7 @@ namespace nordavik.general
                     }
                     else if (table == tables.table_items.ntp_settings)
                     {
-                        excecute_nonquery("INSERT INTO " + tables.table_items.ntp_settings + " (address, port) VALUES(@p0, @p1);", items[0], items[1]);
+                        execute_nonquery("INSERT INTO " + tables.table_items.ntp_settings + " (address, port) VALUES(@p0, @p1);", items[0], items[1]);
                     }
                 }
                 catch (Exception ex)
@@ -235,7 +235,7 @@ namespace nordavik.general
             exec_str += "UPDATE " + tables.table_items.used_serialnumbers;
             exec_str += " SET datetime_online = " + new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds().ToString();
             exec_str += " WHERE serialnumber=@p0;";
-            if (excecute_nonquery(exec_str, serialnumber) == -1)
+            if (execute_nonquery(exec_str, serialnumber) == -1)
             {
                 return false;
             }
@@ -436,7 +436,7 @@ namespace nordavik.general
             return null;
         }
 
-        private int excecute_nonquery(string query, params object[] values)
+        private int execute_nonquery(string query, params object[] values)
         {
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
@@ -444,13 +444,13 @@ namespace nordavik.general
                 {
                     conn.Open();
 
-                    SQLiteCommand cmd3 = new SQLiteCommand(query, conn);
+                    SQLiteCommand cmd = new SQLiteCommand(query, conn);
                     for (int i = 0; i < values.Length; i++)
                     {
-                        cmd3.Parameters.AddWithValue("@p" + i, values[i] ?? "");
+                        cmd.Parameters.AddWithValue("@p" + i, values[i] ?? "");
                     }
 
-                    return cmd3.ExecuteNonQuery();
+                    return cmd.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
@@ -560,7 +560,7 @@ namespace nordavik.general
             List<string> items = database.get(filter);
             foreach (string item in items)
             {
-                excecute_nonquery("INSERT INTO " + tables.table_names[(int)tables.table_items.used_serialnumbers] + item);
+                execute_nonquery("INSERT INTO " + tables.table_names[(int)tables.table_items.used_serialnumbers] + item);
             }
         }
     }
