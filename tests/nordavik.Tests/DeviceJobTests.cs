@@ -313,7 +313,7 @@ namespace nordavik.Tests
             string log = window.OnUi(() => control<RichTextBox>("tb_data_log").Text);
             Assert.Equal(1, log.Split(new[] { "1013.2" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("2025-12-02 06:00;1012.8", log);
-            Assert.Equal("READ\nLOG", window.OnUi(() => control<Button>("bt_read_data_log").Text));
+            Assert.True(window.Until(() => control<Button>("bt_read_data_log").Text == "READ\nLOG"));
             received("@>E99,00,00,00,01,64,01<");
             received("@>E99,00,00,00,65,64,00<");
 
@@ -443,7 +443,7 @@ namespace nordavik.Tests
             received("AT+CGDCONT=1,\"IP\",\"iot.test\"\r");
             received("AT+KSELACQ=0,1\r");
             received("AT+KSRAT=0\r");
-            Assert.Equal("SET LTE CAT-M1\nNetwork Access", window.OnUi(() => control<Button>("bt_set_CATM1").Text));
+            Assert.True(window.Until(() => control<Button>("bt_set_CATM1").Text == "SET LTE CAT-M1\nNetwork Access"));
         }
 
         [Fact]
