@@ -116,8 +116,8 @@ public static class GraphicImages
         root.SetAttributeValue("height", renderHeight);
         using var svgInput = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(document.ToString()));
         // The renderer also ignores external resources. Text is drawn as geometry.
-        var settings2 = new SharpVectors.Renderers.Wpf.WpfDrawingSettings { IncludeRuntime = false, TextAsGeometry = true, ExternalResourcesAccessMode = SharpVectors.Dom.ExternalResourcesAccessModes.Ignore };
-        using var drawingReader = new SharpVectors.Converters.FileSvgReader(settings2, false);
+        var drawingSettings = new SharpVectors.Renderers.Wpf.WpfDrawingSettings { IncludeRuntime = false, TextAsGeometry = true, ExternalResourcesAccessMode = SharpVectors.Dom.ExternalResourcesAccessModes.Ignore };
+        using var drawingReader = new SharpVectors.Converters.FileSvgReader(drawingSettings, false);
         var drawing = drawingReader.Read(svgInput);
         if (drawing == null) throw new InvalidDataException("Не удалось отобразить SVG.");
         var visual = new System.Windows.Media.DrawingVisual();
