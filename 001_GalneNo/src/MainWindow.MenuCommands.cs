@@ -582,10 +582,10 @@ namespace GalneNo
             if (c_reader.PreviewElement.pelem.curLabel != null && c_reader.PreviewElement.pelem.curElement != null)
             {
                 // Toggles between Bold and Normal only. Any other weight becomes Bold.
-                if (c_reader.PreviewElement.pelem.curElement.fontweigh == FontWeights.Bold)
-                    c_reader.PreviewElement.pelem.curElement.fontweigh = FontWeights.Normal;
+                if (c_reader.PreviewElement.pelem.curElement.fontweight == FontWeights.Bold)
+                    c_reader.PreviewElement.pelem.curElement.fontweight = FontWeights.Normal;
                 else
-                    c_reader.PreviewElement.pelem.curElement.fontweigh = FontWeights.Bold;
+                    c_reader.PreviewElement.pelem.curElement.fontweight = FontWeights.Bold;
                 // Applies the change through the common property-change path, just as the menu
                 // does.
                 Menu_PropertyChangeClick(null, null);

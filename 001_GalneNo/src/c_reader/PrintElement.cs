@@ -183,10 +183,10 @@ namespace c_reader
         public string fontfamily { get => _fontfamily; set => Set(ref _fontfamily, value, nameof(fontfamily), nameof(font)); }
         [JsonIgnore] public FontFamily font => new FontFamily(string.IsNullOrEmpty(_fontfamily) ? "Segoe UI" : _fontfamily);
         [JsonIgnore]
-        public FontWeight fontweigh
+        public FontWeight fontweight
         {
             get => (FontWeight)new FontWeightConverter().ConvertFromInvariantString(_fontweight ?? "Normal");
-            set => Set(ref _fontweight, new FontWeightConverter().ConvertToInvariantString(value), nameof(fontweigh));
+            set => Set(ref _fontweight, new FontWeightConverter().ConvertToInvariantString(value), nameof(fontweight));
         }
         [JsonIgnore]
         public FontStyle fontstyle
@@ -238,7 +238,7 @@ namespace c_reader
             double fitted = 0;
             if (autoFit && id is ID_TEXT or ID_DATE or ID_NUM && !string.IsNullOrEmpty(_value))
             {
-                var typeface = new Typeface(font, fontstyle, fontweigh, FontStretches.Normal);
+                var typeface = new Typeface(font, fontstyle, fontweight, FontStretches.Normal);
                 double s = Math.Max(1, _size);
                 for (; s > 1; s -= 0.5)
                 {
