@@ -36,7 +36,7 @@ namespace nordavik.AT_Interface
         /// This is a const so it can serve as a default parameter value, which a static readonly
         /// field cannot.
         /// </summary>
-        const int modem_timeout_msec2 = 30 * 1000;
+        const int at_response_timeout_msec = 30 * 1000;
         static CallbackNetworktest callback = null;
         static modem_connection_status status = modem_connection_status.disconnected;
 
@@ -346,7 +346,7 @@ namespace nordavik.AT_Interface
         /// Sends one AT command and returns the formatted reply, or null after all retries fail.
         /// The shared message buffer is cleared first so the wait does not see the previous reply.
         /// </summary>
-        public string send(string cmd, string response_filter = "", int timeout = modem_timeout_msec2, int retries = 2)
+        public string send(string cmd, string response_filter = "", int timeout = at_response_timeout_msec, int retries = 2)
         {
             for (int attempt = 0; attempt < retries; attempt++)
             {
@@ -398,7 +398,7 @@ namespace nordavik.AT_Interface
         /// it has the filter text and OK, or, after 5 s, OK alone. An empty filter matches any
         /// reply that has OK.
         /// </summary>
-        static bool wait_for_AT_response(string at_sequence, int timeout = modem_timeout_msec2)
+        static bool wait_for_AT_response(string at_sequence, int timeout = at_response_timeout_msec)
         {
             Stopwatch Timeout = Stopwatch.StartNew();
             string ascii_data = "";
